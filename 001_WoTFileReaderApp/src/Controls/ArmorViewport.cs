@@ -1,0 +1,28 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.OpenGL;
+using Avalonia.Rendering;
+using Avalonia.Threading;
+using Silk.NET.OpenGLES;
+using WoTFileReader.App.ViewModels;
+using WoTFileReader.Core.Geometry;
+
+namespace WoTFileReader.App.Controls;
+
+public enum Replay3DSide
+{
+    Own,
+    Ally,
+    Enemy
+}
+
+/// <summary>
+/// Same names and order as ArmorViewMode, so underlying values match.
+/// </summary>
+internal enum ArmorGlMode
+{
+    Thickness,
+    Penetration,
+    Visual
+}

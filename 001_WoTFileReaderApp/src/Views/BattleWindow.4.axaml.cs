@@ -1,0 +1,141 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using WoTFileReader.App.ViewModels;
+using WoTFileReader.Core;
+
+namespace WoTFileReader.App.Views;
+
+public partial class BattleWindow : Window
+{
+    public BattleWindow(BattleViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+
+    /// <summary>
+    /// Each builder returns a new control tree on every call, because an Avalonia control can have
+    /// only one parent and each list item needs its own. Bindings use string paths against the
+    /// item's DataContext, so renaming a view-model property breaks them silently at runtime.
+    /// </summary>
+    private static class BattleTemplates
+    {
+        public static Control BuildEventRow()
+        {
+            // The fixed 38 and 18 pixel columns keep times and symbols aligned across rows. The
+            // star column gives the message a bounded width, which it needs in order to wrap.
+            var row = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("38,18,*")
+            };
+
+            var time = new TextBlock
+            {
+                FontSize = 11,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            time.Classes.Add("muted");
+            time.Bind(TextBlock.TextProperty, new Binding("Time"));
+            row.Children.Add(time);
+
+            var symbol = new TextBlock
+            {
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(symbol, 1);
+            symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+            symbol.Bind(TextBlock.ForegroundProperty, new Binding("SymbolBrush"));
+            row.Children.Add(symbol);
+
+            var text = new TextBlock
+            {
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(text, 2);
+            text.Bind(TextBlock.TextProperty, new Binding("Text"));
+            row.Children.Add(text);
+
+            return row;
+        }
+
+        public static Panel BuildIconListPanel() => new StackPanel { Spacing = 3 };
+
+        public static Control BuildIconItem()
+        {
+            var item = new Border();
+            item.Classes.Add("sketchItem");
+            item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+
+            var icon = new Avalonia.Controls.Shapes.Path
+            {
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            icon.Classes.Add("icon");
+            icon.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("Icon"));
+            // The stroke follows the enclosing ListBoxItem's Foreground, so the icon recolours
+            // with item styles. Outside a ListBoxItem the binding finds no source and the stroke
+            // stays unset.
+            icon.Bind(Shape.StrokeProperty, new Binding("Foreground")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                {
+                    AncestorType = typeof(ListBoxItem)
+                }
+            });
+            item.Child = icon;
+
+            return item;
+        }
+
+        public static Panel BuildMarkerListPanel() => new StackPanel { Spacing = 3 };
+
+        public static Control BuildMarkerItem()
+        {
+            var item = new Border();
+            item.Classes.Add("sketchItem");
+            item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+
+            // The black outline keeps pale fills visible against the background.
+            var dot = new Ellipse
+            {
+                Width = 16,
+                Height = 16,
+                Stroke = Brushes.Black,
+                StrokeThickness = 1,
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            dot.Bind(Shape.FillProperty, new Binding("Fill"));
+            item.Child = dot;
+
+            return item;
+        }
+
+        public static Panel BuildLabelRowPanel() => new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 2
+        };
+
+        public static Control BuildLabelItem()
+        {
+            var label = new TextBlock
+            {
+                FontSize = 9,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            // The tooltip sits on the TextBlock itself because labels have no wrapping Border.
+            label.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            return label;
+        }
+
+        public static Panel BuildWrapPanel() => new WrapPanel();
+    }
+}

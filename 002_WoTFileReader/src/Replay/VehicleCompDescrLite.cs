@@ -1,0 +1,20 @@
+using WoTFileReader.GameData;
+namespace WoTFileReader.Replay;
+public enum ConsumableCondition { Ready, Cooling, Used }
+/// <summary>
+/// Presence is 0, the default heat layer.
+/// </summary>
+public enum HeatLayer
+{
+    Presence,
+    Deaths,
+    Shots,
+    DamageTaken,
+    DamageDealt,
+}
+public enum HeatDisplay
+{
+    Smooth,
+    Cells,
+    LargeCells,
+}

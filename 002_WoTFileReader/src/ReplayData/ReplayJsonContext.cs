@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+using WoTFileReader.Models;
+
+namespace WoTFileReader.ReplayData;
+
+[JsonSourceGenerationOptions(
+    PropertyNameCaseInsensitive = true,
+    NumberHandling = JsonNumberHandling.AllowReadingFromString)]
+[JsonSerializable(typeof(ReplayOverview))]
+[JsonSerializable(typeof(BattleResult))]
+[JsonSerializable(typeof(Dictionary<string, VehicleData>))]
+[JsonSerializable(typeof(RecorderStats))]
+internal partial class ReplayJsonContext : JsonSerializerContext;
