@@ -31,7 +31,7 @@ public static class VehicleKinds
         VehicleKind kind = tags.Contains("collectorVehicle") ? VehicleKind.Collector
             : boons ? VehicleKind.Premium
             : tags.Contains("secret") || tags.Contains("special") ? VehicleKind.Special
-            : VehicleKind.Stock;
+            : VehicleKind.TechTree;
 
         return new VehicleKindInfo(kind, hidden);
     }

@@ -147,9 +147,9 @@ public sealed class VehicleArmorLoader : IDisposable
         // overwrite whatever they set.
         return VehicleSpecsReader.ApplyMechanics(specs, mechanicsOf(vehicleTag), text) with
         {
-            BuyPrice = price.BuyPrice,
-            BuyPriceIsGold = price.BuyPriceIsGold,
-            NotForSale = price.NotForSale,
+            BuyPrice = price.Price,
+            BuyPriceIsGold = price.Gold,
+            NotForSale = !price.InShop,
         };
     }
 
@@ -820,7 +820,7 @@ public sealed class VehicleArmorLoader : IDisposable
             var kind = piece.Name.EndsWith("Track", StringComparison.Ordinal)
                 ? PlateKind.Track
                 : model == null || thickness <= 0
-                    ? PlateKind.Decoration
+                    ? PlateKind.Module
                     : ParseNumber(model.Child("vehicleDamageFactor")?.Value) == 0 ? PlateKind.Spaced : PlateKind.Armor;
             // Parts at the origin reuse the triangle array instead of copying it.
             var triangles = position == Vector3.Zero

@@ -15,7 +15,7 @@ public sealed record CompareRow(
     {
         get
         {
-            if (A is not { } a || B is not { } b || Better == BetterWhen.None) return 0;
+            if (A is not { } a || B is not { } b || Better == BetterWhen.Neutral) return 0;
             if (Math.Abs(a - b) < 1e-9) return 0;
             // Read as (a > b) == higher-is-better, so under Lower a smaller A wins.
             bool aBetter = a > b == (Better == BetterWhen.Higher);

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using WoTFileReader.Utils;
 namespace WoTFileReader.Chunks;
 
 /// <summary>
@@ -15,8 +14,8 @@ public sealed class ReplayChunks : IDisposable
         File = file;
         this.first = first;
         this.second = second ?? ReadOnlyMemory<byte>.Empty;
-        // Without a second block the status is ZeroSecond and SecondChunk is empty.
-        Status = second != null ? ReadStatus.Ok : ReadStatus.ZeroSecond;
+        // Without a second block the status is Incomplete and SecondChunk is empty.
+        Status = second != null ? ReadStatus.Ok : ReadStatus.Incomplete;
     }
 
     /// <summary>

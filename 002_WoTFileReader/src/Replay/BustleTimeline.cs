@@ -31,8 +31,8 @@ public sealed class BustleTimeline : IShotChargeTimeline
         return status.State switch
         {
             1 when status.Duration > 0 => new(Tr.L("Externe Munitionszufuhr in {0} s", eta), false),
-            2 => new(Tr.L("Externe Munitionszufuhr"), Complete: true),
-            3 when status.Duration > 0 => new(Tr.L("Externe Munitionszufuhr endet in {0} s", eta), Complete: true),
+            2 => new(Tr.L("Externe Munitionszufuhr"), Ready: true),
+            3 when status.Duration > 0 => new(Tr.L("Externe Munitionszufuhr endet in {0} s", eta), Ready: true),
             _ => null,
         };
     }

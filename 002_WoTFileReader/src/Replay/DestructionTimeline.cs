@@ -31,7 +31,7 @@ public sealed class DestructionTimeline
     {
         // Only zones whose switch is not static need replay entities. Without destructibles,
         // scenario parts or such zones, the replay is never opened.
-        var hasZones = objects.TerrainZones.Any(z => z.Switch != MapZoneSwitch.Static);
+        var hasZones = objects.TerrainZones.Any(z => z.Switch != MapTerrainSwitch.Always);
         if (objects.Destructibles == null && objects.Scenario.Count == 0 && !hasZones)
         {
             return objects;

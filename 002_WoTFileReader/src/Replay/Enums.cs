@@ -15,6 +15,7 @@ public enum CameraViewMode
     Player,
     ThirdPerson,
     Scope,
+    None,
 }
 public enum DestructibleKind
 {
@@ -37,6 +38,7 @@ public enum PingSymbol
     Artillery,
     Waypoint,
     Generic,
+    None,
 }
 public enum ReplayEventKind
 {

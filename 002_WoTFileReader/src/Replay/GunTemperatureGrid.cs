@@ -22,7 +22,7 @@ public static class HeatRamp
         => Math.Pow(Math.Min(1, Math.Abs(value) / scale), gamma);
 
     public static double GammaOf(HeatLayer layer, bool combined)
-        => combined && layer != HeatLayer.Thermal ? CombinedEventGamma : Gamma;
+        => combined && layer != HeatLayer.Presence ? CombinedEventGamma : Gamma;
 
     public static (double Alpha, HeatRgb Color) Sequential(HeatRgb low, HeatRgb high, double t, bool combined)
     {

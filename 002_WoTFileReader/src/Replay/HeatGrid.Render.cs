@@ -38,7 +38,7 @@ public sealed partial record HeatGrid
         var values = new float[columns * rows];
         var battles = new int[columns * rows];
         // Track cells count a tenth of the weight the other layers give.
-        float weight = layer == HeatLayer.Tracks ? 0.1f : 1.0f;
+        float weight = layer == HeatLayer.Presence ? 0.1f : 1.0f;
 
         foreach (var replay in fitting)
         {

@@ -87,7 +87,7 @@ public sealed partial record HeatGrid(HeatLayer Layer, int MinCellX, int MinCell
     /// <summary>
     /// Sigma is measured in cells.
     /// </summary>
-    private double smoothing => Layer == HeatLayer.Tracks ? 0.8 : 1.6;
+    private double smoothing => Layer == HeatLayer.Presence ? 0.8 : 1.6;
 
     /// <summary>The values as a display draws them: the cells as they are, gathered into large cells, or
     /// blurred, lightly on the tracks layer so the routes stay readable and more on the others.
@@ -118,7 +118,7 @@ public sealed partial record HeatGrid(HeatLayer Layer, int MinCellX, int MinCell
         {
             HeatDisplay.Cells => Values[Index(cellX, cellZ)],
             HeatDisplay.LargeCells => LargeCellValue(cellX, cellZ),
-            _ => Layer == HeatLayer.Tracks ? Values[Index(cellX, cellZ)] : Around(cellX, cellZ, TipRadius),
+            _ => Layer == HeatLayer.Presence ? Values[Index(cellX, cellZ)] : Around(cellX, cellZ, TipRadius),
         };
     }
 

@@ -196,7 +196,7 @@ public static partial class MapObjectLoader
             var second = textureOf(mixFiles.Tile1 ?? mixFiles.Tile0);
             var third = textureOf(mixFiles.Tile2 ?? mixFiles.Tile0);
             // Layered mixes also need the third tile and the mask. A failure is cached as -1.
-            if (second < 0 || mix.Kind == MaterialMixKind.Layered && (third < 0 || textureOf(mixFiles.Mask) < 0))
+            if (second < 0 || mix.Kind == MaterialMixKind.Tiles && (third < 0 || textureOf(mixFiles.Mask) < 0))
                 return mixIndex[material] = -1;
             mixIndex[material] = index = mixList.Count;
             // The index is the mix's position in mixList, which becomes Mixes.
@@ -212,7 +212,7 @@ public static partial class MapObjectLoader
             {
                 var mix = mixOf(b.Source.Materials[i]);
                 // Layered mixes draw without an alpha test.
-                var reference = mix >= 0 && mixList[mix].Kind == MaterialMixKind.Layered ? 0 : d.AlphaReference;
+                var reference = mix >= 0 && mixList[mix].Kind == MaterialMixKind.Tiles ? 0 : d.AlphaReference;
                 // A texture whose decode failed still gets its index here, and that slot in the
                 // texture list holds null.
                 return new MapObjectDraw(d.FirstVertex, d.VertexCount, d.Texture != null ? textureIndex[d.Texture] : -1,
@@ -658,7 +658,7 @@ public static partial class MapObjectLoader
                     // Tree references carry the high bit; a tree always falls.
                     var ground = trees.TryGetValue(reference, out var at) ? at : (-1, -1);
                     set[j] = new DestructiblePart(true, true, false, -1, ground.Item1, ground.Item2, -1,
-                        treeFall.GetValueOrDefault(reference));
+                        treeFall.GetValueOrDefault(reference) ?? default);
                     continue;
                 }
                 var destruction = instanceById.TryGetValue(reference, out var modelId) &&

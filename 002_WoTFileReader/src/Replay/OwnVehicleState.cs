@@ -140,7 +140,7 @@ public sealed class OwnVehicleTimeline
                     // Stage 0 with quantity 0 is unavailable. Any other stage except cooling
                     // counts as gone.
                     consumables.Add(new ConsumableState(id,
-                        change.Stage == StageGone && change.Quantity == 0 ? ConsumableCondition.Unavailable : ConsumableCondition.Gone, 0));
+                        change.Stage == StageGone && change.Quantity == 0 ? ConsumableCondition.Unavailable : ConsumableCondition.Used, 0));
                     break;
             }
         }

@@ -103,7 +103,7 @@ public static class ReplayEventReader
             // For example, values 300 and 1000 give 700 and 300. A negative first value counts as
             // zero damage.
             var healed = health - Math.Max(0, (int)damage);
-            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damaged, by, call.Entity, healed, null, hitIndex, Math.Max(0, (int)damage)));
+            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damage, by, call.Entity, healed, null, hitIndex, Math.Max(0, (int)damage)));
             if (damage <= 0 && health > 0)
                 events.Add(new ReplayEvent(call.Time, ReplayEventKind.Destroyed, by, call.Entity, 0, null, hitIndex));
         }
@@ -142,7 +142,7 @@ public static class ReplayEventReader
             // For example, a remembered 1000 and a value 600 give 400 and 600. An unknown vehicle
             // gives 0.
             var healed = seen ? max - Math.Max(0, (int)damage) : 0;
-            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damaged, by, call.Entity, healed,
+            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damage, by, call.Entity, healed,
                 null, hitIndex, Math.Max(0, (int)damage)));
             // A value of 0 or less counts as destroyed only if the vehicle was unknown or last
             // remembered above zero.
@@ -270,7 +270,7 @@ public static class ReplayEventReader
             for (var i = 0; i < samples.Count; i++)
             {
                 if (i == 0 || samples[i].Time - samples[i - 1].Time > step(i - 1))
-                    events.Add(new ReplayEvent(samples[i].Time, ReplayEventKind.Spotted, 0, track.EntityId, Position: samples[i].Position));
+                    events.Add(new ReplayEvent(samples[i].Time, ReplayEventKind.Spotted, 0, track.EntityId, Point: samples[i].Position));
                 // A track ending within gap of the battle's end is not reported lost.
                 if ((i == samples.Count - 1 || samples[i + 1].Time - samples[i].Time > step(i)) && samples[i].Time < duration - gap)
                 {
@@ -278,7 +278,7 @@ public static class ReplayEventReader
                     // This is suppressed when a life from lost has Died at most gap after the
                     // sample and Respawned after it.
                     if (!lost.Any(d => d.Died <= time + gap && time < d.Respawned))
-                        events.Add(new ReplayEvent(samples[i].Time, ReplayEventKind.Lost, 0, track.EntityId, Position: samples[i].Position));
+                        events.Add(new ReplayEvent(samples[i].Time, ReplayEventKind.Lost, 0, track.EntityId, Point: samples[i].Position));
                 }
             }
             // Coarse samples widen the allowed gap to at least 3.5. Callers reach i + 1 only when

@@ -3,7 +3,6 @@ namespace WoTFileReader.Replay;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using WoTFileReader.Battle;
 
 // A vehicle's placement at one instant: where the hull is and where the turret points.
 public readonly record struct VehiclePose(
@@ -41,7 +40,7 @@ public sealed class HealthTimeline
             {
                 var ticks = changes.TryGetValue(id, out var existing) ? existing : new();
                 // OrderBy is stable, so at equal times event ticks stay ahead of seen values.
-                changes[id] = ticks.Concat(stream.Select(v => (v.Item1, (int?)v.Item2))).OrderBy(c => c.Time).ToList();
+                changes[id] = ticks.Concat(stream.Select(v => (Time: v.Item1, Health: (int?)v.Item2))).OrderBy(c => c.Time).ToList();
             }
     }
 

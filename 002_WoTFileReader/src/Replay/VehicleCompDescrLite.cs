@@ -1,6 +1,6 @@
 using WoTFileReader.GameData;
 namespace WoTFileReader.Replay;
-public enum ConsumableCondition { Ready, Cooling, Used }
+public enum ConsumableCondition { Ready, Cooling, Used, Unavailable }
 /// <summary>
 /// Presence is 0, the default heat layer.
 /// </summary>

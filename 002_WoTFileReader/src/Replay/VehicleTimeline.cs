@@ -46,11 +46,11 @@ public static class VehicleTimeline
         // Stays true even when the pair turns out to be a jump, so a jumping vehicle is still
         // counted as visible below.
         var smoothed = index + 1 < samples.Count && samples[index + 1].Time - before.Time <
-            PositionSample.GapBetween(in before, in samples[index + 1]);
+            PositionSample.GapBetween(in before, samples[index + 1]);
         var coarse = before.Coarse;
 
         // Across a jump the vehicle holds the earlier sample instead of sliding through the gap.
-        if (smoothed && !VehicleLives.IsJump(in before, in samples[index + 1]))
+        if (smoothed && !VehicleLives.IsJump(in before, samples[index + 1]))
         {
             var after = samples[index + 1];
             // The 0.001 floor guards a pair with equal times. Example: samples at 10.0 and 10.4,

@@ -172,15 +172,15 @@ namespace WoTFileReader.ReplayData
                 {
                     // A file counts as unchanged when both its size and its UTC write ticks match.
                     // A stored tick of 0 never matches, so such a file is always re-read.
-                    if (was.size == file.Length && was.ticks == file.LastWriteTimeUtc.Ticks
-                        && !(was.failed && retryFailed))
+                    if (was.Size == file.Length && was.ModifiedTicks == file.LastWriteTimeUtc.Ticks
+                        && !(was.Errored && retryFailed))
                     {
                         summary.Skipped++;
-                        summary.KnownFailed += was.failed ? 1 : 0;
+                        summary.KnownFailed += was.Errored ? 1 : 0;
                         continue;
                     }
 
-                    if (was.failed)
+                    if (was.Errored)
                     {
                         // The file failed before, so a renewed failure is not counted as
                         // NewlyFailed. The set is only read once the parallel loop starts.

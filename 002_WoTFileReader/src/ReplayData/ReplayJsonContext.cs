@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using WoTFileReader.Models;
 
 namespace WoTFileReader.ReplayData;
 

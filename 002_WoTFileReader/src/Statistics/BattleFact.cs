@@ -44,9 +44,9 @@ public record BattleFact(
     /// <summary>Position innerhalb des Tier-Spans.</summary>
     public MatchmakingSpot? Spot =>
         HasResult && Tier > 0 && MinTier is { } lo && MaxTier is { } hi
-            ? lo == hi ? MatchmakingSpot.Even
-            : Tier >= hi ? MatchmakingSpot.OwnTierTop
-            : Tier <= lo ? MatchmakingSpot.AdjacentTierBottom
-            : MatchmakingSpot.BetweenTier
+            ? lo == hi ? MatchmakingSpot.AllSame
+            : Tier >= hi ? MatchmakingSpot.Top
+            : Tier <= lo ? MatchmakingSpot.Bottom
+            : MatchmakingSpot.Middle
             : null;
 }

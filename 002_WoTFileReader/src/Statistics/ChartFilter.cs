@@ -2,8 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace WoTFileReader.Statistics;
 
-/// <summary>The axes a <see cref="ChartFilter"/> narrows along; <see cref="ChartFilter.With"/> and <see cref="ChartFilter.Without"/> replace or clear one of them.</summary>
-public enum FilterKind { Player, Vehicle, Mode, VehicleClass, Nation, Tier, Year, Map, Outcome, Survival, Spot, Last, Date }
 
 /// <summary>The filter shape the charts share: it says which <see cref="BattleFact"/> rows stay.  A list that is null or empty keeps everything along its axis; a non-empty one keeps only the rows it names.</summary>
 public sealed record ChartFilter

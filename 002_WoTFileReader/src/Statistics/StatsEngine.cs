@@ -180,9 +180,7 @@ public static class StatsEngine
     public static StatResult Compare(IEnumerable<BattleFact> facts,
         ChartDefinition chart, ChartDefinition other)
     {
-        var result = Compare(facts, chart with { CompareFilter = other.Filter }) with { };
-        result.Series = [chart.Name, other.Name];
-        return result;
+        return Compare(facts, chart with { CompareFilter = other.Filter }) with { Series = [chart.Name, other.Name] };
     }
 
     /// <summary>The comparison line: the facts behind <paramref name="chart"/>'s
@@ -748,8 +746,8 @@ public static class StatsEngine
                              .ToList();
 
         // The last `window` battles of one line, counted in its own index.
-        var rows = sample.Select(i => new StatPart[]
-        {
+        var rows = sample.Select(i => (StatPart[])
+        [
             .. positions.Select(own =>
             {
                 int h = upperBound(own, i);
@@ -759,7 +757,7 @@ public static class StatsEngine
                 var battles = span.Select(j => ordered[j]).ToList();
                 return part(shown(StatsEngine.measure(battles, chart.Metric, battles.Count), overall, mode), battles.Count);
             }),
-        })
+        ])
         .Select((parts, n) =>
         {
             int from = Math.Max(0, sample[n] - window + 1);

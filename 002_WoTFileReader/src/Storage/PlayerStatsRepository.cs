@@ -1,9 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using WoTFileReader.Battles;
 using System.Text.Json;
-using WoTFileReader.Debugging;
 using WoTFileReader.Localization;
 
 namespace WoTFileReader.Storage;

@@ -1,4 +1,3 @@
-using WoTFileReader.Comparison;
 namespace WoTFileReader.Storage;
 
 /// <summary>

@@ -5,7 +5,7 @@ public static class TeamSort
 {
     /// <summary>Erster Klick auf eine Spalte: Spielername A–Z; Zahlen zuerst absteigend.</summary>
     public static bool DescendingByDefault(TeamColumn column) =>
-        column is not TeamColumn.Name; // Name allein aufwärts
+        column is not TeamColumn.Player; // Name allein aufwärts
 
     /// <summary>
     /// Name compares case-insensitively by current culture, other columns by integer value; ties
@@ -18,7 +18,7 @@ public static class TeamSort
         bool descending) =>
         column switch
         {
-            TeamColumn.Name =>
+            TeamColumn.Player =>
                 descending
                     ? rows.OrderByDescending(r => player(r).Name, StringComparer.CurrentCultureIgnoreCase).ToList()
                     : rows.OrderBy(r => player(r).Name, StringComparer.CurrentCultureIgnoreCase).ToList(),
