@@ -4,9 +4,8 @@ using Avalonia.Input;
 using Avalonia.OpenGL;
 using Avalonia.Rendering;
 using Avalonia.Threading;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.App.ViewModels;
-using WoTFileReader.Core.Geometry;
 
 namespace WoTFileReader.App.Controls;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Avalonia;
 using Avalonia.Media;
 using WoTFileReader.Localization;
 using WoTFileReader.Replay;

@@ -8,7 +8,7 @@ using Avalonia.OpenGL;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
 using Avalonia.Threading;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.App;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.Armor;

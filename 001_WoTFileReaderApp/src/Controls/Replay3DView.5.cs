@@ -8,7 +8,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.OpenGL;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.Armor;
 using WoTFileReader.Localization;

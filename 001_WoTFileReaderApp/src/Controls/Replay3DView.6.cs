@@ -9,12 +9,12 @@ using Avalonia.OpenGL.Controls;
 using Avalonia.Platform;
 using Avalonia.Rendering;
 using Matrix4x4 = System.Numerics.Matrix4x4;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.Armor;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.Localization;
 using WoTFileReader.Replay;
-using GL = Silk.NET.OpenGLES.GL;
+using GL = Silk.NET.OpenGL.GL;
 
 namespace WoTFileReader.App.Controls;
 

@@ -12,7 +12,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.Armor;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.GameData;
@@ -251,54 +251,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         groundHasLayers = true;
     }
 
-    static Replay3DView()
-    {
-        ChatProperty = AvaloniaProperty.Register<Replay3DView, ChatTimeline?>(nameof(Chat));
-        ShowChatProperty = AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowChat), true);
-        ShowPingsProperty = AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowPings), true);
-        MovementProperty = AvaloniaProperty.Register<Replay3DView, ReplayMovement?>(nameof(Movement));
-        TerrainProperty = AvaloniaProperty.Register<Replay3DView, MapTerrain?>(nameof(Terrain));
-        MapProperty = AvaloniaProperty.Register<Replay3DView, MapView?>(nameof(Map));
-        MapTextureProperty = AvaloniaProperty.Register<Replay3DView, TextureImage?>(nameof(MapTexture));
-        TanksProperty = AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<string, ReplayTankModel>?>(nameof(Tanks));
-        TankTagsProperty = AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<int, string>?>(nameof(TankTags));
-        TimeProperty = AvaloniaProperty.Register<Replay3DView, double>(nameof(Time));
-        HiddenEntitiesProperty = AvaloniaProperty.Register<Replay3DView, IReadOnlySet<int>?>(nameof(HiddenEntities));
-        HighlightedEntityProperty = AvaloniaProperty.Register<Replay3DView, int?>(nameof(HighlightedEntity));
-        // This is two-way so the view can write the followed entity back to its binding.
-        FollowedEntityProperty = AvaloniaProperty.Register<Replay3DView, int?>(
-            nameof(FollowedEntity), defaultBindingMode: BindingMode.TwoWay);
-        VehicleInfoProperty = AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<string, ReplayVehicleInfo>?>(nameof(VehicleInfo));
-        TankInfoProperty = AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<int, ReplayVehicleInfo>?>(nameof(TankInfo));
-        ObjectsProperty = AvaloniaProperty.Register<Replay3DView, MapObjectSet?>(nameof(Objects));
-        ShowObjectsProperty = AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowObjects), true);
-        ViewModeProperty = AvaloniaProperty.Register<Replay3DView, CameraViewMode>(
-            nameof(ViewMode), defaultBindingMode: BindingMode.TwoWay);
-        ShowLabelsProperty = AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowLabels), true);
-        PlayCommandProperty = AvaloniaProperty.Register<Replay3DView, ICommand?>(nameof(PlayCommand));
-        StepCommandProperty = AvaloniaProperty.Register<Replay3DView, ICommand?>(nameof(StepCommand));
-        GraphicsProperty = AvaloniaProperty.Register<Replay3DView, GraphicsProfile>(nameof(Graphics), GraphicsProfile.High);
-        ProblemProperty = AvaloniaProperty.Register<Replay3DView, string?>(
-            nameof(Problem), defaultBindingMode: BindingMode.TwoWay);
-        TerrainStatesProperty = AvaloniaProperty.Register<Replay3DView, TerrainTimeline?>(nameof(TerrainStates));
-        OwnNamesProperty = AvaloniaProperty.Register<Replay3DView, OwnVehicleNames?>(nameof(OwnNames));
-        PanelArtProperty = AvaloniaProperty.Register<Replay3DView, DamagePanelArt?>(nameof(PanelArt));
-        // These are read-only direct properties exposed through the view's own getter.
-        MinimapCameraProperty = AvaloniaProperty.RegisterDirect<Replay3DView, MinimapCamera?>(
-            nameof(MinimapCamera), view => view.MinimapCamera);
-        SceneryProperty = AvaloniaProperty.Register<Replay3DView, MapScenery?>(nameof(Scenery));
-        HeatProperty = AvaloniaProperty.Register<Replay3DView, HeatTexture?>(nameof(Heat));
-        OwnTeamProperty = AvaloniaProperty.Register<Replay3DView, int>(nameof(OwnTeam));
-        GroundHoverProperty = AvaloniaProperty.RegisterDirect<Replay3DView, GroundHover?>(
-            nameof(GroundHover), view => view.GroundHover);
-        // Heat and team changes trigger no other work, so a redraw is requested explicitly.
-        heatRedraw = HeatProperty.Changed.AddClassHandler<Replay3DView>((view, _) => view.RequestNextFrameRendering());
-        ownTeamRedraw = OwnTeamProperty.Changed.AddClassHandler<Replay3DView>((view, _) => view.RequestNextFrameRendering());
-        ScopeDataProperty = AvaloniaProperty.Register<Replay3DView, ReplayScopeData?>(nameof(ScopeData));
-        // The new scenery is uploaded on the next render, in syncEnvironment.
-        SceneryProperty.Changed.AddClassHandler<Replay3DView>((view, _) => view.RequestNextFrameRendering());
-    }
-
     // Ping colors for allies and for the own vehicle.
     private static readonly Color PingAlly = Color.Parse("#80D63A");
     private static readonly Color PingOwn = Color.Parse("#FFC364");
@@ -331,7 +283,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     /// <summary>
     /// The box mesh is built once and shared by every instance.
     /// </summary>
-    private static readonly (float[] Corners, Vector3[] Normals, int[] Indices) BoxMesh = box();
+    private static readonly float[] BoxMesh = box();
     private static readonly Vector3 NeutralBase = new(0.92f, 0.92f, 0.92f);
     private static readonly Vector3 BorderColor = new(OverviewPitch, 0.18f, 0.12f);
 

@@ -4,7 +4,7 @@ using Avalonia;
 using Avalonia.Input;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.Armor;
 using WoTFileReader.GameData;
 using WoTFileReader.Localization;

@@ -5,7 +5,7 @@ using Avalonia;
 using Avalonia.Input;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.Replay;
 using WoTFileReader.Armor;

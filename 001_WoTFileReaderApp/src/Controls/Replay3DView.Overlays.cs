@@ -5,7 +5,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Media;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.Armor;
 using WoTFileReader.Replay;

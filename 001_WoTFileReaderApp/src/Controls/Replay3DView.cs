@@ -8,7 +8,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.Armor;
 using WoTFileReader.GameData;
@@ -18,83 +18,13 @@ namespace WoTFileReader.App.Controls;
 
 public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 {
-	public static readonly StyledProperty<ChatTimeline?> ChatProperty =
-		AvaloniaProperty.Register<Replay3DView, ChatTimeline?>(nameof(Chat));
-	// Grundschalter für Funksprüche, wie im Spiel ist der standardmäßig aus
-	public static readonly StyledProperty<bool> ShowChatProperty =
-		AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowChat));
-	// Funkpeilungen im 3D-Bild
-	public static readonly StyledProperty<bool> ShowPingsProperty =
-		AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowPings));
 	private const float PingAboveVehicle = 6.5f;
 	private const float PingAboveGround = 1.5f;
-	private static readonly Color PingAlly = Color.FromRgb(112, 168, 224);
-	private static readonly Color PingOwn = Color.FromRgb(226, 204, 126);
-	public static readonly StyledProperty<ReplayMovement?> MovementProperty =
-		AvaloniaProperty.Register<Replay3DView, ReplayMovement?>(nameof(Movement));
-	public static readonly StyledProperty<MapTerrain?> TerrainProperty =
-		AvaloniaProperty.Register<Replay3DView, MapTerrain?>(nameof(Terrain));
-	public static readonly StyledProperty<MapView?> MapProperty =
-		AvaloniaProperty.Register<Replay3DView, MapView?>(nameof(Map));
-	public static readonly StyledProperty<TextureImage?> MapTextureProperty =
-		AvaloniaProperty.Register<Replay3DView, TextureImage?>(nameof(MapTexture));
-	public static readonly StyledProperty<IReadOnlyDictionary<string, ReplayTankModel>?> TanksProperty =
-		AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<string, ReplayTankModel>?>(nameof(Tanks));
-	public static readonly StyledProperty<IReadOnlyDictionary<int, string>?> TankTagsProperty =
-		AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<int, string>?>(nameof(TankTags));
-	public static readonly StyledProperty<double> TimeProperty =
-		AvaloniaProperty.Register<Replay3DView, double>(nameof(Time));
-	public static readonly StyledProperty<IReadOnlySet<int>?> HiddenEntitiesProperty =
-		AvaloniaProperty.Register<Replay3DView, IReadOnlySet<int>?>(nameof(HiddenEntities));
-	public static readonly StyledProperty<int?> HighlightedEntityProperty =
-		AvaloniaProperty.Register<Replay3DView, int?>(nameof(HighlightedEntity));
-	public static readonly StyledProperty<int?> FollowedEntityProperty =
-		AvaloniaProperty.Register<Replay3DView, int?>(nameof(FollowedEntity));
-	public static readonly StyledProperty<IReadOnlyDictionary<string, ReplayVehicleInfo>?> VehicleInfoProperty =
-		AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<string, ReplayVehicleInfo>?>(nameof(VehicleInfo));
-	public static readonly StyledProperty<IReadOnlyDictionary<int, ReplayVehicleInfo>?> TankInfoProperty =
-		AvaloniaProperty.Register<Replay3DView, IReadOnlyDictionary<int, ReplayVehicleInfo>?>(nameof(TankInfo));
-	public static readonly StyledProperty<MapObjectSet?> ObjectsProperty =
-		AvaloniaProperty.Register<Replay3DView, MapObjectSet?>(nameof(Objects));
-	public static readonly StyledProperty<bool> ShowObjectsProperty =
-		AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowObjects), defaultValue: true);
-	public static readonly StyledProperty<CameraViewMode> ViewModeProperty =
-		AvaloniaProperty.Register<Replay3DView, CameraViewMode>(nameof(ViewMode), CameraViewMode.Follow);
-	public static readonly StyledProperty<bool> ShowLabelsProperty =
-		AvaloniaProperty.Register<Replay3DView, bool>(nameof(ShowLabels), defaultValue: true);
-	public static readonly StyledProperty<ICommand?> PlayCommandProperty =
-		AvaloniaProperty.Register<Replay3DView, ICommand?>(nameof(PlayCommand));
-	public static readonly StyledProperty<ICommand?> StepCommandProperty =
-		AvaloniaProperty.Register<Replay3DView, ICommand?>(nameof(StepCommand));
-	public static readonly StyledProperty<GraphicsProfile?> GraphicsProperty =
-		AvaloniaProperty.Register<Replay3DView, GraphicsProfile?>(nameof(Graphics));
-	public static readonly StyledProperty<string?> ProblemProperty =
-		AvaloniaProperty.Register<Replay3DView, string?>(nameof(Problem));
-	public static readonly StyledProperty<TerrainTimeline?> TerrainStatesProperty =
-		AvaloniaProperty.Register<Replay3DView, TerrainTimeline?>(nameof(TerrainStates));
 
 	private TeamOverview? teamOverview;
-	public static readonly StyledProperty<OwnVehicleNames?> OwnNamesProperty =
-		AvaloniaProperty.Register<Replay3DView, OwnVehicleNames?>(nameof(OwnNames));
-	public static readonly StyledProperty<DamagePanelArt?> PanelArtProperty =
-		AvaloniaProperty.Register<Replay3DView, DamagePanelArt?>(nameof(PanelArt));
 	private OwnVehicleTimeline? ownTimeline;
-
-	/// <summary>
-	/// nameof on the type gives just "MinimapCamera", the same string as the property name. The
-	/// setter goes through the MinimapCamera property, not straight to the field.
-	/// </summary>
-	public static readonly DirectProperty<Replay3DView, MinimapCamera?> MinimapCameraProperty =
-		AvaloniaProperty.RegisterDirect<Replay3DView, MinimapCamera?>(
-			nameof(WoTFileReader.Replay.MinimapCamera), view => view.minimapCamera, (view, value) => view.MinimapCamera = value);
 	private MinimapCamera? minimapCamera;
 
-	// Fahrzeugfarben je Team
-	private static readonly Vector3 Own = new(66f / 255f, 185f / 255f, 205f / 255f);
-	private static readonly Vector3 Ally = new(57f / 255f, 130f / 255f, 255f / 255f);
-	private static readonly Vector3 Enemy = new(249f / 255f, 86f / 255f, 84f / 255f);
-	private static readonly Vector3 Sky = new(0.58f, 0.73f, 0.92f);
-	private static readonly Vector3 Empty = new(0.78f, 0.78f, 0.76f);
 	private const int FloatsPerTerrainVertex = 6; // Ort, Normale
 	/// <summary>
 	/// 3 position + 3 normal + 2 uv + 1 part = 9. Part picks one of the four uPose matrices, so it
@@ -148,7 +78,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private Point lastPointer, pressedAt;
 	private bool movedSincePress;
 	private PointerUpdateKind dragging = PointerUpdateKind.Other;
-	private int? hoveredEntity;
 	// Zeitreihen je Fahrzeug
 	private HealthTimeline? health;
 	private CombatTimeline? combat;
@@ -172,16 +101,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private uint outlineProgram;
 	private const float OutlinePixels = 2f;
 	private const float HiddenFillMargin = 0.6f;
-	private static readonly Vector3 OutlineEnemy = new(248f / 255f, 153f / 255f, 155f / 255f);
-	private static readonly Vector3 OutlineAlly = new(53f / 255f, 165f / 255f, 238f / 255f);
-	/// <summary>
-	/// The diagonals use 0.707, about 1/√2, so every direction has length 1 and the outline is
-	/// equally thick all round.
-	/// </summary>
-	private static readonly (float X, float Y)[] OutlineDirections =
-	{
-		(0f, -1f), (0f, 1f), (-1f, 0f), (1f, 0f), (-0.707f, -0.707f), (0.707f, -0.707f), (-0.707f, 0.707f), (0.707f, 0.707f),
-	};
 	private readonly List<float> effects = new();
 	/// <summary>
 	/// 3 + 2 + 3 + 1 + 1 = 10. Brightness and opacity reach the shader together as the vec2
@@ -206,10 +125,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private const float ImpactTailMeters = 1.6f;
 	private const float ImpactTailPixels = 1.6f;
 	private const float ImpactPull = 0.12f;
-	private static readonly Vector3 ImpactPierced = new(0.92f, 0.30f, 0.12f);
-	private static readonly Vector3 ImpactBlocked = new(0.70f, 0.82f, 0.90f);
-	private static readonly Vector3 ImpactRicochet = new(0.48f, 0.54f, 0.52f);
-	private static readonly Vector3 ImpactNoDamage = new(0.62f, 0.60f, 0.55f);
 	// Auftreffpunkte je Treffer mit dem Modell, an dem sie ermittelt wurden
 	private readonly Dictionary<ShotImpact, (VehicleHitModel Model, LocatedImpact? Located)> locatedImpacts = new();
 	private float viewTanHalfFov, markerShrink;
@@ -225,17 +140,11 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private const float ResultSeconds = 3f;
 	private const float ResultOffsetPixels = 20f;
 	private const float MarkLabelPixels = 46f;
-	private static readonly Vector3 TracerColor = new(1f, 0.78f, 0.34f);
-	private static readonly Vector3 FlashColor = new(1f, 0.88f, 0.58f);
-	private static readonly Vector3 SmokeColor = new(0.62f, 0.57f, 0.50f);
-	private static readonly Vector3 DustColor = new(0.55f, 0.52f, 0.46f);
-	private static readonly Color NeutralDamage = Color.FromRgb(209, 214, 221);
 	// gehaltene Tasten für Drehen und Zoomen
 	private readonly HashSet<Key> heldKeys = new();
 	private readonly Avalonia.Threading.DispatcherTimer keyTimer;
 	private readonly System.Diagnostics.Stopwatch keyClock = new();
 	private bool fastKeys;
-	private static readonly float[] ScopeZooms = { 0.5f, 2f, 4f, 8f }; // Zoomstufen des Visiers
 
 	private const float MinThirdDistance = 5f;
 	private const float MaxThirdDistance = 60f;
@@ -528,7 +437,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 		"  result = vec4(vColor * vAmount.x * f, vAmount.y * f);\r\n" +
 		"}";
 
-	private static readonly float[] BoxMesh;
 
 	private const double GameMinAimRadius = 32;
 	private const float BaseRadius = 50f;
@@ -538,7 +446,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private const float BaseProgressPixels = 4f;
 	private const float BaseRingStrength = 0.85f;
 	private const int BaseRingPieces = 128;
-	private static readonly Vector3 NeutralBase;
 	private BaseCaptureTimeline? captureTimeline;
 
 	public static readonly StyledProperty<MapScenery?> SceneryProperty =
@@ -742,7 +649,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private const float BorderReach = 90f;
 	private const float BorderStep = 3f;
 	private const float BorderPixels = 3f;
-	private static readonly Vector3 BorderColor;
 
 	public static readonly StyledProperty<HeatTexture?> HeatProperty =
 		AvaloniaProperty.Register<Replay3DView, HeatTexture?>(nameof(Heat));
@@ -765,6 +671,8 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	/// </summary>
 	private static readonly IDisposable ownTeamRedraw =
 		OwnTeamProperty.Changed.AddClassHandler<Replay3DView>((view, _) => view.RequestNextFrameRendering());
+	// The new scenery is uploaded on the next render, in syncEnvironment.
+	private static readonly IDisposable sceneryRedraw = SceneryProperty.Changed.AddClassHandler<Replay3DView>((view, _) => view.RequestNextFrameRendering());
 	private const float HeatOpacity = 0.85f;
 	private const float HeatDim = 0.22f;
 	private const float OverviewDistance = 2.1f;

@@ -4,8 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Controls.Shapes;
 using System.Linq;
-using WoTFileReader.UI;
-using WoTFileReader.Open3D;
 using System.Collections.Generic;
 
 namespace WoTFileReader.App.ViewModels;
@@ -13,13 +11,8 @@ namespace WoTFileReader.App.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WoTFileReader.Storage;
-using WoTFileReader.Camouflage;
-using WoTFileReader.Game;
 using WoTFileReader.Statistics;
-using WoTFileReader.Prefs;
-using WoTFileReader.Panmod;
 using WoTFileReader.Localization;
-using WoTFileReader.Platform;
 using WoTFileReader.Armor;
 using static WoTFileReader.Statistics.VehicleLabels;
 

@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WoTFileReader.App.Controls;
-using WoTFileReader.App.Services;
 using WoTFileReader.Armor;
 using WoTFileReader.GameData;
 using WoTFileReader.Localization;

@@ -4,11 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using WoTFileReader.App.Dialogs;
-using WoTFileReader.App.Helpers;
-using WoTFileReader.App.Services;
 using WoTFileReader.App.ViewModels;
-using WoTFileReader.Core.Replay;
 
 namespace WoTFileReader.App.Views;
 

@@ -5,8 +5,6 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media.Immutable;
 using WoTFileReader.App.ViewModels;
-using WoTFileReader.Core;
-using WoTFileReader.Core.Packets;
 
 namespace WoTFileReader.App.Views
 {

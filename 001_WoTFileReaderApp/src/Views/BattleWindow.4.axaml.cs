@@ -4,18 +4,11 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using WoTFileReader.App.ViewModels;
-using WoTFileReader.Core;
 
 namespace WoTFileReader.App.Views;
 
 public partial class BattleWindow : Window
 {
-    public BattleWindow(BattleViewModel viewModel)
-    {
-        InitializeComponent();
-        DataContext = viewModel;
-    }
-
     /// <summary>
     /// Each builder returns a new control tree on every call, because an Avalonia control can have
     /// only one parent and each list item needs its own. Bindings use string paths against the

@@ -12,28 +12,6 @@ namespace WoTFileReader.App.Views;
 
 public partial class StatisticsView : UserControl
 {
-    public StatisticsView()
-    {
-        InitializeComponent();
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is StatisticsViewModel viewModel)
-            {
-                viewModel.PropertyChanged += (_, args) =>
-                {
-                    if (args.PropertyName == nameof(StatisticsViewModel.IsShowingBattles))
-                    {
-                        // With battles shown, rows 2 and 3 split the leftover height 3:2.
-                        // Otherwise row 3 takes only its content height and row 2 fills the rest.
-                        // ChartArea needs at least four row definitions.
-                        ChartArea.RowDefinitions[2].Height = new GridLength(viewModel.IsShowingBattles ? 3 : 1, GridUnitType.Star);
-                        ChartArea.RowDefinitions[3].Height = viewModel.IsShowingBattles ? new GridLength(2, GridUnitType.Star) : GridLength.Auto;
-                    }
-                };
-            }
-        };
-    }
-
     private static Control BuildMessageRow()
     {
         var panel = new DockPanel();
@@ -107,7 +85,7 @@ public partial class StatisticsView : UserControl
     {
         // The result may be a binding or a plain value, so both cases are applied.
         var tip = new TrExtension(key).ProvideValue(null!);
-        if (tip is IBinding binding)
+        if (tip is BindingBase binding)
             control.Bind(ToolTip.TipProperty, binding);
         else
             ToolTip.SetTip(control, tip);

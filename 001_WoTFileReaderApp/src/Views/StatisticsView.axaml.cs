@@ -3,12 +3,12 @@ namespace WoTFileReader.App.Views;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.App.Controls;
-using WoTFileReader.Core;
 using WoTFileReader.Localization;
 
 public partial class StatisticsView : UserControl
