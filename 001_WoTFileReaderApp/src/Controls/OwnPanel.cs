@@ -40,7 +40,7 @@ public static class OwnPanel
                 // the name list are skipped.
                 if (item >= names.Extras.Count || !names.Extras[item].EndsWith("Health", StringComparison.Ordinal)) continue;
                 // Normal is never stored, so a missing key means the part is intact.
-                if (condition != DeviceCondition.Normal)
+                if (condition != DeviceCondition.Intact)
                     conditions[names.Extras[item][..^"Health".Length]] = condition;
             }
             // Module lines follow the order of Modules, not the order the replay reports damage
@@ -90,8 +90,8 @@ public static class OwnPanel
         string name = names?.Consumables.GetValueOrDefault(state.Item) ?? Tr.L("Verbrauchsgut");
         return state.Condition switch
         {
-            ConsumableCondition.Active => new OwnSlot(name, $"{MathF.Ceiling(state.Remaining):0} s", Warning, false, null),
-            ConsumableCondition.Spent => new OwnSlot(name, Tr.L("verbraucht"), AppColors.Muted, false, null),
+            ConsumableCondition.Cooling => new OwnSlot(name, $"{MathF.Ceiling(state.Remaining):0} s", Warning, false, null),
+            ConsumableCondition.Used => new OwnSlot(name, Tr.L("verbraucht"), AppColors.Muted, false, null),
             _ => new OwnSlot(name, Tr.L("bereit"), Good, false, null),
         };
     }

@@ -59,7 +59,7 @@ public static class PingSymbols
                     context.DrawEllipse(Brush(color), null, p(x, 0.8), r * 0.15, r * 0.15);
                 }
                 break;
-            case PingSymbol.RadioTarget: // crosshair
+            case PingSymbol.Attention: // crosshair
                 context.DrawEllipse(null, line, at, r * 0.6, r * 0.6);
                 context.DrawLine(line, p(0, -1), p(0, -0.35)); context.DrawLine(line, p(0, 1), p(0, 0.35));
                 context.DrawLine(line, p(-1, 0), p(-0.35, 0)); context.DrawLine(line, p(1, 0), p(0.35, 0));
@@ -67,34 +67,29 @@ public static class PingSymbols
             case PingSymbol.Support: // a shield
                 context.DrawGeometry(null, line, polygon(p(0, -0.95), p(0.8, -0.6), p(0.7, 0.3), p(0, 0.95), p(-0.7, 0.3), p(-0.8, -0.6)));
                 break;
-            case PingSymbol.ArtilleryStrike: // a ring with two hands
+            case PingSymbol.Artillery: // a ring with two hands
                 context.DrawEllipse(null, line, at, r * 0.85, r * 0.85);
                 context.DrawLine(line, at, p(0, -0.6));
                 context.DrawLine(line, at, p(0.45, 0.2));
                 break;
-            case PingSymbol.MoveTo: // destination cross
+            case PingSymbol.Going: // destination cross
                 context.DrawLine(line, p(0, -0.8), p(0, 0.8));
                 context.DrawLine(line, p(-0.8, 0), p(0.8, 0));
                 break;
-            case PingSymbol.AttackDirection: // arrow pointing down
-                context.DrawLine(line, p(0, -0.85), p(0, 0.8));
-                context.DrawLine(line, p(-0.55, 0.25), p(0, 0.8));
-                context.DrawLine(line, p(0.55, 0.25), p(0, 0.8));
-                break;
-            case PingSymbol.RadioTacking: // a check mark
+            case PingSymbol.Thanks: // a check mark
                 context.DrawLine(line, p(-0.7, 0.05), p(-0.2, 0.6));
                 context.DrawLine(line, p(-0.2, 0.6), p(0.75, -0.55));
                 break;
-            case PingSymbol.MoveBackward: // arrow pointing up
+            case PingSymbol.TurnBack: // arrow pointing up
                 context.DrawLine(line, p(0, 0.85), p(0, -0.8));
                 context.DrawLine(line, p(-0.55, -0.25), p(0, -0.8));
                 context.DrawLine(line, p(0.55, -0.25), p(0, -0.8));
                 break;
-            case PingSymbol.Spotted: // a ring with a dot
+            case PingSymbol.Help: // a ring with a dot
                 context.DrawEllipse(null, line, at, r * 0.85, r * 0.85);
                 context.DrawEllipse(Brush(color), null, at, r * 0.25, r * 0.25);
                 break;
-            case PingSymbol.Stop: // a flag on a mast
+            case PingSymbol.Defend: // a flag on a mast
                 context.DrawLine(line, p(-0.45, 0.9), p(-0.45, -0.85));
                 context.DrawGeometry(Brush(color), null, polygon(p(-0.45, -0.85), p(0.7, -0.5), p(-0.45, -0.1)));
                 break;

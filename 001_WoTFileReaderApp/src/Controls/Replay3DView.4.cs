@@ -278,7 +278,7 @@ namespace WoTFileReader.App.Controls
 		int? recorder = movement.Vehicles.FirstOrDefault(v => v.IsRecorder)?.EntityId;
 		// Only in docked mode, and only while the recorder, or nothing, is followed. Explicitly
 		// following another vehicle turns this off.
-		return ViewMode == CameraViewMode.Docked
+		return ViewMode == CameraViewMode.Player
 			&& (FollowedEntity ?? recorder) == recorder
 			&& CameraRig.WatchedVehicle(movement, time) is { } entity
 			&& entity != recorder
@@ -318,7 +318,7 @@ namespace WoTFileReader.App.Controls
 			return camera.Project(world, viewProjection) is { } point ? new Point(point.X * width, point.Y * height) : null;
 		}
 
-		if (ViewMode == CameraViewMode.Docked && tracked.Value.Track.Vehicle?.IsRecorder != true
+		if (ViewMode == CameraViewMode.Player && tracked.Value.Track.Vehicle?.IsRecorder != true
 			&& CameraRig.WatchedVehicle(movement, time) == tracked.Value.Track.EntityId)
 		{
 			// A watched vehicle other than the recorder uses its remote aim and has no aim circle.

@@ -146,7 +146,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         ImpactPoint final = impact.Final;
         Vector3 sparks = final.IsPierced ? ImpactPierced
             : final.IsRicochet ? ImpactRicochet
-            : final.Effect == HitEffect.ArmorNotPenetrated ? ImpactBlocked : ImpactNoDamage;
+            : final.Effect == HitEffect.NotPierced ? ImpactBlocked : ImpactNoDamage;
         float radius = Math.Max(ImpactRadius, metersPerPixel(point) * 4);
         addRibbon(point - (normal * 1.6f), point, sparks, 0, 0.9f * vanish, 1.6f, SparkSeconds * vanish);
         addDisc(point, radius * 1.7f, Vector3.Zero, 0, 0.55f * vanish);
@@ -197,10 +197,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             case ShotOutcome.Ricochet:
                 parts.Add(L("Abpraller"));
                 break;
-            case ShotOutcome.Missed:
-                parts.Add(L("Daneben"));
-                break;
-            case ShotOutcome.Hit when !hit.ChassisDamaged && !hit.GunDamaged:
+            case ShotOutcome.NoArmorHit when !hit.ChassisDamaged && !hit.GunDamaged:
                 parts.Add(L("Panzerung nicht erreicht"));
                 break;
         }
@@ -422,7 +419,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     {
         string part = plate.Kind switch
         {
-            PlateKind.Skirt => L("Schürze"),
+            PlateKind.Spaced => L("Schürze"),
             PlateKind.Track => L("Kette"),
             _ => at.Part switch { ArmorPart.Turret => L("Turm"), ArmorPart.Gun => L("Kanone"), ArmorPart.Chassis => L("Fahrwerk"), _ => L("Wanne") },
         };
@@ -436,7 +433,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         string text = L("{0} {1:0} mm · {2:0}°", part, plate.Thickness, at.Angle);
         if (impact.Shell is { } shell
             && impact.Caliber > 0
-            && plate.Kind == PlateKind.Hull)
+            && plate.Kind == PlateKind.Armor)
         {
             var hit = WoTFileReader.Armor.Penetration.Hit(plate.Thickness, at.Angle, impact.Caliber, shell);
             // An effective thickness that is infinite or over ten times the plate is left out.

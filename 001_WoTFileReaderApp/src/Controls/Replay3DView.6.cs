@@ -26,11 +26,11 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     private static string critPartName(CritPart part) => part switch
     {
         CritPart.Engine => Tr.L("Motor"),
-        CritPart.Ammo => Tr.L("Munitionslager"),
-        CritPart.Fuel => Tr.L("Kraftstofftank"),
+        CritPart.AmmoBay => Tr.L("Munitionslager"),
+        CritPart.FuelTank => Tr.L("Kraftstofftank"),
         CritPart.Radio => Tr.L("Funkgerät"),
-        CritPart.Traverse => Tr.L("Turmdrehkranz"),
-        CritPart.Periscope => Tr.L("Beobachtungsgerät"),
+        CritPart.TurretRotator => Tr.L("Turmdrehkranz"),
+        CritPart.SurveyingDevice => Tr.L("Beobachtungsgerät"),
         CritPart.Commander => Tr.L("Kommandant"),
         CritPart.Driver => Tr.L("Fahrer"),
         CritPart.Radioman => Tr.L("Funker"),
@@ -103,7 +103,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                 vehicle, Tanks?.GetValueOrDefault(tagAt(movement, vehicle, 0))?.Reload);
         var side = vehicle.IsRecorder ? Own : vehicle.Team == ownTeam ? Ally : Enemy;
         if (health is null) health = new HealthTimeline(movement);
-        var (points, max) = health.At(id, time);
+        var (points, _) = health.At(id, time);
         var events = vehicle.IsRecorder ? movement.BattleEvents : null;
         var events1 = events is null ? (AssistTotals?)null : BattleEventReader.TotalsAt(events, time);
         var reload1 = current.At(time);
@@ -121,7 +121,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             vehicle.Name, tankName(movement,
                 vehicle, time), toColor(side), combat.TotalsOf(id, time), reload1, destroyed,
             watched?.Item1(time), watched is { Item2: false } && !vehicle.IsRecorder,
-            points, max ?? vehicle.MaxHealth, events1, vehicle.IsRecorder ? Replay3DSide.Own :
+            points, vehicle.MaxHealth, events1, vehicle.IsRecorder ? Replay3DSide.Own :
                 vehicle.Team == ownTeam ? Replay3DSide.Ally : Replay3DSide.Enemy,
             GunNotes.For(pushka, reload1, chargeLand,
                 // Дуэльное орудие пишет оба заряда одной записью; на шкалу идёт левый.
@@ -154,23 +154,23 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     /// </summary>
     private static string mechanicKey(ShotChargeKind kind) => kind switch
     {
-        ShotChargeKind.Accuracy => "accuracyStacks",
+        ShotChargeKind.AccuracyStacks => "accuracyStacks",
         ShotChargeKind.ChargeShot => "chargeShot",
         ShotChargeKind.Propellant => "propellantAfterburnerGun",
         ShotChargeKind.PillboxSiege => "pillboxSiegeMode",
-        ShotChargeKind.Bustle => "bustleFeed",
-        ShotChargeKind.Surge => "autoreloaderSurge",
+        ShotChargeKind.BustleFeed => "bustleFeed",
+        ShotChargeKind.AutoreloaderSurge => "autoreloaderSurge",
         ShotChargeKind.StanceDance => "stanceDance",
-        ShotChargeKind.Concentration => "concentrationMode",
-        ShotChargeKind.ShellSwitch => "shellParamsSwitcher",
-        ShotChargeKind.Support => "supportWeapon",
-        ShotChargeKind.AuxiliaryRocket => "auxiliaryRocketLauncher",
+        ShotChargeKind.ConcentrationMode => "concentrationMode",
+        ShotChargeKind.ShellParamsSwitcher => "shellParamsSwitcher",
+        ShotChargeKind.SupportWeapon => "supportWeapon",
+        ShotChargeKind.RocketLauncher => "auxiliaryRocketLauncher",
         ShotChargeKind.Nitro => "rechargeableNitro",
-        ShotChargeKind.StagedJet => "stagedJetBoosters",
+        ShotChargeKind.RocketBoosters => "stagedJetBoosters",
         ShotChargeKind.PowerMode => "powerMode",
         ShotChargeKind.WheeledDash => "wheeledDash",
-        ShotChargeKind.Pointer => "sightPointer",
-        ShotChargeKind.Designator => "targetDesignator",
+        ShotChargeKind.SightPointer => "sightPointer",
+        ShotChargeKind.TargetDesignator => "targetDesignator",
         _ => "overheatStacks",
     };
 
@@ -197,6 +197,9 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                 surge.MaxCharges = svehicle.Spec(Tanks)?.SurgeCharges ?? 0;
         }
         return shotCharges = assigned;
+
+        // The vehicle the mechanic's property key belongs to.
+        IReadOnlyList<int> topOf(int key) => movement.KeyMap?.EntityOf(key) is { } entity ? [entity] : [];
     }
 
     private (Func<float, HeatState> Heat, bool Exact)? heatOf(ReplayMovement movement,
@@ -254,6 +257,12 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         var recorderDead = recorder is not null && movement.IsDestroyedAt(recorder.EntityId, time);
         Teams = new Replay3DTeams(rows(overview.Allies), rows(overview.Enemies),
             overview.Allies, overview.Enemies, capturesAt(movement, time, ownTeam));
+
+        // One row per member; the recorder's own death is read off the movement.
+        IReadOnlyList<Replay3DTeamRow> rows(TeamState team) => [.. team.Members.Select(m => new Replay3DTeamRow(
+            m.Vehicle.EntityId, m.Vehicle.Name, shortTankName(movement, m.Vehicle, time), tagAt(movement, m.Vehicle, time),
+            infoAt(movement, m.Vehicle, time)?.VehicleClass ?? "", m.Vehicle.EntityId == recorder?.EntityId ? !recorderDead : m.Alive,
+            m.Health, m.MaxHealth, m.Vehicle.IsRecorder, m.Vehicle.EntityId == followed, fragsOf(movement, m.Vehicle.EntityId, time)))];
     }
 
     private ReloadTimeline reloadOf(ReplayMovement movement, ReplayVehicle vehicle)
@@ -264,6 +273,9 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         if (vehicle.IsRecorder && movement.GunReloads is { Count: > 0 } changes)
             return ReloadTimeline.Measured(changes, shots, unspawned ? gunAt(0f) : null);
         return ReloadTimeline.Estimated(shots, gunAt);
+
+        // The reload spec of the tank the vehicle drives at that time.
+        GunReloadSpec? gunAt(float t) => Tanks?.GetValueOrDefault(tagAt(movement, vehicle, t))?.Reload;
     }
 
     private unsafe void setPoses(GL api, Matrix4x4 hull, Matrix4x4 turret, Matrix4x4 gun)

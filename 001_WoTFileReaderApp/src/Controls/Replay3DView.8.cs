@@ -238,7 +238,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         var kills = this.kills ??= BattleFeed.Kills(movement.EventList);
         var recorder = movement.Vehicles.FirstOrDefault(v => v.IsRecorder);
         string Label(ReplayVehicle v) => shortTankName(movement, v, time);
-        bool Ally(ReplayVehicle? v) => v?.Team == ownTeam;
+        Avalonia.Media.Color Side(ReplayVehicle? v) => toColor(v?.Team == ownTeam ? Ally : Enemy);
         var entries = new List<Replay3DKill>();
         foreach (var (kill, age) in BattleFeed.KillsAt(kills, time))
         {
@@ -249,8 +249,8 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             ReplayVehicle? killer = kill.Killer == kill.Victim
                 ? null : movement.Vehicles.FirstOrDefault(v => v.EntityId == kill.Killer);
             entries.Add(new(
-                killer == null ? "" : Label(killer), Ally(killer),
-                Label(victim), Ally(victim),
+                killer == null ? "" : Label(killer), Side(killer),
+                Label(victim), Side(victim),
                 verbOf(kill.Reason, killer != null), age));
         }
         // Everything is reset before the early returns below. Otherwise a death, damage or arrows
@@ -275,8 +275,16 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         damageLog ??= BattleFeed.DamageTo(
             movement.EventList, movement.Impacts ?? [], recorder.EntityId);
         DamageLog = BattleFeed.DamageAt(damageLog, time)
-            .Select(line => new Replay3DDamageLine(line.Caption, line.Text, line.Age))
+            .Select(damageLine)
             .ToList();
+        // The amount, who dealt it with which shell (or the cause without an attacker), in the attacker's colour.
+        Replay3DDamageLine damageLine(DamageEntry line)
+        {
+            var by = movement.Vehicles.FirstOrDefault(v => v.EntityId == line.Attacker);
+            var cause = line.Reason switch { 1 => Tr.L("Feuer"), 2 => Tr.L("Rammen"), 3 => Tr.L("Sturz"), _ => line.Shell?.ToString() ?? "" };
+            return new($"−{line.Amount:N0}", by == null ? cause : cause.Length == 0 ? Label(by) : $"{Label(by)} · {cause}",
+                by == null ? NeutralDamage : Side(by));
+        }
         // The direction each hit came from, read off the attacker's own recorded
         // position at the time of the hit.
         if (!ownView
@@ -326,7 +334,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 
     static string shellLabel(ShellKind shell) => shell switch
     {
-        ShellKind.AP => "AP", ShellKind.APCR => "APCR", ShellKind.Heat => "HEAT", _ => "HE",
+        ShellKind.AP => "AP", ShellKind.APCR => "APCR", ShellKind.HEAT => "HEAT", _ => "HE",
     };
 
     /// <summary>The vehicle's short name as the game shows it ("T110E5" not
@@ -355,8 +363,8 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         // An unknown model never becomes an assault gun, because null is not equal to false.
         var kind = infoAt(movement, vehicle, time)?.VehicleClass switch
         {
-            "SPG" => PanelKind.SelfPropelledGun,
-            "AT-SPG" when model?.HasTurretDrive == false => PanelKind.AssaultGun,
+            "SPG" => PanelKind.Spg,
+            "AT-SPG" when model?.HasTurretDrive == false => PanelKind.AtSpg,
             _ => PanelKind.Tank,
         };
         // Without the class layout the tank layout is used. Without either, own comes back

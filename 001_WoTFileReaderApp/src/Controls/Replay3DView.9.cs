@@ -191,10 +191,10 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         }
         effects.Clear();
         foreach (var point in map.Points.Where(p =>
-            p.Kind is MapPointKind.Base or MapPointKind.NeutralBase))
+            p.Kind is MapPointKind.Base or MapPointKind.ControlPoint))
         {
             // Without a known own team (0), every base is drawn as neutral.
-            Vector3 color = point.Kind == MapPointKind.NeutralBase || OwnTeam == 0 ? NeutralBase
+            Vector3 color = point.Kind == MapPointKind.ControlPoint || OwnTeam == 0 ? NeutralBase
                 : point.Team == OwnTeam ? Ally : Enemy;
             addRing(terrain, point.Position, BaseRadius, 1f, color, BaseRingPixels, 0.85f, false);
         }
@@ -341,7 +341,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             return;
         }
         MapObjectMix mix = mixes[draw.Mix];
-        bool blend = mix.Kind == MaterialMixKind.Blend;
+        bool blend = mix.Kind == MaterialMixKind.Tiles;
         // Blend needs Tile1, Tile2 and Mask. If any is missing, the draw falls back to no mixing.
         if (texture(mix.Tile1) == 0 || blend && (texture(mix.Tile2) == 0 || texture(mix.Mask) == 0))
         {
@@ -412,7 +412,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     {
         // Cleared first, so any early return leaves no scope.
         Scope = null;
-        if (ViewMode != CameraViewMode.Sniper || rig is not { } cameraRig ||
+        if (ViewMode != CameraViewMode.Scope || rig is not { } cameraRig ||
             movement is not { View: { } view } || tracked is not { } target ||
             target.Track.Vehicle is not { IsRecorder: true } own || target.Pose.Destroyed ||
             view.AimAt(time) is not { } aim)

@@ -73,8 +73,8 @@ public sealed partial class Replay3DView
                         vehicle.Clan?.Length > 0 ? vehicle.Name + " [" + vehicle.Clan + "]" : vehicle.Name,
                         shortTankName(movement, vehicle, time),
                         toColor(pose.Destroyed ? Vector3.Lerp(color, new Vector3(0.6f), TrailFadeSeconds) : color),
-                        pose.Destroyed ? null : marks.Health,
-                        marks.Maximum,
+                        pose.Destroyed ? null : marks.Own,
+                        vehicle.MaxHealth,
                         !pose.Visible || pose.Destroyed,
                         info?.VehicleClass,
                         info?.Tier,
@@ -382,7 +382,7 @@ public sealed partial class Replay3DView
         var direct = Map;
         if (direct is null || uploadedTerrain is not { } terrain)
             return;
-        var bases = direct.Points.Where(p => p.Kind is MapPointKind.Base or MapPointKind.Normal).ToList();
+        var bases = direct.Points.Where(p => p.Kind is MapPointKind.Base or MapPointKind.ControlPoint).ToList();
         if (bases.Count == 0)
             return;
 
@@ -402,8 +402,8 @@ public sealed partial class Replay3DView
     /// <summary>The base a capture count is for, its own colour first, then any base, then any normal.</summary>
     private static MapPoint? baseOf(List<MapPoint> bases, BaseCaptureState state)
         => bases.FirstOrDefault(p => p.Kind == MapPointKind.Base && p.Team == state.Team && p.Id == state.BaseId)
-           ?? bases.FirstOrDefault(p => p.Kind == MapPointKind.Normal && p.Id == state.BaseId)
-           ?? bases.FirstOrDefault(p => p.Kind == MapPointKind.Normal);
+           ?? bases.FirstOrDefault(p => p.Kind == MapPointKind.ControlPoint && p.Id == state.BaseId)
+           ?? bases.FirstOrDefault(p => p.Kind == MapPointKind.ControlPoint);
 
     /// <summary>Lays a ring of <paramref name="share"/> of its full circle on the terrain, in 128 pieces for a full one.</summary>
     /// <param name="dashed">Every other stretch left out, for what is not (yet) anyone's.</param>

@@ -328,7 +328,7 @@ public class StatChart : Control
             case ChartKind.Radar: renderRadar(context, points); break;
             case ChartKind.Scatter: renderScatter(context, points); break;
             case ChartKind.Grid: renderGrid(context, points); break;
-            default: renderVertical(context, points, line: Kind == ChartKind.Lines); break;
+            default: renderVertical(context, points, line: Kind == ChartKind.Line); break;
         }
         // The index is checked against tipPoints because a hovered index from an earlier frame may
         // exceed the pie's folded slice count.
@@ -385,7 +385,7 @@ public class StatChart : Control
     /// <summary>
     /// Trägt das Diagramm mehrere Datenreihen, also je Punkt Teilwerte in <see cref="StatPoint.Parts"/>.
     /// </summary>
-    private bool isMulti => Layout != SeriesLayout.Overlay && Series is { Count: > 0 }
+    private bool isMulti => Layout != SeriesLayout.Single && Series is { Count: > 0 }
         && Kind != ChartKind.Pie && Points is { Count: > 0 } points && points.Any(p => p.Parts is not null);
 
     /// <summary>Stapelt die Teilwerte übereinander statt sie als Gruppe nebeneinander zu zeigen.</summary>
@@ -437,7 +437,7 @@ public class StatChart : Control
     /// <summary>
     /// Nulllinie des Wertebereichs; im Vergleich zum Schnitt in Prozent liegt sie bei 100.
     /// </summary>
-    private double baseline => Values == ValueMode.VersusOverall ? 100 : 0;
+    private double baseline => Values == ValueMode.Index ? 100 : 0;
 
     private (double Min, double Max) domain(IReadOnlyList<StatPoint> points, bool includeBaseline = true)
     {
@@ -446,14 +446,14 @@ public class StatChart : Control
         {
             // Stacked bars and columns scale to the group sum. Lines and radar plot every part on
             // its own, so their parts set the range.
-            if (isStacked && Kind != ChartKind.Lines && Kind != ChartKind.Radar)
+            if (isStacked && Kind != ChartKind.Line && Kind != ChartKind.Radar)
                 // Gestapelt zählt die Summe der Gruppe.
                 values.Add(point.Value);
             else foreach (StatPart part in partsOf(point))
             {
                 values.Add(part.Value);
                 if (!hasInterval(part)) continue;
-                if (showWhiskers || Kind == ChartKind.Lines)
+                if (showWhiskers || Kind == ChartKind.Line)
                 { whiskers.Add(part.Low); whiskers.Add(part.High); }
             }
         }
@@ -504,7 +504,7 @@ public class StatChart : Control
     private bool showWhiskers => Kind switch
     {
         ChartKind.Bars => true,
-        ChartKind.Lines => (Points?.Count ?? 0) <= 40,
+        ChartKind.Line => (Points?.Count ?? 0) <= 40,
         ChartKind.Columns => (Points?.Count ?? 0) * seriesCount <= 40,
         _ => false,
     };
@@ -744,13 +744,13 @@ public class StatChart : Control
     private string axisLabel(double value, StatMetric? metric = null)
     {
         var m = metric ?? Metric;
-        if (Values == ValueMode.VersusOverall || WoTFileReader.Statistics.StatsEngine.IsPercent(m) || Math.Abs(value) < 10_000)
+        if (Values == ValueMode.Index || WoTFileReader.Statistics.StatsEngine.IsPercent(m) || Math.Abs(value) < 10_000)
             return WoTFileReader.Statistics.StatsEngine.FormatValue(m, value, Values);
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         // PlusMinus labels get an explicit plus sign and a true minus sign, and zero stays
         // unsigned. For example, 25 000 gives "25 Tsd." and -1 500 000 gives "−1.5 Mio." in the
         // current culture.
-        string format = Values == ValueMode.PlusMinus ? "+0.#;−0.#;0" : "0.#";
+        string format = Values == ValueMode.Deviation ? "+0.#;−0.#;0" : "0.#";
         return Math.Abs(value) >= 1_000_000
             ? Tr.L("{0} Mio.", (value / 1_000_000).ToString(format, culture))
             : Tr.L("{0} Tsd.", (value / 1_000).ToString(format, culture));
@@ -767,8 +767,8 @@ public class StatChart : Control
     /// <summary>Absoluter Wert eines dargestellten Werts.</summary>
     private double absoluteOf(double shown, double overall) => Values switch
     {
-        ValueMode.PlusMinus => shown + overall,
-        ValueMode.VersusOverall => shown * overall / 100,
+        ValueMode.Deviation => shown + overall,
+        ValueMode.Index => shown * overall / 100,
         _ => shown,
     };
 
@@ -820,7 +820,7 @@ public class StatChart : Control
                 if (Values != ValueMode.Absolute && has(overall))
                     detail.Add(Tr.L("{0}, Schnitt {1}", formatAbsolute(absoluteOf(part.Value, overall)), formatAbsolute(overall)));
                 else if (has(overall) && !isStacked && !WoTFileReader.Statistics.StatsEngine.IsSummable(Metric))
-                    detail.Add(Tr.L("{0} gegenüber dem Schnitt", WoTFileReader.Statistics.StatsEngine.FormatValue(Metric, part.Value - overall, ValueMode.PlusMinus)));
+                    detail.Add(Tr.L("{0} gegenüber dem Schnitt", WoTFileReader.Statistics.StatsEngine.FormatValue(Metric, part.Value - overall, ValueMode.Deviation)));
                 if (hasInterval(part))
                     detail.Add(Tr.L("95 %: {0} bis {1}", format(part.Low), format(part.High)));
                 if (Metric != StatMetric.Battles || Values != ValueMode.Absolute)
@@ -1069,7 +1069,7 @@ public class StatChart : Control
         double labelW = Math.Min(220, labels.Max(l => l.Label.Width)),
                shareW = labels.Max(l => l.Share.Width), pctW = labels.Max(l => l.Pct.Width);
         // Only metrics other than Share get the percentage column.
-        bool isAbsolute = Metric != StatMetric.Share;
+        bool isAbsolute = Metric != StatMetric.ShareOfBattles;
         double textLeft = 22 + labelW + TitleSpace + shareW + (isAbsolute ? 14 + pctW : 0);
         double stripH = slices.Count * RowHeight;
         // The legend goes to the right only if the pie area keeps at least 260 px of width;
@@ -1106,8 +1106,8 @@ public class StatChart : Control
         }
 
         int battles = slices.Sum(p => p.Battles);
-        FormattedText centerValue = text(summable && Metric != StatMetric.Share ? formatAbsolute(slices.Sum(p => p.Value)) : battles.ToString("N0", System.Globalization.CultureInfo.CurrentCulture), TextBrush, 20, FontWeight.SemiBold);
-        FormattedText centerLabel = text(Metric == StatMetric.Credits ? "Credits" : Tr.L("Gefechte"), MutedBrush);
+        FormattedText centerValue = text(summable && Metric != StatMetric.ShareOfBattles ? formatAbsolute(slices.Sum(p => p.Value)) : battles.ToString("N0", System.Globalization.CultureInfo.CurrentCulture), TextBrush, 20, FontWeight.SemiBold);
+        FormattedText centerLabel = text(Metric == StatMetric.TotalCredits ? "Credits" : Tr.L("Gefechte"), MutedBrush);
         // The centre text is drawn only if it fits inside the hole, whose diameter is 2 × inner.
         if (centerValue.Width < inner * 1.8)
         {

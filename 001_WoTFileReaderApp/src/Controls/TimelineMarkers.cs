@@ -95,13 +95,7 @@ public class TimelineMarkers : Control
             // Maps 0..Duration onto inset..Bounds.Width-inset. E.g. Duration 600, inner width 300
             // and time 150 give x 85.
             double x = inset + marker.Time / Duration * width;
-            if (marker.Kind == ReplayEventKind.CameraSwitch)
-            {
-                context.DrawLine(new Pen(AppColors.MarkerOwn, 2), new Point(x, 0), new Point(x, 14));
-                continue;
-            }
-
-            if (marker.Kind == ReplayEventKind.Hit)
+            if (marker.Kind == ReplayEventKind.Damage)
             {
                 // A hit on a vehicle of the recorder's team is drawn in the enemy colour. Targets
                 // not found in the movement data use the ally colour.

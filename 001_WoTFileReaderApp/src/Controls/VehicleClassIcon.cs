@@ -37,9 +37,9 @@ namespace WoTFileReader.App.Controls
 				new Avalonia.Point(Bounds.Width / 2.0, Bounds.Height / 2.0),
 				VehicleClass,
 				Fill,
-				pen: null,
-				diameter: Math.Min(Bounds.Width, Bounds.Height) / 2.0 / 1.15,
-				scale: 1.0);
+				outline: null,
+				size: Math.Min(Bounds.Width, Bounds.Height) / 2.0 / 1.15,
+				opacity: 1.0);
 		}
 	}
 }

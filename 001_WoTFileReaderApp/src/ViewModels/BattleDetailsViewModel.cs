@@ -150,8 +150,8 @@ public partial class BattleDetailsViewModel : ViewModelBase
         SelectedEnemy = null;
     }
 
-    private (TeamColumn, bool) alliedSort = (TeamColumn.Damage, true);
-    private (TeamColumn, bool) enemySort = (TeamColumn.Damage, true);
+    private (TeamColumn Column, bool Descending) alliedSort = (TeamColumn.Damage, true);
+    private (TeamColumn Column, bool Descending) enemySort = (TeamColumn.Damage, true);
 
     /// <summary>Sortiert ein Team nach einer Spalte, ohne erneut auf die Datenbank zugreifen zu müssen.</summary>
     public (TeamColumn Column, bool Descending) SortTeam(bool allied, TeamColumn column)
@@ -320,8 +320,8 @@ public partial class BattleDetailsViewModel : ViewModelBase
         var assist = stats.AssistRadio + stats.AssistTrack + stats.AssistStun;
         PersonalLines = new[]
         {
-            new StatLine(Tr.L("Credits (nach Kosten)"), Format.Number(stats.NetCredits), bold: true),
-            new StatLine(Tr.L("Erfahrung"), Format.Number(stats.Xp), bold: true),
+            new StatLine(Tr.L("Credits (nach Kosten)"), Format.Number(stats.NetCredits), total: true),
+            new StatLine(Tr.L("Erfahrung"), Format.Number(stats.Xp), total: true),
             new StatLine(Tr.L("Freie Erfahrung"), Format.Number(stats.FreeXp)),
             new StatLine(Tr.L("Trefferquote"), stats.Shots == 0 ? "–" : $"{stats.DirectHits}/{stats.Shots}  ({100.0 * stats.DirectHits / stats.Shots:0.0} %)"),
             new StatLine(Tr.L("Schaden (assistiert / eigen)"), Format.Number(assist) + " / " + Format.Number(stats.DamageDealt)),
@@ -369,20 +369,20 @@ public partial class BattleDetailsViewModel : ViewModelBase
         {
             new(Tr.L("Verdient im Gefecht"), Format.Number(stats.BattleCredits)),
             new(Tr.L("Belohnungen (Missionen, Events)"), Format.Number(stats.EventCredits)),
-            new(Tr.L("Summe"), Format.Number(stats.Credits), bold: true),
-            new(Tr.L("Reparatur"), Format.Signed(stats.RepairCost), cost: stats.RepairCost > 0),
-            new(Tr.L("Munition"), Format.Signed(stats.AmmoCost) + (stats.AmmoCostGold > 0 ? $"  ({stats.AmmoCostGold:N0} Gold)" : ""), cost: stats.AmmoCost > 0),
-            new(Tr.L("Verbrauchsgüter"), Format.Signed(stats.ConsumablesCost) + (stats.ConsumablesCostGold > 0 ? $"  ({stats.ConsumablesCostGold:N0} Gold)" : ""), cost: stats.ConsumablesCost > 0)
+            new(Tr.L("Summe"), Format.Number(stats.Credits), total: true),
+            new(Tr.L("Reparatur"), Format.Signed(stats.RepairCost), negative: stats.RepairCost > 0),
+            new(Tr.L("Munition"), Format.Signed(stats.AmmoCost) + (stats.AmmoCostGold > 0 ? $"  ({stats.AmmoCostGold:N0} Gold)" : ""), negative: stats.AmmoCost > 0),
+            new(Tr.L("Verbrauchsgüter"), Format.Signed(stats.ConsumablesCost) + (stats.ConsumablesCostGold > 0 ? $"  ({stats.ConsumablesCostGold:N0} Gold)" : ""), negative: stats.ConsumablesCost > 0)
         };
-        if (stats.BoostersCost > 0) credits.Add(new StatLine("Booster", Format.Signed(stats.BoostersCost), cost: true));
-        credits.Add(new StatLine(Tr.L("Ergebnis"), Format.Number(stats.NetCredits), bold: true));
+        if (stats.BoostersCost > 0) credits.Add(new StatLine("Booster", Format.Signed(stats.BoostersCost), negative: true));
+        credits.Add(new StatLine(Tr.L("Ergebnis"), Format.Number(stats.NetCredits), total: true));
         if (stats.PremiumCreditsFactor100 > 100)
             credits.Add(new StatLine(Tr.L("Premium-Faktor"), $"×{stats.PremiumCreditsFactor100 / 100.0:0.##}"));
 
         var xp = new List<StatLine> { new(Tr.L("Grunderfahrung"), Format.Number(stats.OriginalXp)) };
         if (stats.PremiumXpFactor100 > 100) xp.Add(new StatLine(Tr.L("Premium-Faktor"), $"×{stats.PremiumXpFactor100 / 100.0:0.##}", true));
         if (stats.DailyXpFactor10 > 10) xp.Add(new StatLine(Tr.L("Bonus erster Sieg des Tages"), $"×{stats.DailyXpFactor10 / 10.0:0.#}", true));
-        xp.Add(new StatLine(Tr.L("Erhaltene Erfahrung"), Format.Number(stats.Xp), bold: true));
+        xp.Add(new StatLine(Tr.L("Erhaltene Erfahrung"), Format.Number(stats.Xp), total: true));
         xp.Add(new StatLine(Tr.L("Freie Erfahrung"), Format.Number(stats.FreeXp)));
 
         var sections = new List<StatSection>

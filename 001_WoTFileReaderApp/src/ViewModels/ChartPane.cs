@@ -45,11 +45,11 @@ public sealed record ChartPane(
         get
         {
             // No points, or only NaN values, give 0; a null Parts counts as no parts, so a
-            // Stacked100 pane whose points lack parts also scales from 0.
+            // Stacked pane whose points lack parts also scales from 0.
             if (Points.Count == 0)
                 return 0;
             // In this layout the scale follows the largest single part of any point.
-            return Layout == SeriesLayout.Stacked100
+            return Layout == SeriesLayout.Stacked
                 ? Points.SelectMany(p => p.Parts ?? []).Select(p => p.Value)
                     .Where(v => !double.IsNaN(v)).DefaultIfEmpty(0).Max()
                 : Points.Select(p => p.Value)
@@ -58,7 +58,7 @@ public sealed record ChartPane(
     }
 
     /// <summary>Whether the chart draws its values as bars.</summary>
-    public bool IsBarChart => Kind is ChartKind.Bars or ChartKind.SessionPeople;
+    public bool IsBarChart => Kind is ChartKind.Bars;
 
     /// <summary>A second metric shown alongside the first.</summary>
     public StatMetric MetricY { get; init; }

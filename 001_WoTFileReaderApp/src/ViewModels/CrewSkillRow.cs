@@ -38,7 +38,7 @@ public sealed partial class CrewSkillTile(CrewSkill skill, Bitmap? icon, Action 
             else if (Skill.Key == "driver_reliablePlacement")
                 lines.Add(Tr.L("Im Spiel weniger Schaden am Fahrwerk; gezeigt wie bei tomato.gg als mehr Lebenspunkte der Kette"));
             // Whether several situational bonuses of this kind stack in battle is untested.
-            if (Skill.Effects.Any(e => e.Stat == EquipmentStat.ReloadTime && e.Situational))
+            if (Skill.Effects.Any(e => e.Stat == EquipmentStat.Reload && e.Situational))
                 lines.Add(Tr.L("Ob mehrere solche Boni im Spiel zusammenzählen, ist nicht geprüft"));
             else
                 lines.Add(Tr.L("Werte bei 100 % Ausbildung; gerechnet wird mit dem Stand der Rolle"));

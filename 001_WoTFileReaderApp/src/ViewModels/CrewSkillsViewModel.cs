@@ -36,7 +36,7 @@ public sealed partial class CrewSkillsViewModel : ObservableObject
         all = new List<CrewSkillTile>();
         var rows = new List<CrewSkillRow>();
         // The Vehicle row always comes after the given roles; a role with no skills gets no row.
-        foreach (var role in roles.Append(CrewRole.Vehicle))
+        foreach (var role in roles.Append(CrewRole.Common))
         {
             // The sort is stable, so skills keep their given order within each group.
             var tiles = skills.Where(s => s.Role == role)
@@ -56,7 +56,7 @@ public sealed partial class CrewSkillsViewModel : ObservableObject
         CrewRole.Commander     => Tr.L("Kommandant"),
         CrewRole.Gunner        => Tr.L("Richtschütze"),
         CrewRole.Driver        => Tr.L("Fahrer"),
-        CrewRole.Radiooperator => Tr.L("Funker"),
+        CrewRole.Radioman => Tr.L("Funker"),
         CrewRole.Loader        => Tr.L("Ladeschütze"),
         _                      => Tr.L("Alle"),
     };

@@ -9,18 +9,18 @@ public static class EquipmentTexts
 {
     public static string Variant(EquipmentItem item) => item.Kind switch
     {
-        EquipmentKind.Premium => Tr.L("Trophäe"),
-        EquipmentKind.Improved => Tr.L("Trophäe, verbessert"),
-        EquipmentKind.RareImproved => Tr.L("Verbessert"),
+        EquipmentKind.TrophyBasic => Tr.L("Trophäe"),
+        EquipmentKind.TrophyUpgraded => Tr.L("Trophäe, verbessert"),
+        EquipmentKind.Deluxe => Tr.L("Verbessert"),
         EquipmentKind.Modernized => Tr.L("Modernisiert, Stufe {0}", item.Level),
         _ => Tr.L("Standard"),
     };
 
     public static string Badge(EquipmentItem item) => item.Kind switch
     {
-        EquipmentKind.Premium => Tr.L("T"),
-        EquipmentKind.Improved => Tr.L("T+"),
-        EquipmentKind.RareImproved => Tr.L("V"),
+        EquipmentKind.TrophyBasic => Tr.L("T"),
+        EquipmentKind.TrophyUpgraded => Tr.L("T+"),
+        EquipmentKind.Deluxe => Tr.L("V"),
         EquipmentKind.Modernized => Tr.L("M{0}", item.Level),
         _ => "",
     };
@@ -30,41 +30,41 @@ public static class EquipmentTexts
         EquipmentCategory.Firepower => Tr.L("Feuerkraft"),
         EquipmentCategory.Survivability => Tr.L("Überleben"),
         EquipmentCategory.Mobility => Tr.L("Mobilität"),
-        EquipmentCategory.Invisibility => Tr.L("Tarnung und Aufklärung"),
+        EquipmentCategory.Stealth => Tr.L("Tarnung und Aufklärung"),
         _ => "",
     };
 
     private static string stat(EquipmentStat stat) => stat switch
     {
-        EquipmentStat.Crew => Tr.L("Besatzung"),
-        EquipmentStat.ReloadTime => Tr.L("Nachladezeit"),
-        EquipmentStat.AimingTime => Tr.L("Zielzeit"),
-        EquipmentStat.DispersionOn100m => Tr.L("Streuung auf 100 m"),
-        EquipmentStat.DispersionAfterShot => Tr.L("Streuung beim Fahren, Drehen und nach dem Schuss"),
+        EquipmentStat.CrewLevel => Tr.L("Besatzung"),
+        EquipmentStat.Reload => Tr.L("Nachladezeit"),
+        EquipmentStat.AimTime => Tr.L("Zielzeit"),
+        EquipmentStat.Accuracy => Tr.L("Streuung auf 100 m"),
+        EquipmentStat.Dispersion => Tr.L("Streuung beim Fahren, Drehen und nach dem Schuss"),
         EquipmentStat.ViewRange => Tr.L("Sichtweite"),
         EquipmentStat.EnginePower => Tr.L("Motorleistung"),
         EquipmentStat.ForwardSpeed => Tr.L("Höchstgeschwindigkeit vorwärts"),
         EquipmentStat.BackwardSpeed => Tr.L("Höchstgeschwindigkeit rückwärts"),
         EquipmentStat.HullTraverse => Tr.L("Wannendrehung"),
         EquipmentStat.TurretTraverse => Tr.L("Turmdrehung"),
-        EquipmentStat.GroundResistance => Tr.L("Bodenwiderstand"),
+        EquipmentStat.TerrainResistance => Tr.L("Bodenwiderstand"),
         EquipmentStat.Health => Tr.L("Lebenspunkte"),
         EquipmentStat.ChassisHealth => Tr.L("Lebenspunkte der Kette"),
-        EquipmentStat.ChassisRepair => Tr.L("Reparatur der Kette"),
-        EquipmentStat.AmmoRack => Tr.L("Munitionslager"),
-        EquipmentStat.FuelTank => Tr.L("Kraftstofftank"),
-        EquipmentStat.Engine => Tr.L("Motor"),
-        EquipmentStat.FireStartingChance => Tr.L("Brandgefahr"),
-        EquipmentStat.RepairRate => Tr.L("Reparatur"),
-        EquipmentStat.CamouflageStill => Tr.L("Tarnung stehend"),
-        EquipmentStat.CamouflageMoving => Tr.L("Tarnung fahrend"),
+        EquipmentStat.ChassisRepairSpeed => Tr.L("Reparatur der Kette"),
+        EquipmentStat.AmmoBayHealth => Tr.L("Munitionslager"),
+        EquipmentStat.FuelTankHealth => Tr.L("Kraftstofftank"),
+        EquipmentStat.EngineHealth => Tr.L("Motor"),
+        EquipmentStat.FireChance => Tr.L("Brandgefahr"),
+        EquipmentStat.RepairSpeed => Tr.L("Reparatur"),
+        EquipmentStat.CamoStill => Tr.L("Tarnung stehend"),
+        EquipmentStat.CamoMoving => Tr.L("Tarnung fahrend"),
         EquipmentStat.DispersionMoving => Tr.L("Streuung beim Fahren"),
-        EquipmentStat.DispersionTraverse => Tr.L("Streuung beim Drehen des Turms"),
-        EquipmentStat.GroundResistanceMedium => Tr.L("Bodenwiderstand mittel"),
-        EquipmentStat.GroundResistanceSoft => Tr.L("Bodenwiderstand weich"),
-        EquipmentStat.Camouflage => Tr.L("Tarnung"),
-        EquipmentStat.AutoLoader => Tr.L("Nachladen des Magazins"),
-        EquipmentStat.ProjectileSpeed => Tr.L("Geschossgeschwindigkeit"),
+        EquipmentStat.DispersionTurret => Tr.L("Streuung beim Drehen des Turms"),
+        EquipmentStat.TerrainMedium => Tr.L("Bodenwiderstand mittel"),
+        EquipmentStat.TerrainSoft => Tr.L("Bodenwiderstand weich"),
+        EquipmentStat.CamoFactor => Tr.L("Tarnung"),
+        EquipmentStat.MagazineReload => Tr.L("Nachladen des Magazins"),
+        EquipmentStat.ShellVelocity => Tr.L("Geschossgeschwindigkeit"),
         _ => stat.ToString(),
     };
 
@@ -83,7 +83,7 @@ public static class EquipmentTexts
         return effect.Stat switch
         {
             EquipmentStat.ForwardSpeed or EquipmentStat.BackwardSpeed => signed(value, " km/h"),
-            EquipmentStat.CamouflageStill or EquipmentStat.CamouflageMoving
+            EquipmentStat.CamoStill or EquipmentStat.CamoMoving
                 => signed(value * 100, " %"),
             _ => signed(value, " %"),
         };
@@ -95,9 +95,9 @@ public static class EquipmentTexts
         double value = effect.At(100);
         string amount = effect.Stat switch
         {
-            EquipmentStat.Crew => signed(value, " %"),
+            EquipmentStat.CrewLevel => signed(value, " %"),
             EquipmentStat.ForwardSpeed or EquipmentStat.BackwardSpeed => signed(value, " km/h"),
-            EquipmentStat.GroundResistanceMedium or EquipmentStat.GroundResistanceSoft =>
+            EquipmentStat.TerrainMedium or EquipmentStat.TerrainSoft =>
                 signed((1 / value - 1) * 100, " %"),
             _ => signed((value - 1) * 100, " %"),
         };

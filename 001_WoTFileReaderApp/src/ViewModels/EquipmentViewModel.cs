@@ -48,13 +48,11 @@ public sealed partial class EquipmentViewModel : ObservableObject
             1 => 1 + (int)item.Categories[0],
             _ => 0,
         });
-        // One tile per archetype, with its variants ordered by kind and then level; tiles whose
-        // first variant is an optional device come after the others.
+        // One tile per archetype, with its variants ordered by kind and then level.
         foreach (var variants in value.Items
                      .GroupBy(i => i.Archetype)
                      .Select(g => g.OrderBy(i => i.Kind).ThenBy(i => i.Level).ToList())
-                     .OrderBy(v => v[0].Kind == EquipmentKind.OptionalDevice ? 1 : 0)
-                     .ThenBy(v => order(v[0])))
+                     .OrderBy(v => order(v[0])))
         {
             Tiles.Add(new EquipmentTile(variants,
                 icons.GetValueOrDefault(variants[0].Icon), choose));

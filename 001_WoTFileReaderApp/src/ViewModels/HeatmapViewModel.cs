@@ -25,7 +25,7 @@ public partial class HeatmapViewModel : ViewModelBase
     /// Overlays are listed in this order whatever order the layers are switched on in. A layer
     /// missing here would get index -1 and sort first.
     /// </summary>
-    private static readonly HeatLayer[] DrawOrder = [HeatLayer.Presence, HeatLayer.Kills, HeatLayer.Shots, HeatLayer.DamageReceived, HeatLayer.DamageDealt];
+    private static readonly HeatLayer[] DrawOrder = [HeatLayer.Presence, HeatLayer.Deaths, HeatLayer.Shots, HeatLayer.DamageTaken, HeatLayer.DamageDealt];
 
     /// <summary>
     /// Every "all" entry carries a null value. Through names() this becomes a null list in the
@@ -37,15 +37,16 @@ public partial class HeatmapViewModel : ViewModelBase
     private static readonly Choice<string> AllClasses = new(null, Tr.L("Alle Klassen"));
     private static readonly Choice<string> AllGameplays = new(null, Tr.L("Alle Spielarten"));
     public static IReadOnlyList<Choice<HeatDisplay>> Displays { get; } = [
-        new(HeatDisplay.Sqrt, Tr.L("Anteil (#/√Tsd.)")),
-        new(HeatDisplay.Linear, Tr.L("Anteil (#/1.000)"))];
+        new(HeatDisplay.Smooth, Tr.L("Weich")),
+        new(HeatDisplay.Cells, Tr.L("Zellen")),
+        new(HeatDisplay.LargeCells, Tr.L("Große Zellen"))];
 
     /// <summary>Die Ebenen zum Ein- und Ausschalten, jede mit eigener Farbe.</summary>
     public IReadOnlyList<HeatLayerOption> LayerOptions { get; } = [
         new(HeatLayer.Presence, Tr.L("Wo ich stehe und fahre"), Tr.L("Wege"), HeatPalette.Blue, true),
-        new(HeatLayer.Kills, Tr.L("Wo ich zerstört werde"), Tr.L("Tode"), HeatPalette.Red),
+        new(HeatLayer.Deaths, Tr.L("Wo ich zerstört werde"), Tr.L("Tode"), HeatPalette.Red),
         new(HeatLayer.Shots, Tr.L("Von wo ich schieße"), Tr.L("Schüsse"), HeatPalette.Yellow),
-        new(HeatLayer.DamageReceived, Tr.L("Wo ich Schaden nehme"), Tr.L("Schaden genommen"), HeatPalette.Pink),
+        new(HeatLayer.DamageTaken, Tr.L("Wo ich Schaden nehme"), Tr.L("Schaden genommen"), HeatPalette.Pink),
         new(HeatLayer.DamageDealt, Tr.L("Von wo ich Schaden mache"), Tr.L("Schaden gemacht"), HeatPalette.Teal)];
     public static IReadOnlyList<HeatPalette> Palettes => HeatPalette.All;
     public static IReadOnlyList<Choice<bool>> Comparisons { get; } = [
@@ -568,9 +569,9 @@ public partial class HeatmapViewModel : ViewModelBase
         double total = grid.Total;
         return grid.Layer switch
         {
-            HeatLayer.Kills => Tr.L("{0} Mal zerstört", total.ToString("N0", culture)),
+            HeatLayer.Deaths => Tr.L("{0} Mal zerstört", total.ToString("N0", culture)),
             HeatLayer.Shots => Tr.L("{0} Schüsse", total.ToString("N0", culture)),
-            HeatLayer.DamageReceived => Tr.L("{0} Schaden genommen", total.ToString("N0", culture)),
+            HeatLayer.DamageTaken => Tr.L("{0} Schaden genommen", total.ToString("N0", culture)),
             HeatLayer.DamageDealt => Tr.L("{0} Schaden gemacht", total.ToString("N0", culture)),
             _ => total >= 3600
                 ? Tr.L("{0} Std. {1} Min. im Gefecht", Math.Floor(total / 3600).ToString("N0", culture), ((total % 3600) / 60).ToString("0", culture))

@@ -151,8 +151,8 @@ public sealed class VehicleTile(ArmorVehicleRow row, VehicleKind kind,
     public string Tier => VehicleLabels.RomanTier(Row.Info.Tier);
     public string VehicleClass => Row.Info.VehicleClass;
     public string PlayedText => Row.PlayedText;
-    /// <summary>Premium, tech-premium or special vehicle.</summary>
-    public bool IsPremium => Kind is VehicleKind.Premium or VehicleKind.TechPremium or VehicleKind.Special;
+    /// <summary>Premium or special vehicle.</summary>
+    public bool IsPremium => Kind is VehicleKind.Premium or VehicleKind.Special;
     /// <summary>
     /// Vehicles with no own replays get no count line.
     /// </summary>

@@ -109,7 +109,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             saveSettings();
         };
         // A stored free camera is not restored; the replay starts in follow mode instead.
-        ReplayViewModel.StartView = settings.ReplayView == CameraViewMode.Free ? CameraViewMode.Follow : settings.ReplayView;
+        ReplayViewModel.StartView = settings.ReplayView == CameraViewMode.Free ? CameraViewMode.Player : settings.ReplayView;
         ReplayViewModel.ViewChosen = view =>
         {
             settings.ReplayView = view;
@@ -464,7 +464,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 gameDataNote = search.Refreshed || !search.Available ? search.Message : null;
                 StartupLog.Current.Mark(search.Refreshed ? "Spieldaten neu gelesen" : "Spieldaten geprüft");
 
-                var summary = await importer.ImportAsync(folders, obeyReplayFolderSetting: true, cacheExcludedFiles: false,
+                var summary = await importer.ImportAsync(folders, recursive: true, storeRaw: false,
                                                          db, progress, ct, retryFailed);
                 StartupLog.Current.Mark($"Replay-Ordner abgeglichen: {summary.Found} gefunden, {summary.Skipped} übersprungen, {summary.Ok} neu, {summary.Incomplete} ohne Ergebnis, {summary.Failed} scheiterten beim Lesen, {summary.KnownFailed} bekannt fehlerhaft, {summary.Removed} ohne Datei entfernt");
 
@@ -511,7 +511,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             Tr.L("Neue Replays erkannt ({0})…", files.Count),
             async (db, progress, ct) =>
             {
-                var summary = await importer.ImportFilesAsync(files, obeyReplayFolderSetting: false, db, progress, ct);
+                var summary = await importer.ImportFilesAsync(files, storeRaw: false, db, progress, ct);
                 // Because of &&, pictures are only extracted when the import changed something,
                 // and only for these files.
                 importChangedExtras = summary.Changed
@@ -696,7 +696,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private void updateWatcher()
     {
         // Subfolders are watched as well.
-        if (WatchFolders) watcher.Watch(Folders, includeSubfolders: true);
+        if (WatchFolders) watcher.Watch(Folders, recursive: true);
         else watcher.Stop();
     }
 

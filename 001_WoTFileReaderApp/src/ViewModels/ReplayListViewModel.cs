@@ -188,8 +188,8 @@ public partial class ReplayListViewModel : ViewModelBase
     /// Maps each outcome filter label to the battle outcome it selects.
     private static readonly Dictionary<string, BattleOutcome> OutcomeByLabel = new()
     {
-        [Tr.L("Sieg")] = BattleOutcome.Win,
-        [Tr.L("Niederlage")] = BattleOutcome.Loss,
+        [Tr.L("Sieg")] = BattleOutcome.Victory,
+        [Tr.L("Niederlage")] = BattleOutcome.Defeat,
         [Tr.L("Unentschieden")] = BattleOutcome.Draw,
         [Tr.L("Ohne Ergebnis")] = BattleOutcome.Unknown,
     };

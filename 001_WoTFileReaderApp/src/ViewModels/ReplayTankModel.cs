@@ -17,3 +17,10 @@ public sealed record ReplayTankModel(
     IReadOnlyList<string> Crew,
     bool HasTurretDrive,
     VehicleHitModel? HitModel = null);
+
+public static class ReplayTankModels
+{
+    /// <summary>The reload spec of the vehicle's tank, or null while the tank has no model.</summary>
+    public static GunReloadSpec? Spec(this ReplayVehicle vehicle, IReadOnlyDictionary<string, ReplayTankModel>? tanks) =>
+        tanks?.GetValueOrDefault(vehicle.VehicleTag)?.Reload;
+}

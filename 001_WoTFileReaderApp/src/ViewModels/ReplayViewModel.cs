@@ -249,8 +249,8 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 
 	public static IReadOnlyList<SketchToolChoice> SketchTools { get; } = new[]
 	{
-		new SketchToolChoice(SketchTool.Inspect, icon("M12,2 L15,5 M12,2 L9,5 M12,2 V22 M12,22 L15,19 M12,22 L9,19 M2,12 H22 M2,12 L5,9 M2,12 L5,15 M22,12 L19,9 M22,12 L19,15"), Tr.L("Karte: Ziehen verschiebt die gezoomte Karte, Maus über einem Fahrzeug zeigt Details")),
-		new(SketchTool.Select, icon("M5,3 L19,11 L12,13 L9,20 Z"), Tr.L("Bewegen: Gezeichnetes anfassen und verschieben")),
+		new SketchToolChoice(SketchTool.None, icon("M12,2 L15,5 M12,2 L9,5 M12,2 V22 M12,22 L15,19 M12,22 L9,19 M2,12 H22 M2,12 L5,9 M2,12 L5,15 M22,12 L19,9 M22,12 L19,15"), Tr.L("Karte: Ziehen verschiebt die gezoomte Karte, Maus über einem Fahrzeug zeigt Details")),
+		new(SketchTool.Move, icon("M5,3 L19,11 L12,13 L9,20 Z"), Tr.L("Bewegen: Gezeichnetes anfassen und verschieben")),
 		new(SketchTool.Pen, icon("M3,17 C6,7 9,7 11,13 C13,19 17,19 21,7"), Tr.L("Freihand")),
 		new(SketchTool.Line, icon("M4,20 L20,4"), Tr.L("Gerade")),
 		new(SketchTool.Eraser, icon("M3,15 L13,5 L20,12 L12,20 H7 Z M8,10 L15,17"), Tr.L("Radiergummi: entfernt, was er berührt")),
@@ -280,10 +280,10 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 	public static IReadOnlyList<TeamListChoice> TeamListChoices { get; } = new[]
 	{
 		new TeamListChoice(TeamListMode.Off, "✕", Tr.L("Teamlisten ausblenden")),
-		new TeamListChoice(TeamListMode.Icons, "▮", Tr.L("Nur Symbole")),
+		new TeamListChoice(TeamListMode.Symbols, "▮", Tr.L("Nur Symbole")),
 		new TeamListChoice(TeamListMode.Tanks, "▮▮", Tr.L("Panzer")),
 		new TeamListChoice(TeamListMode.TanksHealth, "▮▮▮", Tr.L("Panzer und Lebenspunkte")),
-		new TeamListChoice(TeamListMode.Detailed, "▮▮▮▮", Tr.L("Spieler, Panzer und Lebenspunkte")),
+		new TeamListChoice(TeamListMode.Players, "▮▮▮▮", Tr.L("Spieler, Panzer und Lebenspunkte")),
 	};
 
 	[RelayCommand]
@@ -623,9 +623,9 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 		// ListSpotting.
 		bool wanted = e.Kind switch
 		{
-			ReplayEventKind.ShotFired => ListShots,
+			ReplayEventKind.Shot => ListShots,
 			ReplayEventKind.Damage => ListDamage,
-			ReplayEventKind.Destroyed or ReplayEventKind.Replaced => ListKills,
+			ReplayEventKind.Destroyed or ReplayEventKind.Respawned => ListKills,
 			_ => ListSpotting,
 		};
 		return wanted && (!OnlySelectedPlayers || involvesShown(e));
@@ -651,17 +651,17 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 		{
 			var (icon, detail) = e.Kind switch
 			{
-				ReplayEventKind.ShotFired => ("•", Tr.L("{0} schießt", nameOf(e.Source))),
+				ReplayEventKind.Shot => ("•", Tr.L("{0} schießt", nameOf(e.Source))),
 				ReplayEventKind.Damage => ("✸", Tr.L("{0} → {1}: {2} Schaden", nameOf(e.Source), nameOf(e.Target), e.Amount)
 					+ e.Reason switch { 0 => "", 1 => Tr.L(" (Feuer)"), 2 => Tr.L(" (Rammen)"), 3 => " (Sturz/Kollision)", _ => "" }),
 				ReplayEventKind.Destroyed => ("✕", Tr.L("{0} zerstört von {1}", nameOf(e.Target), nameOf(e.Source))),
 				ReplayEventKind.Spotted => ("◉", Tr.L("{0} aufgedeckt", nameOf(e.Target))),
-				ReplayEventKind.Replaced => ("↻", Tr.L("{0} kommt zurück mit {1}", nameOf(e.Target), TankInfo.GetValueOrDefault(e.Amount)?.VehicleName ?? Tr.L("anderem Panzer"))),
+				ReplayEventKind.Respawned => ("↻", Tr.L("{0} kommt zurück mit {1}", nameOf(e.Target), TankInfo.GetValueOrDefault(e.Amount)?.VehicleName ?? Tr.L("anderem Panzer"))),
 				_ => ("○", Tr.L("{0} aus der Sicht", nameOf(e.Target))),
 			};
 			// Spotting, view-range and respawn lines take their colour from the target; every
 			// other kind takes it from the source.
-			var involved = e.Kind is ReplayEventKind.Spotted or ReplayEventKind.ViewRange or ReplayEventKind.Replaced ? e.Target : e.Source;
+			var involved = e.Kind is ReplayEventKind.Spotted or ReplayEventKind.Lost or ReplayEventKind.Respawned ? e.Target : e.Source;
 			all.Add(new ReplayEventItem(e, e.Time, clock(e.Time), icon, detail, brushOf(involved)));
 		}
 		// Chat commands enter the list only when both chat and pings are on. Lines without a
@@ -679,7 +679,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 	public IReadOnlyList<ReplayEvent> EventMarkers =>
 		(Movement?.EventList ?? Array.Empty<ReplayEvent>())
 		.Where(e => e.Kind == ReplayEventKind.Destroyed
-			|| (e.Kind == ReplayEventKind.Replaced && vehiclesById.TryGetValue(e.Target, out var v) && v.IsRecorder)
+			|| (e.Kind == ReplayEventKind.Respawned && vehiclesById.TryGetValue(e.Target, out var v) && v.IsRecorder)
 			|| (e.Kind == ReplayEventKind.Damage && vehiclesById.TryGetValue(e.Source, out var s) && s.IsRecorder)
 			|| (e.Kind == ReplayEventKind.Damage && vehiclesById.TryGetValue(e.Target, out var w) && w.IsRecorder)).ToList();
 
@@ -754,7 +754,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 			IsReady = movement.Tracks.Count > 0;
 			Status = IsReady
 				? Tr.L("{0} Fahrzeuge · {1} Spielzeit · ", movement.Tracks.Count(t => t.Vehicle != null), clock(movement.Duration))
-					+ Tr.L("{0} Schüsse, ", movement.EventList.Count(e => e.Kind == ReplayEventKind.ShotFired))
+					+ Tr.L("{0} Schüsse, ", movement.EventList.Count(e => e.Kind == ReplayEventKind.Shot))
 					+ Tr.L("{0} Abschüsse gesehen", movement.EventList.Count(e => e.Kind == ReplayEventKind.Destroyed))
 				: Tr.L("Dieses Replay enthält keine Bewegungsdaten.");
 		}
@@ -820,7 +820,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 		// Bewegungen und Ereignisse; die Panzer-Ids übersetzt die Datenbank in Tags.
 		var movement = ReplayMovementReader.Read(stream,
 			tank => byTankId.GetValueOrDefault(tank)?.Tag,
-			ReplayParts.Vehicles | ReplayParts.Shots | ReplayParts.Combat | ReplayParts.Ricochets);
+			ReplayParts.All | ReplayParts.ShotResults);
 		var positions = movement.Tracks.Where(t => t.Vehicle != null).SelectMany(t => t.Samples)
 			.Where(s => !s.Coarse).Select(s => s.Position).ToList();
 

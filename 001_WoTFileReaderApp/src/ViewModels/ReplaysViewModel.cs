@@ -28,8 +28,8 @@ public sealed class ReplayRow
         Mode = item.Mode ?? "";
         Outcome = item.Outcome switch
         {
-            BattleOutcome.Win => Tr.L("Sieg"),
-            BattleOutcome.Loss => Tr.L("Niederlage"),
+            BattleOutcome.Victory => Tr.L("Sieg"),
+            BattleOutcome.Defeat => Tr.L("Niederlage"),
             BattleOutcome.Draw => Tr.L("Unentschieden"),
             _ => item.Status == "error" ? Tr.L("Fehler") : Tr.L("Ohne Ergebnis"),
         };
@@ -96,15 +96,15 @@ public sealed class ReplayRow
 
     public static IBrush BrushesOnImage(BattleOutcome outcome) => outcome switch
     {
-        BattleOutcome.Win => AppColors.WinOnImage,
-        BattleOutcome.Loss => AppColors.LossOnImage,
+        BattleOutcome.Victory => AppColors.WinOnImage,
+        BattleOutcome.Defeat => AppColors.LossOnImage,
         _ => Avalonia.Media.Brushes.LightGray,
     };
 
     public static IBrush Brushes(BattleOutcome outcome) => outcome switch
     {
-        BattleOutcome.Win => AppColors.Win,
-        BattleOutcome.Loss => AppColors.Loss,
+        BattleOutcome.Victory => AppColors.Win,
+        BattleOutcome.Defeat => AppColors.Loss,
         _ => AppColors.Muted,
     };
 

@@ -29,37 +29,37 @@ public partial class StatisticsViewModel
         {
             if (d.Kind != ChartKind.Line) hints.Add(Tr.L("Der Verlauf wird immer als Linie gezeigt."));
             if (StatsEngine.IsSummable(d.Metric)) hints.Add(Tr.L("Im Verlauf hat jeder Punkt gleich viele Gefechte – Anzahl und Anteil sagen dort nichts; besser eine Quote oder einen Durchschnitt wählen."));
-            if (d.CompareFilter is not null && d.CompareLayout == CompareLayout.Overlay)
+            if (d.CompareFilter is not null && d.CompareLayout == CompareLayout.Combined)
                 hints.Add(Tr.L("Verläufe werden zum Vergleich nebeneinander gezeigt."));
-            d = d with { Kind = ChartKind.Line, CompareLayout = CompareLayout.Side };
+            d = d with { Kind = ChartKind.Line, CompareLayout = CompareLayout.SideBySide };
         }
 
         if (d.Kind == ChartKind.Scatter)
         {
             if (d.SplitBy is not null) hints.Add(Tr.L("Punktwolken werden nicht aufgeteilt."));
-            if (d.CompareFilter is not null && d.CompareLayout == CompareLayout.Overlay)
+            if (d.CompareFilter is not null && d.CompareLayout == CompareLayout.Combined)
                 hints.Add(Tr.L("Punktwolken werden zum Vergleich nebeneinander gezeigt."));
             // Axis labels carry the metric's name: a cloud on one metric twice says nothing.
             if (d.Metric == d.MetricY) hints.Add(Tr.L("Beide Achsen zeigen dieselbe Kennzahl – für die y-Achse eine andere wählen."));
-            d = d with { SplitBy = null, CompareLayout = CompareLayout.Side };
+            d = d with { SplitBy = null, CompareLayout = CompareLayout.SideBySide };
         }
 
         // A split heatmap has one cell per part.
-        if (d.Kind == ChartKind.Heatmap && d.SplitBy is not null)
-            d = d with { SplitLayout = SplitLayout.Side };
+        if (d.Kind == ChartKind.Grid && d.SplitBy is not null)
+            d = d with { SplitLayout = SplitLayout.Grouped };
 
         // A split that has no effect or cannot be drawn as chosen says so.
         if (d.SplitBy is { } sv)
         {
             if (sv == d.Dimension) hints.Add(Tr.L("Aufteilen nach derselben Größe wie die Gruppen hat keine Wirkung."));
             else if (d.Kind == ChartKind.Pie) hints.Add(Tr.L("Kreisdiagramme lassen sich nicht aufteilen – dafür Balken oder Säulen wählen."));
-            else if (d.SplitLayout != SplitLayout.Side && d.Kind != ChartKind.Heatmap && !StatsEngine.IsSummable(d.Metric))
+            else if (d.SplitLayout != SplitLayout.Grouped && d.Kind != ChartKind.Grid && !StatsEngine.IsSummable(d.Metric))
                 hints.Add(Tr.L("Quoten und Durchschnitte lassen sich nicht stapeln – die Teile stehen nebeneinander."));
-            else if (d.SplitLayout != SplitLayout.Side && !StatsEngine.CanStack(d))
+            else if (d.SplitLayout != SplitLayout.Grouped && !StatsEngine.CanStack(d))
                 hints.Add(Tr.L("Abweichung und Index lassen sich nicht stapeln – die Teile stehen nebeneinander."));
         }
 
-        if (d.Kind == ChartKind.Pie && d.Values != ValueMode.Actual)
+        if (d.Kind == ChartKind.Pie && d.Values != ValueMode.Absolute)
             hints.Add(Tr.L("Kreisdiagramme zeigen immer die Werte wie gerechnet."));
 
         if (d.CompareFilter is { } compare)
@@ -67,11 +67,11 @@ public partial class StatisticsViewModel
             if (d.Metric == StatMetric.Battles) hints.Add(Tr.L("Beim Vergleich zählt der Anteil der Gefechte, denn die beiden Auswahlen sind verschieden groß."));
             if (d.SplitBy is not null) hints.Add(Tr.L("Beim Vergleich wird nicht aufgeteilt."));
 
-            var one = d with { SplitBy = null, Metric = d.Metric == StatMetric.Battles ? StatMetric.BattleShare : d.Metric };
+            var one = d with { SplitBy = null, Metric = d.Metric == StatMetric.Battles ? StatMetric.ShareOfBattles : d.Metric };
             var labelA = Tr.L("A: {0}", describe(one.Filter));
             var labelB = Tr.L("B: {0}", describe(compare));
 
-            if (d.CompareLayout == CompareLayout.Overlay && d.Kind != ChartKind.Pie)
+            if (d.CompareLayout == CompareLayout.Combined && d.Kind != ChartKind.Pie)
             {
                 var r = StatsEngine.Compare(facts, one);
                 var extra = shownGroups(r) < r.GroupsBeforeTop
@@ -86,7 +86,7 @@ public partial class StatisticsViewModel
             }
             else
             {
-                if (d.Kind == ChartKind.Pie && d.CompareLayout == CompareLayout.Overlay) hints.Add(Tr.L("Kreisdiagramme werden zum Vergleich nebeneinander gezeigt."));
+                if (d.Kind == ChartKind.Pie && d.CompareLayout == CompareLayout.Combined) hints.Add(Tr.L("Kreisdiagramme werden zum Vergleich nebeneinander gezeigt."));
                 // Two sides side by side share one scale so that the panes are comparable: the same
                 // value must take the same amount of space in both. A Pie has no scale to share.
                 var left = pane(one with { CompareFilter = null });
@@ -137,7 +137,7 @@ public partial class StatisticsViewModel
     {
         // A pie is neither split nor shown against the average.
         var engine = definition.Kind == ChartKind.Pie
-            ? definition with { SplitBy = null, Values = ValueMode.Actual }
+            ? definition with { SplitBy = null, Values = ValueMode.Absolute }
             : definition;
         var result = StatsEngine.Compute(facts, engine);
         IReadOnlyList<IBrush> brushes = result.Layout == SeriesLayout.Single ? [] : ChartColors.ForSplit(result.Series);
@@ -165,12 +165,12 @@ public partial class StatisticsViewModel
         var rate = StatsEngine.IsPercent(metric);
         return values switch
         {
-            ValueMode.VsAverage => rate ? Tr.L("{0}, Abweichung vom Schnitt (Prozentpunkte)", name)
+            ValueMode.Deviation => rate ? Tr.L("{0}, Abweichung vom Schnitt (Prozentpunkte)", name)
                 : Tr.L("{0}, Abweichung vom Schnitt", name),
-            ValueMode.Versus => Tr.L("{0}, Index (Schnitt = 100)", name),
+            ValueMode.Index => Tr.L("{0}, Index (Schnitt = 100)", name),
             _ => rate ? Tr.L("{0} (%)", name)
                 : StatsEngine.IsDuration(metric) ? Tr.L("{0} (Min:Sek)", name)
-                  : metric == StatMetric.AverageDistance ? Tr.L("{0} (m)", name) : name
+                  : metric == StatMetric.AvgMileage ? Tr.L("{0} (m)", name) : name
         };
     }
 
@@ -189,7 +189,7 @@ public partial class StatisticsViewModel
             : Tr.L("{0} nach {1}", Metrics.First(m => m.Value == d.Metric).Label, inText(labelOf(d.Dimension)));
         if (d.SplitBy is { } split && split != d.Dimension)
             title += Tr.L(", aufgeteilt nach {0}", inText(labelOf(split))) +
-                     (d.SplitLayout == SplitLayout.Percent && StatsEngine.IsSummable(d.Metric) ? Tr.L(" (Anteile je Balken)") : "");
+                     (d.SplitLayout == SplitLayout.Stacked100 && StatsEngine.IsSummable(d.Metric) ? Tr.L(" (Anteile je Balken)") : "");
         return title;
     }
 
@@ -205,7 +205,7 @@ public partial class StatisticsViewModel
             parts.Add(Tr.L("nur Gefechte mit Ergebnis"));
         if (definition.Kind == ChartKind.Pie && !StatsEngine.IsSummable(definition.Metric))
             parts.Add(Tr.L("Stückgröße = Zahl der Gefechte"));
-        if (result.Values != ValueMode.Actual && !double.IsNaN(result.Overall))
+        if (result.Values != ValueMode.Absolute && !double.IsNaN(result.Overall))
             parts.Add(Tr.L("bezogen auf den Schnitt der Auswahl, {0}",
                 StatsEngine.FormatValue(result.ValueMetric ?? definition.Metric, result.Overall)));
         return string.Join(" · ", parts);

@@ -59,10 +59,10 @@ public partial class StatisticsViewModel
             : string.Join(", ", labels);
         var text = kind switch
         {
-            FilterKind.Tiers => rangeText(filter.MinTier, filter.MaxTier, VehicleLabels.RomanTier),
-            FilterKind.Years => rangeText(filter.FromYear, filter.ToYear, y => y.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            FilterKind.TimeRange => rangeText(filter.FromDate, filter.ToDate, day),
-            FilterKind.LastBattles => filter.LastBattles?.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) ?? "",
+            FilterKind.Tier => rangeText(filter.MinTier, filter.MaxTier, VehicleLabels.RomanTier),
+            FilterKind.Year => rangeText(filter.FromYear, filter.ToYear, y => y.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+            FilterKind.Date => rangeText(filter.FromDate, filter.ToDate, day),
+            FilterKind.Last => filter.LastBattles?.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) ?? "",
             _ => list(filter.ValuesOf(kind).Select(v => labelOf(kind, v)).ToList())
         };
         return kindName(kind) + ": " + text;
@@ -76,15 +76,15 @@ public partial class StatisticsViewModel
     internal static IReadOnlyList<(string Value, string Label)> enumOptions<T>(IEnumerable<T> values) where T : struct, Enum =>
         values.Select(v => (v.ToString(), labelOf(kindOf<T>(), v.ToString()))).ToList();
 
-    private static FilterKind kindOf<T>() => typeof(T) == typeof(BattleOutcome) ? FilterKind.Outcomes : FilterKind.Matchmaking;
+    private static FilterKind kindOf<T>() => typeof(T) == typeof(BattleOutcome) ? FilterKind.Outcome : FilterKind.Spot;
 
     private static string labelOf(FilterKind kind, string value) => kind switch
     {
-        FilterKind.Classes => VehicleLabels.ClassName(value),
-        FilterKind.Nations => VehicleLabels.NationName(value),
-        FilterKind.Outcomes => Enum.TryParse<BattleOutcome>(value, out var outcome) ? outcomeName(outcome) : value,
-        FilterKind.Survived => value == "survived" ? Tr.L("Überlebt") : Tr.L("Zerstört"),
-        FilterKind.Matchmaking => Enum.TryParse<MatchmakingSpot>(value, out var spot) ? StatsEngine.SpotName(spot) : value,
+        FilterKind.VehicleClass => VehicleLabels.ClassName(value),
+        FilterKind.Nation => VehicleLabels.NationName(value),
+        FilterKind.Outcome => Enum.TryParse<BattleOutcome>(value, out var outcome) ? outcomeName(outcome) : value,
+        FilterKind.Survival => value == "survived" ? Tr.L("Überlebt") : Tr.L("Zerstört"),
+        FilterKind.Spot => Enum.TryParse<MatchmakingSpot>(value, out var spot) ? StatsEngine.SpotName(spot) : value,
         _ => value
     };
 
@@ -104,7 +104,7 @@ public partial class StatisticsViewModel
     {
         var parts = FilterKinds.Select(k => k.Value)
             .Where(filter.Has)
-            .Where(k => k != FilterKind.Players
+            .Where(k => k != FilterKind.Player
                         || filter.Players.Count > 1 || filter.Players[0] != defaultPlayer)
             .Select(k => chipText(k, filter)).ToList();
         return parts.Count == 0 ? Tr.L("alle Gefechte") : string.Join(" · ", parts);
@@ -117,7 +117,7 @@ public partial class StatisticsViewModel
         Editor = kind switch
         {
             // A range whose end lies before its start ends at its start.
-            FilterKind.Tiers => new FilterEditor(title, isCompare, FilterEditorMode.Range, e =>
+            FilterKind.Tier => new FilterEditor(title, isCompare, FilterEditorMode.Range, e =>
             {
                 var f = filter with
                 {
@@ -126,7 +126,7 @@ public partial class StatisticsViewModel
                 };
                 ApplyEditor(isCompare, f);
             }, () => Editor = null, null, TierChoices, filter.MinTier, filter.MaxTier, null, null),
-            FilterKind.TimeRange => new FilterEditor(title, isCompare, FilterEditorMode.DateRange, e =>
+            FilterKind.Date => new FilterEditor(title, isCompare, FilterEditorMode.Dates, e =>
             {
                 var f = filter with
                 {
@@ -135,7 +135,7 @@ public partial class StatisticsViewModel
                 };
                 ApplyEditor(isCompare, f);
             }, () => Editor = null, null, null, null, null, filter.FromDate, filter.ToDate),
-            FilterKind.LastBattles => new FilterEditor(title, isCompare, FilterEditorMode.LastBattles, e =>
+            FilterKind.Last => new FilterEditor(title, isCompare, FilterEditorMode.Single, e =>
             {
                 ApplyEditor(isCompare, filter with { LastBattles = e.From?.Value });
             }, () => Editor = null, null, LastChoices, filter.LastBattles ?? 100, null, null, null),

@@ -17,16 +17,16 @@ public partial class StatisticsViewModel : ViewModelBase
         new Choice<StatDimension>(StatDimension.Map, "Map"),
         new Choice<StatDimension>(StatDimension.Tier, Tr.L("Stufe")),
         new Choice<StatDimension>(StatDimension.Nation, "Nation"),
-        new Choice<StatDimension>(StatDimension.Class, Tr.L("Klasse")),
+        new Choice<StatDimension>(StatDimension.VehicleClass, Tr.L("Klasse")),
         new Choice<StatDimension>(StatDimension.Mode, Tr.L("Modus")),
         new Choice<StatDimension>(StatDimension.Outcome, Tr.L("Ergebnis")),
-        new Choice<StatDimension>(StatDimension.TierTopTier, Tr.L("Matchmaking (Top-/Low-Tier)")),
-        new Choice<StatDimension>(StatDimension.TierBelowTop, Tr.L("Stufen unter dem Top-Tier")),
-        new Choice<StatDimension>(StatDimension.MasteryBadge, Tr.L("Meisterschaftsabzeichen")),
+        new Choice<StatDimension>(StatDimension.MatchmakingPosition, Tr.L("Matchmaking (Top-/Low-Tier)")),
+        new Choice<StatDimension>(StatDimension.TierGap, Tr.L("Stufen unter dem Top-Tier")),
+        new Choice<StatDimension>(StatDimension.Mastery, Tr.L("Meisterschaftsabzeichen")),
         new Choice<StatDimension>(StatDimension.Year, Tr.L("Jahr")),
         new Choice<StatDimension>(StatDimension.Month, Tr.L("Monat")),
         new Choice<StatDimension>(StatDimension.Weekday, Tr.L("Wochentag")),
-        new Choice<StatDimension>(StatDimension.TimeOfDay, Tr.L("Uhrzeit")),
+        new Choice<StatDimension>(StatDimension.Hour, Tr.L("Uhrzeit")),
         new Choice<StatDimension>(StatDimension.Rolling, Tr.L("Verlauf (gleitend)"))
     };
 
@@ -42,32 +42,32 @@ public partial class StatisticsViewModel : ViewModelBase
     public static IReadOnlyList<Choice<StatMetric>> Metrics { get; } = new[]
     {
         new Choice<StatMetric>(StatMetric.Battles, Tr.L("Anzahl Gefechte")),
-        new Choice<StatMetric>(StatMetric.BattleShare, Tr.L("Anteil der Gefechte")),
+        new Choice<StatMetric>(StatMetric.ShareOfBattles, Tr.L("Anteil der Gefechte")),
         new Choice<StatMetric>(StatMetric.WinRate, Tr.L("Siegquote")),
         new Choice<StatMetric>(StatMetric.SurvivalRate, Tr.L("Überlebensrate")),
-        new Choice<StatMetric>(StatMetric.AverageDamage, Tr.L("Ø Schaden")),
-        new Choice<StatMetric>(StatMetric.AverageDamageReceived, Tr.L("Ø erhaltener Schaden")),
+        new Choice<StatMetric>(StatMetric.AvgDamage, Tr.L("Ø Schaden")),
+        new Choice<StatMetric>(StatMetric.AvgDamageReceived, Tr.L("Ø erhaltener Schaden")),
         new Choice<StatMetric>(StatMetric.DamageRatio, Tr.L("Schadensverhältnis (gemacht / erhalten)")),
         new Choice<StatMetric>(StatMetric.DamagePerShot, Tr.L("Schaden pro Schuss")),
         new Choice<StatMetric>(StatMetric.DamagePerMinute, Tr.L("Schaden pro Minute (Lebenszeit)")),
-        new Choice<StatMetric>(StatMetric.AccuracyRate, Tr.L("Trefferquote")),
-        new Choice<StatMetric>(StatMetric.PenetrationRate, Tr.L("Durchschlagsquote")),
-        new Choice<StatMetric>(StatMetric.AverageAssist, Tr.L("Ø Assist")),
-        new Choice<StatMetric>(StatMetric.AverageDamageAndAssist, Tr.L("Ø Schaden + Assist")),
-        new Choice<StatMetric>(StatMetric.AverageBlocked, Tr.L("Ø geblockt")),
-        new Choice<StatMetric>(StatMetric.AverageKills, Tr.L("Ø Abschüsse")),
-        new Choice<StatMetric>(StatMetric.AverageSpotted, Tr.L("Ø aufgeklärt")),
-        new Choice<StatMetric>(StatMetric.AverageExperience, Tr.L("Ø Erfahrung")),
-        new Choice<StatMetric>(StatMetric.AverageCredits, Tr.L("Ø Credits (netto)")),
+        new Choice<StatMetric>(StatMetric.HitRate, Tr.L("Trefferquote")),
+        new Choice<StatMetric>(StatMetric.PierceRate, Tr.L("Durchschlagsquote")),
+        new Choice<StatMetric>(StatMetric.AvgAssist, Tr.L("Ø Assist")),
+        new Choice<StatMetric>(StatMetric.AvgCombined, Tr.L("Ø Schaden + Assist")),
+        new Choice<StatMetric>(StatMetric.AvgBlocked, Tr.L("Ø geblockt")),
+        new Choice<StatMetric>(StatMetric.AvgKills, Tr.L("Ø Abschüsse")),
+        new Choice<StatMetric>(StatMetric.AvgSpotted, Tr.L("Ø aufgeklärt")),
+        new Choice<StatMetric>(StatMetric.AvgXp, Tr.L("Ø Erfahrung")),
+        new Choice<StatMetric>(StatMetric.AvgCredits, Tr.L("Ø Credits (netto)")),
         new Choice<StatMetric>(StatMetric.TotalCredits, Tr.L("Credits gesamt (netto)")),
-        new Choice<StatMetric>(StatMetric.AverageSurvivalTime, Tr.L("Ø Lebensdauer")),
-        new Choice<StatMetric>(StatMetric.AverageBattleTime, Tr.L("Ø Gefechtsdauer")),
-        new Choice<StatMetric>(StatMetric.AverageDistance, Tr.L("Ø Strecke")),
-        new Choice<StatMetric>(StatMetric.ShotsPerBattle, Tr.L("Schüsse pro Gefecht")),
-        new Choice<StatMetric>(StatMetric.ChassisHits, Tr.L("Eigene Treffer aufs Fahrwerk")),
-        new Choice<StatMetric>(StatMetric.TurretHits, Tr.L("Eigene Treffer auf den Turm")),
-        new Choice<StatMetric>(StatMetric.ReceivedPenetrations, Tr.L("Erhaltene Treffer mit Durchschlag")),
-        new Choice<StatMetric>(StatMetric.ReceivedTurretHits, Tr.L("Erhaltene Treffer am Turm"))
+        new Choice<StatMetric>(StatMetric.AvgLifeTime, Tr.L("Ø Lebensdauer")),
+        new Choice<StatMetric>(StatMetric.AvgDuration, Tr.L("Ø Gefechtsdauer")),
+        new Choice<StatMetric>(StatMetric.AvgMileage, Tr.L("Ø Strecke")),
+        new Choice<StatMetric>(StatMetric.AvgShots, Tr.L("Schüsse pro Gefecht")),
+        new Choice<StatMetric>(StatMetric.HitChassisShare, Tr.L("Eigene Treffer aufs Fahrwerk")),
+        new Choice<StatMetric>(StatMetric.HitTurretShare, Tr.L("Eigene Treffer auf den Turm")),
+        new Choice<StatMetric>(StatMetric.TakenPierceRate, Tr.L("Erhaltene Treffer mit Durchschlag")),
+        new Choice<StatMetric>(StatMetric.TakenTurretShare, Tr.L("Erhaltene Treffer am Turm"))
     };
 
     public static IReadOnlyList<Choice<ChartKind>> Kinds { get; } = new[]
@@ -78,14 +78,14 @@ public partial class StatisticsViewModel : ViewModelBase
         new Choice<ChartKind>(ChartKind.Pie, Tr.L("Kreis")),
         new Choice<ChartKind>(ChartKind.Radar, Tr.L("Netz")),
         new Choice<ChartKind>(ChartKind.Scatter, Tr.L("Punktwolke")),
-        new Choice<ChartKind>(ChartKind.Heatmap, Tr.L("Raster"))
+        new Choice<ChartKind>(ChartKind.Grid, Tr.L("Raster"))
     };
 
     public static IReadOnlyList<Choice<StatSort>> Sorts { get; } = new[]
     {
-        new Choice<StatSort>(StatSort.Descending, Tr.L("Größter Wert zuerst")),
-        new Choice<StatSort>(StatSort.Ascending, Tr.L("Kleinster Wert zuerst")),
-        new Choice<StatSort>(StatSort.Dimension, Tr.L("Natürliche Reihenfolge"))
+        new Choice<StatSort>(StatSort.ValueDescending, Tr.L("Größter Wert zuerst")),
+        new Choice<StatSort>(StatSort.ValueAscending, Tr.L("Kleinster Wert zuerst")),
+        new Choice<StatSort>(StatSort.Natural, Tr.L("Natürliche Reihenfolge"))
     };
 
     public static IReadOnlyList<Choice<int>> TopChoices { get; } = new[]
@@ -115,21 +115,21 @@ public partial class StatisticsViewModel : ViewModelBase
     public static IReadOnlyList<Choice<SplitLayout>> SplitLayouts { get; } = new[]
     {
         new Choice<SplitLayout>(SplitLayout.Stacked, Tr.L("Gestapelt")),
-        new Choice<SplitLayout>(SplitLayout.Percent, Tr.L("Gestapelt (100 %)")),
-        new Choice<SplitLayout>(SplitLayout.Side, Tr.L("Nebeneinander"))
+        new Choice<SplitLayout>(SplitLayout.Stacked100, Tr.L("Gestapelt (100 %)")),
+        new Choice<SplitLayout>(SplitLayout.Grouped, Tr.L("Nebeneinander"))
     };
 
     public static IReadOnlyList<Choice<ValueMode>> ValueModes { get; } = new[]
     {
-        new Choice<ValueMode>(ValueMode.Actual, Tr.L("Wie gerechnet")),
-        new Choice<ValueMode>(ValueMode.VsAverage, Tr.L("Abweichung vom Schnitt")),
-        new Choice<ValueMode>(ValueMode.Versus, Tr.L("Index (Schnitt = 100)"))
+        new Choice<ValueMode>(ValueMode.Absolute, Tr.L("Wie gerechnet")),
+        new Choice<ValueMode>(ValueMode.Deviation, Tr.L("Abweichung vom Schnitt")),
+        new Choice<ValueMode>(ValueMode.Index, Tr.L("Index (Schnitt = 100)"))
     };
 
     public static IReadOnlyList<Choice<CompareLayout>> CompareLayouts { get; } = new[]
     {
-        new Choice<CompareLayout>(CompareLayout.Overlay, Tr.L("In einem Diagramm")),
-        new Choice<CompareLayout>(CompareLayout.Side, Tr.L("Nebeneinander"))
+        new Choice<CompareLayout>(CompareLayout.Combined, Tr.L("In einem Diagramm")),
+        new Choice<CompareLayout>(CompareLayout.SideBySide, Tr.L("Nebeneinander"))
     };
 
     private static readonly ChartFilter RandomOnly = new() { Modes = [RandomBattle] };
@@ -140,93 +140,93 @@ public partial class StatisticsViewModel : ViewModelBase
         new ChartDefinition
         {
             Name = Tr.L("Werde ich besser? (Siegquote)"), Dimension = StatDimension.Rolling, Metric = StatMetric.WinRate,
-            Filter = RandomOnly, RollingWindow = 100, Kind = ChartKind.Line, Sort = StatSort.Dimension, Top = 0
+            Filter = RandomOnly, RollingWindow = 100, Kind = ChartKind.Line, Sort = StatSort.Natural, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Werde ich besser? (Schaden)"), Dimension = StatDimension.Rolling, Metric = StatMetric.AverageDamage,
-            Filter = RandomOnly, RollingWindow = 100, Kind = ChartKind.Line, Sort = StatSort.Dimension, Top = 0
+            Name = Tr.L("Werde ich besser? (Schaden)"), Dimension = StatDimension.Rolling, Metric = StatMetric.AvgDamage,
+            Filter = RandomOnly, RollingWindow = 100, Kind = ChartKind.Line, Sort = StatSort.Natural, Top = 0
         },
         // Each map against the average of the selection: the weakest maps first.
         new ChartDefinition
         {
             Name = Tr.L("Auf welchen Maps liege ich unter meinem Schnitt?"), Dimension = StatDimension.Map,
-            Metric = StatMetric.WinRate, Filter = RandomOnly, Values = ValueMode.VsAverage, MinBattles = 20, Sort = StatSort.Ascending, Top = 0
+            Metric = StatMetric.WinRate, Filter = RandomOnly, Values = ValueMode.Deviation, MinBattles = 20, Sort = StatSort.ValueAscending, Top = 0
         },
         // One point per tank: damage dealt against win rate.
         new ChartDefinition
         {
-            Name = Tr.L("Welche Panzer liegen mir?"), Dimension = StatDimension.Vehicle, Metric = StatMetric.AverageDamage,
+            Name = Tr.L("Welche Panzer liegen mir?"), Dimension = StatDimension.Vehicle, Metric = StatMetric.AvgDamage,
             MetricY = StatMetric.WinRate, Kind = ChartKind.Scatter, Filter = RandomOnly, MinBattles = 20, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Wie spiele ich als Low-Tier? (Siegquote)"), Dimension = StatDimension.TierTopTier,
-            Metric = StatMetric.WinRate, Filter = RandomOnly, Sort = StatSort.Dimension, Kind = ChartKind.Columns, Top = 0
+            Name = Tr.L("Wie spiele ich als Low-Tier? (Siegquote)"), Dimension = StatDimension.MatchmakingPosition,
+            Metric = StatMetric.WinRate, Filter = RandomOnly, Sort = StatSort.Natural, Kind = ChartKind.Columns, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Wie spiele ich als Low-Tier? (Schaden)"), Dimension = StatDimension.TierTopTier,
-            Metric = StatMetric.AverageDamage, Filter = RandomOnly, Sort = StatSort.Dimension, Kind = ChartKind.Columns, Top = 0
+            Name = Tr.L("Wie spiele ich als Low-Tier? (Schaden)"), Dimension = StatDimension.MatchmakingPosition,
+            Metric = StatMetric.AvgDamage, Filter = RandomOnly, Sort = StatSort.Natural, Kind = ChartKind.Columns, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Welche Klasse auf welcher Map?"), Dimension = StatDimension.Map, SplitBy = StatDimension.Class,
-            Metric = StatMetric.WinRate, Values = ValueMode.VsAverage, Kind = ChartKind.Heatmap, Filter = RandomOnly,
-            MinBattles = 10, Sort = StatSort.Dimension, Top = 0
+            Name = Tr.L("Welche Klasse auf welcher Map?"), Dimension = StatDimension.Map, SplitBy = StatDimension.VehicleClass,
+            Metric = StatMetric.WinRate, Values = ValueMode.Deviation, Kind = ChartKind.Grid, Filter = RandomOnly,
+            MinBattles = 10, Sort = StatSort.Natural, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Wie oft Low-Tier?"), Dimension = StatDimension.TierTopTier, Metric = StatMetric.BattleShare, Filter = RandomOnly,
-            Sort = StatSort.Dimension, Kind = ChartKind.Pie, Top = 0
+            Name = Tr.L("Wie oft Low-Tier?"), Dimension = StatDimension.MatchmakingPosition, Metric = StatMetric.ShareOfBattles, Filter = RandomOnly,
+            Sort = StatSort.Natural, Kind = ChartKind.Pie, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Siegquote nach Stufen-Abstand"), Dimension = StatDimension.TierBelowTop, Metric = StatMetric.WinRate,
-            Filter = RandomOnly, Sort = StatSort.Dimension, Kind = ChartKind.Columns, Top = 0
+            Name = Tr.L("Siegquote nach Stufen-Abstand"), Dimension = StatDimension.TierGap, Metric = StatMetric.WinRate,
+            Filter = RandomOnly, Sort = StatSort.Natural, Kind = ChartKind.Columns, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Wo werde ich durchschlagen? (pro Panzer)"), Dimension = StatDimension.Vehicle, Metric = StatMetric.ReceivedPenetrations,
+            Name = Tr.L("Wo werde ich durchschlagen? (pro Panzer)"), Dimension = StatDimension.Vehicle, Metric = StatMetric.TakenPierceRate,
             Filter = RandomOnly, MinBattles = 20, Top = 20
         },
         new ChartDefinition
         {
-            Name = Tr.L("Bester Panzer (Ø Schaden + Assist)"), Dimension = StatDimension.Vehicle, Metric = StatMetric.AverageDamageAndAssist,
+            Name = Tr.L("Bester Panzer (Ø Schaden + Assist)"), Dimension = StatDimension.Vehicle, Metric = StatMetric.AvgCombined,
             Filter = RandomOnly, MinBattles = 20, Top = 20
         },
         new ChartDefinition { Name = Tr.L("Gefechte pro Panzer"), Dimension = StatDimension.Vehicle, Metric = StatMetric.Battles, Top = 20 },
         new ChartDefinition
         {
-            Name = Tr.L("Gefechte nach Klasse"), Dimension = StatDimension.Class, Metric = StatMetric.Battles,
-            Sort = StatSort.Dimension, Kind = ChartKind.Pie, Top = 0
+            Name = Tr.L("Gefechte nach Klasse"), Dimension = StatDimension.VehicleClass, Metric = StatMetric.Battles,
+            Sort = StatSort.Natural, Kind = ChartKind.Pie, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Siegquote nach Klasse"), Dimension = StatDimension.Class, Metric = StatMetric.WinRate,
-            Filter = RandomOnly, Sort = StatSort.Dimension, Kind = ChartKind.Radar, Top = 0
+            Name = Tr.L("Siegquote nach Klasse"), Dimension = StatDimension.VehicleClass, Metric = StatMetric.WinRate,
+            Filter = RandomOnly, Sort = StatSort.Natural, Kind = ChartKind.Radar, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Ø Schaden nach Nation"), Dimension = StatDimension.Nation, Metric = StatMetric.AverageDamage, Filter = RandomOnly,
-            MinBattles = 20, Sort = StatSort.Dimension, Kind = ChartKind.Radar, Top = 0
+            Name = Tr.L("Ø Schaden nach Nation"), Dimension = StatDimension.Nation, Metric = StatMetric.AvgDamage, Filter = RandomOnly,
+            MinBattles = 20, Sort = StatSort.Natural, Kind = ChartKind.Radar, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Ø Schaden pro Stufe"), Dimension = StatDimension.Tier, Metric = StatMetric.AverageDamage,
-            Filter = RandomOnly, Sort = StatSort.Dimension, Kind = ChartKind.Columns, Top = 0
+            Name = Tr.L("Ø Schaden pro Stufe"), Dimension = StatDimension.Tier, Metric = StatMetric.AvgDamage,
+            Filter = RandomOnly, Sort = StatSort.Natural, Kind = ChartKind.Columns, Top = 0
         },
         new ChartDefinition
         {
             Name = Tr.L("Gefechte pro Monat"), Dimension = StatDimension.Month, Metric = StatMetric.Battles,
-            Kind = ChartKind.Line, Sort = StatSort.Dimension, Top = 0
+            Kind = ChartKind.Line, Sort = StatSort.Natural, Top = 0
         },
         new ChartDefinition
         {
-            Name = Tr.L("Siegquote nach Uhrzeit"), Dimension = StatDimension.TimeOfDay, Metric = StatMetric.WinRate,
-            Filter = RandomOnly, Kind = ChartKind.Columns, Sort = StatSort.Dimension, Top = 0
+            Name = Tr.L("Siegquote nach Uhrzeit"), Dimension = StatDimension.Hour, Metric = StatMetric.WinRate,
+            Filter = RandomOnly, Kind = ChartKind.Columns, Sort = StatSort.Natural, Top = 0
         },
-        new ChartDefinition { Name = Tr.L("Credits pro Map"), Dimension = StatDimension.Map, Metric = StatMetric.AverageCredits, Filter = RandomOnly, MinBattles = 20, Top = 20 }
+        new ChartDefinition { Name = Tr.L("Credits pro Map"), Dimension = StatDimension.Map, Metric = StatMetric.AvgCredits, Filter = RandomOnly, MinBattles = 20, Top = 20 }
     };
 
     /// <summary>The previous name of the preset of the same meaning, for catalogs that did not follow the rename.</summary>
@@ -390,7 +390,7 @@ public partial class StatisticsViewModel : ViewModelBase
     public bool ShowsGroupOptions => !IsRolling;
 
     /// <summary>The split layout applies to split charts, except over time and in a heatmap.</summary>
-    public bool ShowsSplitLayout => IsSplit && !IsRolling && SelectedKind.Value != ChartKind.Heatmap;
+    public bool ShowsSplitLayout => IsSplit && !IsRolling && SelectedKind.Value != ChartKind.Grid;
 
     /// <summary>(Re)loads the facts from the library in the background; call on the UI thread.</summary>
     public async Task ReloadAsync(ReplayQueries queries)
@@ -587,18 +587,18 @@ public partial class StatisticsViewModel : ViewModelBase
 
     public static IReadOnlyList<Choice<FilterKind>> FilterKinds { get; } = new[]
     {
-        new Choice<FilterKind>(FilterKind.Players, Tr.L("Spieler")),
-        new Choice<FilterKind>(FilterKind.Vehicles, Tr.L("Panzer")),
-        new Choice<FilterKind>(FilterKind.Maps, "Map"),
-        new Choice<FilterKind>(FilterKind.Modes, Tr.L("Modus")),
-        new Choice<FilterKind>(FilterKind.Tiers, Tr.L("Stufe")),
-        new Choice<FilterKind>(FilterKind.Classes, Tr.L("Klasse")),
-        new Choice<FilterKind>(FilterKind.Nations, "Nation"),
-        new Choice<FilterKind>(FilterKind.Outcomes, Tr.L("Ergebnis")),
-        new Choice<FilterKind>(FilterKind.Survived, Tr.L("Überlebt")),
-        new Choice<FilterKind>(FilterKind.Matchmaking, Tr.L("Matchmaking")),
-        new Choice<FilterKind>(FilterKind.TimeRange, Tr.L("Zeitraum")),
-        new Choice<FilterKind>(FilterKind.LastBattles, Tr.L("Letzte Gefechte"))
+        new Choice<FilterKind>(FilterKind.Player, Tr.L("Spieler")),
+        new Choice<FilterKind>(FilterKind.Vehicle, Tr.L("Panzer")),
+        new Choice<FilterKind>(FilterKind.Map, "Map"),
+        new Choice<FilterKind>(FilterKind.Mode, Tr.L("Modus")),
+        new Choice<FilterKind>(FilterKind.Tier, Tr.L("Stufe")),
+        new Choice<FilterKind>(FilterKind.VehicleClass, Tr.L("Klasse")),
+        new Choice<FilterKind>(FilterKind.Nation, "Nation"),
+        new Choice<FilterKind>(FilterKind.Outcome, Tr.L("Ergebnis")),
+        new Choice<FilterKind>(FilterKind.Survival, Tr.L("Überlebt")),
+        new Choice<FilterKind>(FilterKind.Spot, Tr.L("Matchmaking")),
+        new Choice<FilterKind>(FilterKind.Date, Tr.L("Zeitraum")),
+        new Choice<FilterKind>(FilterKind.Last, Tr.L("Letzte Gefechte"))
     };
 
     // --- filter editor ------------------------------------------------------------------------------------

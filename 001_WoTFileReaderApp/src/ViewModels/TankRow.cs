@@ -14,5 +14,5 @@ public sealed record TankRow(
     string Kills,
     string Xp,
     IBrush Color,
-    FontWeight Weight,
-    double MarkerOpacity);
+    FontWeight Weight = FontWeight.Normal,
+    double MarkerOpacity = 1);

@@ -95,10 +95,10 @@ public partial class VehicleCatalogViewModel : ViewModelBase, IDisposable
             .Select(c => option(c, VehicleLabels.ClassShort(c), VehicleLabels.ClassName(c))).ToList();
         Kinds =
         [
-            option(VehicleKind.Tech, Tr.L("Technikbaum")),
+            option(VehicleKind.TechTree, Tr.L("Technikbaum")),
             option(VehicleKind.Premium, Tr.L("Premium")),
-            option(VehicleKind.Collectible, Tr.L("Sammler")),
-            option(VehicleKind.Other, Tr.L("Besondere"), Tr.L("Belohnungen und aus dem Technikbaum entfernte Fahrzeuge")),
+            option(VehicleKind.Collector, Tr.L("Sammler")),
+            option(VehicleKind.Special, Tr.L("Besondere"), Tr.L("Belohnungen und aus dem Technikbaum entfernte Fahrzeuge")),
         ];
         SortChoices =
         [
@@ -176,7 +176,7 @@ public partial class VehicleCatalogViewModel : ViewModelBase, IDisposable
             var info = group.Where(v => kinds?.GetValueOrDefault(v.Tag).Hidden != true).OrderBy(v => v.Tag.Length)
                             .FirstOrDefault();
             if (info != null) rows.Add((new ArmorVehicleRow(info with { Played = played }),
-                                        kinds?.GetValueOrDefault(info.Tag).Kind ?? VehicleKind.Tech));
+                                        kinds?.GetValueOrDefault(info.Tag).Kind ?? VehicleKind.TechTree));
         }
         allVehicles = rows.Select(v => v.Row).OrderByDescending(v => v.Info.Played).ThenByDescending(v => v.Info.Tier)
                          .ThenBy(v => v.Name, StringComparer.CurrentCulture).ToList();

@@ -154,10 +154,10 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
 
     public static IReadOnlyList<Choice<ShellKind>> Shells { get; } =
     [
-        new(ShellKind.ArmorPiercing, Tr.L("Panzergranate (AP)")),
-        new(ShellKind.ArmorPiercingComposite, Tr.L("Hartkern (APCR)")),
-        new(ShellKind.HighExplosiveAntiTank, Tr.L("Hohlladung (HEAT)")),
-        new(ShellKind.HighExplosive, Tr.L("Sprenggranate (HE)"))
+        new(ShellKind.AP, Tr.L("Panzergranate (AP)")),
+        new(ShellKind.APCR, Tr.L("Hartkern (APCR)")),
+        new(ShellKind.HEAT, Tr.L("Hohlladung (HEAT)")),
+        new(ShellKind.HE, Tr.L("Sprenggranate (HE)"))
     ];
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Shell))] public partial Choice<ShellKind> SelectedShell { get; set; }

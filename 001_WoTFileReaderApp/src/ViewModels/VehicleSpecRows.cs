@@ -18,9 +18,9 @@ public static class VehicleSpecRows
 
     public static string ShellKindName(ShellKind kind) => kind switch
     {
-        ShellKind.ApHardcore => L("Hartkern"),
-        ShellKind.Hollow => L("Hohlladung"),
-        ShellKind.Hesh => L("Sprenggranate"),
+        ShellKind.APCR => L("Hartkern"),
+        ShellKind.HEAT => L("Hohlladung"),
+        ShellKind.HE => L("Sprenggranate"),
         _ => L("Panzergranate"),
     };
 

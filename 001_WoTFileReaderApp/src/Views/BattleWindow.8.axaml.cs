@@ -44,6 +44,15 @@ public partial class BattleWindow : Window
 
         public static Control BuildSecondaryStatPanel() => BuildSectionPanel(BuildSecondaryStatLineRow);
 
+        /// <summary>The row of a secondary panel: the same label and value, smaller and closer together.</summary>
+        public static Control BuildSecondaryStatLineRow()
+        {
+            var row = BuildStatLineRow();
+            row.Margin = new Thickness(0, 1, 0, 1);
+            row.SetValue(TextBlock.FontSizeProperty, 12d);
+            return row;
+        }
+
         /// <summary>
         /// Title and Lines bind to the panel's data context, while each row's bindings resolve
         /// against its own StatLine.

@@ -33,6 +33,7 @@ public enum StatMetric
     AvgMileage,
     DamagePerShot,
     DamagePerMinute,
+    AvgShots,
 }
 /// <summary>
 /// Absolute is 0, the default mode.

@@ -560,6 +560,7 @@ public static class StatsEngine
         StatMetric.AvgMileage => average(facts.Select(f => f.Mileage)),
         StatMetric.DamagePerShot => ratio(facts, f => f.Damage, f => f.Shots, 1),
         StatMetric.DamagePerMinute => ratio(facts, f => f.Damage, f => f.LifeTime, 60),
+        StatMetric.AvgShots => average(facts.Select(f => f.Shots)),
         _ => Measure.Plain(double.NaN, 0),
     };
 
