@@ -73,6 +73,25 @@ public partial class StatisticsViewModel
         facts.Select(key).Where(v => v.Length > 0).GroupBy(v => v).OrderByDescending(g => g.Count())
             .Select(g => (g.Key, label: withCount ? $"{g.Key} ({g.Count():N0})" : g.Key)).ToList();
 
+    /// <summary>The values each list filter offers, from the facts just loaded.</summary>
+    private void refreshFilterOptions()
+    {
+        IReadOnlyList<(string Value, string Label)> named(FilterKind kind, Func<BattleFact, string> key) =>
+            occurringValues(key, false).Select(v => (v.Value, labelOf(kind, v.Value))).ToList();
+        filterValues = new()
+        {
+            [FilterKind.Player] = occurringValues(f => f.Player, true),
+            [FilterKind.Vehicle] = occurringValues(f => f.VehicleName, true),
+            [FilterKind.Map] = occurringValues(f => f.Map, true),
+            [FilterKind.Mode] = occurringValues(f => f.Mode, true),
+            [FilterKind.VehicleClass] = named(FilterKind.VehicleClass, f => f.VehicleClass),
+            [FilterKind.Nation] = named(FilterKind.Nation, f => f.Nation),
+            [FilterKind.Outcome] = enumOptions(Enum.GetValues<BattleOutcome>()),
+            [FilterKind.Survival] = [.. new[] { ChartFilter.Survived, ChartFilter.Destroyed }.Select(v => (v, labelOf(FilterKind.Survival, v)))],
+            [FilterKind.Spot] = enumOptions(Enum.GetValues<MatchmakingSpot>()),
+        };
+    }
+
     internal static IReadOnlyList<(string Value, string Label)> enumOptions<T>(IEnumerable<T> values) where T : struct, Enum =>
         values.Select(v => (v.ToString(), labelOf(kindOf<T>(), v.ToString()))).ToList();
 

@@ -42,6 +42,21 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
     public EquipmentViewModel Equipment { get; } = new();
     public CrewSkillsViewModel Skills { get; } = new();
 
+    public VehicleDetailsViewModel()
+    {
+        gunSlot = new ModuleSlot(Tr.L("Kanone"), onModuleChanged);
+        turretSlot = new ModuleSlot(Tr.L("Turm"), onModuleChanged);
+        engineSlot = new ModuleSlot(Tr.L("Motor"), onModuleChanged);
+        chassisSlot = new ModuleSlot(Tr.L("Fahrwerk"), onModuleChanged);
+        radioSlot = new ModuleSlot(Tr.L("Funkgerät"), onModuleChanged);
+        ModuleSlots = [gunSlot, turretSlot, engineSlot, chassisSlot, radioSlot];
+        // Ausrüstung und Besatzung ändern nur die Werte, nicht das Modell.
+        Equipment.Changed += () => ErrorReporter.Forget(applyLoadoutAsync(false), Tr.L("Ausstattung laden"));
+        Skills.Changed += () => ErrorReporter.Forget(applyLoadoutAsync(false), Tr.L("Ausstattung laden"));
+        SelectedViewMode = ViewModes[0];
+        SelectedShell = Shells[0];
+    }
+
     [ObservableProperty] public partial VehicleSpecs? Specs { get; set; }
     [ObservableProperty] public partial IReadOnlyList<SpecGroup> SpecGroups { get; set; } = [];
     [ObservableProperty] public partial IReadOnlyList<Choice<ShellSpec>> AmmoChoices { get; set; } = [];
