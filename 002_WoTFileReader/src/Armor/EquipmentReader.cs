@@ -277,6 +277,26 @@ public static partial class EquipmentReader
             .Any(v => matches(v, level, tags));
     }
 
+    /// <summary>One filter variant: the level within <c>minLevel</c>..<c>maxLevel</c> (each optional) and every
+    /// tag it lists among the vehicle's tags.</summary>
+    private static bool matches(PackedXmlNode variant, int level, IReadOnlyList<string> tags) =>
+        level >= (VehicleArmorLoader.ParseNumber(variant.Child("minLevel")?.Value) ?? 0)
+        && level <= (VehicleArmorLoader.ParseNumber(variant.Child("maxLevel")?.Value) ?? int.MaxValue)
+        && Words(variant.Child("tags")?.Value).All(tags.Contains);
+
+    /// <summary>The Standard analogue from <c>optional_devices_fallback_usage.xml</c>: the first
+    /// <c>fallback</c> entry (<c>vehicle</c>, <c>level</c>, <c>tags</c>) whose level is the tank's and whose
+    /// tags are all among its tags; <c>null</c> without the file or a match.</summary>
+    private static string? FallbackVehicle(string? fallbackXml, int level, List<string> roleTags)
+    {
+        if (fallbackXml is null)
+            return null;
+        return System.Xml.Linq.XElement.Parse(fallbackXml).Elements("fallback")
+            .FirstOrDefault(f => ((string?)f.Element("level"))?.Trim() == level.ToString(CultureInfo.InvariantCulture)
+                && Words((string?)f.Element("tags")).All(roleTags.Contains))
+            ?.Element("vehicle")?.Value.Trim();
+    }
+
     /// <summary>A script value: the first figure as base, the second as the upgraded one
     /// (a single figure stands for both).</summary>
     private static (double Value, double MaxLevelValue) byLevel(object? raw)

@@ -195,6 +195,66 @@ public partial class GameDataReader
         return result;
     }
 
+    /// <summary>
+    /// The vehicles of every nation's list.xml (tag, tier, class, names, TypeCompDescr) and the missions, with
+    /// their "#catalog:key" names resolved from the message catalogs.
+    /// </summary>
+    static (IReadOnlyList<VehicleDefinition> vehicles, IReadOnlyList<MissionDefinition> missions) readItemDefinitions(string gameDirectory)
+    {
+        var catalogs = new Dictionary<string, MoCatalog?>(StringComparer.Ordinal);
+        MoCatalog? catalog(string name)
+        {
+            if (!catalogs.TryGetValue(name, out var mo))
+            {
+                var path = Path.Combine(gameDirectory, Texts, name + ".mo");
+                catalogs[name] = mo = File.Exists(path) ? MoCatalog.LoadFile(path) : null;
+            }
+            return mo;
+        }
+        // "#germany_vehicles:G04_PzVI_Tiger_I" is looked up in germany_vehicles.mo; text without a catalog
+        // reference is returned as it is.
+        string? text(string? reference)
+        {
+            var separator = reference?.IndexOf(':') ?? -1;
+            return separator < 2 || reference![0] != '#'
+                ? reference
+                : catalog(reference[1..separator])?.Get(reference[(separator + 1)..]);
+        }
+
+        using var archive = ZipFile.OpenRead(Path.Combine(gameDirectory, ScriptsPackage));
+        var vehicles = new List<VehicleDefinition>();
+        foreach (var nation in Nations)
+        {
+            var entry = archive.GetEntry($"scripts/item_defs/vehicles/{nation}/list.xml");
+            if (entry is null)
+            {
+                continue;
+            }
+
+            using var stream = entry.Open();
+            using var data = new MemoryStream();
+            stream.CopyTo(data);
+            foreach (var item in PackedXml.Parse(data.ToArray()).Children)
+            {
+                // Entries without an id or a class word among their tags are no vehicles.
+                var vehicleClass = item.ChildText("tags")?.Split([' ', '\t', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries)
+                    .FirstOrDefault(VehicleClasses.Contains);
+                if (item.Child("id")?.Value is not { } id || vehicleClass is null)
+                {
+                    continue;
+                }
+
+                var name = text(item.ChildText("userString")?.Trim()) ?? item.Name;
+                var tier = item.Child("level")?.Value is { } level ? Convert.ToInt32(level, System.Globalization.CultureInfo.InvariantCulture) : 0;
+                vehicles.Add(new VehicleDefinition(nation + ":" + item.Name, nation, tier, vehicleClass, name,
+                    text(item.ChildText("shortUserString")?.Trim()) ?? name,
+                    TypeCompDescr(nation, Convert.ToInt64(id, System.Globalization.CultureInfo.InvariantCulture))));
+            }
+        }
+
+        return (vehicles, MissionReader.Read(archive, text, catalog("personal_missions_details")));
+    }
+
     /// <summary>The achievement icons found in the installation's gui packages, kept open until disposed.</summary>
     sealed class IconPackages : IDisposable
     {

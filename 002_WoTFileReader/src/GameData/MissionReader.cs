@@ -10,6 +10,43 @@ public static partial class MissionReader
     const string Root = "scripts/item_defs/potapov_quests/";
     static readonly string[] Categories = new[] { "lightTank", "mediumTank", "heavyTank", "AT-SPG", "SPG", "Assault", "Sniper", "Support", "Scout", "Universal" };
 
+    /// Die Missionen aus scripts.pkg: potapov_quests/list.xml nennt je Mission (Kindname = Schlüssel, etwa
+    /// regular_1_1_1) id, userString, classes und description; die Datei &lt;Schlüssel&gt;.xml darunter (etwa
+    /// regular/tile_1/chain_1/) hält quests/potapovQuest mit den Bedingungen, die Hauptaufgabe hat die id
+    /// &lt;Schlüssel&gt;_main. <paramref name="text"/> löst #katalog:schlüssel auf, <paramref name="details"/> sind
+    /// die Beschreibungsvorlagen.
+    public static IReadOnlyList<MissionDefinition> Read(ZipArchive scripts, Func<string?, string?> text, MoCatalog? details)
+    {
+        var result = new List<MissionDefinition>();
+        if (scripts.GetEntry(Root + "list.xml") is not { } list)
+            return result;
+        // Mission files are found by file name anywhere below the root; the first of a name wins.
+        var files = new Dictionary<string, ZipArchiveEntry>(StringComparer.Ordinal);
+        foreach (ZipArchiveEntry entry in scripts.Entries.Where(e => e.FullName.StartsWith(Root, StringComparison.Ordinal) && e.Name.EndsWith(".xml", StringComparison.Ordinal)))
+            files.TryAdd(entry.Name[..^4], entry);
+
+        foreach (PackedXmlNode node in PackedXml.Parse(read(list)).Children)
+        {
+            // A list entry without an id or without its mission file is skipped.
+            if (node.Child("id")?.Value is not { } id || !files.TryGetValue(node.Name, out var file))
+                continue;
+            PackedXmlNode? main = PackedXml.Parse(read(file)).Child("quests")?.Children
+                .FirstOrDefault(q => q.Name == "potapovQuest" && q.ChildText("id")?.EndsWith("_main", StringComparison.Ordinal) == true);
+            var (campaign, operation) = position(node.Name);
+            var classes = node.ChildText("classes")?.Split(' ', StringSplitOptions.RemoveEmptyEntries) ?? [];
+            // "In N battles" comes from the main task's bonus/battles/count; unique asks for different vehicles.
+            var battles = main?.Child("conditions")?.Child("bonus")?.Child("battles");
+            result.Add(new MissionDefinition(
+                Convert.ToInt32(id, System.Globalization.CultureInfo.InvariantCulture), node.Name,
+                text(node.ChildText("userString")?.Trim()) ?? node.Name, campaign, operation,
+                Categories.FirstOrDefault(classes.Contains) ?? "",
+                describe(node.Name, node, main!, text, details),
+                battles?.Child("count")?.Value is { } count ? Convert.ToInt32(count, System.Globalization.CultureInfo.InvariantCulture) : null,
+                battles?.Child("unique")?.Value is true or "true"));
+        }
+        return result;
+    }
+
     /// <summary>
     /// Maps a key such as "pm12_4_x" to (12, 4) and "regular_3_x" to (1, 3). Any key the pattern
     /// does not match gives (0, 0).
