@@ -1,7 +1,257 @@
-// TEMPORARY scaffold: replaced by the real installation writer before landing.
+// Stand-in for the game's installation folder: scripts.pkg (item definitions of two vehicles, equipment, crew skills,
+// one mission, one map, records.pyc and constants.pyc), a gui package with pictures, the message catalogs, the map
+// package with its minimap, version.xml and a WorldOfTanks.exe that records its arguments.
+using static GameStandIn.GameFormats;
+
 namespace GameStandIn;
 
 public static class InstallationWriter
 {
-    public static void Write(string gameFolder) => throw new NotImplementedException();
+    public const string Map = "99_standin";
+
+    /// <summary>The stand-in vehicles: germany:G99_StandIn_Heavy (TypeCompDescr 25361) and
+    /// ussr:R99_StandIn_Medium (25345), both list id 99.</summary>
+    public static readonly (string Nation, string Tag, string Name, int Tier, string Class)[] Vehicles =
+    [
+        ("germany", "G99_StandIn_Heavy", "Stand-in Heavy", 7, "heavyTank"),
+        ("ussr", "R99_StandIn_Medium", "Stand-in Medium", 6, "mediumTank"),
+    ];
+
+    public static void Write(string gameFolder)
+    {
+        string packages = Path.Combine(gameFolder, "res", "packages"), texts = Path.Combine(gameFolder, "res", "text", "lc_messages");
+        Directory.CreateDirectory(packages);
+        Directory.CreateDirectory(texts);
+        zip(Path.Combine(packages, "scripts.pkg"), scripts());
+        zip(Path.Combine(packages, "gui-part1.pkg"), pictures());
+        zip(Path.Combine(packages, Map + ".pkg"), mapPackage());
+        foreach (var (name, entries) in catalogs())
+            File.WriteAllBytes(Path.Combine(texts, name + ".mo"), Mo(entries));
+        File.WriteAllText(Path.Combine(gameFolder, "version.xml"), "<version.xml><version>v.1.25.0.0 #1000</version></version.xml>\n");
+        string exe = Path.Combine(gameFolder, "WorldOfTanks.exe");
+        File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" >> \"$(dirname \"$0\")/WorldOfTanks.args\"\n");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+    }
+
+    static void zip(string path, Dictionary<string, byte[]> entries)
+    {
+        File.Delete(path);
+        Zip(path, entries);
+    }
+
+    static Dictionary<string, byte[]> scripts()
+    {
+        const string vehicles = "scripts/item_defs/vehicles/";
+        var files = new Dictionary<string, byte[]>
+        {
+            // RECORD_DB_IDS = {('achievements','warrior'): 1, ('achievements','invader'): 2}
+            ["scripts/common/dossiers2/custom/records.pyc"] = Pyc(new PyCode(
+                Ops([105, 2], [100, 0], [100, 1], [54], [100, 2], [100, 3], [54], [90, 0], [100, 4], [83]),
+                [1L, new object[] { "achievements", "warrior" }, 2L, new object[] { "achievements", "invader" }, null],
+                ["RECORD_DB_IDS"], "<module>")),
+            // class ARENA_BONUS_TYPE: REGULAR = 1; TRAINING = 2
+            ["scripts/common/constants.pyc"] = Pyc(new PyCode(Ops([100, 1], [83]),
+                [new PyCode(Ops([100, 0], [90, 0], [100, 1], [90, 1], [100, 2], [83]), [1L, 2L, null], ["REGULAR", "TRAINING"], "ARENA_BONUS_TYPE"), null],
+                [], "<module>")),
+            [vehicles + "common/vehicle.xml"] = PackedXml("<root><extras><repairkit/><medkit/><fireExtinguisher/></extras></root>"),
+            [vehicles + "common/supply_slot_types.xml"] = PackedXml("""
+                <root><slots>
+                  <slot><id>1</id><type>optionalDevice</type><categories>firepower</categories></slot>
+                  <slot><id>2</id><type>optionalDevice</type><categories>survivability</categories></slot>
+                  <slot><id>3</id><type>optionalDevice</type><categories>mobility</categories></slot>
+                </slots></root>
+                """),
+            // The rammer fits either variant of its include filter, the ventilation tier 7 and up, the binoculars
+            // every vehicle but medium tanks.
+            [vehicles + "common/optional_devices.xml"] = PackedXml("""
+                <root>
+                  <improvedRammer>
+                    <script>StaticFactorDevice<factors><reload><attribute>miscAttrs/gunReloadTimeFactor</attribute><type>mul</type><valueByLevel>0.9 0.885</valueByLevel></reload></factors><weight>100</weight></script>
+                    <tags>rammer</tags><categories>firepower</categories><archetype>improvedRammer</archetype><icon>improvedRammer</icon>
+                    <userString>#artefacts:improvedRammer/name</userString>
+                    <vehicleFilter><include><vehicle><minLevel>1</minLevel><maxLevel>10</maxLevel><tags>heavyTank</tags></vehicle><vehicle><tags>mediumTank</tags></vehicle></include></vehicleFilter>
+                  </improvedRammer>
+                  <improvedVentilation>
+                    <script>StaticFactorDevice<factors><crew><attribute>miscAttrs/crewLevelIncrease</attribute><type>add</type><valueByLevel>5 5.5</valueByLevel></crew></factors><weight>100</weight></script>
+                    <tags>ventilation</tags><categories>survivability firepower</categories><archetype>improvedVentilation</archetype><icon>improvedVentilation</icon>
+                    <userString>#artefacts:improvedVentilation/name</userString>
+                    <vehicleFilter><include><vehicle><minLevel>7</minLevel></vehicle></include></vehicleFilter>
+                  </improvedVentilation>
+                  <stereoscope>
+                    <script>Stereoscope<circularVisionRadius>1.25 1.275</circularVisionRadius><weight>0</weight></script>
+                    <tags>stereoscope</tags><categories>stealth</categories><archetype>stereoscope</archetype><icon>stereoscope</icon>
+                    <userString>#artefacts:stereoscope/name</userString>
+                    <vehicleFilter><exclude><vehicle><tags>mediumTank</tags></vehicle></exclude></vehicleFilter>
+                  </stereoscope>
+                </root>
+                """),
+            ["scripts/item_defs/optional_devices_assistance/optional_devices_usage.csv"] = text(
+                "vehicle;device1;device2;device3;percent\ngermany:G99_StandIn_Heavy;improvedRammer;improvedVentilation;;55.0\ngermany:G99_StandIn_Heavy;improvedRammer;;;30.0\n"),
+            ["scripts/item_defs/optional_devices_assistance/optional_devices_usage_legendary.csv"] = text(
+                "vehicle;device1;device2;device3;percent\ngermany:G99_StandIn_Heavy;improvedRammer;stereoscope;;70.0\n"),
+            // A tier 6 medium tank without usage rows takes the heavy tank's.
+            ["scripts/item_defs/optional_devices_assistance/optional_devices_fallback_usage.xml"] = text(
+                "<root>\n  <fallback><vehicle>germany:G99_StandIn_Heavy</vehicle><level>6</level><tags>mediumTank</tags></fallback>\n</root>\n"),
+            ["scripts/item_defs/tankmen/tankmen.xml"] = PackedXml("<root><skills><brotherhood/><commander_eagleEye/><driver_virtuoso/></skills></root>"),
+            // Mission regular_1_1_1 (campaign 1, operation 1, id 1): the list entry names it, its file holds the tasks.
+            ["scripts/item_defs/potapov_quests/list.xml"] = PackedXml("""
+                <root><regular_1_1_1><id>1</id><userString>#potapov_quests:regular_1_1_1</userString><classes>heavyTank</classes></regular_1_1_1></root>
+                """),
+            ["scripts/item_defs/potapov_quests/regular/tile_1/chain_1/regular_1_1_1.xml"] = PackedXml("""
+                <root><quests>
+                  <potapovQuest><id>regular_1_1_1_main</id><conditions><postBattle><vehicleDamage><greaterOrEqual>1500</greaterOrEqual></vehicleDamage></postBattle></conditions><bonus><tokens>pm1_1:points</tokens></bonus></potapovQuest>
+                  <potapovQuest><id>regular_1_1_1_main_award_list</id><conditions/><bonus><credits>50000</credits></bonus></potapovQuest>
+                  <potapovQuest><id>regular_1_1_1_add</id><conditions><postBattle><and><vehicleDamage><greaterOrEqual>2500</greaterOrEqual></vehicleDamage><vehicleKills><greaterOrEqual>2</greaterOrEqual></vehicleKills></and></postBattle></conditions><bonus/></potapovQuest>
+                  <potapovQuest><id>regular_1_1_1_add_award_list</id><conditions/><bonus><credits>25000</credits></bonus></potapovQuest>
+                </quests></root>
+                """),
+            [$"scripts/arena_defs/{Map}.xml"] = PackedXml($"""
+                <root>
+                  <name>#arenas:{Map}/name</name>
+                  <boundingBox><bottomLeft>-200 -200</bottomLeft><upperRight>200 200</upperRight></boundingBox>
+                  <minimap>spaces/{Map}/mmap.dds</minimap>
+                  <gameplayTypes><ctf>
+                    <teamBasePositions><team1><position1>-150 -150</position1></team1><team2><position1>150 150</position1></team2></teamBasePositions>
+                    <teamSpawnPoints><team1><position1>-170 -120</position1><position2>-120 -170</position2></team1><team2><position1>170 120</position1><position2>120 170</position2></team2></teamSpawnPoints>
+                  </ctf></gameplayTypes>
+                </root>
+                """),
+        };
+        foreach (var nation in Vehicles.Select(v => v.Nation).Distinct())
+        {
+            var own = Vehicles.Where(v => v.Nation == nation).ToList();
+            files[vehicles + nation + "/list.xml"] = PackedXml("<root>" + string.Concat(own.Select(v => $"""
+                <{v.Tag}><id>99</id><userString>#{nation}_vehicles:{v.Tag}</userString><shortUserString>#{nation}_vehicles:{v.Tag}_short</shortUserString>
+                  <level>{v.Tier}</level><tags>{v.Class}</tags><price>{v.Tier * 200000}</price></{v.Tag}>
+                """)) + "</root>");
+            files[vehicles + nation + "/components/shells.xml"] = PackedXml("<root>" + string.Concat(own.Select(v => $"""
+                <{v.Tag[..3]}_AP><id>1</id><kind>ARMOR_PIERCING</kind><caliber>{v.Tier * 12}</caliber><damage><armor>{v.Tier * 35}</armor><devices>{v.Tier * 35}</devices></damage>
+                  <userString>#{nation}_vehicles:{v.Tag[..3]}_AP</userString><icon>ap</icon><price>{v.Tier * 40}</price></{v.Tag[..3]}_AP>
+                """)) + "</root>");
+            foreach (var v in own)
+                files[vehicles + nation + "/" + v.Tag + ".xml"] = PackedXml(vehicleXml(nation, v.Tag, v.Tier));
+        }
+        return files;
+    }
+
+    static byte[] text(string content) => System.Text.Encoding.UTF8.GetBytes(content);
+
+    /// <summary>One hull, chassis, turret with gun, engine, radio and fuel tank, each module named
+    /// &lt;kind&gt;_&lt;tag&gt; with a catalog entry.</summary>
+    static string vehicleXml(string nation, string tag, int tier)
+    {
+        string path = $"vehicles/{nation}/{tag}";
+        string model(string part) => $"<models><undamaged>{path}/normal/lod0/{part}.model</undamaged></models><hitTester><collisionModelClient>{path}/collision_client/{part}.model</collisionModelClient></hitTester>";
+        string module(string kind) => $"<level>{tier}</level><userString>#{nation}_vehicles:{kind}_{tag}</userString><price>{tier * 10000}</price>";
+        return $"""
+            <root>
+              <crew><commander/><gunner/><driver/><radioman/><loader/></crew>
+              <speedLimits><forward>{50 - tier * 2}</forward><backward>14</backward></speedLimits>
+              <invisibility><still>0.1</still><moving>0.05</moving><firePenalty>0.3</firePenalty></invisibility>
+              <supplySlots>1 2 3</supplySlots>
+              <hull>{model("Hull")}<armor><armor_1>{tier * 14}</armor_1><armor_2>{tier * 11}</armor_2><armor_3>{tier * 8}</armor_3></armor>
+                <primaryArmor>armor_1 armor_2 armor_3</primaryArmor><weight>{tier * 4000}</weight><maxHealth>{tier * 170}</maxHealth>
+                <turretPositions><turret>0 1.8 0.3</turret></turretPositions><ammoBayHealth><maxHealth>250</maxHealth><maxRegenHealth>125</maxRegenHealth></ammoBayHealth></hull>
+              <chassis><Chassis_{tag}>{model("Chassis")}<armor><leftTrack>20</leftTrack><rightTrack>20</rightTrack></armor>
+                <hullPosition>0 0.45 0</hullPosition><weight>12000</weight><maxHealth>220</maxHealth><maxRegenHealth>110</maxRegenHealth><repairTime>12.0</repairTime>
+                <rotationSpeed>26</rotationSpeed><terrainResistance>1 1.2 2.1</terrainResistance>
+                <shotDispersionFactors><vehicleMovement>0.2</vehicleMovement><vehicleRotation>0.2</vehicleRotation></shotDispersionFactors>{module("Chassis")}</Chassis_{tag}></chassis>
+              <turrets0><Turret_{tag}>{model("Turret")}<armor><armor_1>{tier * 17}</armor_1><armor_2>{tier * 13}</armor_2><armor_3>{tier * 11}</armor_3></armor>
+                <primaryArmor>armor_1 armor_2 armor_3</primaryArmor><weight>8000</weight><maxHealth>200</maxHealth><rotationSpeed>24</rotationSpeed>
+                <circularVisionRadius>380</circularVisionRadius><gunPosition>0 0.3 1.6</gunPosition>
+                <turretRotatorHealth><maxHealth>130</maxHealth><maxRegenHealth>65</maxRegenHealth></turretRotatorHealth>
+                <surveyingDeviceHealth><maxHealth>110</maxHealth><maxRegenHealth>55</maxRegenHealth></surveyingDeviceHealth>{module("Turret")}
+                <guns><Gun_{tag}>{model("Gun")}<armor><armor_1>40</armor_1></armor><reloadTime>{tier}.5</reloadTime><aimingTime>2.3</aimingTime>
+                  <shotDispersionRadius>0.38</shotDispersionRadius><maxAmmo>50</maxAmmo><pitchLimits><minPitch>-15</minPitch><maxPitch>8</maxPitch></pitchLimits>
+                  <shotDispersionFactors><turretRotation>0.1</turretRotation><afterShot>4.0</afterShot><whileGunDamaged>2.0</whileGunDamaged></shotDispersionFactors>
+                  <shots><{tag[..3]}_AP><piercingPower>{tier * 28} {tier * 25}</piercingPower><speed>800</speed><maxDistance>720</maxDistance></{tag[..3]}_AP></shots>{module("Gun")}</Gun_{tag}></guns>
+              </Turret_{tag}></turrets0>
+              <engines><Engine_{tag}><power>{tier * 100}</power><weight>1200</weight><maxHealth>300</maxHealth><maxRegenHealth>150</maxRegenHealth><fireStartingChance>0.2</fireStartingChance>{module("Engine")}</Engine_{tag}></engines>
+              <radios><Radio_{tag}><distance>600</distance><weight>100</weight>{module("Radio")}</Radio_{tag}></radios>
+              <fuelTanks><Fuel_{tag}><weight>300</weight><maxHealth>250</maxHealth><maxRegenHealth>150</maxRegenHealth></Fuel_{tag}></fuelTanks>
+            </root>
+            """;
+    }
+
+    /// <summary>The icons of §4.10: two vehicles, the map, efficiency, achievements, devices and skills.</summary>
+    static Dictionary<string, byte[]> pictures()
+    {
+        const string icons = "gui/maps/icons/";
+        var files = new Dictionary<string, byte[]>();
+        uint hue = 0x50A0C0FF;
+        void add(string path, int width, int height)
+        {
+            uint fill = hue += 0x15300000;
+            files[icons + path + ".png"] = Png(width, height, (x, y) => x == 0 || y == 0 || x == width - 1 || y == height - 1 ? 0x202020FF : fill);
+        }
+        foreach (var (nation, tag, _, _, _) in Vehicles)
+        {
+            add($"vehicle/x380x304/{tag.ToLowerInvariant()}", 190, 152);
+            add($"vehicle/small/{nation}-{tag}", 80, 24);
+        }
+        add($"map/stats/{Map}", 160, 100);
+        foreach (var name in new[] { "detection", "damage", "help", "module", "fire", "destruction", "armor", "stun", "ram", "capture", "defence", "immobilized" })
+            add("library/efficiency/48x48/" + name, 48, 48);
+        foreach (var name in new[] { "warrior", "invader", "markOfMastery1", "markOfMastery2", "markOfMastery3", "markOfMastery4" })
+            add("achievement/48x48/" + name, 48, 48);
+        foreach (var name in new[] { "improvedRammer", "improvedVentilation", "stereoscope" })
+            add("artefact/" + name, 48, 48);
+        foreach (var name in new[] { "brotherhood", "commander_eagleEye", "driver_virtuoso" })
+            add("tankmen/skills/big/" + name, 48, 48);
+        return files;
+    }
+
+    /// <summary>The map package: a 512×512 minimap (top row north) with a 50 m grid and the two bases.</summary>
+    static Dictionary<string, byte[]> mapPackage() => new()
+    {
+        [$"spaces/{Map}/mmap.dds"] = Dds(512, 512, (x, y) =>
+        {
+            // Pixel (x, y) is world (x·400/512 − 200, 200 − y·400/512).
+            float worldX = x * 400f / 512 - 200, worldZ = 200 - y * 400f / 512;
+            if (Math.Abs(worldX + 150) < 20 && Math.Abs(worldZ + 150) < 20) return Rgb565(60, 160, 60);
+            if (Math.Abs(worldX - 150) < 20 && Math.Abs(worldZ - 150) < 20) return Rgb565(180, 50, 50);
+            return x % 64 == 0 || y % 64 == 0 ? Rgb565(90, 100, 80) : Rgb565(120, 135, 100);
+        }),
+    };
+
+    static Dictionary<string, Dictionary<string, string>> catalogs()
+    {
+        var result = new Dictionary<string, Dictionary<string, string>>
+        {
+            ["achievements"] = new()
+            {
+                ["warrior"] = "Top Gun", ["warrior_descr"] = "Destroy at least six enemy vehicles.",
+                ["invader"] = "Invader", ["invader_descr"] = "Capture the enemy base.",
+                ["markOfMasteryContent/1/info"] = "Third Class: better than half of the players on this vehicle.",
+                ["markOfMasteryContent/2/info"] = "Second Class: better than 80 % of the players on this vehicle.",
+                ["markOfMasteryContent/3/info"] = "First Class: better than 95 % of the players on this vehicle.",
+                ["markOfMasteryContent/4/info"] = "Ace Tanker: better than 99 % of the players on this vehicle.",
+            },
+            ["menu"] = new() { ["bonusType/1"] = "Random Battle", ["loading/battleTypes/1"] = "Standard Battle" },
+            ["crew_perks"] = new()
+            {
+                ["brotherhood/name"] = "Brothers in Arms", ["brotherhood/shortDescription"] = "Improves all crew skills.",
+                ["commander_eagleEye/name"] = "Eagle Eye", ["commander_eagleEye/shortDescription"] = "Increases the view range.",
+                ["driver_virtuoso/name"] = "Virtuoso", ["driver_virtuoso/shortDescription"] = "Increases the hull traverse.",
+            },
+            ["artefacts"] = new()
+            {
+                ["improvedRammer/name"] = "Improved Rammer", ["improvedVentilation/name"] = "Improved Ventilation",
+                ["stereoscope/name"] = "Binocular Telescope",
+            },
+            ["potapov_quests"] = new() { ["regular_1_1_1"] = "Stand-in Mission" },
+            ["personal_missions_details"] = new()
+            {
+                ["regular_1_1_1_description_damage"] = "Deal at least %(goal)s damage.",
+            },
+        };
+        foreach (var (nation, tag, name, _, _) in Vehicles)
+        {
+            var entries = result[nation + "_vehicles"] = new() { [tag] = name, [tag + "_short"] = name.Replace("Stand-in ", "SI "), [tag[..3] + "_AP"] = "AP shell" };
+            foreach (var kind in new[] { "Chassis", "Turret", "Gun", "Engine", "Radio" })
+                entries[$"{kind}_{tag}"] = $"{name} {kind}";
+        }
+        return result;
+    }
 }
