@@ -55,6 +55,7 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
         Skills.Changed += () => ErrorReporter.Forget(applyLoadoutAsync(false), Tr.L("Ausstattung laden"));
         SelectedViewMode = ViewModes[0];
         SelectedShell = Shells[0];
+        SelectedTexture = TextureChoices[0];
     }
 
     [ObservableProperty] public partial VehicleSpecs? Specs { get; set; }

@@ -107,7 +107,7 @@ public static class VehicleSpecRows
         if (shell is not null)
         {
             rows.Add(new SpecRow(L("Schaden"), n(shell.Damage, "0"), "hp"));
-            rows.Add(new SpecRow(L(""), n(shell.Penetration, "0"), "mm"));
+            rows.Add(new SpecRow(L("Durchschlag"), n(shell.Penetration, "0"), "mm"));
             rows.Add(new SpecRow(L("auf 500 m"), n(shell.Penetration500, "0"), "mm", Indent: true));
         }
         if (s.Overheat is { } oh)
