@@ -137,8 +137,8 @@ public static class InstallationWriter
 
     static byte[] text(string content) => System.Text.Encoding.UTF8.GetBytes(content);
 
-    /// <summary>One hull, chassis, turret with gun, engine, radio and fuel tank, each module named
-    /// &lt;kind&gt;_&lt;tag&gt; with a catalog entry.</summary>
+    /// <summary>One hull, chassis, turret with two guns (the short gun a level lower), engine, radio and fuel tank,
+    /// each module named &lt;kind&gt;_&lt;tag&gt; with a catalog entry.</summary>
     static string vehicleXml(string nation, string tag, int tier)
     {
         string path = $"vehicles/{nation}/{tag}";
@@ -162,7 +162,12 @@ public static class InstallationWriter
                 <circularVisionRadius>380</circularVisionRadius><gunPosition>0 0.3 1.6</gunPosition>
                 <turretRotatorHealth><maxHealth>130</maxHealth><maxRegenHealth>65</maxRegenHealth></turretRotatorHealth>
                 <surveyingDeviceHealth><maxHealth>110</maxHealth><maxRegenHealth>55</maxRegenHealth></surveyingDeviceHealth>{module("Turret")}
-                <guns><Gun_{tag}>{model("Gun")}<armor><armor_1>40</armor_1></armor><reloadTime>{tier}.5</reloadTime><aimingTime>2.3</aimingTime>
+                <guns><ShortGun_{tag}>{model("Gun")}<armor><armor_1>30</armor_1></armor><reloadTime>{tier - 2}.5</reloadTime><aimingTime>1.9</aimingTime>
+                  <shotDispersionRadius>0.44</shotDispersionRadius><maxAmmo>60</maxAmmo><pitchLimits><minPitch>-15</minPitch><maxPitch>8</maxPitch></pitchLimits>
+                  <shotDispersionFactors><turretRotation>0.1</turretRotation><afterShot>4.0</afterShot><whileGunDamaged>2.0</whileGunDamaged></shotDispersionFactors>
+                  <shots><{tag[..3]}_AP><piercingPower>{tier * 20} {tier * 18}</piercingPower><speed>700</speed><maxDistance>720</maxDistance></{tag[..3]}_AP></shots>
+                  <level>{tier - 1}</level><userString>#{nation}_vehicles:ShortGun_{tag}</userString><price>{tier * 5000}</price></ShortGun_{tag}>
+                  <Gun_{tag}>{model("Gun")}<armor><armor_1>40</armor_1></armor><reloadTime>{tier}.5</reloadTime><aimingTime>2.3</aimingTime>
                   <shotDispersionRadius>0.38</shotDispersionRadius><maxAmmo>50</maxAmmo><pitchLimits><minPitch>-15</minPitch><maxPitch>8</maxPitch></pitchLimits>
                   <shotDispersionFactors><turretRotation>0.1</turretRotation><afterShot>4.0</afterShot><whileGunDamaged>2.0</whileGunDamaged></shotDispersionFactors>
                   <shots><{tag[..3]}_AP><piercingPower>{tier * 28} {tier * 25}</piercingPower><speed>800</speed><maxDistance>720</maxDistance></{tag[..3]}_AP></shots>{module("Gun")}</Gun_{tag}></guns>
@@ -249,7 +254,7 @@ public static class InstallationWriter
         foreach (var (nation, tag, name, _, _) in Vehicles)
         {
             var entries = result[nation + "_vehicles"] = new() { [tag] = name, [tag + "_short"] = name.Replace("Stand-in ", "SI "), [tag[..3] + "_AP"] = "AP shell" };
-            foreach (var kind in new[] { "Chassis", "Turret", "Gun", "Engine", "Radio" })
+            foreach (var kind in new[] { "Chassis", "Turret", "Gun", "ShortGun", "Engine", "Radio" })
                 entries[$"{kind}_{tag}"] = $"{name} {kind}";
         }
         return result;

@@ -182,6 +182,7 @@ public partial class VehicleCatalogViewModel : ViewModelBase, IDisposable
                          .ThenBy(v => v.Name, StringComparer.CurrentCulture).ToList();
         allTiles = rows.Select(v => new VehicleTile(v.Row, v.Kind, requestImage)).ToList();
         Status = game == null ? Tr.L("Ohne WoT-Installation keine Fahrzeuge. Wähle den Spielordner in den Einstellungen.") : "";
+        refreshing = false;
         refresh();
         VehiclesChanged?.Invoke(false);
     }
