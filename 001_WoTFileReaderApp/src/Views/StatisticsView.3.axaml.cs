@@ -33,9 +33,9 @@ public partial class StatisticsView : UserControl
                 CornerRadius = new CornerRadius(2d, 2d, 2d, 2d),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            // Bindings resolve by name against each item's data context, so renaming ToneColor,
-            // Label, Metric, Summary, Min, Max or Delta breaks them without a compile error.
-            swatch.Bind(Border.BackgroundProperty, new Binding("ToneColor"));
+            // Bindings resolve by name against each item's data context, so renaming Brush,
+            // Name, Metric, Summary, Min, Max or Delta breaks them without a compile error.
+            swatch.Bind(Border.BackgroundProperty, new Binding("Brush"));
             panel.Children.Add(swatch);
 
             var label = new TextBlock
@@ -43,7 +43,7 @@ public partial class StatisticsView : UserControl
                 FontSize = 12d,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Name"));
             panel.Children.Add(label);
 
             return panel;

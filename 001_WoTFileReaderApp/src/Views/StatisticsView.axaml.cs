@@ -2,6 +2,7 @@ namespace WoTFileReader.App.Views;
 
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -16,6 +17,7 @@ public partial class StatisticsView : UserControl
     public StatisticsView()
     {
         InitializeComponent();
+        PaneList.ItemTemplate = new FuncDataTemplate<ChartPane>((_, _) => BuildChartPanel());
     }
 
     protected override void OnDataContextChanged(EventArgs e)

@@ -22,11 +22,6 @@ namespace WoTFileReader.App.Views
 	[System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessageAttribute("AotAnalysis", "IL3050:RequiresDynamicCode", Justification = "Avalonia supports non-AOT deployment.")]
 	partial class StatisticsView : global::Avalonia.Controls.UserControl
 	{
-		public StatisticsView()
-		{
-			global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-		}
-
 		private Control BuildChartPanel()
 		{
 			var panel = new Border { Margin = new Thickness(0, 0, 6, 0) };
@@ -59,23 +54,14 @@ namespace WoTFileReader.App.Views
 				FontSize = 13,
 				TextWrapping = TextWrapping.Wrap
 			};
-			subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+			subtitle.Bind(TextBlock.TextProperty, new Binding("Summary"));
 			headerText.Children.Add(subtitle);
-
-			var hint = new TextBlock
-			{
-				FontSize = 12,
-				TextWrapping = TextWrapping.Wrap
-			};
-			hint.Classes.Add("muted");
-			hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
-			headerText.Children.Add(hint);
 
 			var legend = new ItemsControl
 			{
 				Margin = new Thickness(0, 6, 0, 0),
-				ItemsPanel = new FuncTemplate<Panel>(BuildLegendItemsPanel),
-				ItemTemplate = new FuncDataTemplate<LegendItem>((_, _) => BuildLegendItem())
+				ItemsPanel = new FuncTemplate<Panel>(() => (Panel)TemplateBuilders.BuildLegendPanel(null!)),
+				ItemTemplate = new FuncDataTemplate<LegendItem>((_, _) => (Control)TemplateBuilders.BuildLegendItem(null!))
 			};
 			legend.Bind(ItemsControl.ItemsSourceProperty, new Binding("Legend"));
 			legend.Bind(Visual.IsVisibleProperty, new Binding("HasLegend"));
@@ -113,17 +99,7 @@ namespace WoTFileReader.App.Views
 				SaveChartImage_Click));
 			header.Children.Add(exportBar);
 
-			var chartArea = new Panel();
-			dock.Children.Add(chartArea);
-
-			var scroller = new ScrollViewer();
-			scroller.Bind(Visual.IsVisibleProperty, new Binding("NeedsScrolling"));
-			scroller.Content = CreateChart();
-			chartArea.Children.Add(scroller);
-
-			var chart = CreateChart();
-			chart.Bind(Visual.IsVisibleProperty, new Binding("!NeedsScrolling"));
-			chartArea.Children.Add(chart);
+			dock.Children.Add(CreateChart());
 
 			return panel;
 		}
