@@ -399,7 +399,7 @@ namespace WoTFileReader.ReplayData
         /// Block 2 ist eine Liste [BattleResult, Fahrzeuge, ...]; gelesen werden die ersten
         /// beiden Eintraege.
         /// </summary>
-        private static BattleResult? parseBattleResult(ReadOnlySpan<byte> json)
+        internal static BattleResult? parseBattleResult(ReadOnlySpan<byte> json)
         {
             var reader = new System.Text.Json.Utf8JsonReader(json);
             // Block 2 must start with an array whose first element is an object. Otherwise there
