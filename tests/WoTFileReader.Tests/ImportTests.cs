@@ -31,9 +31,8 @@ public sealed class ImportTests : IDisposable
     public async Task ImportStoresEachBattleOnceAndASecondImportAddsNothing()
     {
         var replays = Path.Combine(folder, "replays");
-        var battle = ReplayWriter.WriteBattles(replays, 2).First(p => BitConverter.ToInt32(File.ReadAllBytes(p), 4) == 2);
-        var unfinished = Path.Combine(replays, "unfinished.wotreplay");
-        File.WriteAllBytes(unfinished, withoutResults(File.ReadAllBytes(battle)));
+        ReplayWriter.WriteBattles(replays, 2);
+        var unfinished = ReplayWriter.WriteBattle(Path.Combine(replays, "unfinished.wotreplay"), 2, finished: false);
         var corrupt = Path.Combine(replays, "corrupt.wotreplay");
         File.WriteAllText(corrupt, "no replay");
         var dbPath = Path.Combine(folder, "replays.db");
@@ -94,13 +93,5 @@ public sealed class ImportTests : IDisposable
         Assert.False(repaired.KeptData);
         Assert.Equal("no database", File.ReadAllText(Path.Combine(repaired.BackupDirectory, "replays.db")));
         Assert.True(DatabaseRecovery.IsHealthy(dbPath));
-    }
-
-    /// <summary>The same replay as the game leaves it when the battle did not finish: the results block left out.</summary>
-    static byte[] withoutResults(byte[] file)
-    {
-        int first = BitConverter.ToInt32(file, 8);
-        int second = BitConverter.ToInt32(file, 12 + first);
-        return [.. file.AsSpan(0, 4), .. BitConverter.GetBytes(1), .. file.AsSpan(8, 4 + first), .. file.AsSpan(16 + first + second)];
     }
 }

@@ -7,41 +7,43 @@ namespace WoTFileReader.Tests;
 public sealed class ReplayMovementTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory("wfr-movement-").FullName;
+    readonly ReplayWriter.Battle battle = ReplayWriter.Plan(0);
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    ReplayMovement readFirstBattle(ReplayParts parts)
+    ReplayMovement read(ReplayParts parts)
     {
-        var path = ReplayWriter.WriteBattles(folder, 1).First(p => BitConverter.ToInt32(File.ReadAllBytes(p), 4) == 2);
-        using var stream = ReplayStream.Read(path);
+        using var stream = ReplayStream.Read(ReplayWriter.WriteBattle(Path.Combine(folder, "battle.wotreplay"), battle.Index));
         return ReplayMovementReader.Read(stream, null, parts);
     }
 
     [Fact]
-    public void ReadsTheTracksEventsAndPeriodsTheReplayHolds()
+    public void ReadsTheTracksEventsAndPeriodsTheStandInWrote()
     {
-        var movement = readFirstBattle(ReplayParts.All | ReplayParts.ShotResults);
+        var movement = read(ReplayParts.All | ReplayParts.ShotResults);
 
-        var recorder = Assert.Single(movement.Vehicles, v => v.IsRecorder);
-        Assert.Equal(movement.RecorderName, recorder.Name);
-        Assert.Equal(movement.Vehicles.Count, movement.Tracks.Count);
-        var track = movement.TrackOf(recorder.EntityId)!.Samples;
-        Assert.True(track.Count > 10 && track[^1].Position != track[0].Position);
-        Assert.Contains(movement.EventList, e => e.Kind == ReplayEventKind.Shot && e.Source == recorder.EntityId);
-        var kill = Assert.Single(movement.EventList, e => e.Kind == ReplayEventKind.Destroyed);
-        Assert.True(movement.IsDestroyedAt(kill.Target, kill.Time + 1));
-        Assert.Equal([ArenaPeriod.Countdown, ArenaPeriod.Battle, ArenaPeriod.AfterBattle], movement.Periods!.Select(p => p.Period));
-        Assert.True(movement.Periods![1].Length > 0);
-        Assert.True(movement.ResultDamage![kill.Target] > 0);
+        var recorder = battle.Recorder.Entity;
+        Assert.Equal(recorder, Assert.Single(movement.Vehicles, v => v.IsRecorder).EntityId);
+        Assert.Equal(battle.Players.Length, movement.Tracks.Count);
+        var track = movement.TrackOf(recorder)!.Samples;
+        Assert.Equal(battle.Position(battle.Recorder, 60), track.Single(s => s.Time == 60).Position);
+        Assert.Equal(battle.Shots(recorder), movement.EventList.Count(e => e.Kind == ReplayEventKind.Shot && e.Source == recorder));
+        var killed = battle.Players.Where(p => battle.Death(p.Entity) is not null).Select(p => p.Entity);
+        Assert.Equal(killed, movement.EventList.Where(e => e.Kind == ReplayEventKind.Destroyed).Select(e => e.Target));
+        Assert.True(movement.IsDestroyedAt(1003, battle.Death(1003)!.Value + 1));
+        Assert.Equal([(0f, ArenaPeriod.Countdown), (ReplayWriter.BattleStart, ArenaPeriod.Battle), (ReplayWriter.BattleEnd, ArenaPeriod.AfterBattle)],
+            movement.Periods!.Select(p => (p.Time, p.Period)));
+        Assert.Equal(900, movement.Periods![1].Length);
+        Assert.Equal(battle.Dealt(recorder, 1003), movement.ResultDamage![1003]);
+        Assert.Equal(battle.Shots(recorder), movement.ShotResults!.Count);
         Assert.NotEmpty(movement.Impacts!);
-        Assert.NotEmpty(movement.ShotResults!);
-        Assert.NotEmpty(movement.Chat!.Messages);
+        Assert.Equal("gl hf", Assert.Single(movement.Chat!.Messages).Text);
     }
 
     [Fact]
     public void LeavesOutThePartsNotAskedFor()
     {
-        var movement = readFirstBattle(ReplayParts.Heat);
+        var movement = read(ReplayParts.Heat);
 
         Assert.NotEmpty(movement.Impacts!);
         Assert.Null(movement.Chat);
