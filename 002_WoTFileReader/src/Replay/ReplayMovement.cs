@@ -66,6 +66,21 @@ public sealed record ReplayMovement(
         return result;
     }
 
+    /// <summary>
+    /// The vehicles standing visible and alive at `time`, each placed with its hull box, for telling
+    /// which one a point lies on. The shooter is left out; so is a vehicle <paramref name="modelOf"/>
+    /// gives no box for.
+    /// </summary>
+    public IEnumerable<VehicleHit> VehicleHits(float time, int ownTeam, int shooter,
+        Func<float, float, float>? groundAt, Func<ReplayVehicle, (VehicleBox Box, System.Numerics.Vector3 HullPosition)?> modelOf)
+    {
+        foreach (var track in Tracks)
+            if (track.EntityId != shooter && track.Vehicle is { } vehicle
+                && VehicleTimeline.At(this, track, time, ownTeam, groundAt) is { Visible: true, Destroyed: false } pose
+                && modelOf(vehicle) is { } model)
+                yield return new VehicleHit(track.EntityId, VehicleTimeline.HullToWorld(in pose, model.HullPosition), model.Box);
+    }
+
     // Is the entity destroyed (and not yet respawned) at `time`? Defaults to alive.
     public bool IsDestroyedAt(int entityId, float time)
     {
