@@ -277,13 +277,12 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         DamageLog = BattleFeed.DamageAt(damageLog, time)
             .Select(damageLine)
             .ToList();
-        // The amount, who dealt it with which shell (or the cause without an attacker), in the attacker's colour.
+        // The amount, who dealt it and with what (shell or cause, as the event list says it), in the attacker's colour.
         Replay3DDamageLine damageLine(DamageEntry line)
         {
             var by = movement.Vehicles.FirstOrDefault(v => v.EntityId == line.Attacker);
-            var cause = line.Reason switch { 1 => Tr.L("Feuer"), 2 => Tr.L("Rammen"), 3 => Tr.L("Sturz"), _ => line.Shell?.ToString() ?? "" };
-            return new($"−{line.Amount:N0}", by == null ? cause : cause.Length == 0 ? Label(by) : $"{Label(by)} · {cause}",
-                by == null ? NeutralDamage : Side(by));
+            var cause = line.Reason switch { 1 => Tr.L(" (Feuer)"), 2 => Tr.L(" (Rammen)"), 3 => Tr.L(" (Sturz/Kollision)"), _ => line.Shell is { } shell ? $" ({shell})" : "" };
+            return new($"−{line.Amount:N0}", (by == null ? "" : Label(by)) + cause, by == null ? NeutralDamage : Side(by));
         }
         // The direction each hit came from, read off the attacker's own recorded
         // position at the time of the hit.

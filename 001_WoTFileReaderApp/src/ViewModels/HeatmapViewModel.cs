@@ -37,9 +37,9 @@ public partial class HeatmapViewModel : ViewModelBase
     private static readonly Choice<string> AllClasses = new(null, Tr.L("Alle Klassen"));
     private static readonly Choice<string> AllGameplays = new(null, Tr.L("Alle Spielarten"));
     public static IReadOnlyList<Choice<HeatDisplay>> Displays { get; } = [
-        new(HeatDisplay.Smooth, Tr.L("Weich")),
-        new(HeatDisplay.Cells, Tr.L("Zellen")),
-        new(HeatDisplay.LargeCells, Tr.L("Große Zellen"))];
+        new(HeatDisplay.Smooth, Tr.L("Weiche Flächen")),
+        new(HeatDisplay.Cells, Tr.L("Felder")),
+        new(HeatDisplay.LargeCells, Tr.L("Große Felder"))];
 
     /// <summary>Die Ebenen zum Ein- und Ausschalten, jede mit eigener Farbe.</summary>
     public IReadOnlyList<HeatLayerOption> LayerOptions { get; } = [
