@@ -5,8 +5,6 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media.Immutable;
 using WoTFileReader.App.ViewModels;
-using WoTFileReader.Core;
-using WoTFileReader.Core.Packets;
 
 namespace WoTFileReader.App.Views
 {
@@ -80,7 +78,7 @@ namespace WoTFileReader.App.Views
         {
             // Row and scope are ignored, so every row is built alike and gets its data only
             // through bindings.
-            return new FuncDataTemplate<PlayerRow>((row, scope) => BuildPlayerRow());
+            return new FuncDataTemplate<PlayerRow>((row, scope) => BuildPlayerRow(null!));
         }
     }
 }
