@@ -184,8 +184,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         if (movement.ShotCharges is not { Count: > 0 } sources)
             return shotCharges = new Dictionary<int, IShotChargeTimeline>();
         var assigned = ShotChargeReader.Assign(sources,
-            kind => movement.KeyMap?.GetValueOrDefault(mechanicKey(kind)) is { } code
-                ? topOf(code) : [], combat.ShotsOf,
+            kind => movement.Vehicles.Select(v => v.EntityId).ToList(), combat.ShotsOf,
             movement.Vehicles.FirstOrDefault(v => v.IsRecorder)?.EntityId, movement.KeyMap);
         foreach (var (entity, timeline) in assigned)
         {
@@ -197,9 +196,6 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                 surge.MaxCharges = svehicle.Spec(Tanks)?.SurgeCharges ?? 0;
         }
         return shotCharges = assigned;
-
-        // The vehicle the mechanic's property key belongs to.
-        IReadOnlyList<int> topOf(int key) => movement.KeyMap?.EntityOf(key) is { } entity ? [entity] : [];
     }
 
     private (Func<float, HeatState> Heat, bool Exact)? heatOf(ReplayMovement movement,

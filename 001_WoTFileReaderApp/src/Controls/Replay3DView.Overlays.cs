@@ -198,7 +198,8 @@ public sealed partial class Replay3DView
             return null;
         }
 
-        return CombatTimeline.AimedVehicle(target, movement.VehicleHits());
+        return CombatTimeline.AimedVehicle(target, movement.VehicleHits(time, ownTeam, shooter.EntityId, groundAt,
+            v => Tanks?.GetValueOrDefault(tagAt(movement, v, time)) is { } tank ? (tank.Box, tank.Mounting.HullPosition) : null));
     }
 
     /// <summary>The tank under the shooter's aim, placed where it stands now rather than in the blueprint.</summary>
