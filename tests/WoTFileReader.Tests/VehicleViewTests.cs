@@ -73,17 +73,16 @@ public sealed class VehicleViewTests : IDisposable
     [AvaloniaFact]
     public async Task VehicleWindowShowsModulesAndSpecsAndFollowsGunEquipmentAndSkills()
     {
-        using var catalog = new VehicleCatalogViewModel();
-        await catalog.ReloadAsync(queries, game);
-        ArmorVehicleRow? opened = null;
-        catalog.VehicleOpened += row => opened = row;
-        catalog.OpenCommand.Execute(catalog.Rows.SelectMany(r => r.Tiles).First(t => t.Name == "Stand-in Heavy"));
-        // as MainWindowViewModel.CreateVehicleDetails and the main window join them
-        var details = new VehicleDetailsViewModel();
-        details.UseGameDirectory(game);
-        details.Show(opened!);
-        var window = new VehicleWindow { DataContext = details };
-        window.Show();
+        // opened from the main window's vehicles tab before a game folder is known; the folder chosen later reaches it
+        using var app = new MainWindowViewModel();
+        var main = new MainWindow { DataContext = app };
+        main.Show();
+        await app.Vehicles.ReloadAsync(queries, game);
+        app.Vehicles.OpenCommand.Execute(app.Vehicles.Rows.SelectMany(r => r.Tiles).First(t => t.Name == "Stand-in Heavy"));
+        var window = Assert.IsType<VehicleWindow>(Assert.Single(main.OwnedWindows));
+        var details = Assert.IsType<VehicleDetailsViewModel>(window.DataContext);
+        Assert.Contains("Ohne WoT-Installation keine Panzerungsmodelle. Wähle den Spielordner in den Einstellungen.", texts(window));
+        app.GameDirectory = game;
         await settled(details);
         window.GetVisualDescendants().OfType<ToggleButton>().First(b => b.Content as string == "Technische Daten").IsChecked = true;
 
@@ -128,7 +127,7 @@ public sealed class VehicleViewTests : IDisposable
         Assert.Contains("Improved Rammer", slots);
         Assert.Contains("Improved Ventilation", slots);
         Assert.Contains("2/3", texts(window));
-        window.Close();
+        main.Close();
     }
 
     /// <summary>The texts of the first spec row with this label: label, value with unit, and the delta if any.</summary>
