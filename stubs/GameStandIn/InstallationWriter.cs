@@ -100,7 +100,7 @@ public static class InstallationWriter
                 """),
             ["scripts/item_defs/potapov_quests/regular/tile_1/chain_1/regular_1_1_1.xml"] = PackedXml("""
                 <root><quests>
-                  <potapovQuest><id>regular_1_1_1_main</id><conditions><postBattle><vehicleDamage><greaterOrEqual>1500</greaterOrEqual></vehicleDamage></postBattle></conditions><bonus><tokens>pm1_1:points</tokens></bonus></potapovQuest>
+                  <potapovQuest><id>regular_1_1_1_main</id><conditions><postBattle><vehicleDamage><greaterOrEqual>1500</greaterOrEqual></vehicleDamage></postBattle></conditions><bonus><tokens>pm1:1:points</tokens></bonus></potapovQuest>
                   <potapovQuest><id>regular_1_1_1_main_award_list</id><conditions/><bonus><credits>50000</credits></bonus></potapovQuest>
                   <potapovQuest><id>regular_1_1_1_add</id><conditions><postBattle><and><vehicleDamage><greaterOrEqual>2500</greaterOrEqual></vehicleDamage><vehicleKills><greaterOrEqual>2</greaterOrEqual></vehicleKills></and></postBattle></conditions><bonus/></potapovQuest>
                   <potapovQuest><id>regular_1_1_1_add_award_list</id><conditions/><bonus><credits>25000</credits></bonus></potapovQuest>

@@ -195,7 +195,7 @@ public static class ReplayWriter
 					},
 					questTokensCount = new Dictionary<string, object>
 					{
-						["pm1_1:points"] = new { diff = completed ? 1 : 0, total = completedBefore + (completed ? 1 : 0) },
+						["pm1:1:points"] = new { diff = completed ? 1 : 0, total = completedBefore + (completed ? 1 : 0) },
 					},
 				},
 			},

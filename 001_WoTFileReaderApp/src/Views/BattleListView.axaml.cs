@@ -27,20 +27,20 @@ public partial class BattleWindow : Window
         row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
         var namePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        namePanel.Bind(Visual.OpacityProperty, new Binding("AliveOpacity"));
+        namePanel.Bind(Visual.OpacityProperty, new Binding("Opacity"));
         var playerName = new TextBlock
         {
             FontSize = 12,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        playerName.Bind(TextBlock.TextProperty, new Binding("PlayerName"));
+        playerName.Bind(TextBlock.TextProperty, new Binding("Name"));
         namePanel.Children.Add(playerName);
         row.Children.Add(namePanel);
 
         var vehicleIcon = new Image { Width = 56, Height = 22 };
         Grid.SetColumn(vehicleIcon, 1);
-        vehicleIcon.Bind(Image.SourceProperty, new Binding("VehicleIcon"));
-        vehicleIcon.Bind(Visual.OpacityProperty, new Binding("AliveOpacity"));
+        vehicleIcon.Bind(Image.SourceProperty, new Binding("VehicleImage"));
+        vehicleIcon.Bind(Visual.OpacityProperty, new Binding("Opacity"));
         row.Children.Add(vehicleIcon);
 
         var vehicleName = new TextBlock
@@ -53,7 +53,7 @@ public partial class BattleWindow : Window
         };
         Grid.SetColumn(vehicleName, 2);
         vehicleName.Classes.Add("muted");
-        vehicleName.Bind(TextBlock.TextProperty, new Binding("VehicleName"));
+        vehicleName.Bind(TextBlock.TextProperty, new Binding("Vehicle"));
         row.Children.Add(vehicleName);
 
         var efficiencyPanel = new StackPanel
@@ -65,7 +65,7 @@ public partial class BattleWindow : Window
         efficiencyPanel.Children.Add(CreateEfficiencyIcon("SpottedIcon", "SpottedOpacity",
             new TrExtension("Aufgeklärt").ProvideValue(serviceProvider)));
         efficiencyPanel.Children.Add(CreateEfficiencyIcon("AssistIcon", "AssistOpacity", "Assist"));
-        efficiencyPanel.Children.Add(CreateEfficiencyIcon("CritsIcon", "CritsOpacity",
+        efficiencyPanel.Children.Add(CreateEfficiencyIcon("ModuleIcon", "ModuleOpacity",
             new TrExtension("Module / Besatzung beschädigt").ProvideValue(serviceProvider)));
         efficiencyPanel.Children.Add(CreateEfficiencyIcon("FireIcon", "FireOpacity",
             new TrExtension("In Brand gesetzt").ProvideValue(serviceProvider)));

@@ -31,14 +31,14 @@ namespace WoTFileReader.App.Views
             grid.Children.Add(label);
             label.Bind(TextBlock.TextProperty, new Binding("Label"));
             label.Classes.Add("muted");
-            label.Bind(TextBlock.MarginProperty, new Binding("LabelMargin"));
+            label.Bind(TextBlock.MarginProperty, new Binding("Margin"));
 
             var value = new TextBlock();
             grid.Children.Add(value);
             Grid.SetColumn(value, 1);
             value.Bind(TextBlock.TextProperty, new Binding("Value"));
             value.Bind(TextBlock.ForegroundProperty, new Binding("ValueBrush"));
-            value.Bind(TextBlock.FontWeightProperty, new Binding("ValueWeight"));
+            value.Bind(TextBlock.FontWeightProperty, new Binding("Weight"));
 
             return border;
         }
@@ -51,7 +51,7 @@ namespace WoTFileReader.App.Views
         private static Control BuildBadge()
         {
             var badge = new Panel();
-            badge.Bind(ToolTip.TipProperty, new Binding("Description"));
+            badge.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
             // Alpha zero keeps the badge invisible but still hit-testable, so the tooltip also
             // shows when hovering the gaps around the icon or text.
             badge.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
@@ -67,7 +67,7 @@ namespace WoTFileReader.App.Views
 
             var fallback = new TextBlock();
             badge.Children.Add(fallback);
-            fallback.Bind(TextBlock.TextProperty, new Binding("Name"));
+            fallback.Bind(TextBlock.TextProperty, new Binding("Title"));
             // The negated binding means exactly one of icon or name is visible at a time.
             fallback.Bind(TextBlock.IsVisibleProperty, new Binding("!HasIcon"));
 
@@ -78,7 +78,7 @@ namespace WoTFileReader.App.Views
         {
             // Row and scope are ignored, so every row is built alike and gets its data only
             // through bindings.
-            return new FuncDataTemplate<PlayerRow>((row, scope) => BuildPlayerRow(null!));
+            return new FuncDataTemplate<InteractionRow>((row, scope) => BuildPlayerRow(null!));
         }
     }
 }

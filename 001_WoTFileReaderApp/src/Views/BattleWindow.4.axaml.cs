@@ -1,14 +1,68 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using WoTFileReader.App.ViewModels;
+using WoTFileReader.Storage;
 
 namespace WoTFileReader.App.Views;
 
 public partial class BattleWindow : Window
 {
+    public BattleWindow()
+    {
+        InitializeComponent();
+        // The code-built templates: rows, badges, panels and missions by their item type, the
+        // medals in the header as their own larger cells.
+        DataTemplates.Add(new FuncDataTemplate<StatLine>((_, _) => BuildStatRow()));
+        DataTemplates.Add(new FuncDataTemplate<AchievementView>((_, _) => BuildBadge()));
+        DataTemplates.Add(new FuncDataTemplate<StatSection>((_, _) => StatPanelTemplates.BuildStatPanel()));
+        DataTemplates.Add(new FuncDataTemplate<MissionView>((_, _) => BuildStatusSection()));
+        InteractionList.ItemTemplate = BuildPlayerRowTemplate();
+        MedalList.ItemTemplate = new FuncDataTemplate<AchievementView>((_, _) => CreateIconCell());
+        MedalList.ItemsPanel = new FuncTemplate<Panel?>(CreateItemsPanel);
+    }
+
+    private void AlliedHeader_Click(object? sender, RoutedEventArgs e) => sortTeam(true, sender);
+
+    private void EnemyHeader_Click(object? sender, RoutedEventArgs e) => sortTeam(false, sender);
+
+    private void sortTeam(bool allied, object? sender)
+    {
+        if (DataContext is BattleDetailsViewModel vm && sender is Control { Tag: TeamColumn column })
+            vm.SortTeam(allied, column);
+    }
+
+    private void TomatoPlayer_Click(object? sender, RoutedEventArgs e)
+    {
+        if (selectedPlayer() is { } row) ErrorReporter.OpenLink(row.TomatoPlayerUrl);
+    }
+
+    private void TomatoTank_Click(object? sender, RoutedEventArgs e)
+    {
+        if (selectedPlayer() is { } row) ErrorReporter.OpenLink(row.TomatoTankUrl);
+    }
+
+    private PlayerRow? selectedPlayer()
+        => DataContext is BattleDetailsViewModel vm ? vm.SelectedAllied ?? vm.SelectedEnemy : null;
+
+    /// <summary>Hovering a player in the replay's lists highlights their vehicle.</summary>
+    private void ReplayPlayer_PointerEntered(object? sender, PointerEventArgs e)
+    {
+        if (sender is Control { DataContext: ReplayPlayerItem player } && DataContext is BattleDetailsViewModel { Replay: { } replay })
+            replay.HighlightedEntity = player.EntityId;
+    }
+
+    private void ReplayPlayer_PointerExited(object? sender, PointerEventArgs e)
+    {
+        if (DataContext is BattleDetailsViewModel { Replay: { } replay })
+            replay.HighlightedEntity = null;
+    }
+
     /// <summary>
     /// Each builder returns a new control tree on every call, because an Avalonia control can have
     /// only one parent and each list item needs its own. Bindings use string paths against the

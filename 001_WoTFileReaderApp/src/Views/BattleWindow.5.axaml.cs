@@ -26,7 +26,7 @@ public partial class BattleWindow : Window
 
         var label = new TextBlock();
         panel.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.Bind(TextBlock.TextProperty, new Binding("Title"));
         // The negated binding shows the name only when the image is hidden.
         label.Bind(Visual.IsVisibleProperty, new Binding("!HasIcon"));
         label.VerticalAlignment = VerticalAlignment.Center;

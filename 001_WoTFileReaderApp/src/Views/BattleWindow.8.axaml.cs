@@ -19,14 +19,14 @@ public partial class BattleWindow : Window
             {
                 Classes = { "muted" },
                 [!TextBlock.TextProperty] = new Binding("Label"),
-                [!TextBlock.MarginProperty] = new Binding("LabelMargin"),
+                [!TextBlock.MarginProperty] = new Binding("Margin"),
             };
 
             var value = new TextBlock
             {
                 [!TextBlock.TextProperty] = new Binding("Value"),
                 [!TextBlock.ForegroundProperty] = new Binding("ValueBrush"),
-                [!TextBlock.FontWeightProperty] = new Binding("ValueFontWeight"),
+                [!TextBlock.FontWeightProperty] = new Binding("Weight"),
             };
             // The value sits in the Auto column and takes the width of its text. The label stays
             // in column 0, whose "*" width fills the rest, so values line up at the right.

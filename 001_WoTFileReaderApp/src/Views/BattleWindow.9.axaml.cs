@@ -42,14 +42,14 @@ public partial class BattleWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 2, 0, 4),
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Conditions"));
         panel.Children.Add(summary);
 
         var lines = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<StatusLine>((_, _) => BuildStatusLine()),
         };
-        lines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Lines"));
+        lines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Status"));
         panel.Children.Add(lines);
 
         return panel;

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using WoTFileReader.App.ViewModels;
 
 namespace WoTFileReader.App.Views;
 
@@ -8,5 +9,19 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is MainWindowViewModel vm) vm.OpenBattleRequested += OpenBattle;
+        };
+    }
+
+    /// <summary>Opens a battle's details window; its replay is released when the window closes.</summary>
+    public void OpenBattle(ReplayRow row)
+    {
+        if (DataContext is not MainWindowViewModel vm) return;
+        var details = vm.CreateBattleDetails(row);
+        var window = new BattleWindow { DataContext = details };
+        window.Closed += (_, _) => details.Replay?.Dispose();
+        window.Show(this);
     }
 }
