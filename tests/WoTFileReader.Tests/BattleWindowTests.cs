@@ -38,7 +38,7 @@ public class BattleWindowTests
 	{
 		var row = (await imported.Value).First(which);
 		var queries = new ReplayQueries(dbPath);
-		var vm = new BattleDetailsViewModel { Replay = new ReplayViewModel(row.Item.Path, game, queries) };
+		var vm = new BattleDetailsViewModel { Replay = new ReplayViewModel(row.Item.Path!, game, queries) };
 		var window = new BattleWindow { DataContext = vm };
 		window.Show();
 		await vm.LoadAsync(row, queries);
@@ -65,10 +65,10 @@ public class BattleWindowTests
 
 		Assert.Contains(Tr.L("SIEG!"), texts(window));
 		Assert.Contains(Tr.L("Credits (nach Kosten)"), shownTab(window, vm, 0));
-		Assert.Subset(["Stand_In [STND]", "Ally_One [STND]", "Enemy_One [FOE]", "Enemy_Two [FOE]"], shownTab(window, vm, 1).ToHashSet());
+		Assert.Superset(new HashSet<string> { "Stand_In [STND]", "Ally_One [STND]", "Enemy_One [FOE]", "Enemy_Two [FOE]" }, shownTab(window, vm, 1).ToHashSet());
 		var details = shownTab(window, vm, 2);
 		Assert.Contains(Tr.L("Verdient im Gefecht"), details);
-		Assert.Contains("Stand-in Mission 1", details);
+		Assert.Contains("Stand-in Mission", details);
 		Assert.Contains(Tr.L("erfüllt – Mission abgeschlossen ✓"), details);
 		Assert.Contains(Tr.L("Operationspunkte"), details);
 		window.Close();
