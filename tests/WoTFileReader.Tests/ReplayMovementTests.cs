@@ -1,0 +1,53 @@
+using GameStandIn;
+using WoTFileReader.Replay;
+using Xunit;
+
+namespace WoTFileReader.Tests;
+
+public sealed class ReplayMovementTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("wfr-movement-").FullName;
+    readonly ReplayWriter.Battle battle = ReplayWriter.Plan(0);
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    ReplayMovement read(ReplayParts parts)
+    {
+        using var stream = ReplayStream.Read(ReplayWriter.WriteBattle(Path.Combine(folder, "battle.wotreplay"), battle.Index));
+        return ReplayMovementReader.Read(stream, null, parts);
+    }
+
+    [Fact]
+    public void ReadsTheTracksEventsAndPeriodsTheStandInWrote()
+    {
+        var movement = read(ReplayParts.All | ReplayParts.ShotResults);
+
+        var recorder = battle.Recorder.Entity;
+        Assert.Equal(recorder, Assert.Single(movement.Vehicles, v => v.IsRecorder).EntityId);
+        Assert.Equal(battle.Players.Length, movement.Tracks.Count);
+        var track = movement.TrackOf(recorder)!.Samples;
+        Assert.Equal(battle.Position(battle.Recorder, 60), track.Single(s => s.Time == 60).Position);
+        Assert.Equal(battle.Shots(recorder), movement.EventList.Count(e => e.Kind == ReplayEventKind.Shot && e.Source == recorder));
+        var killed = battle.Players.Where(p => battle.Death(p.Entity) is not null).Select(p => p.Entity);
+        Assert.Equal(killed, movement.EventList.Where(e => e.Kind == ReplayEventKind.Destroyed).Select(e => e.Target));
+        Assert.True(movement.IsDestroyedAt(1003, battle.Death(1003)!.Value + 1));
+        Assert.Equal([(0f, ArenaPeriod.Countdown), (ReplayWriter.BattleStart, ArenaPeriod.Battle), (ReplayWriter.BattleEnd, ArenaPeriod.AfterBattle)],
+            movement.Periods!.Select(p => (p.Time, p.Period)));
+        Assert.Equal(900, movement.Periods![1].Length);
+        Assert.Equal(battle.Dealt(recorder, 1003), movement.ResultDamage![1003]);
+        Assert.Equal(battle.Shots(recorder), movement.ShotResults!.Count);
+        Assert.NotEmpty(movement.Impacts!);
+        Assert.Equal("gl hf", Assert.Single(movement.Chat!.Messages).Text);
+    }
+
+    [Fact]
+    public void LeavesOutThePartsNotAskedFor()
+    {
+        var movement = read(ReplayParts.Heat);
+
+        Assert.NotEmpty(movement.Impacts!);
+        Assert.Null(movement.Chat);
+        Assert.Null(movement.ResultDamage);
+        Assert.DoesNotContain(movement.EventList, e => e.Kind == ReplayEventKind.Spotted);
+    }
+}
