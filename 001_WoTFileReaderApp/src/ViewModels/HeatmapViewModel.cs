@@ -53,9 +53,10 @@ public partial class HeatmapViewModel : ViewModelBase
         new(false, Tr.L("Eine Seite")),
         new(true, Tr.L("Gewinner gegen Verlierer"))];
     /// <summary>Jede Heatmap braucht eine Seite; „beide Seiten" gibt es nicht mehr zu wählen.</summary>
+    /// <summary>The values are the recorder's team as stored (1 or 2).</summary>
     public static IReadOnlyList<Choice<int?>> Sides { get; } = [
-        new(0, Tr.L("Top-Tier")),
-        new(1, Tr.L("Low-Tier"))];
+        new(1, Tr.L("Top-Tier")),
+        new(2, Tr.L("Low-Tier"))];
     public static IReadOnlyList<Choice<BattleOutcome?>> Outcomes { get; } = [
         new(null, Tr.L("Sieg und Niederlage")),
         new(BattleOutcome.Victory, Tr.L("Nur Siege")),
