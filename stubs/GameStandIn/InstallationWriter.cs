@@ -138,7 +138,7 @@ public static class InstallationWriter
     static byte[] text(string content) => System.Text.Encoding.UTF8.GetBytes(content);
 
     /// <summary>One hull, chassis, turret with gun, engine, radio and fuel tank, each module named
-    /// &lt;kind&gt;_&lt;tag&gt; with a catalog entry.</summary>
+    /// &lt;kind&gt;_&lt;tag&gt; with a catalog entry; a second, older radio without one, so a module can be changed.</summary>
     static string vehicleXml(string nation, string tag, int tier)
     {
         string path = $"vehicles/{nation}/{tag}";
@@ -168,7 +168,7 @@ public static class InstallationWriter
                   <shots><{tag[..3]}_AP><piercingPower>{tier * 28} {tier * 25}</piercingPower><speed>800</speed><maxDistance>720</maxDistance></{tag[..3]}_AP></shots>{module("Gun")}</Gun_{tag}></guns>
               </Turret_{tag}></turrets0>
               <engines><Engine_{tag}><power>{tier * 100}</power><weight>1200</weight><maxHealth>300</maxHealth><maxRegenHealth>150</maxRegenHealth><fireStartingChance>0.2</fireStartingChance>{module("Engine")}</Engine_{tag}></engines>
-              <radios><Radio_{tag}><distance>600</distance><weight>100</weight>{module("Radio")}</Radio_{tag}></radios>
+              <radios><Radio_{tag}_Old><distance>400</distance><weight>100</weight><level>{tier - 1}</level></Radio_{tag}_Old><Radio_{tag}><distance>600</distance><weight>100</weight>{module("Radio")}</Radio_{tag}></radios>
               <fuelTanks><Fuel_{tag}><weight>300</weight><maxHealth>250</maxHealth><maxRegenHealth>150</maxRegenHealth></Fuel_{tag}></fuelTanks>
             </root>
             """;

@@ -32,7 +32,7 @@ public static class VehicleComparison
     {
         var rows = new List<CompareRow>();
         Shell(Tr.L("Schaden"), s => s.Damage, "0", "hp", BetterWhen.Higher);
-        Shell(Tr.L(""), s => s.Penetration, "0", "mm", BetterWhen.Higher);
+        Shell(Tr.L("Durchschlag"), s => s.Penetration, "0", "mm", BetterWhen.Higher);
         Shell(Tr.L("auf 500 m"), s => s.Penetration500, "0", "mm", BetterWhen.Higher, indent: true);
         add(rows, Tr.L("Schaden pro Minute"), sa is null ? null : a.Dpm(sa), sb is null ? null : b.Dpm(sb), "N0", "", BetterWhen.Higher);
 
