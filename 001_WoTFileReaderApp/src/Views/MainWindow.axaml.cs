@@ -13,6 +13,12 @@ public partial class MainWindow : Window
         {
             if (DataContext is MainWindowViewModel vm) vm.OpenBattleRequested += OpenBattle;
         };
+        // The comparison reads its vehicle lists only once its tab is first shown.
+        CompareTab.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TabItem.IsSelectedProperty) showCompare();
+        };
+        DataContextChanged += (_, _) => showCompare();
     }
 
     /// <summary>Opens a battle's details window; its replay is released when the window closes.</summary>
@@ -24,4 +30,15 @@ public partial class MainWindow : Window
         window.Closed += (_, _) => details.Replay?.Dispose();
         window.Show(this);
     }
+
+    private void showCompare()
+    {
+        if (CompareTab.IsSelected && !compareShown && DataContext is MainWindowViewModel vm)
+        {
+            compareShown = true;
+            vm.Compare.Activate();
+        }
+    }
+
+    private bool compareShown;
 }
