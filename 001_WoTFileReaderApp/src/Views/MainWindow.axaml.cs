@@ -12,6 +12,16 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is MainWindowViewModel vm) vm.OpenBattleRequested += OpenBattle;
+        };
+        // The comparison reads its vehicle lists only once its tab is first shown.
+        CompareTab.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TabItem.IsSelectedProperty) showCompare();
+        };
+        DataContextChanged += (_, _) => showCompare();
         DataContextChanged += (_, _) => attachVehicles();
     }
 
@@ -36,4 +46,25 @@ public partial class MainWindow : Window
         window.Closed += (_, _) => vehicleWindows.Remove(details);
         window.Show(this);
     }
+
+    /// <summary>Opens a battle's details window; its replay is released when the window closes.</summary>
+    public void OpenBattle(ReplayRow row)
+    {
+        if (DataContext is not MainWindowViewModel vm) return;
+        var details = vm.CreateBattleDetails(row);
+        var window = new BattleWindow { DataContext = details };
+        window.Closed += (_, _) => details.Replay?.Dispose();
+        window.Show(this);
+    }
+
+    private void showCompare()
+    {
+        if (CompareTab.IsSelected && !compareShown && DataContext is MainWindowViewModel vm)
+        {
+            compareShown = true;
+            vm.Compare.Activate();
+        }
+    }
+
+    private bool compareShown;
 }
