@@ -242,7 +242,7 @@ internal sealed class ArmorGlSurface : OpenGlControlBase
             // armorCount), [armorCount, +spacedCount) and the rest. Triangles of any other kind
             // are skipped, which leaves the tail of data zero and never drawn.
             Write(k => k == PlateKind.Armor, ref armorCount);
-            Write(k => k == PlateKind.Spaced || k == PlateKind.Spaced, ref spacedCount);
+            Write(k => k == PlateKind.Spaced || k == PlateKind.Track, ref spacedCount);
             Write(k => k == PlateKind.Module, ref moduleCount);
         }
 
