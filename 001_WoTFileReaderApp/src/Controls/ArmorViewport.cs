@@ -178,9 +178,9 @@ public sealed class ArmorViewport : Panel
 
     /// <summary>Die Platte unter einem Punkt der Ansicht mit der Vorhersage für die eingestellte Granate; setzt
     /// die Hervorhebung und den Tooltip.</summary>
-    internal (ArmorPlate Plate, ShotForecast Forecast)? Pick(Point at)
+    internal (ArmorLayer Layer, ShotForecast Forecast)? Pick(Point at)
     {
-        (ArmorPlate, ShotForecast)? result = null;
+        (ArmorLayer, ShotForecast)? result = null;
         string? tip = null;
         hovered = -1;
         if (viewModel is { Model: { } model } vm && ReferenceEquals(model, meshModel) && collision is not null
@@ -200,7 +200,7 @@ public sealed class ArmorViewport : Panel
                 hovered = Enumerable.Range(0, model.Plates.Count).First(i => ReferenceEquals(model.Plates[i], layer.Plate));
                 var effective = Penetration.Hit(layer.Plate.Thickness, layer.Angle, vm.CaliberValue, vm.Shell).Effective;
                 var forecast = ShotForecasts.Of(vm.Shell, vm.CaliberValue, vm.PenetrationValue, layers);
-                result = (layer.Plate, forecast);
+                result = (layer, forecast);
                 tip = Tr.L("{0}: {1:0} mm · effektiv {2:0} mm bei {3:0}°", layer.Plate.Name, layer.Plate.Thickness, effective, layer.Angle);
                 if (vm.IsPenetrationMode)
                     tip += "\n" + forecast switch
