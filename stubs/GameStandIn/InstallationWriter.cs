@@ -22,6 +22,7 @@ public static class InstallationWriter
         string packages = Path.Combine(gameFolder, "res", "packages"), texts = Path.Combine(gameFolder, "res", "text", "lc_messages");
         Directory.CreateDirectory(packages);
         Directory.CreateDirectory(texts);
+        zip(Path.Combine(packages, "vehicles_collision.pkg"), collisionPackage());
         zip(Path.Combine(packages, "scripts.pkg"), scripts());
         zip(Path.Combine(packages, "gui-part1.pkg"), pictures());
         zip(Path.Combine(packages, Map + ".pkg"), mapPackage());
@@ -172,6 +173,27 @@ public static class InstallationWriter
               <fuelTanks><Fuel_{tag}><weight>300</weight><maxHealth>250</maxHealth><maxRegenHealth>150</maxRegenHealth></Fuel_{tag}></fuelTanks>
             </root>
             """;
+    }
+
+    /// <summary>The collision package: per vehicle and part the armour file the vehicle file names
+    /// (collision_client/&lt;Part&gt;.havok), a few boxes in the part's own frame, each named by its armour key: front,
+    /// middle and rear of hull and turret, the gun barrel and the two tracks.</summary>
+    static Dictionary<string, byte[]> collisionPackage()
+    {
+        var parts = new (string Part, (string Name, System.Numerics.Vector3 Min, System.Numerics.Vector3 Max)[] Boxes)[]
+        {
+            ("Chassis", [("leftTrack", new(-1.6f, 0, -3.2f), new(-1.1f, 0.9f, 3.2f)), ("rightTrack", new(1.1f, 0, -3.2f), new(1.6f, 0.9f, 3.2f))]),
+            ("Hull", [("armor_1", new(-1.4f, 0, 2.6f), new(1.4f, 1.35f, 3)), ("armor_2", new(-1.4f, 0, -2.6f), new(1.4f, 1.35f, 2.6f)),
+                ("armor_3", new(-1.4f, 0, -3), new(1.4f, 1.35f, -2.6f))]),
+            ("Turret", [("armor_1", new(-1.1f, 0, 0.9f), new(1.1f, 0.7f, 1.3f)), ("armor_2", new(-1.1f, 0, -0.9f), new(1.1f, 0.7f, 0.9f)),
+                ("armor_3", new(-1.1f, 0, -1.3f), new(1.1f, 0.7f, -0.9f))]),
+            ("Gun", [("armor_1", new(-0.08f, -0.08f, 0), new(0.08f, 0.08f, 3.5f))]),
+        };
+        var files = new Dictionary<string, byte[]>();
+        foreach (var (nation, tag, _, _, _) in Vehicles)
+            foreach (var (part, boxes) in parts)
+                files[$"vehicles/{nation}/{tag}/collision_client/{part}.havok"] = Havok(boxes);
+        return files;
     }
 
     /// <summary>The icons of §4.10: two vehicles, the map, efficiency, achievements, devices and skills.</summary>
