@@ -31,7 +31,7 @@ public partial class BattleWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             time.Classes.Add("muted");
-            time.Bind(TextBlock.TextProperty, new Binding("Time"));
+            time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
             row.Children.Add(time);
 
             var symbol = new TextBlock
@@ -40,8 +40,8 @@ public partial class BattleWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(symbol, 1);
-            symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
-            symbol.Bind(TextBlock.ForegroundProperty, new Binding("SymbolBrush"));
+            symbol.Bind(TextBlock.TextProperty, new Binding("Icon"));
+            symbol.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
             row.Children.Add(symbol);
 
             var text = new TextBlock
@@ -63,7 +63,7 @@ public partial class BattleWindow : Window
         {
             var item = new Border();
             item.Classes.Add("sketchItem");
-            item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            item.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
             var icon = new Avalonia.Controls.Shapes.Path
             {
@@ -92,7 +92,7 @@ public partial class BattleWindow : Window
         {
             var item = new Border();
             item.Classes.Add("sketchItem");
-            item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            item.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
             // The black outline keeps pale fills visible against the background.
             var dot = new Ellipse
@@ -103,7 +103,7 @@ public partial class BattleWindow : Window
                 StrokeThickness = 1,
                 HorizontalAlignment = HorizontalAlignment.Center
             };
-            dot.Bind(Shape.FillProperty, new Binding("Fill"));
+            dot.Bind(Shape.FillProperty, new Binding("Brush"));
             item.Child = dot;
 
             return item;
@@ -123,9 +123,9 @@ public partial class BattleWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Glyph"));
             // The tooltip sits on the TextBlock itself because labels have no wrapping Border.
-            label.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            label.Bind(ToolTip.TipProperty, new Binding("Tip"));
             return label;
         }
 
