@@ -1,15 +1,17 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using GameStandIn;
 using Microsoft.Data.Sqlite;
 using WoTFileReader.App;
 using WoTFileReader.App.Controls;
 using WoTFileReader.App.ViewModels;
+using WoTFileReader.App.Views;
 using WoTFileReader.Localization;
 using WoTFileReader.Replay;
 using WoTFileReader.ReplayData;
@@ -28,37 +30,36 @@ public sealed class ReplayMapTests : IDisposable
 		Directory.Delete(folder, true);
 	}
 
-	/// <summary>The 2D replay of an imported stand-in battle, with the installation, as the battle window opens it.</summary>
-	async Task<ReplayViewModel> open()
+	/// <summary>Tab 3 of the battle window over an imported stand-in battle with the installation, as the main window
+	/// opens it: the replay loads beside the window.</summary>
+	async Task<(BattleWindow Window, ReplayViewModel Vm, ReplayMapView Map)> open(bool deleted = false)
 	{
 		var dbPath = Path.Combine(folder, "replays.db");
-		var replays = ReplayWriter.WriteBattles(Path.Combine(folder, "replays"), 1);
+		var replays = Path.Combine(folder, "replays");
 		var game = Path.Combine(folder, "game");
+		ReplayWriter.WriteBattles(replays, 1);
 		InstallationWriter.Write(game);
 		using (var db = new ReplayDatabase(dbPath))
-			await new ExtractReplayData().ImportAsync([Path.GetDirectoryName(replays[0])!], recursive: true, storeRaw: false, db);
+			await new ExtractReplayData().ImportAsync([replays], recursive: true, storeRaw: false, db);
 		var queries = new ReplayQueries(dbPath);
-		return new ReplayViewModel(queries.GetReplays().Single().Path, game, queries);
+		var details = new BattleDetailsViewModel { Replay = new ReplayViewModel(queries.GetReplays().Single().Path!, game, queries) };
+		if (deleted) File.Delete(details.Replay.FilePath);
+		var window = new BattleWindow { DataContext = details };
+		window.Show();
+		details.SelectedTab = 3;
+		await details.Replay.LoadAsync();
+		Dispatcher.UIThread.RunJobs();
+		return (window, details.Replay, window.FindControl<ReplayMapView>("ReplayMap")!);
 	}
 
-	/// <summary>The map bound to the view model as tab 3 binds it (without the picture: a drawing records no bitmaps), in a window.</summary>
-	static ReplayMapView show(ReplayViewModel vm)
-	{
-		var map = new ReplayMapView { DataContext = vm };
-		map.Bind(ReplayMapView.MovementProperty, new Binding(nameof(vm.Movement)));
-		map.Bind(ReplayMapView.MapProperty, new Binding(nameof(vm.Map)));
-		map.Bind(ReplayMapView.TimeProperty, new Binding(nameof(vm.CurrentTime)));
-		map.Bind(ReplayMapView.HiddenEntitiesProperty, new Binding(nameof(vm.HiddenEntities)));
-		map.Bind(ReplayMapView.TrailProperty, new Binding("SelectedTrail.Value"));
-		map.Bind(ReplayMapView.SketchProperty, new Binding(nameof(vm.Sketch)));
-		map.Bind(ReplayMapView.SketchToolProperty, new Binding("SelectedSketchTool.Tool"));
-		new Window { Width = 500, Height = 500, Content = map }.Show();
-		return map;
-	}
+	static List<string> texts(Window window) => window.GetVisualDescendants().OfType<TextBlock>()
+		.Where(t => t.IsEffectivelyVisible && t.Text != null).Select(t => t.Text!).ToList();
 
-	/// <summary>Where the map draws in a brush: its filled shapes (the symbols) and its lines (the tracks).</summary>
+	/// <summary>Where the map draws in a brush: its filled shapes (the symbols) and its lines (the tracks, with the directions off).</summary>
 	static (List<Point> Symbols, int Tracks) drawn(ReplayMapView map, IBrush brush)
 	{
+		// A drawing records no bitmaps, so the map picture is left out.
+		map.Minimap = null;
 		var picture = new DrawingGroup();
 		using (var context = picture.Open())
 			map.Render(context);
@@ -71,7 +72,7 @@ public sealed class ReplayMapTests : IDisposable
 					walk(child, (group.Transform?.Value ?? Matrix.Identity) * transform);
 			else if (drawing is GeometryDrawing shape && shape.Brush == brush)
 				symbols.Add(shape.Geometry!.Bounds.TransformToAABB(transform).Center);
-			else if (drawing is GeometryDrawing line && line.Brush == null && line.Pen?.Brush == brush)
+			else if (drawing is GeometryDrawing { Brush: null } line && line.Pen?.Brush == brush)
 				tracks++;
 		}
 		walk(picture, Matrix.Identity);
@@ -81,15 +82,14 @@ public sealed class ReplayMapTests : IDisposable
 	[AvaloniaFact]
 	public async Task ReplayPlaysOnTheMapWithPlayersEventsAndSketch()
 	{
-		var vm = await open();
-		await vm.LoadAsync();
+		var (window, vm, map) = await open();
 		Assert.True(vm.IsReady);
-		Assert.NotNull(vm.Minimap);
+		Assert.DoesNotContain(vm.Status, texts(window));
+		Assert.NotNull(map.Minimap);
 		Assert.Equal([1001, 1002], vm.AlliedPlayers.Select(p => p.EntityId).Order());
 		Assert.Equal([1003, 1004], vm.EnemyPlayers.Select(p => p.EntityId).Order());
 
-		vm.SelectedTrail = ReplayViewModel.Trails[^1];
-		var map = show(vm);
+		(vm.SelectedTrail, vm.ShowDirections) = (ReplayViewModel.Trails[^1], false);
 		vm.CurrentTime = 10;
 		var before = Assert.Single(drawn(map, AppColors.MarkerOwn).Symbols);
 		vm.CurrentTime = 60;
@@ -102,27 +102,29 @@ public sealed class ReplayMapTests : IDisposable
 		Assert.Equal((1, 1), (drawn(map, AppColors.MarkerEnemy).Tracks, drawn(map, AppColors.MarkerEnemy).Symbols.Count));
 
 		(vm.ListShots, vm.ListDamage, vm.ListKills, vm.ListSpotting, vm.ListChat, vm.OnlySelectedPlayers) = (true, false, false, false, false, false);
-		Assert.NotEmpty(vm.Events);
-		Assert.All(vm.Events, e => Assert.Equal(ReplayEventKind.Shot, e.Event.Kind));
+		var events = window.FindControl<ListBox>("EventList")!.Items.Cast<ReplayEventItem>().ToList();
+		Assert.NotEmpty(events);
+		Assert.All(events, e => Assert.Equal(ReplayEventKind.Shot, e.Event.Kind));
 
 		// A pen stroke across the map goes into the sketch; undo takes it back.
 		vm.SelectedSketchTool = ReplayViewModel.SketchTools.Single(t => t.Tool == SketchTool.Pen);
-		var window = (Window)TopLevel.GetTopLevel(map)!;
-		window.MouseDown(new Point(200, 200), MouseButton.Left);
-		window.MouseMove(new Point(260, 230));
-		window.MouseUp(new Point(300, 240), MouseButton.Left);
+		var middle = map.TranslatePoint(new Point(map.Bounds.Width / 2, map.Bounds.Height / 2), window)!.Value;
+		window.MouseDown(middle, MouseButton.Left);
+		window.MouseMove(middle + new Point(40, 20));
+		window.MouseUp(middle + new Point(80, 30), MouseButton.Left);
 		Assert.IsType<SketchStroke>(Assert.Single(vm.Sketch.Items));
 		vm.UndoSketchCommand.Execute(null);
 		Assert.Empty(vm.Sketch.Items);
+		window.Close();
 	}
 
 	[AvaloniaFact]
 	public async Task DeletedReplayShowsTheErrorStatus()
 	{
-		var vm = await open();
-		File.Delete(vm.FilePath);
-		await vm.LoadAsync();
+		var (window, vm, _) = await open(deleted: true);
 		Assert.False(vm.IsReady);
 		Assert.StartsWith(Tr.L("Replay konnte nicht gelesen werden: {0}", ""), vm.Status);
+		Assert.Contains(vm.Status, texts(window));
+		window.Close();
 	}
 }

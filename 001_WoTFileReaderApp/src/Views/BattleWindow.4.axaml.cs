@@ -25,6 +25,14 @@ public partial class BattleWindow : Window
         InteractionList.ItemTemplate = BuildPlayerRowTemplate();
         MedalList.ItemTemplate = new FuncDataTemplate<AchievementView>((_, _) => CreateIconCell());
         MedalList.ItemsPanel = new FuncTemplate<Panel?>(CreateItemsPanel);
+        // Tab 3: the event rows and the sketch and team-list pickers.
+        EventList.ItemTemplate = new FuncDataTemplate<ReplayEventItem>((_, _) => BattleTemplates.BuildEventRow());
+        SketchToolList.ItemTemplate = new FuncDataTemplate<SketchToolChoice>((_, _) => BattleTemplates.BuildIconItem());
+        SketchToolList.ItemsPanel = new FuncTemplate<Panel?>(BattleTemplates.BuildIconListPanel);
+        SketchColorList.ItemTemplate = new FuncDataTemplate<SketchColorChoice>((_, _) => BattleTemplates.BuildMarkerItem());
+        SketchColorList.ItemsPanel = new FuncTemplate<Panel?>(BattleTemplates.BuildMarkerListPanel);
+        TeamListChoiceList.ItemTemplate = new FuncDataTemplate<TeamListChoice>((_, _) => BattleTemplates.BuildLabelItem());
+        TeamListChoiceList.ItemsPanel = new FuncTemplate<Panel?>(BattleTemplates.BuildLabelRowPanel);
     }
 
     private void AlliedHeader_Click(object? sender, RoutedEventArgs e) => sortTeam(true, sender);
