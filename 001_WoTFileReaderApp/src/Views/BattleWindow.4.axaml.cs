@@ -25,6 +25,14 @@ public partial class BattleWindow : Window
         InteractionList.ItemTemplate = BuildPlayerRowTemplate();
         MedalList.ItemTemplate = new FuncDataTemplate<AchievementView>((_, _) => CreateIconCell());
         MedalList.ItemsPanel = new FuncTemplate<Panel?>(CreateItemsPanel);
+        // Tab 3: the event rows and the sketch and team-list pickers.
+        EventList.ItemTemplate = new FuncDataTemplate<ReplayEventItem>((_, _) => BattleTemplates.BuildEventRow());
+        SketchToolList.ItemTemplate = new FuncDataTemplate<SketchToolChoice>((_, _) => BattleTemplates.BuildIconItem());
+        SketchToolList.ItemsPanel = new FuncTemplate<Panel?>(BattleTemplates.BuildIconListPanel);
+        SketchColorList.ItemTemplate = new FuncDataTemplate<SketchColorChoice>((_, _) => BattleTemplates.BuildMarkerItem());
+        SketchColorList.ItemsPanel = new FuncTemplate<Panel?>(BattleTemplates.BuildMarkerListPanel);
+        TeamListChoiceList.ItemTemplate = new FuncDataTemplate<TeamListChoice>((_, _) => BattleTemplates.BuildLabelItem());
+        TeamListChoiceList.ItemsPanel = new FuncTemplate<Panel?>(BattleTemplates.BuildLabelRowPanel);
     }
 
     private void AlliedHeader_Click(object? sender, RoutedEventArgs e) => sortTeam(true, sender);
@@ -85,7 +93,7 @@ public partial class BattleWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             time.Classes.Add("muted");
-            time.Bind(TextBlock.TextProperty, new Binding("Time"));
+            time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
             row.Children.Add(time);
 
             var symbol = new TextBlock
@@ -94,8 +102,8 @@ public partial class BattleWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(symbol, 1);
-            symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
-            symbol.Bind(TextBlock.ForegroundProperty, new Binding("SymbolBrush"));
+            symbol.Bind(TextBlock.TextProperty, new Binding("Icon"));
+            symbol.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
             row.Children.Add(symbol);
 
             var text = new TextBlock
@@ -117,7 +125,7 @@ public partial class BattleWindow : Window
         {
             var item = new Border();
             item.Classes.Add("sketchItem");
-            item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            item.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
             var icon = new Avalonia.Controls.Shapes.Path
             {
@@ -146,7 +154,7 @@ public partial class BattleWindow : Window
         {
             var item = new Border();
             item.Classes.Add("sketchItem");
-            item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            item.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
             // The black outline keeps pale fills visible against the background.
             var dot = new Ellipse
@@ -157,7 +165,7 @@ public partial class BattleWindow : Window
                 StrokeThickness = 1,
                 HorizontalAlignment = HorizontalAlignment.Center
             };
-            dot.Bind(Shape.FillProperty, new Binding("Fill"));
+            dot.Bind(Shape.FillProperty, new Binding("Brush"));
             item.Child = dot;
 
             return item;
@@ -177,9 +185,9 @@ public partial class BattleWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Glyph"));
             // The tooltip sits on the TextBlock itself because labels have no wrapping Border.
-            label.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            label.Bind(ToolTip.TipProperty, new Binding("Tip"));
             return label;
         }
 
