@@ -1,5 +1,6 @@
 // Stand-in for the game's file formats: writes packed XML (integers as 8 bytes), gettext .mo catalogs, Python 2.7
-// .pyc modules, PNG and DXT1 DDS pictures and zip packages, each the plain inverse of the library's reader.
+// .pyc modules, PNG and DXT1 DDS pictures, zip packages and model primitives, each the plain inverse of the library's
+// reader.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
@@ -250,5 +251,58 @@ public static partial class GameFormats
             using var stream = archive.CreateEntry(name).Open();
             stream.Write(data);
         }
+    }
+
+    /// <summary>A zip archive in memory (a terrain chunk is a zip inside the map package).</summary>
+    public static byte[] Zip(IEnumerable<KeyValuePair<string, byte[]>> entries)
+    {
+        var output = new MemoryStream();
+        using (var archive = new ZipArchive(output, ZipArchiveMode.Create, true))
+            foreach (var (name, data) in entries)
+            {
+                using var stream = archive.CreateEntry(name).Open();
+                stream.Write(data);
+            }
+        return output.ToArray();
+    }
+
+    /// <summary>A .primitives_processed file: sections "&lt;name&gt;.vertices" (format "xyznuv", 32-byte vertices:
+    /// position, normal, UV) and "&lt;name&gt;.indices" (16-bit list, one group over all triangles), then the section
+    /// table and its size.</summary>
+    public static byte[] Primitives(string name, IReadOnlyList<(System.Numerics.Vector3 Position, System.Numerics.Vector3 Normal, System.Numerics.Vector2 Uv)> vertices, IReadOnlyList<int> indices)
+    {
+        static byte[] format(string text) => Encoding.ASCII.GetBytes(text).Concat(new byte[64 - text.Length]).ToArray();
+        var vertexSection = new MemoryStream();
+        var writer = new BinaryWriter(vertexSection);
+        writer.Write(format("xyznuv"));
+        writer.Write(vertices.Count);
+        foreach (var (position, normal, uv) in vertices)
+            foreach (float value in new[] { position.X, position.Y, position.Z, normal.X, normal.Y, normal.Z, uv.X, uv.Y })
+                writer.Write(value);
+        var indexSection = new MemoryStream();
+        writer = new BinaryWriter(indexSection);
+        writer.Write(format("list"));
+        writer.Write(indices.Count);
+        writer.Write(1);
+        foreach (int index in indices)
+            writer.Write((ushort)index);
+        foreach (int value in new[] { 0, indices.Count / 3, 0, vertices.Count })
+            writer.Write(value);
+        var output = new MemoryStream();
+        var table = new MemoryStream();
+        output.Write(BitConverter.GetBytes(0x42A14E65));
+        foreach (var (section, data) in new[] { (name + ".vertices", vertexSection.ToArray()), (name + ".indices", indexSection.ToArray()) })
+        {
+            output.Write(data);
+            output.Write(new byte[(4 - data.Length % 4) % 4]);
+            table.Write(BitConverter.GetBytes(data.Length));
+            table.Write(new byte[16]);
+            table.Write(BitConverter.GetBytes(section.Length));
+            table.Write(Encoding.ASCII.GetBytes(section));
+            table.Write(new byte[(4 - section.Length % 4) % 4]);
+        }
+        output.Write(table.ToArray());
+        output.Write(BitConverter.GetBytes((int)table.Length));
+        return output.ToArray();
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the game's installation folder: scripts.pkg (item definitions of two vehicles, equipment, crew skills,
 // one mission, one map, records.pyc and constants.pyc), a gui package with pictures, the message catalogs, the map
-// package with its minimap, version.xml and a WorldOfTanks.exe that records its arguments.
+// package with its minimap, terrain and ground colour, a vehicles package with box-shaped tank models, version.xml and
+// a WorldOfTanks.exe that records its arguments.
+using System.Numerics;
 using static GameStandIn.GameFormats;
 
 namespace GameStandIn;
@@ -25,6 +27,7 @@ public static class InstallationWriter
         zip(Path.Combine(packages, "scripts.pkg"), scripts());
         zip(Path.Combine(packages, "gui-part1.pkg"), pictures());
         zip(Path.Combine(packages, Map + ".pkg"), mapPackage());
+        zip(Path.Combine(packages, "vehicles_standin.pkg"), vehiclesPackage());
         foreach (var (name, entries) in catalogs())
             File.WriteAllBytes(Path.Combine(texts, name + ".mo"), Mo(entries));
         File.WriteAllText(Path.Combine(gameFolder, "version.xml"), "<version.xml><version>v.1.25.0.0 #1000</version></version.xml>\n");
@@ -202,8 +205,28 @@ public static class InstallationWriter
         return files;
     }
 
-    /// <summary>The map package: a 512×512 minimap (top row north) with a 50 m grid and the two bases.</summary>
-    static Dictionary<string, byte[]> mapPackage() => new()
+    /// <summary>The map package: a 512×512 minimap (top row north) with a 50 m grid and the two bases; space.settings,
+    /// a ground colour and 4×4 terrain chunks of 100 m whose heights follow the replays' ground.</summary>
+    static Dictionary<string, byte[]> mapPackage()
+    {
+        var files = minimap();
+        files[$"spaces/{Map}/space.settings"] = PackedXml("<root><chunkSize>100.0</chunkSize></root>");
+        files[$"spaces/{Map}/global_AM.dds"] = Dds(256, 256, (x, y) => Rgb565(110 + x / 8, 130, 90 + y / 8));
+        // Chunk (cx, cz) covers [cx·100, cx·100 + 100]: 37×37 samples 3.125 m apart with a 2-sample border, each an
+        // int32 LE height in millimetres in an RGBA pixel.
+        for (int cx = -2; cx < 2; cx++)
+            for (int cz = -2; cz < 2; cz++)
+            {
+                int chunkX = cx, chunkZ = cz;
+                var heights = Png(37, 37, (px, py) => System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(
+                    (uint)(int)MathF.Round(ReplayWriter.Height(chunkX * 100 + (px - 2) * 3.125f, chunkZ * 100 + (py - 2) * 3.125f) * 1000)));
+                files[$"spaces/{Map}/{(ushort)cx:x4}{(ushort)cz:x4}o.cdata_processed"] =
+                    Zip(new Dictionary<string, byte[]> { ["terrain2/heights"] = [.. "hmp"u8, .. new byte[33], .. heights] });
+            }
+        return files;
+    }
+
+    static Dictionary<string, byte[]> minimap() => new()
     {
         [$"spaces/{Map}/mmap.dds"] = Dds(512, 512, (x, y) =>
         {
@@ -214,6 +237,63 @@ public static class InstallationWriter
             return x % 64 == 0 || y % 64 == 0 ? Rgb565(90, 100, 80) : Rgb565(120, 135, 100);
         }),
     };
+
+    /// <summary>The vehicles package: for each vehicle a box per part (the visual and its primitives at the path the
+    /// vehicle file names) and one colour texture. Each box is in its part's own frame, which the vehicle file places.</summary>
+    static Dictionary<string, byte[]> vehiclesPackage()
+    {
+        var files = new Dictionary<string, byte[]>();
+        var parts = new (string Part, Vector3 Min, Vector3 Max)[]
+        {
+            ("Chassis", new(-1.6f, 0, -3.2f), new(1.6f, 0.9f, 3.2f)),
+            ("Hull", new(-1.4f, 0, -3), new(1.4f, 1.35f, 3)),
+            ("Turret", new(-1.1f, 0, -1.3f), new(1.1f, 0.7f, 1.3f)),
+            ("Gun", new(-0.08f, -0.08f, 0), new(0.08f, 0.08f, 3.5f)),
+        };
+        ushort colour = Rgb565(90, 110, 70);
+        foreach (var (nation, tag, _, _, _) in Vehicles)
+        {
+            string folder = $"vehicles/{nation}/{tag}/normal/lod0/";
+            ushort own = colour += 0x1000;
+            files[folder + "camo_AM.dds"] = Dds(64, 64, (_, _) => own);
+            foreach (var (part, min, max) in parts)
+            {
+                files[folder + part + ".visual_processed"] = PackedXml($"""
+                    <root><renderSet><geometry><vertices>{part}.vertices</vertices><primitive>{part}.indices</primitive>
+                      <primitiveGroup>0<material><property>diffuseMap<Texture>{folder}camo_AM.dds</Texture></property></material></primitiveGroup>
+                    </geometry></renderSet></root>
+                    """);
+                var (vertices, indices) = box(min, max);
+                files[folder + part + ".primitives_processed"] = Primitives(part, vertices, indices);
+            }
+        }
+        return files;
+    }
+
+    /// <summary>A box of 6 faces, 4 vertices each with the face's normal, two triangles per face.</summary>
+    static (List<(Vector3, Vector3, Vector2)>, List<int>) box(Vector3 min, Vector3 max)
+    {
+        var vertices = new List<(Vector3, Vector3, Vector2)>();
+        var indices = new List<int>();
+        for (int axis = 0; axis < 3; axis++)
+            foreach (int side in new[] { -1, 1 })
+            {
+                var normal = Vector3.Zero;
+                normal[axis] = side;
+                int u = (axis + 1) % 3, v = (axis + 2) % 3, first = vertices.Count;
+                foreach (var (a, b) in new[] { (0, 0), (1, 0), (1, 1), (0, 1) })
+                {
+                    var corner = Vector3.Zero;
+                    corner[axis] = side < 0 ? min[axis] : max[axis];
+                    corner[u] = a == 0 ? min[u] : max[u];
+                    corner[v] = b == 0 ? min[v] : max[v];
+                    vertices.Add((corner, normal, new(a, b)));
+                }
+                // Counter-clockwise seen from outside: the order flips on the negative side.
+                indices.AddRange(side > 0 ? [first, first + 1, first + 2, first, first + 2, first + 3] : [first, first + 2, first + 1, first, first + 3, first + 2]);
+            }
+        return (vertices, indices);
+    }
 
     static Dictionary<string, Dictionary<string, string>> catalogs()
     {
