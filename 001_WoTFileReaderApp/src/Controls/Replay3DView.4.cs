@@ -141,6 +141,7 @@ namespace WoTFileReader.App.Controls
 				drawEffects(api, Movement, viewProjection, (float)Time, ownTeam);
 				updateDamageNumbers(Movement, viewProjection, (float)Time, ownTeam);
 				updatePings(Movement, viewProjection, (float)Time, ownTeam);
+				updateLabels(Movement, viewProjection, (float)Time, ownTeam);
 				updateHud(Movement, (float)Time, ownTeam);
 				updateFeed(Movement, (float)Time, ownTeam, frame.HasValue);
 			}

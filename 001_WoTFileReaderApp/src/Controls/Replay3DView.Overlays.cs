@@ -17,6 +17,19 @@ public sealed partial class Replay3DView
     private void drawVehicles(GL api, ReplayMovement movement, Matrix4x4 viewProjection, float time, int ownTeam)
     {
         var hidden = HiddenEntities;
+        foreach (var track in movement.Tracks)
+        {
+            if (track.Vehicle is not { } vehicle || hidden?.Contains(track.EntityId) == true || track.EntityId == hiddenVehicle)
+                continue;
+            if (VehicleTimeline.At(movement, track, time, ownTeam, groundAt) is { Visible: true } pose)
+                drawTank(api, movement, track, vehicle, in pose, viewProjection, time, vehicle.IsRecorder ? Own : vehicle.Team == ownTeam ? Ally : Enemy);
+        }
+    }
+
+    /// <summary>The name labels and pick anchors of the vehicles drawn, for the host to lay out.</summary>
+    private void updateLabels(ReplayMovement movement, Matrix4x4 viewProjection, float time, int ownTeam)
+    {
+        var hidden = HiddenEntities;
         var eye = viewEye;
         health ??= new HealthTimeline(movement);
 
@@ -45,8 +58,6 @@ public sealed partial class Replay3DView
                 continue;
 
             var color = vehicle.IsRecorder ? Own : vehicle.Team == ownTeam ? Ally : Enemy;
-            if (pose.Visible)
-                drawTank(api, movement, track, vehicle, in pose, viewProjection, time, color);
             var depth = Vector3.Distance(eye, pose.Position);
             var marker = ZoomedMarkerHeight + 0.79999995f * markerShrink;
             var isFollowed = track.EntityId == FollowedEntity;
