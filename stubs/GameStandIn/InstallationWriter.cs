@@ -103,7 +103,7 @@ public static class InstallationWriter
                 """),
             ["scripts/item_defs/potapov_quests/regular/tile_1/chain_1/regular_1_1_1.xml"] = PackedXml("""
                 <root><quests>
-                  <potapovQuest><id>regular_1_1_1_main</id><conditions><postBattle><vehicleDamage><greaterOrEqual>1500</greaterOrEqual></vehicleDamage></postBattle></conditions><bonus><tokens>pm1_1:points</tokens></bonus></potapovQuest>
+                  <potapovQuest><id>regular_1_1_1_main</id><conditions><postBattle><vehicleDamage><greaterOrEqual>1500</greaterOrEqual></vehicleDamage></postBattle></conditions><bonus><tokens>pm1:1:points</tokens></bonus></potapovQuest>
                   <potapovQuest><id>regular_1_1_1_main_award_list</id><conditions/><bonus><credits>50000</credits></bonus></potapovQuest>
                   <potapovQuest><id>regular_1_1_1_add</id><conditions><postBattle><and><vehicleDamage><greaterOrEqual>2500</greaterOrEqual></vehicleDamage><vehicleKills><greaterOrEqual>2</greaterOrEqual></vehicleKills></and></postBattle></conditions><bonus/></potapovQuest>
                   <potapovQuest><id>regular_1_1_1_add_award_list</id><conditions/><bonus><credits>25000</credits></bonus></potapovQuest>
@@ -140,8 +140,9 @@ public static class InstallationWriter
 
     static byte[] text(string content) => System.Text.Encoding.UTF8.GetBytes(content);
 
-    /// <summary>One hull, chassis, turret with gun, engine, radio and fuel tank, each module named
-    /// &lt;kind&gt;_&lt;tag&gt; with a catalog entry.</summary>
+    /// <summary>One hull, chassis, turret with two guns (the short gun a level lower), engine, radio and fuel tank,
+    /// each module named &lt;kind&gt;_&lt;tag&gt; with a catalog entry; a second, older radio without one, so a module
+    /// can be changed.</summary>
     static string vehicleXml(string nation, string tag, int tier)
     {
         string path = $"vehicles/{nation}/{tag}";
@@ -165,13 +166,18 @@ public static class InstallationWriter
                 <circularVisionRadius>380</circularVisionRadius><gunPosition>0 0.3 1.6</gunPosition>
                 <turretRotatorHealth><maxHealth>130</maxHealth><maxRegenHealth>65</maxRegenHealth></turretRotatorHealth>
                 <surveyingDeviceHealth><maxHealth>110</maxHealth><maxRegenHealth>55</maxRegenHealth></surveyingDeviceHealth>{module("Turret")}
-                <guns><Gun_{tag}>{model("Gun")}<armor><armor_1>40</armor_1></armor><reloadTime>{tier}.5</reloadTime><aimingTime>2.3</aimingTime>
+                <guns><ShortGun_{tag}>{model("Gun")}<armor><armor_1>30</armor_1></armor><reloadTime>{tier - 2}.5</reloadTime><aimingTime>1.9</aimingTime>
+                  <shotDispersionRadius>0.44</shotDispersionRadius><maxAmmo>60</maxAmmo><pitchLimits><minPitch>-15</minPitch><maxPitch>8</maxPitch></pitchLimits>
+                  <shotDispersionFactors><turretRotation>0.1</turretRotation><afterShot>4.0</afterShot><whileGunDamaged>2.0</whileGunDamaged></shotDispersionFactors>
+                  <shots><{tag[..3]}_AP><piercingPower>{tier * 20} {tier * 18}</piercingPower><speed>700</speed><maxDistance>720</maxDistance></{tag[..3]}_AP></shots>
+                  <level>{tier - 1}</level><userString>#{nation}_vehicles:ShortGun_{tag}</userString><price>{tier * 5000}</price></ShortGun_{tag}>
+                  <Gun_{tag}>{model("Gun")}<armor><armor_1>40</armor_1></armor><reloadTime>{tier}.5</reloadTime><aimingTime>2.3</aimingTime>
                   <shotDispersionRadius>0.38</shotDispersionRadius><maxAmmo>50</maxAmmo><pitchLimits><minPitch>-15</minPitch><maxPitch>8</maxPitch></pitchLimits>
                   <shotDispersionFactors><turretRotation>0.1</turretRotation><afterShot>4.0</afterShot><whileGunDamaged>2.0</whileGunDamaged></shotDispersionFactors>
                   <shots><{tag[..3]}_AP><piercingPower>{tier * 28} {tier * 25}</piercingPower><speed>800</speed><maxDistance>720</maxDistance></{tag[..3]}_AP></shots>{module("Gun")}</Gun_{tag}></guns>
               </Turret_{tag}></turrets0>
               <engines><Engine_{tag}><power>{tier * 100}</power><weight>1200</weight><maxHealth>300</maxHealth><maxRegenHealth>150</maxRegenHealth><fireStartingChance>0.2</fireStartingChance>{module("Engine")}</Engine_{tag}></engines>
-              <radios><Radio_{tag}><distance>600</distance><weight>100</weight>{module("Radio")}</Radio_{tag}></radios>
+              <radios><Radio_{tag}_Old><distance>400</distance><weight>100</weight><level>{tier - 1}</level></Radio_{tag}_Old><Radio_{tag}><distance>600</distance><weight>100</weight>{module("Radio")}</Radio_{tag}></radios>
               <fuelTanks><Fuel_{tag}><weight>300</weight><maxHealth>250</maxHealth><maxRegenHealth>150</maxRegenHealth></Fuel_{tag}></fuelTanks>
             </root>
             """;
@@ -329,7 +335,7 @@ public static class InstallationWriter
         foreach (var (nation, tag, name, _, _) in Vehicles)
         {
             var entries = result[nation + "_vehicles"] = new() { [tag] = name, [tag + "_short"] = name.Replace("Stand-in ", "SI "), [tag[..3] + "_AP"] = "AP shell" };
-            foreach (var kind in new[] { "Chassis", "Turret", "Gun", "Engine", "Radio" })
+            foreach (var kind in new[] { "Chassis", "Turret", "Gun", "ShortGun", "Engine", "Radio" })
                 entries[$"{kind}_{tag}"] = $"{name} {kind}";
         }
         return result;
