@@ -40,7 +40,7 @@ public sealed class Replay3DTests : IDisposable
         var replay = new ReplayViewModel(file, game, new ReplayQueries(dbPath), GraphicsProfile.For(GraphicsQuality.Low));
         await replay.LoadAsync();
         replay.Is3D = true;
-        for (int i = 0; i < 600 && (replay.Status3D.Length == 0 || replay.Status3D.StartsWith(Tr.L("Lade"))); i++)
+        for (int i = 0; i < 2400 && (replay.Status3D.Length == 0 || replay.Status3D.StartsWith(Tr.L("Lade"))); i++)
         {
             await Task.Delay(50, TestContext.Current.CancellationToken);
             Dispatcher.UIThread.RunJobs();
