@@ -12,6 +12,8 @@ using WoTFileReader.Settings;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(WoTFileReader.Tests.HeadlessApp))]
+// The tests share one data folder (AppPaths reads WOTFILEREADER_DATA once), so they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WoTFileReader.Tests;
 

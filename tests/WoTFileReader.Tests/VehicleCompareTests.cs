@@ -9,6 +9,7 @@ using WoTFileReader.App.Views;
 using WoTFileReader.Armor;
 using WoTFileReader.GameData;
 using WoTFileReader.Localization;
+using WoTFileReader.Settings;
 using WoTFileReader.Storage;
 using Xunit;
 
@@ -62,6 +63,7 @@ public sealed class VehicleCompareTests : IDisposable
     [AvaloniaFact]
     public void WithoutAGameFolderTheStatusSaysSo()
     {
+        new SettingsStore().Save(new AppSettings());
         using var viewModel = new MainWindowViewModel();
         var window = new MainWindow { DataContext = viewModel };
         window.Show();

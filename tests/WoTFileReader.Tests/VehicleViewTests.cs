@@ -7,6 +7,7 @@ using Avalonia.VisualTree;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.App.Views;
 using WoTFileReader.GameData;
+using WoTFileReader.Settings;
 using WoTFileReader.Storage;
 using Xunit;
 
@@ -74,6 +75,7 @@ public sealed class VehicleViewTests : IDisposable
     public async Task VehicleWindowShowsModulesAndSpecsAndFollowsGunEquipmentAndSkills()
     {
         // opened from the main window's vehicles tab before a game folder is known; the folder chosen later reaches it
+        new SettingsStore().Save(new AppSettings());
         using var app = new MainWindowViewModel();
         var main = new MainWindow { DataContext = app };
         main.Show();
