@@ -52,8 +52,7 @@ public partial class HeatmapViewModel : ViewModelBase
     public static IReadOnlyList<Choice<bool>> Comparisons { get; } = [
         new(false, Tr.L("Eine Seite")),
         new(true, Tr.L("Gewinner gegen Verlierer"))];
-    /// <summary>Jede Heatmap braucht eine Seite; „beide Seiten" gibt es nicht mehr zu wählen.</summary>
-    /// <summary>The values are the recorder's team as stored (1 or 2).</summary>
+    /// <summary>Jede Heatmap braucht eine Seite; „beide Seiten" gibt es nicht mehr zu wählen. Die Werte sind das Team wie gespeichert (1 oder 2).</summary>
     public static IReadOnlyList<Choice<int?>> Sides { get; } = [
         new(1, Tr.L("Top-Tier")),
         new(2, Tr.L("Low-Tier"))];
