@@ -1,7 +1,7 @@
 // Stand-in for the game's installation folder: scripts.pkg (item definitions of two vehicles, equipment, crew skills,
-// one mission, one map, records.pyc and constants.pyc), a gui package with pictures, the message catalogs, the map
-// package with its minimap, terrain and ground colour, a vehicles package with box-shaped tank models, version.xml and
-// a WorldOfTanks.exe that records its arguments.
+// one mission, one map with a minimap layer, records.pyc and constants.pyc), a gui package with pictures, the message
+// catalogs, the map package with its minimap, terrain and ground colour, a vehicles package with box-shaped tank models,
+// version.xml and a WorldOfTanks.exe that records its arguments.
 using System.Numerics;
 using static GameStandIn.GameFormats;
 
@@ -119,6 +119,10 @@ public static class InstallationWriter
                     <teamBasePositions><team1><position1>-150 -150</position1></team1><team2><position1>150 150</position1></team2></teamBasePositions>
                     <teamSpawnPoints><team1><position1>-170 -120</position1><position2>-120 -170</position2></team1><team2><position1>170 120</position1><position2>120 170</position2></team2></teamSpawnPoints>
                   </ctf></gameplayTypes>
+                  <minimapLayers>
+                    <folder><name>strike</name><prefab>content/events/strike/marker.prefab</prefab></folder>
+                    <layer><layerId>zone</layerId><path>spaces/{Map}/zone.dds</path><folder>strike</folder><open>2</open><close>12</close></layer>
+                  </minimapLayers>
                 </root>
                 """),
         };

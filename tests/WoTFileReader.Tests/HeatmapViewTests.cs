@@ -120,12 +120,14 @@ public sealed class HeatmapViewTests(StandInHeat heat) : IClassFixture<StandInHe
 	}
 
 	[AvaloniaFact]
-	public async Task ThreeDViewGetsTheHeatTextureOfItsViewModel()
+	public async Task ThreeDViewGetsTheTerrainAndHeatTextureOfItsViewModel()
 	{
 		var (vm, _, map3D) = await open();
 		vm.SelectedView = HeatmapViewModel.ViewChoices[1];
 
-		// The stand-in installation has no terrain yet, so only the heat texture is checked.
+		await until(() => map3D.Terrain is not null);
+		Assert.Same(vm.Terrain3D, map3D.Terrain);
+		Assert.Equal(ReplayWriter.Height(Goal.X, Goal.Z), map3D.Terrain!.HeightAt(Goal.X, Goal.Z), 0.05f);
 		Assert.Same(vm.Heat3D, map3D.Heat);
 		Assert.True(map3D.Heat!.PixelAt(Goal.X, Goal.Z)!.Value.A > 0);
 		Assert.Equal(0, map3D.Heat.PixelAt(150, -150)!.Value.A);

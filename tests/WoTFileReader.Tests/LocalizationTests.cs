@@ -1,7 +1,13 @@
 using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using WoTFileReader.App.ViewModels;
+using WoTFileReader.App.Views;
 using WoTFileReader.Localization;
+using WoTFileReader.Settings;
 using Xunit;
 
 namespace WoTFileReader.Tests;
@@ -53,6 +59,34 @@ public sealed class LocalizationTests
 		}
 		finally
 		{
+			Tr.Use("de");
+			(CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = (culture, ui);
+			(CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture) = (defaultCulture, defaultUi);
+		}
+	}
+
+	[AvaloniaFact]
+	public void MainWindowStartedWithEnglishInTheSettingsShowsEnglishTabs()
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture, ui = CultureInfo.CurrentUICulture;
+		CultureInfo? defaultCulture = CultureInfo.DefaultThreadCurrentCulture, defaultUi = CultureInfo.DefaultThreadCurrentUICulture;
+		new SettingsStore().Save(new AppSettings { Language = "en" });
+		MainWindowViewModel? viewModel = null;
+		try
+		{
+			// As Program.Main and App start: the saved language first, then the main window.
+			Tr.Use(new SettingsStore().Load().Language);
+			viewModel = new MainWindowViewModel();
+			var window = new MainWindow { DataContext = viewModel };
+			window.Show();
+			TabControl tabs = window.GetLogicalDescendants().OfType<TabControl>().Single(t => t.Classes.Contains("main"));
+			Assert.Equal(["Battles", "Statistics", "Heatmaps", "Vehicles", "Comparison", "Settings", "Help"],
+				tabs.Items.OfType<TabItem>().Select(t => t.Header as string));
+			window.Close();
+		}
+		finally
+		{
+			viewModel?.Dispose();
 			Tr.Use("de");
 			(CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = (culture, ui);
 			(CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture) = (defaultCulture, defaultUi);
