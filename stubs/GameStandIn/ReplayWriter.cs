@@ -20,7 +20,7 @@ public static class ReplayWriter
 
 	// Packet types, and the method ids of the calls: the readers group calls by (id, length) and know no numbers,
 	// so any id works as long as each kind keeps its own.
-	const uint MethodPacket = 8, PositionPacket = 10, ChatPacket = 0x23;
+	const uint EntityCreatePacket = 5, MethodPacket = 8, PositionPacket = 10, ChatPacket = 0x23;
 	const uint HealthChanged = 11, DamageFromShot = 12, ShowTracer = 21, StopTracer = 22, ShotResults = 23, UpdateArena = 24;
 	const byte PeriodUpdate = 3, VehicleKilledUpdate = 6;
 
@@ -31,6 +31,8 @@ public static class ReplayWriter
 	public const float BattleStart = 30, BattleEnd = 110, PositionStep = 0.5f;
 	/// <summary>Every shot lands this long after it was fired: shot end, impact, damage and shot result.</summary>
 	public const float Flight = 0.3f;
+	/// <summary>In a battle with a second tank, the recorder comes back in it at this time.</summary>
+	public const float Respawn = 75;
 	const float DriveFrom = 31, Speed = 6, ShotDamage = 350;
 	static readonly DateTime FirstBattle = new(2025, 12, 13, 20, 15, 0);
 
@@ -46,8 +48,10 @@ public static class ReplayWriter
 	/// <summary>
 	/// Battle <paramref name="Index"/>: even ones are victories of the recorder (Stand_In, entity 1001, team 1) in the
 	/// heavy tank, odd ones defeats in the medium tank (the recorder dies), each two days after the one before.
+	/// With <paramref name="SecondTank"/> (made for a defeat) the recorder comes back after its death in that tank at
+	/// <see cref="Respawn"/>, stays at its wreck's spot with no more hits, and the battle ends by time.
 	/// </summary>
-	public sealed record Battle(int Index, bool Victory, DateTime Date, Player[] Players, IReadOnlyList<Hit> Hits)
+	public sealed record Battle(int Index, bool Victory, DateTime Date, Player[] Players, IReadOnlyList<Hit> Hits, Tank? SecondTank = null)
 	{
 		public Player Recorder => Players[0];
 		public string FileName => $"{Date:yyyyMMdd_HHmm}_{Recorder.Tank.Tag.Replace(':', '-')}_{MapName}.wotreplay";
@@ -83,16 +87,19 @@ public static class ReplayWriter
 		return Enumerable.Range(0, count).Select(i => WriteBattle(Path.Combine(folder, Plan(i).FileName), i)).ToList();
 	}
 
-	/// <summary>Writes battle <paramref name="index"/>; unfinished, the file has block 1 only (block count 1).</summary>
-	public static string WriteBattle(string path, int index, bool finished = true)
+	/// <summary>
+	/// Writes battle <paramref name="index"/>; unfinished, the file has block 1 only (block count 1). With
+	/// <paramref name="secondTank"/> (for an odd index) the recorder drives a second tank, see <see cref="Battle"/>.
+	/// </summary>
+	public static string WriteBattle(string path, int index, bool finished = true, bool secondTank = false)
 	{
-		var battle = Plan(index);
+		var battle = Plan(index, secondTank);
 		byte[][] blocks = finished ? [Overview(battle), Results(battle)] : [Overview(battle)];
 		File.WriteAllBytes(path, Container(blocks, Packets(battle).SelectMany(p => p.ToBytes()).ToArray()));
 		return path;
 	}
 
-	public static Battle Plan(int index)
+	public static Battle Plan(int index, bool secondTank = false)
 	{
 		bool victory = index % 2 == 0;
 		Player[] players = [
@@ -114,7 +121,7 @@ public static class ReplayWriter
 			// Shot ids are unique and never a vehicle id.
 			hits.Add(new Hit(time, shooter, target, 7001 + hits.Count, old, health[target]));
 		}
-		return new Battle(index, victory, FirstBattle.AddDays(2 * index), players, hits);
+		return new Battle(index, victory, FirstBattle.AddDays(2 * index), players, hits, secondTank ? (victory ? Medium : Heavy) : null);
 	}
 
 	// ---------------------------------------------------------------- JSON blocks
@@ -134,17 +141,50 @@ public static class ReplayWriter
 		}),
 	});
 
-	/// <summary>[battle result, vehicles after the battle, frags]; the numbers follow from the battle's hits.</summary>
+	/// <summary>
+	/// [battle result, vehicles after the battle, frags]; the numbers follow from the battle's hits. A second tank of
+	/// the recorder gets its own entries (index 1) in vehicles and personal, from a life without hits.
+	/// </summary>
 	static byte[] Results(Battle b)
 	{
 		int duration = (int)(BattleEnd - BattleStart);
 		int lifeTime(Player p) => (int)((b.Death(p.Entity) ?? BattleEnd) - BattleStart);
 		int mileage(Player p) => (int)Vector3.Distance(b.Position(p, 0), b.Position(p, BattleEnd));
-		int xp(Player p) => b.Dealt(p.Entity) / 2 + 100 * b.Kills(p.Entity) + (b.Victory == (p.Team == 1) ? 200 : 50);
+		// l is the battle with the hits of one tank's life only: the whole battle, or none for a second tank.
+		int xp(Battle l, Player p) => l.Dealt(p.Entity) / 2 + 100 * l.Kills(p.Entity) + (b.Victory == (p.Team == 1) ? 200 : 50);
 		int[] achievements(Player p) => p == b.Recorder && b.Victory ? [1] : [];
 		var enemies = b.Players.Where(p => p.Team != b.Recorder.Team).ToList();
 		var r = b.Recorder;
+		var later = b with { Hits = [] };
+		int afterRespawn = (int)(BattleEnd - Respawn);
 		int dealt = b.Dealt(r.Entity), shots = b.Shots(r.Entity);
+		object vehicle(Battle l, Player p, Tank tank, int index, int lifeTime, int mileage) => new
+		{
+			accountDBID = p.Account, team = p.Team, typeCompDescr = tank.TypeCompDescr, damageDealt = l.Dealt(p.Entity),
+			damageAssistedRadio = 0, damageAssistedTrack = 0, damageAssistedStun = 0, damageBlockedByArmor = 0,
+			damageReceived = l.Received(p.Entity), kills = l.Kills(p.Entity), spotted = l.Spotted(p.Entity),
+			shots = l.Shots(p.Entity), directEnemyHits = l.Shots(p.Entity), piercingEnemyHits = l.Shots(p.Entity),
+			xp = xp(l, p), credits = 30 * xp(l, p), capturePoints = 0, droppedCapturePoints = 0, mileage,
+			lifeTime, health = tank.MaxHealth - l.Received(p.Entity), deathReason = l.Death(p.Entity) is null ? -1 : 0,
+			index, deathCount = l.Death(p.Entity) is null ? 0 : 1, achievements = index == 0 ? achievements(p) : [],
+		};
+		object own(Battle l, Tank tank, int index, int lifeTime, int mileage) => new
+		{
+			typeCompDescr = tank.TypeCompDescr, index, xp = xp(l, r), originalXP = xp(l, r), freeXP = xp(l, r) / 20,
+			credits = 30 * xp(l, r), originalCredits = 30 * xp(l, r), autoRepairCost = 10 * l.Received(r.Entity),
+			autoLoadCost = new[] { 400 * l.Shots(r.Entity), 0 }, autoEquipCost = new[] { 0, 0 }, shots = l.Shots(r.Entity),
+			directEnemyHits = l.Shots(r.Entity), piercings = l.Shots(r.Entity), damageDealt = l.Dealt(r.Entity),
+			damageReceived = l.Received(r.Entity), damageBlockedByArmor = 0, kills = l.Kills(r.Entity), spotted = l.Spotted(r.Entity),
+			damageAssistedRadio = 0, mileage, lifeTime, deathReason = l.Death(r.Entity) is null ? -1 : 0,
+			markOfMastery = b.Victory ? 2 : 0, marksOnGun = 1, isPremium = false, achievements = b.Victory ? new[] { 1, 2 } : [],
+			details = enemies.ToDictionary(e => $"({e.Entity}, 0)", e => new
+			{
+				spotted = l.Shots(r.Entity, e.Entity) > 0 ? 1 : 0, damageDealt = l.Dealt(r.Entity, e.Entity), directHits = l.Shots(r.Entity, e.Entity),
+				piercings = l.Shots(r.Entity, e.Entity), crits = 0, fire = 0,
+				targetKills = l.Hits.Count(h => h.Shooter == r.Entity && h.Target == e.Entity && h.New == 0),
+				damageAssistedRadio = 0, damageReceived = l.Received(r.Entity, e.Entity), damageBlockedByArmor = 0, damageRamming = 0,
+			}),
+		};
 		// The mission regular_1_1_1 asks for 1500 damage: only the victories (1650) reach it.
 		bool completed = dealt >= 1500;
 		int completedBefore = (b.Index + 1) / 2;
@@ -153,39 +193,16 @@ public static class ReplayWriter
 			arenaUniqueID = 1234567890123456L + b.Index,
 			common = new
 			{
-				winnerTeam = b.Victory ? 1 : 2, duration, finishReason = 1, bonusType = 1, guiType = 1, arenaTypeID = 99,
+				winnerTeam = b.Victory ? 1 : 2, duration, finishReason = b.SecondTank is null ? 1 : 3, bonusType = 1, guiType = 1, arenaTypeID = 99,
 				arenaCreateTime = new DateTimeOffset(b.Date, TimeSpan.Zero).ToUnixTimeSeconds(),
 			},
 			players = b.Players.ToDictionary(p => p.Account.ToString(), p => new { realName = p.Name, name = p.Name, clanAbbrev = p.Team == 1 ? "STND" : "FOE", team = p.Team }),
-			vehicles = b.Players.ToDictionary(p => p.Entity.ToString(), p => new[] { new
-			{
-				accountDBID = p.Account, team = p.Team, typeCompDescr = p.Tank.TypeCompDescr, damageDealt = b.Dealt(p.Entity),
-				damageAssistedRadio = 0, damageAssistedTrack = 0, damageAssistedStun = 0, damageBlockedByArmor = 0,
-				damageReceived = b.Received(p.Entity), kills = b.Kills(p.Entity), spotted = b.Spotted(p.Entity),
-				shots = b.Shots(p.Entity), directEnemyHits = b.Shots(p.Entity), piercingEnemyHits = b.Shots(p.Entity),
-				xp = xp(p), credits = 30 * xp(p), capturePoints = 0, droppedCapturePoints = 0, mileage = mileage(p),
-				lifeTime = lifeTime(p), health = p.Tank.MaxHealth - b.Received(p.Entity), deathReason = b.Death(p.Entity) is null ? -1 : 0,
-				index = 0, deathCount = b.Death(p.Entity) is null ? 0 : 1, achievements = achievements(p),
-			} }),
+			vehicles = b.Players.ToDictionary(p => p.Entity.ToString(), p => p == r && b.SecondTank is { } second
+				? new[] { vehicle(b, p, p.Tank, 0, lifeTime(p), mileage(p)), vehicle(later, p, second, 1, afterRespawn, 0) }
+				: new[] { vehicle(b, p, p.Tank, 0, lifeTime(p), mileage(p)) }),
 			personal = new Dictionary<string, object>
 			{
-				[r.Tank.TypeCompDescr.ToString()] = new
-				{
-					typeCompDescr = r.Tank.TypeCompDescr, index = 0, xp = xp(r), originalXP = xp(r), freeXP = xp(r) / 20,
-					credits = 30 * xp(r), originalCredits = 30 * xp(r), autoRepairCost = 10 * b.Received(r.Entity),
-					autoLoadCost = new[] { 400 * shots, 0 }, autoEquipCost = new[] { 0, 0 }, shots, directEnemyHits = shots,
-					piercings = shots, damageDealt = dealt, damageReceived = b.Received(r.Entity), damageBlockedByArmor = 0,
-					kills = b.Kills(r.Entity), spotted = b.Spotted(r.Entity), damageAssistedRadio = 0, mileage = mileage(r),
-					lifeTime = lifeTime(r), deathReason = b.Death(r.Entity) is null ? -1 : 0, markOfMastery = b.Victory ? 2 : 0,
-					marksOnGun = 1, isPremium = false, achievements = b.Victory ? new[] { 1, 2 } : [],
-					details = enemies.ToDictionary(e => $"({e.Entity}, 0)", e => new
-					{
-						spotted = b.Shots(r.Entity, e.Entity) > 0 ? 1 : 0, damageDealt = b.Dealt(r.Entity, e.Entity), directHits = b.Shots(r.Entity, e.Entity),
-						piercings = b.Shots(r.Entity, e.Entity), crits = 0, fire = 0,
-						targetKills = b.Hits.Count(h => h.Shooter == r.Entity && h.Target == e.Entity && h.New == 0),
-						damageAssistedRadio = 0, damageReceived = b.Received(r.Entity, e.Entity), damageBlockedByArmor = 0, damageRamming = 0,
-					}),
-				},
+				[r.Tank.TypeCompDescr.ToString()] = own(b, r.Tank, 0, lifeTime(r), mileage(r)),
 				["avatar"] = new
 				{
 					questsProgress = new Dictionary<string, object?[]>
@@ -200,6 +217,8 @@ public static class ReplayWriter
 				},
 			},
 		};
+		if (b.SecondTank is { } tank)
+			result.personal[tank.TypeCompDescr.ToString()] = own(later, tank, 1, afterRespawn, 0);
 		var after = b.Players.ToDictionary(p => p.Entity.ToString(), p => new
 		{
 			vehicleType = p.Tank.Tag, name = p.Name, team = p.Team, maxHealth = p.Tank.MaxHealth,
@@ -226,6 +245,9 @@ public static class ReplayWriter
 			arena(BattleEnd, PeriodUpdate, Pickle(4, (double)BattleEnd, 0.0, null)),
 			new(35, ChatPacket, text("<font color='#80D63A'>Stand_In</font>&nbsp;:<font color='#FFFFFF'>gl hf</font>")),
 		};
+		// The spawn reader finds the recorder's tanks only in a battle with a second tank.
+		if (b.SecondTank is { } second)
+			packets.AddRange([spawn(0, b.Recorder, b.Recorder.Tank), spawn(Respawn, b.Recorder, second)]);
 		for (int step = 0; step * PositionStep <= BattleEnd; step++)
 			foreach (var p in b.Players)
 				packets.Add(new(step * PositionStep, PositionPacket, position(b, p, step * PositionStep)));
@@ -263,6 +285,13 @@ public static class ReplayWriter
 		float yaw = MathF.Atan2(way.X, way.Y);
 		return [.. le(p.Entity), .. le(p.Entity), .. le(at.X), .. le(at.Y), .. le(at.Z), .. new byte[12], .. le(yaw), .. le(0f), .. le(0f), 0];
 	}
+
+	/// <summary>
+	/// Entity create (type 5): i32 entity, 4 bytes, the player's name behind its length byte, then the tank as u8 size 2,
+	/// u8 (nation &lt;&lt; 4) | 1, u8 list id, then 4 bytes (under 60 bytes, so no health is read from it).
+	/// </summary>
+	static Packet spawn(float time, Player p, Tank tank) => new(time, EntityCreatePacket, [.. le(p.Entity), .. new byte[4],
+		(byte)p.Name.Length, .. Encoding.ASCII.GetBytes(p.Name), 2, (byte)(tank.TypeCompDescr & 0xF0 | 1), (byte)(tank.TypeCompDescr >> 8), .. new byte[4]]);
 
 	/// <summary>Method call (type 8): i32 entity, u32 method id, i32 argument length, arguments.</summary>
 	static Packet call(float time, int entity, uint method, byte[] args) =>

@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GameStandIn;
+using WoTFileReader.App.Controls;
 using WoTFileReader.App.ViewModels;
 using WoTFileReader.App.Views;
 using WoTFileReader.GameData;
@@ -16,7 +17,8 @@ using Xunit;
 namespace WoTFileReader.Tests;
 
 /// <summary>The battle window with its view model over a database imported from stand-in replays (battle 0 a victory
-/// with the mission completed, battle 1 a defeat, battle 2 unfinished), as the main window opens it.</summary>
+/// with the mission completed, battle 1 a defeat, battle 2 unfinished, battle 3 a defeat with a second tank), as the main
+/// window opens it.</summary>
 public class BattleWindowTests
 {
 	static readonly string folder = Directory.CreateTempSubdirectory("wfr-battlewindow-").FullName;
@@ -28,6 +30,7 @@ public class BattleWindowTests
 		var replays = Path.Combine(game, "replays");
 		ReplayWriter.WriteBattles(replays, 2);
 		ReplayWriter.WriteBattle(Path.Combine(replays, "unfinished.wotreplay"), 2, finished: false);
+		ReplayWriter.WriteBattle(Path.Combine(replays, "twotanks.wotreplay"), 3, secondTank: true);
 		using var db = new ReplayDatabase(dbPath);
 		new GameDataService().Refresh(db, game);
 		await new ExtractReplayData().ImportAsync([replays], recursive: true, storeRaw: false, db);
@@ -92,6 +95,22 @@ public class BattleWindowTests
 		var shown = texts(window);
 		Assert.Contains(Tr.L("Erhaltener Schaden"), shown);
 		Assert.Contains(Tr.L("Spieler auf Tomato.gg"), window.GetVisualDescendants().OfType<Button>().Where(b => b.IsEffectivelyVisible).Select(b => b.Content));
+		window.Close();
+	}
+
+	[AvaloniaFact]
+	public async Task ABattleInTwoTanksShowsBothTanksAndTheirSpansOnTheTimeline()
+	{
+		var (window, vm) = await open(r => r.Item.Path!.EndsWith("twotanks.wotreplay"));
+		await vm.Replay!.LoadAsync();
+
+		var shown = shownTab(window, vm, 0);
+		Assert.Equal(["SI Medium", "SI Heavy"], window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.IsEffectivelyVisible).Items.Cast<TankChoice>().Skip(1).Select(c => c.Label));
+		Assert.Superset(new HashSet<string> { "Stand-in Medium", "Stand-in Heavy", Tr.L("Gesamt") }, shown.ToHashSet());
+		// The timeline runs on the battle's clock, from the end of the countdown.
+		double respawn = ReplayWriter.Respawn - ReplayWriter.BattleStart, end = ReplayWriter.BattleEnd - ReplayWriter.BattleStart;
+		Assert.Equal([("SI Medium", 0, respawn), ("SI Heavy", respawn, end)],
+			window.GetVisualDescendants().OfType<TankTimeline>().Single().Segments!.Select(s => (s.Label, s.Start, s.End)));
 		window.Close();
 	}
 
