@@ -60,6 +60,7 @@ public static class ReplayWriter
 		public int Received(int entity, int? shooter = null) => Hits.Where(h => h.Target == entity && (shooter ?? h.Shooter) == h.Shooter).Sum(h => h.Old - h.New);
 		public int Kills(int entity) => Hits.Count(h => h.Shooter == entity && h.New == 0);
 		public int Spotted(int entity) => Hits.Where(h => h.Shooter == entity).Select(h => h.Target).Distinct().Count();
+		public int Damaged(int entity) => Hits.Where(h => h.Shooter == entity && h.New < h.Old).Select(h => h.Target).Distinct().Count();
 		public int Shots(int entity, int? target = null) => Hits.Count(h => h.Shooter == entity && (target ?? h.Target) == h.Target);
 
 		/// <summary>
@@ -175,7 +176,7 @@ public static class ReplayWriter
 			autoLoadCost = new[] { 400 * l.Shots(r.Entity), 0 }, autoEquipCost = new[] { 0, 0 }, shots = l.Shots(r.Entity),
 			directEnemyHits = l.Shots(r.Entity), piercings = l.Shots(r.Entity), damageDealt = l.Dealt(r.Entity),
 			damageReceived = l.Received(r.Entity), damageBlockedByArmor = 0, kills = l.Kills(r.Entity), spotted = l.Spotted(r.Entity),
-			damageAssistedRadio = 0, mileage, lifeTime, deathReason = l.Death(r.Entity) is null ? -1 : 0,
+			damaged = l.Damaged(r.Entity), damageAssistedRadio = 0, mileage, lifeTime, deathReason = l.Death(r.Entity) is null ? -1 : 0,
 			markOfMastery = b.Victory ? 2 : 0, marksOnGun = 1, isPremium = false, achievements = b.Victory ? new[] { 1, 2 } : [],
 			details = enemies.ToDictionary(e => $"({e.Entity}, 0)", e => new
 			{
