@@ -135,8 +135,9 @@ internal sealed class ArmorGlSurface : OpenGlControlBase
         var extensions = new HashSet<string>();
         api.GetInteger(GLEnum.NumExtensions, out int count);
         for (uint i = 0; i < count; i++) extensions.Add(api.GetStringS(StringName.Extensions, i));
+        // Desktop OpenGL has float colour buffers and their blending in its core; only OpenGL ES names them as extensions.
         foreach (string extension in new[] { "GL_EXT_color_buffer_float", "GL_EXT_float_blend" })
-            if (!extensions.Contains(extension))
+            if (GlVersion.Type == GlProfileType.OpenGLES && !extensions.Contains(extension))
                 throw new NotSupportedException(Tr.L("OpenGL-Erweiterung fehlt: ") + extension);
         hasAnisotropy = extensions.Contains("GL_EXT_texture_filter_anisotropic");
         api.GetInteger(GLEnum.MaxSamples, out int available);
@@ -354,7 +355,7 @@ internal sealed class ArmorGlSurface : OpenGlControlBase
 
         spacedTexture = api.GenTexture(); api.BindTexture(TextureTarget.Texture2D, spacedTexture);
         // RGBA32F as a render target needs GL_EXT_color_buffer_float, and the additive blend into
-        // it needs GL_EXT_float_blend. That is why RequireFeatures refuses to run without both.
+        // it needs GL_EXT_float_blend on OpenGL ES. That is why RequireFeatures refuses to run there without both.
         // The texture is read with texelFetch at gl_FragCoord, so it must match the colour
         // target's size, and both are created with the same width and height.
         api.TexStorage2D(TextureTarget.Texture2D, 1, SizedInternalFormat.Rgba32f, (uint)width, (uint)height);
