@@ -177,6 +177,7 @@ public static class ReplayWriter
 			directEnemyHits = l.Shots(r.Entity), piercings = l.Shots(r.Entity), damageDealt = l.Dealt(r.Entity),
 			damageReceived = l.Received(r.Entity), damageBlockedByArmor = 0, kills = l.Kills(r.Entity), spotted = l.Spotted(r.Entity),
 			damaged = l.Damaged(r.Entity), damageAssistedRadio = 0, mileage, lifeTime, deathReason = l.Death(r.Entity) is null ? -1 : 0,
+			deathCount = l.Death(r.Entity) is null ? 0 : 1,
 			markOfMastery = b.Victory ? 2 : 0, marksOnGun = 1, isPremium = false, achievements = b.Victory ? new[] { 1, 2 } : [],
 			details = enemies.ToDictionary(e => $"({e.Entity}, 0)", e => new
 			{
@@ -186,7 +187,7 @@ public static class ReplayWriter
 				damageAssistedRadio = 0, damageReceived = l.Received(r.Entity, e.Entity), damageBlockedByArmor = 0, damageRamming = 0,
 			}),
 		};
-		// The mission regular_1_1_1 asks for 1500 damage: only the victories (1650) reach it.
+		// The mission regular_1_1_1 asks for 1500 damage: only the victories (1650) reach it, and only they carry its progress.
 		bool completed = dealt >= 1500;
 		int completedBefore = (b.Index + 1) / 2;
 		var result = new
@@ -206,11 +207,11 @@ public static class ReplayWriter
 				[r.Tank.TypeCompDescr.ToString()] = own(b, r.Tank, 0, lifeTime(r), mileage(r)),
 				["avatar"] = new
 				{
-					questsProgress = new Dictionary<string, object?[]>
+					questsProgress = completed ? new Dictionary<string, object?[]>
 					{
 						["regular_1_1_1_main"] = [null, new { battlesCount = b.Index, bonusCount = completedBefore },
-							new { battlesCount = b.Index + 1, bonusCount = completedBefore + (completed ? 1 : 0) }],
-					},
+							new { battlesCount = b.Index + 1, bonusCount = completedBefore + 1 }],
+					} : new(),
 					questTokensCount = new Dictionary<string, object>
 					{
 						["pm1:1:points"] = new { diff = completed ? 1 : 0, total = completedBefore + (completed ? 1 : 0) },

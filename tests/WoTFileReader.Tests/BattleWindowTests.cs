@@ -75,6 +75,9 @@ public class BattleWindowTests
 		Assert.Contains(Tr.L("erfüllt – Mission abgeschlossen ✓"), details);
 		Assert.Contains(Tr.L("Operationspunkte"), details);
 		window.Close();
+		var (defeat, defeatVm) = await open(r => r.Item.Outcome == BattleOutcome.Defeat);
+		Assert.Contains(Tr.L("in diesem Gefecht nicht erfüllt"), shownTab(defeat, defeatVm, 2));
+		defeat.Close();
 	}
 
 	[AvaloniaFact]
@@ -107,6 +110,7 @@ public class BattleWindowTests
 		var shown = shownTab(window, vm, 0);
 		Assert.Equal(["SI Medium", "SI Heavy"], window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.IsEffectivelyVisible).Items.Cast<TankChoice>().Skip(1).Select(c => c.Label));
 		Assert.Superset(new HashSet<string> { "Stand-in Medium", "Stand-in Heavy", Tr.L("Gesamt") }, shown.ToHashSet());
+		Assert.Contains(texts(window), t => t.StartsWith(Tr.L("{0}× zerstört, am Ende am Leben", 1)));
 		// The timeline runs on the battle's clock, from the end of the countdown.
 		double respawn = ReplayWriter.Respawn - ReplayWriter.BattleStart, end = ReplayWriter.BattleEnd - ReplayWriter.BattleStart;
 		Assert.Equal([("SI Medium", 0, respawn), ("SI Heavy", respawn, end)],
@@ -134,7 +138,12 @@ public class BattleWindowTests
 		for (var i = 0; i < 100 && !File.Exists(args); i++) await Task.Delay(50);
 
 		Assert.Contains(vm.Replay!.FilePath, File.ReadAllText(args));
-		Assert.NotEmpty(vm.PlayInGameNote);
+		// The note under the button fits in the header.
+		Dispatcher.UIThread.RunJobs();
+		window.UpdateLayout();
+		var note = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == vm.PlayInGameNote);
+		var header = note.GetVisualAncestors().OfType<Border>().First(b => b.Classes.Contains("panel"));
+		Assert.True(note.TranslatePoint(new Point(0, note.Bounds.Height), header)!.Value.Y <= header.Bounds.Height);
 		window.Close();
 	}
 }

@@ -203,11 +203,11 @@ public sealed class Replay3DHost : Control
         foreach (var kill in v.KillFeed)
         {
             var parts = new[] { text(kill.Killer, brush(kill.KillerColor, kill.Opacity), 12, true), text(" " + kill.Verb + " ", brush(Colors.White, kill.Opacity)), text(kill.Victim, brush(kill.VictimColor, kill.Opacity), 12, true) };
-            double x = size.Width - 8 - parts.Sum(p => p.Width);
+            double x = size.Width - 8 - parts.Sum(p => p.WidthIncludingTrailingWhitespace);
             foreach (var part in parts)
             {
                 context.DrawText(part, new Point(x, feedY));
-                x += part.Width;
+                x += part.WidthIncludingTrailingWhitespace;
             }
             feedY += parts[0].Height + 2;
         }

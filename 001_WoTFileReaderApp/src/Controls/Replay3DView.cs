@@ -149,7 +149,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private const float MinThirdDistance = 5f;
 	private const float MaxThirdDistance = 60f;
 	private float scopeZoom;     // die gewählte Zoomstufe
-	private float thirdDistance; // Abstand hinter dem Fahrzeug
+	private float thirdDistance = 20f; // Abstand hinter dem Fahrzeug
 	private Vector3 viewEye, viewRight, viewForward; // Standpunkt und Achsen des letzten Bilds
 	private int? hiddenVehicle = null;
 	private int? viewedEntity = null;

@@ -430,9 +430,8 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 					// Counts loaded and skipped tanks together. After 3 loaded and 1 skipped out
 					// of 10, it shows "5 of 10".
 					var progress = Tr.L("Lade Panzer {0} von {1}…", models.Count + skipped + 1, tags.Count);
-					// The text is captured in a local first, so the posted action shows the value
-					// of this pass.
-					Dispatcher.UIThread.Post(() => Status3D = progress);
+					// Set before the worker goes on, so no progress text lands after the final status.
+					Dispatcher.UIThread.Invoke(() => Status3D = progress);
 					try
 					{
 						var resolved = armorLoader.ResolveTag(tag);

@@ -63,7 +63,7 @@ public sealed class ReplayStream : IDisposable
 
         int count = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(4));
         if (count < 1)
-            throw new InvalidDataException(Tr.L("Ungültiger Header (Blöcke: {0}, Länge: {1})", count, 0));
+            throw new InvalidDataException(Tr.L("Ungültiger Header (Blöcke: {0}, Länge: {1})", count, readInt(bytes, 8)));
         int position = 8;
         var blocks = new List<ReadOnlyMemory<byte>>(count);
         for (int i = 0; i < count; i++)
