@@ -1,6 +1,7 @@
 using System.Numerics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using WoTFileReader.App.Controls;
@@ -61,6 +62,16 @@ public sealed class ArmorViewTests : IDisposable
         details.PenetrationInput = (decimal)(effective * 1.2);
         Assert.Equal(ShotForecast.Sure, viewport.Pick(centre)!.Value.Forecast);
         Assert.Equal(ArmorGlMode.Penetration, viewport.Frame(400, 300)!.Mode);
+    }
+
+    [AvaloniaFact]
+    public async Task HoverShowsThePlateUnderThePointer()
+    {
+        var (details, viewport) = await open();
+        using var _ = details;
+        viewport.Frame(400, 300);
+        ((Window)TopLevel.GetTopLevel(viewport)!).MouseMove(new Point(200, 150));
+        Assert.StartsWith("armor_2: 77 mm", ToolTip.GetTip(viewport) as string);
     }
 
     [AvaloniaFact]

@@ -3,6 +3,7 @@ using System.Numerics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.OpenGL;
 using Avalonia.Rendering;
 using Avalonia.Threading;
@@ -65,6 +66,7 @@ public sealed class ArmorViewport : Panel
     public ArmorViewport()
     {
         ClipToBounds = true;
+        Background = Brushes.Transparent;
         Children.Add(surface);
         surface.FrameSource = Frame;
         surface.Failed += ex =>

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WoTFileReader.Localization;
@@ -190,7 +191,7 @@ public partial class StatisticsViewModel
         if (value is null) return;
 
         edit(value.Value, false);
-        AddFilterKind = null;
+        Dispatcher.UIThread.Post(() => AddFilterKind = null);
     }
 
     partial void OnAddCompareFilterKindChanged(Choice<FilterKind>? value)
@@ -198,6 +199,6 @@ public partial class StatisticsViewModel
         if (value is null) return;
 
         edit(value.Value, true);
-        AddCompareFilterKind = null;
+        Dispatcher.UIThread.Post(() => AddCompareFilterKind = null);
     }
 }
