@@ -50,4 +50,15 @@ public sealed class ReplayMovementTests : IDisposable
         Assert.Null(movement.ResultDamage);
         Assert.DoesNotContain(movement.EventList, e => e.Kind == ReplayEventKind.Spotted);
     }
+
+    [Fact]
+    public void MinimapDropsAPositionWhoseZIsTheLowestShort()
+    {
+        // z = 0x8000 beside a valid x, in a component record (matrix, slot 192, position kind 144, x, z) and in a
+        // method packet (sender, length, one vehicle with index 0).
+        byte[] component = [0, 0, 0, 0, 1, 0, 0, 0, 192, 144, 100, 0, 0, 0x80];
+        byte[] method = [0, 0, 0, 0, 0, 0, 0, 0, 7, 0, 0, 0, 1, 0, 2, 100, 0, 0, 0x80];
+
+        Assert.Empty(MinimapPositionReader.Read([new(0x37, 1, component), new(8, 1, method)], [1001]));
+    }
 }

@@ -123,7 +123,7 @@ public static class MinimapPositionReader
                 continue;
             short x = BinaryPrimitives.ReadInt16LittleEndian(payload[(offset + 6)..]);
             short z = BinaryPrimitives.ReadInt16LittleEndian(payload[(offset + 8)..]);
-            if (x != Unknown && (Math.Abs(x) > MaxCoordinate || Math.Abs(z) > MaxCoordinate))
+            if (x != Unknown && (Math.Abs((int)x) > MaxCoordinate || Math.Abs((int)z) > MaxCoordinate))
                 continue;
             entries.Add((time, matrix, slot, kind, x, z));
         }
@@ -132,7 +132,7 @@ public static class MinimapPositionReader
     private static void add(Dictionary<int, List<(float, Vector2)>> result, int vehicle, float time, short x, short z)
     {
         // Samples with a coordinate beyond ±MaxCoordinate are dropped.
-        if (Math.Abs(x) > MaxCoordinate || Math.Abs(z) > MaxCoordinate)
+        if (Math.Abs((int)x) > MaxCoordinate || Math.Abs((int)z) > MaxCoordinate)
             return;
         if (!result.TryGetValue(vehicle, out List<(float, Vector2)>? track))
             result[vehicle] = track = [];
