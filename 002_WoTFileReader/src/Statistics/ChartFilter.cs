@@ -86,16 +86,17 @@ public sealed record ChartFilter
 		if (LastBattles is not { } n || kept.Count <= n) return kept;
 		// Ties on the same date go to the higher ReplayId, so the cut is deterministic. An n of 0
 		// or less keeps nothing once any fact passes.
-		var newest = kept.Where(f => f.Date.HasValue)
-		                 .OrderByDescending(f => f.Date)
-		                 .ThenByDescending(f => f.ReplayId)
+		var newest = kept.Select((f, i) => (f, i))
+		                 .Where(x => x.f.Date.HasValue)
+		                 .OrderByDescending(x => x.f.Date)
+		                 .ThenByDescending(x => x.f.ReplayId)
 		                 .Take(n)
-		                 .Select(f => f.ReplayId)
+		                 .Select(x => x.i)
 		                 .ToHashSet();
 		// Filtering kept rather than returning newest keeps the input order. Undated facts are
 		// dropped once the count exceeds n. For example, with 5 kept, n=3 and one undated, the 3
 		// latest dated facts stay.
-		return kept.Where(f => newest.Contains(f.ReplayId)).ToList();
+		return kept.Where((f, i) => newest.Contains(i)).ToList();
 	}
 
 	/// <summary>
