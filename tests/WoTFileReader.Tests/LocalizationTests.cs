@@ -103,7 +103,7 @@ public sealed class LocalizationTests
 		while (Directory.GetFiles(root, "*.slnx").Length == 0)
 			root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))
 				?? throw new DirectoryNotFoundException("No .slnx above " + AppContext.BaseDirectory);
-		foreach (string folder in new[] { "002_WoTFileReader/src", "001_WoTFileReaderApp/src" })
+		foreach (string folder in new[] { "WoTFileReader/src", "WoTFileReader.App/src" })
 		foreach (string file in Directory.EnumerateFiles(Path.Combine(root, folder), "*.*", SearchOption.AllDirectories))
 		{
 			string text = File.ReadAllText(file);
