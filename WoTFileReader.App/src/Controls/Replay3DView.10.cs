@@ -1,8 +1,0 @@
-using Avalonia.OpenGL.Controls;
-using Avalonia.Rendering;
-
-namespace WoTFileReader.App.Controls;
-
-public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
-{
-}
