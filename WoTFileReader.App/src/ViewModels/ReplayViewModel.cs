@@ -438,9 +438,9 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 						if (resolved == null) { skipped++; continue; }
 						var visual = armorLoader.LoadVisual(resolved, Graphics.TankLod, null, false, null, Graphics.TankTextureSize);
 						var mounting = armorLoader.GetMounting(resolved);
-						var (ownParts, ownVisible) = armorLoader.GetOwnParts(resolved);
+						var (crew, hasTurretDrive) = armorLoader.GetOwnParts(resolved);
 						models[tag] = new ReplayTankModel(visual, mounting, CombatTimeline.Muzzle(visual, ref mounting),
-							readReload(armorLoader, resolved), CombatTimeline.BoxOf(visual), ownParts, ownVisible, null);
+							readReload(armorLoader, resolved), CombatTimeline.BoxOf(visual), crew, hasTurretDrive, null);
 						// Jeder geladene Panzer wird gleich gezeigt.
 						var snapshot = new Dictionary<string, ReplayTankModel>(models);
 						Dispatcher.UIThread.Post(() => Tanks3D = snapshot);
