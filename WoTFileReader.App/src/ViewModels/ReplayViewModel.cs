@@ -1144,8 +1144,8 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 				OwnGunData? gun = null;
 				try
 				{
-					if (loaded.OwnVehicle is { } own2 && armorLoader.ResolveTag(own.VehicleTag) is { } ownTag)
-						gun = OwnGunReader.Read(armorLoader, game, ownTag, own2.Ammo.Select(a => a.Item));
+					if (loaded.OwnVehicle is { } ownLog && armorLoader.ResolveTag(own.VehicleTag) is { } ownTag)
+						gun = OwnGunReader.Read(armorLoader, game, ownTag, ownLog.Ammo.Select(a => a.Item));
 				}
 				catch (Exception ex) when (ErrorLog.IsRecoverable(ex))
 				{
