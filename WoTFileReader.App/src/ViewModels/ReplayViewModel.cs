@@ -367,7 +367,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 
 	private async Task load3DAsync()
 	{
-		string Controls = Tr.L("Ziehen: drehen · Rechts/WASD: bewegen · Rad: zoomen · Klick: folgen · Esc: frei · Leertaste: abspielen · Komma/Punkt: ±5 s · +/−: Minimap");
+		string controlsHint = Tr.L("Ziehen: drehen · Rechts/WASD: bewegen · Rad: zoomen · Klick: folgen · Esc: frei · Leertaste: abspielen · Komma/Punkt: ±5 s · +/−: Minimap");
 		try
 		{
 			// Das 2D-Laden läuft und liefert die Bewegungsdaten mit.
@@ -530,7 +530,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 			// Die Geländeflicken brauchen die Objekte der Karte.
 			if (Objects is { TerrainZones.Count: > 0 } withZones)
 				TerrainStates = await Task.Run(() => terrainStatesOf(gameDirectory, loaded, terrain, withZones), loading3D.Token);
-			var controls = new List<string> { Controls };
+			var controls = new List<string> { controlsHint };
 			if (missing > 0)
 				controls.Add(Tr.L("{0} Panzer ohne Modell werden als Block gezeigt", missing));
 			if (Objects == null)
