@@ -264,18 +264,18 @@ public partial class HeatmapViewModel : ViewModelBase
         definitionCache = null;
         applying = true;
         // Replays without battle data are left out of every filter list.
-        List<BattleFact> source2 = [.. replays.Select(r => facts.GetValueOrDefault(r.ReplayId)).OfType<BattleFact>()];
+        List<BattleFact> replayFacts = [.. replays.Select(r => facts.GetValueOrDefault(r.ReplayId)).OfType<BattleFact>()];
         // Players with an empty name are dropped. Sorting by count makes PlayerChoices[1] the most
         // frequent player.
-        List<IGrouping<string, BattleFact>> names = [.. source2.Where(f => f.Player.Length > 0).GroupBy(f => f.Player).OrderByDescending(g => g.Count())];
+        List<IGrouping<string, BattleFact>> names = [.. replayFacts.Where(f => f.Player.Length > 0).GroupBy(f => f.Player).OrderByDescending(g => g.Count())];
         PlayerChoices = [AllPlayers, .. names.Select(g => new Choice<string>(g.Key, $"{g.Key} ({g.Count():N0})"))];
-        VehicleChoices = [AllVehicles, .. source2.Select(f => f.VehicleName)
+        VehicleChoices = [AllVehicles, .. replayFacts.Select(f => f.VehicleName)
             .Where(n => n.Length > 0).Distinct().Order(StringComparer.CurrentCultureIgnoreCase)
             .Select(n => new Choice<string>(n, n))];
-        ModeChoices = [AllModes, .. source2.GroupBy(f => f.Mode)
+        ModeChoices = [AllModes, .. replayFacts.GroupBy(f => f.Mode)
             .Where(g => g.Key.Length > 0).OrderByDescending(g => g.Count())
             .Select(g => new Choice<string>(g.Key, g.Key))];
-        ClassChoices = [AllClasses, .. source2.Select(f => f.VehicleClass).Where(c => c.Length > 0).Distinct()
+        ClassChoices = [AllClasses, .. replayFacts.Select(f => f.VehicleClass).Where(c => c.Length > 0).Distinct()
             .OrderBy(VehicleLabels.ClassOrder).Select(c => new Choice<string>(c, VehicleLabels.ClassName(c)))];
         // Beim ersten Laden fällt die Wahl auf den häufigsten Spieler; danach bleibt sie stehen.
         SelectedPlayer = playerChosen || names.Count == 0
