@@ -388,7 +388,7 @@ public partial class HeatmapViewModel : ViewModelBase
         // Map choices come from map-name groups and have no "all" entry, so Value holds a map
         // name.
         string map = selected.Value!;
-        List<ReplayQueries.HeatReplayInfo> chosenIds = [.. filtered().Where(r => r.MapName == map)];
+        List<ReplayQueries.HeatReplayInfo> chosenReplays = [.. filtered().Where(r => r.MapName == map)];
         string? gameplay = SelectedGameplay.Value;
         string? game = gameDirectory;
         (string Map, Dictionary<long, ReplayHeat> Heat)? cachedHeat = heatCache;
@@ -397,13 +397,13 @@ public partial class HeatmapViewModel : ViewModelBase
         // Wins are taken on the calling thread from the current facts. In comparison mode every
         // other chosen battle is a defeat.
         HashSet<long>? wins = IsComparing
-            ? [.. chosenIds.Where(r => facts[r.ReplayId].Outcome == BattleOutcome.Victory).Select(r => r.ReplayId)]
+            ? [.. chosenReplays.Where(r => facts[r.ReplayId].Outcome == BattleOutcome.Victory).Select(r => r.ReplayId)]
             : null;
         int run = runs.Start();
         IsLoading = runs.IsBusy;
         try
         {
-            Result result = await Task.Run(() => compute(source, map, chosenIds, gameplay, game, cachedHeat, cachedMinimap, cachedDefinition, wins));
+            Result result = await Task.Run(() => compute(source, map, chosenReplays, gameplay, game, cachedHeat, cachedMinimap, cachedDefinition, wins));
             // A stale run drops its whole result, including the cache entries, so an older map
             // cannot overwrite a newer one.
             if (!runs.IsCurrent(run)) return;
@@ -417,7 +417,7 @@ public partial class HeatmapViewModel : ViewModelBase
             // update3D reads Map and definitionCache, so both must already hold this run's values.
             showLayers();
             update3D();
-            Title = chosenIds.FirstOrDefault()?.MapTitle ?? "Heatmaps";
+            Title = chosenReplays.FirstOrDefault()?.MapTitle ?? "Heatmaps";
             HeatComparison? first = result.Comparisons?[HeatLayer.Presence];
             List<string> notes = [];
             if (result.Note.Length > 0) notes.Add(result.Note);
