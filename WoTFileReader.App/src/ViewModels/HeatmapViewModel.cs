@@ -491,9 +491,9 @@ public partial class HeatmapViewModel : ViewModelBase
             // here because view is.
             if (view is not null && gameplay is null)
             {
-                List<ReplayQueries.HeatReplayInfo> others = [.. chosen.Where(r => sameMap(definition!.View(r.GameplayId), view))];
-                otherGameplays = chosen.Count - others.Count;
-                chosen = others;
+                List<ReplayQueries.HeatReplayInfo> sameBoundsReplays = [.. chosen.Where(r => sameMap(definition!.View(r.GameplayId), view))];
+                otherGameplays = chosen.Count - sameBoundsReplays.Count;
+                chosen = sameBoundsReplays;
                 view = view with { Points = [] };
             }
             List<ReplayHeat> heats = [.. chosen.Select(r => heat.GetValueOrDefault(r.ReplayId)).OfType<ReplayHeat>()];
