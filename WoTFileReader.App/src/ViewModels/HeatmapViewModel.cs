@@ -501,7 +501,7 @@ public partial class HeatmapViewModel : ViewModelBase
             // (3, 7) becomes the centre (35, 0, 75), since a cell spans 10 units and +0.5 picks
             // its middle.
             view ??= MapView.FromPositions(mapName, gameplay, heats.SelectMany(d => HeatCodec.Decode(d.Presence))
-                .Select(cell => new Vector3((cell.X + 0.5f) * 10, 0, (cell.Z + 0.5f) * 10)));
+                .Select(cell => new Vector3((cell.X + 0.5f) * ReplayHeatReader.CellSize, 0, (cell.Z + 0.5f) * ReplayHeatReader.CellSize)));
             string imageKey = minimapKey(game, mapName, rendered);
             Avalonia.Media.Imaging.Bitmap? image = cachedMinimap is { Key: var shownKey } && shownKey == imageKey ? cachedMinimap.Value.Image : null;
             if (cachedMinimap?.Key != imageKey)
