@@ -199,10 +199,10 @@ public partial class VehicleCatalogViewModel : ViewModelBase, IDisposable
     void refresh()
     {
         if (refreshing) return;
-        var tiers = tiersSelected<int>(Tiers);
-        var nations = tiersSelected<string>(Nations);
-        var classes = tiersSelected<string>(Classes);
-        var kinds = tiersSelected<VehicleKind>(Kinds);
+        var tiers = selectedValues<int>(Tiers);
+        var nations = selectedValues<string>(Nations);
+        var classes = selectedValues<string>(Classes);
+        var kinds = selectedValues<VehicleKind>(Kinds);
         var terms = SearchText.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var filtered = gameDirectory == null ? [] : allTiles.Where(t =>
                 (tiers == null || tiers.Contains(t.Row.Info.Tier)) &&
@@ -233,7 +233,7 @@ public partial class VehicleCatalogViewModel : ViewModelBase, IDisposable
     /// An empty selection gives null, meaning the filter lets everything through. The cast needs
     /// the type each option was built with: int for tiers, string for nations and classes.
     /// </summary>
-    internal static HashSet<T>? tiersSelected<T>(IEnumerable<VehicleFilter> options)
+    internal static HashSet<T>? selectedValues<T>(IEnumerable<VehicleFilter> options)
     {
         var selected = options.Where(o => o.IsOn).Select(o => (T)o.Value!).ToHashSet();
         return selected.Count > 0 ? selected : null;
