@@ -321,9 +321,9 @@ public partial class StatisticsViewModel : ViewModelBase
                 : charted with { CompareFilter = null };
             title = $"{group} · {(isB ? "B" : "A")}";
         }
-        else if (part is { } name && name < pane.Series.Count)
+        else if (part is { } seriesIndex && seriesIndex < pane.Series.Count)
         {
-            series = pane.Series[name];
+            series = pane.Series[seriesIndex];
             title = $"{group} · {series}";
         }
 
