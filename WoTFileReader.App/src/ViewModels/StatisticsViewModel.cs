@@ -36,7 +36,7 @@ public partial class StatisticsViewModel : ViewModelBase
         new Choice<int>(50, Tr.L("über {0} Gefechte", 50)),
         new Choice<int>(100, Tr.L("über {0} Gefechte", 100)),
         new Choice<int>(250, Tr.L("über {0} Gefechte", 250)),
-        new Choice<int>(MaxBattleRows, Tr.L("über {0} Gefechte", MaxBattleRows))
+        new Choice<int>(500, Tr.L("über {0} Gefechte", 500))
     };
 
     public static IReadOnlyList<Choice<StatMetric>> Metrics { get; } = new[]
