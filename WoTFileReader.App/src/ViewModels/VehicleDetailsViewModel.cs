@@ -312,9 +312,8 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
         current = row;
         modelStale = false;
         Equipment.SetOptions(VehicleEquipmentOptions.Empty, new Dictionary<string, Bitmap>(), null);
-        IReadOnlyList<(string Name, VehicleSpecs)> solo = [];
         baseSpecs = null;
-        soloSpecs = solo;
+        soloSpecs = [];
         loadedTag = row.Info.Tag;
         Title = row.Name;
         Subtitle = row.Details;
@@ -354,10 +353,8 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
             }
             Equipment.SetOptions(equipment, icons, fallback);
             Skills.SetSkills(skills.Skills, skills.Roles, skills.Icons);
-            var base_ = specs;
-            solo = [];
-            baseSpecs = base_;
-            soloSpecs = solo;
+            baseSpecs = specs;
+            soloSpecs = [];
             applySpecs(specs);
             Model = model;
             setOptions(options);
