@@ -337,8 +337,8 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
             var (model, options, modules, specs, equipment, (icons, fallback, skills)) = await Task.Run(() => withLoader(game, l =>
             {
                 var (moduleSet, specSet) = readSpecs(l, tag, null);
-                var (opts, equipmentIcons, vehicle) = readEquipment(l, tag);
-                return (l.Load(tag, null), l.GetVisualOptions(tag), moduleSet, specSet, opts, (equipmentIcons, vehicle, readSkills(l, tag)));
+                var (opts, equipmentIcons, fallbackName) = readEquipment(l, tag);
+                return (l.Load(tag, null), l.GetVisualOptions(tag), moduleSet, specSet, opts, (equipmentIcons, fallbackName, readSkills(l, tag)));
             }));
             if (version != loadVersion)
                 return;
