@@ -530,9 +530,9 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
         TurretYaw = limitYaw(TurretYaw);
         GunPitch = limitPitch(GunPitch);
         updateHullPitch();
-        var kind = SelectedAmmo?.Value.Key;
+        var key = SelectedAmmo?.Value.Key;
         AmmoChoices = values?.Shells.Select(s => new Choice<ShellSpec>(s, VehicleSpecRows.ShellLabel(s))).ToList() ?? [];
-        SelectedAmmo = AmmoChoices.FirstOrDefault(c => c.Value.Key == kind) ?? AmmoChoices.FirstOrDefault();
+        SelectedAmmo = AmmoChoices.FirstOrDefault(c => c.Value.Key == key) ?? AmmoChoices.FirstOrDefault();
         updateSpecRows();
     }
 
