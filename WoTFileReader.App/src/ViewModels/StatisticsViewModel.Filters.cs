@@ -103,7 +103,7 @@ public partial class StatisticsViewModel
         FilterKind.VehicleClass => VehicleLabels.ClassName(value),
         FilterKind.Nation => VehicleLabels.NationName(value),
         FilterKind.Outcome => Enum.TryParse<BattleOutcome>(value, out var outcome) ? outcomeName(outcome) : value,
-        FilterKind.Survival => value == "survived" ? Tr.L("Überlebt") : Tr.L("Zerstört"),
+        FilterKind.Survival => value == ChartFilter.Survived ? Tr.L("Überlebt") : Tr.L("Zerstört"),
         FilterKind.Spot => Enum.TryParse<MatchmakingSpot>(value, out var spot) ? StatsEngine.SpotName(spot) : value,
         _ => value
     };
