@@ -14,7 +14,7 @@ public partial class BattleWindow : Window
     /// Builds one roster row whose bindings resolve against the row's DataContext by property name.
     /// The service provider is used only to resolve translated tooltips.
     /// </summary>
-    private static Control BuildPlayerRow(IServiceProvider serviceProvider)
+    private static Control BuildInteractionRow(IServiceProvider serviceProvider)
     {
         // A fully transparent brush instead of no background makes the empty parts of the row
         // hit-testable, so the row tooltip also shows between the cells.

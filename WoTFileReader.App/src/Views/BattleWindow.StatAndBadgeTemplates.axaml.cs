@@ -78,7 +78,7 @@ namespace WoTFileReader.App.Views
         {
             // Row and scope are ignored, so every row is built alike and gets its data only
             // through bindings.
-            return new FuncDataTemplate<InteractionRow>((row, scope) => BuildPlayerRow(null!));
+            return new FuncDataTemplate<InteractionRow>((row, scope) => BuildInteractionRow(null!));
         }
     }
 }
