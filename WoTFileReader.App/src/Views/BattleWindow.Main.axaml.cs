@@ -22,7 +22,7 @@ public partial class BattleWindow : Window
         DataTemplates.Add(new FuncDataTemplate<AchievementView>((_, _) => BuildBadge()));
         DataTemplates.Add(new FuncDataTemplate<StatSection>((_, _) => StatPanelTemplates.BuildStatPanel()));
         DataTemplates.Add(new FuncDataTemplate<MissionView>((_, _) => BuildStatusSection()));
-        InteractionList.ItemTemplate = BuildPlayerRowTemplate();
+        InteractionList.ItemTemplate = BuildInteractionRowTemplate();
         MedalList.ItemTemplate = new FuncDataTemplate<AchievementView>((_, _) => CreateIconCell());
         MedalList.ItemsPanel = new FuncTemplate<Panel?>(CreateItemsPanel);
         // Tab 3: the event rows and the sketch and team-list pickers.

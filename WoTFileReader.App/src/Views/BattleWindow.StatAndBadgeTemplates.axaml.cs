@@ -74,7 +74,7 @@ namespace WoTFileReader.App.Views
             return badge;
         }
 
-        private static IDataTemplate BuildPlayerRowTemplate()
+        private static IDataTemplate BuildInteractionRowTemplate()
         {
             // Row and scope are ignored, so every row is built alike and gets its data only
             // through bindings.
