@@ -15,10 +15,10 @@ public partial class VehiclesTabView : UserControl
         // Width can be 0 (unmeasured) -> skip.
         TileRows.SizeChanged += (_, e) =>
         {
-            // 170 and 8 must match the card Width and Button.tile margin in the XAML; 1000 px
+            // TileWidth and 8 must match the card Width and Button.tile margin in the XAML; 1000 px
             // gives 5 columns.
             if (DataContext is VehicleCatalogViewModel vm && e.NewSize.Width > 0)
-                vm.SetColumns((int)((e.NewSize.Width - 20) / (170 + 8))); // minus scrollbar, tile width + spacing
+                vm.SetColumns((int)((e.NewSize.Width - 20) / (VehicleCatalogViewModel.TileWidth + 8))); // minus scrollbar, tile width + spacing
         };
     }
 }
