@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
-using Avalonia.Media.Immutable;
+using Avalonia.Media;
 using WoTFileReader.App.ViewModels;
 
 namespace WoTFileReader.App.Views
@@ -54,7 +54,7 @@ namespace WoTFileReader.App.Views
             badge.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
             // Alpha zero keeps the badge invisible but still hit-testable, so the tooltip also
             // shows when hovering the gaps around the icon or text.
-            badge.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+            badge.Background = Brushes.Transparent;
             // Right and bottom margins space badges as the wrap panel flows them into lines.
             badge.Margin = new Thickness(0, 0, 6, 6);
 
