@@ -22,7 +22,7 @@ public partial class BattleWindow : Window
         {
             ColumnDefinitions = new ColumnDefinitions("*,64,Auto,Auto"),
             Height = 30,
-            Background = new SolidColorBrush(Color.FromUInt32(0x00FFFFFF))
+            Background = new SolidColorBrush(Colors.Transparent)
         };
         row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
