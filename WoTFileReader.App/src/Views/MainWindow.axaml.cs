@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using WoTFileReader.App.ViewModels;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using WoTFileReader.App.ViewModels;
