@@ -264,18 +264,18 @@ public partial class HeatmapViewModel : ViewModelBase
         definitionCache = null;
         applying = true;
         // Replays without battle data are left out of every filter list.
-        List<BattleFact> source2 = [.. replays.Select(r => facts.GetValueOrDefault(r.ReplayId)).OfType<BattleFact>()];
+        List<BattleFact> replayFacts = [.. replays.Select(r => facts.GetValueOrDefault(r.ReplayId)).OfType<BattleFact>()];
         // Players with an empty name are dropped. Sorting by count makes PlayerChoices[1] the most
         // frequent player.
-        List<IGrouping<string, BattleFact>> names = [.. source2.Where(f => f.Player.Length > 0).GroupBy(f => f.Player).OrderByDescending(g => g.Count())];
+        List<IGrouping<string, BattleFact>> names = [.. replayFacts.Where(f => f.Player.Length > 0).GroupBy(f => f.Player).OrderByDescending(g => g.Count())];
         PlayerChoices = [AllPlayers, .. names.Select(g => new Choice<string>(g.Key, $"{g.Key} ({g.Count():N0})"))];
-        VehicleChoices = [AllVehicles, .. source2.Select(f => f.VehicleName)
+        VehicleChoices = [AllVehicles, .. replayFacts.Select(f => f.VehicleName)
             .Where(n => n.Length > 0).Distinct().Order(StringComparer.CurrentCultureIgnoreCase)
             .Select(n => new Choice<string>(n, n))];
-        ModeChoices = [AllModes, .. source2.GroupBy(f => f.Mode)
+        ModeChoices = [AllModes, .. replayFacts.GroupBy(f => f.Mode)
             .Where(g => g.Key.Length > 0).OrderByDescending(g => g.Count())
             .Select(g => new Choice<string>(g.Key, g.Key))];
-        ClassChoices = [AllClasses, .. source2.Select(f => f.VehicleClass).Where(c => c.Length > 0).Distinct()
+        ClassChoices = [AllClasses, .. replayFacts.Select(f => f.VehicleClass).Where(c => c.Length > 0).Distinct()
             .OrderBy(VehicleLabels.ClassOrder).Select(c => new Choice<string>(c, VehicleLabels.ClassName(c)))];
         // Beim ersten Laden fällt die Wahl auf den häufigsten Spieler; danach bleibt sie stehen.
         SelectedPlayer = playerChosen || names.Count == 0
@@ -388,7 +388,7 @@ public partial class HeatmapViewModel : ViewModelBase
         // Map choices come from map-name groups and have no "all" entry, so Value holds a map
         // name.
         string map = selected.Value!;
-        List<ReplayQueries.HeatReplayInfo> chosenIds = [.. filtered().Where(r => r.MapName == map)];
+        List<ReplayQueries.HeatReplayInfo> chosenReplays = [.. filtered().Where(r => r.MapName == map)];
         string? gameplay = SelectedGameplay.Value;
         string? game = gameDirectory;
         (string Map, Dictionary<long, ReplayHeat> Heat)? cachedHeat = heatCache;
@@ -397,13 +397,13 @@ public partial class HeatmapViewModel : ViewModelBase
         // Wins are taken on the calling thread from the current facts. In comparison mode every
         // other chosen battle is a defeat.
         HashSet<long>? wins = IsComparing
-            ? [.. chosenIds.Where(r => facts[r.ReplayId].Outcome == BattleOutcome.Victory).Select(r => r.ReplayId)]
+            ? [.. chosenReplays.Where(r => facts[r.ReplayId].Outcome == BattleOutcome.Victory).Select(r => r.ReplayId)]
             : null;
         int run = runs.Start();
         IsLoading = runs.IsBusy;
         try
         {
-            Result result = await Task.Run(() => compute(source, map, chosenIds, gameplay, game, cachedHeat, cachedMinimap, cachedDefinition, wins));
+            Result result = await Task.Run(() => compute(source, map, chosenReplays, gameplay, game, cachedHeat, cachedMinimap, cachedDefinition, wins));
             // A stale run drops its whole result, including the cache entries, so an older map
             // cannot overwrite a newer one.
             if (!runs.IsCurrent(run)) return;
@@ -417,7 +417,7 @@ public partial class HeatmapViewModel : ViewModelBase
             // update3D reads Map and definitionCache, so both must already hold this run's values.
             showLayers();
             update3D();
-            Title = chosenIds.FirstOrDefault()?.MapTitle ?? "Heatmaps";
+            Title = chosenReplays.FirstOrDefault()?.MapTitle ?? "Heatmaps";
             HeatComparison? first = result.Comparisons?[HeatLayer.Presence];
             List<string> notes = [];
             if (result.Note.Length > 0) notes.Add(result.Note);
@@ -491,9 +491,9 @@ public partial class HeatmapViewModel : ViewModelBase
             // here because view is.
             if (view is not null && gameplay is null)
             {
-                List<ReplayQueries.HeatReplayInfo> others = [.. chosen.Where(r => sameMap(definition!.View(r.GameplayId), view))];
-                otherGameplays = chosen.Count - others.Count;
-                chosen = others;
+                List<ReplayQueries.HeatReplayInfo> sameBoundsReplays = [.. chosen.Where(r => sameMap(definition!.View(r.GameplayId), view))];
+                otherGameplays = chosen.Count - sameBoundsReplays.Count;
+                chosen = sameBoundsReplays;
                 view = view with { Points = [] };
             }
             List<ReplayHeat> heats = [.. chosen.Select(r => heat.GetValueOrDefault(r.ReplayId)).OfType<ReplayHeat>()];
@@ -501,7 +501,7 @@ public partial class HeatmapViewModel : ViewModelBase
             // (3, 7) becomes the centre (35, 0, 75), since a cell spans 10 units and +0.5 picks
             // its middle.
             view ??= MapView.FromPositions(mapName, gameplay, heats.SelectMany(d => HeatCodec.Decode(d.Presence))
-                .Select(cell => new Vector3((cell.X + 0.5f) * 10, 0, (cell.Z + 0.5f) * 10)));
+                .Select(cell => new Vector3((cell.X + 0.5f) * ReplayHeatReader.CellSize, 0, (cell.Z + 0.5f) * ReplayHeatReader.CellSize)));
             string imageKey = minimapKey(game, mapName, rendered);
             Avalonia.Media.Imaging.Bitmap? image = cachedMinimap is { Key: var shownKey } && shownKey == imageKey ? cachedMinimap.Value.Image : null;
             if (cachedMinimap?.Key != imageKey)

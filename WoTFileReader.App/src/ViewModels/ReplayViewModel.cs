@@ -367,7 +367,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 
 	private async Task load3DAsync()
 	{
-		string Controls = Tr.L("Ziehen: drehen · Rechts/WASD: bewegen · Rad: zoomen · Klick: folgen · Esc: frei · Leertaste: abspielen · Komma/Punkt: ±5 s · +/−: Minimap");
+		string controlsHint = Tr.L("Ziehen: drehen · Rechts/WASD: bewegen · Rad: zoomen · Klick: folgen · Esc: frei · Leertaste: abspielen · Komma/Punkt: ±5 s · +/−: Minimap");
 		try
 		{
 			// Das 2D-Laden läuft und liefert die Bewegungsdaten mit.
@@ -438,9 +438,9 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 						if (resolved == null) { skipped++; continue; }
 						var visual = armorLoader.LoadVisual(resolved, Graphics.TankLod, null, false, null, Graphics.TankTextureSize);
 						var mounting = armorLoader.GetMounting(resolved);
-						var (ownParts, ownVisible) = armorLoader.GetOwnParts(resolved);
+						var (crew, hasTurretDrive) = armorLoader.GetOwnParts(resolved);
 						models[tag] = new ReplayTankModel(visual, mounting, CombatTimeline.Muzzle(visual, ref mounting),
-							readReload(armorLoader, resolved), CombatTimeline.BoxOf(visual), ownParts, ownVisible, null);
+							readReload(armorLoader, resolved), CombatTimeline.BoxOf(visual), crew, hasTurretDrive, null);
 						// Jeder geladene Panzer wird gleich gezeigt.
 						var snapshot = new Dictionary<string, ReplayTankModel>(models);
 						Dispatcher.UIThread.Post(() => Tanks3D = snapshot);
@@ -530,7 +530,7 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 			// Die Geländeflicken brauchen die Objekte der Karte.
 			if (Objects is { TerrainZones.Count: > 0 } withZones)
 				TerrainStates = await Task.Run(() => terrainStatesOf(gameDirectory, loaded, terrain, withZones), loading3D.Token);
-			var controls = new List<string> { Controls };
+			var controls = new List<string> { controlsHint };
 			if (missing > 0)
 				controls.Add(Tr.L("{0} Panzer ohne Modell werden als Block gezeigt", missing));
 			if (Objects == null)
@@ -1144,8 +1144,8 @@ public partial class ReplayViewModel : ViewModelBase, IDisposable
 				OwnGunData? gun = null;
 				try
 				{
-					if (loaded.OwnVehicle is { } own2 && armorLoader.ResolveTag(own.VehicleTag) is { } ownTag)
-						gun = OwnGunReader.Read(armorLoader, game, ownTag, own2.Ammo.Select(a => a.Item));
+					if (loaded.OwnVehicle is { } ownLog && armorLoader.ResolveTag(own.VehicleTag) is { } ownTag)
+						gun = OwnGunReader.Read(armorLoader, game, ownTag, ownLog.Ammo.Select(a => a.Item));
 				}
 				catch (Exception ex) when (ErrorLog.IsRecoverable(ex))
 				{

@@ -312,9 +312,8 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
         current = row;
         modelStale = false;
         Equipment.SetOptions(VehicleEquipmentOptions.Empty, new Dictionary<string, Bitmap>(), null);
-        IReadOnlyList<(string Name, VehicleSpecs)> solo = [];
         baseSpecs = null;
-        soloSpecs = solo;
+        soloSpecs = [];
         loadedTag = row.Info.Tag;
         Title = row.Name;
         Subtitle = row.Details;
@@ -338,8 +337,8 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
             var (model, options, modules, specs, equipment, (icons, fallback, skills)) = await Task.Run(() => withLoader(game, l =>
             {
                 var (moduleSet, specSet) = readSpecs(l, tag, null);
-                var (opts, equipmentIcons, vehicle) = readEquipment(l, tag);
-                return (l.Load(tag, null), l.GetVisualOptions(tag), moduleSet, specSet, opts, (equipmentIcons, vehicle, readSkills(l, tag)));
+                var (opts, equipmentIcons, fallbackName) = readEquipment(l, tag);
+                return (l.Load(tag, null), l.GetVisualOptions(tag), moduleSet, specSet, opts, (equipmentIcons, fallbackName, readSkills(l, tag)));
             }));
             if (version != loadVersion)
                 return;
@@ -354,10 +353,8 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
             }
             Equipment.SetOptions(equipment, icons, fallback);
             Skills.SetSkills(skills.Skills, skills.Roles, skills.Icons);
-            var base_ = specs;
-            solo = [];
-            baseSpecs = base_;
-            soloSpecs = solo;
+            baseSpecs = specs;
+            soloSpecs = [];
             applySpecs(specs);
             Model = model;
             setOptions(options);
@@ -533,9 +530,9 @@ public partial class VehicleDetailsViewModel : ViewModelBase, IDisposable
         TurretYaw = limitYaw(TurretYaw);
         GunPitch = limitPitch(GunPitch);
         updateHullPitch();
-        var kind = SelectedAmmo?.Value.Key;
+        var key = SelectedAmmo?.Value.Key;
         AmmoChoices = values?.Shells.Select(s => new Choice<ShellSpec>(s, VehicleSpecRows.ShellLabel(s))).ToList() ?? [];
-        SelectedAmmo = AmmoChoices.FirstOrDefault(c => c.Value.Key == kind) ?? AmmoChoices.FirstOrDefault();
+        SelectedAmmo = AmmoChoices.FirstOrDefault(c => c.Value.Key == key) ?? AmmoChoices.FirstOrDefault();
         updateSpecRows();
     }
 

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
-using Avalonia.Media.Immutable;
+using Avalonia.Media;
 using WoTFileReader.App.ViewModels;
 
 namespace WoTFileReader.App.Views
@@ -54,7 +54,7 @@ namespace WoTFileReader.App.Views
             badge.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
             // Alpha zero keeps the badge invisible but still hit-testable, so the tooltip also
             // shows when hovering the gaps around the icon or text.
-            badge.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+            badge.Background = Brushes.Transparent;
             // Right and bottom margins space badges as the wrap panel flows them into lines.
             badge.Margin = new Thickness(0, 0, 6, 6);
 
@@ -74,11 +74,11 @@ namespace WoTFileReader.App.Views
             return badge;
         }
 
-        private static IDataTemplate BuildPlayerRowTemplate()
+        private static IDataTemplate BuildInteractionRowTemplate()
         {
             // Row and scope are ignored, so every row is built alike and gets its data only
             // through bindings.
-            return new FuncDataTemplate<InteractionRow>((row, scope) => BuildPlayerRow(null!));
+            return new FuncDataTemplate<InteractionRow>((row, scope) => BuildInteractionRow(null!));
         }
     }
 }
