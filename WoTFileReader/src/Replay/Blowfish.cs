@@ -130,97 +130,97 @@ public sealed class Blowfish
         // s.
         ref uint pData = ref MemoryMarshal.GetArrayDataReference(p);
         ref uint sData = ref MemoryMarshal.GetArrayDataReference(s);
-        // pData itself is p[0] and pr0 is p[1], the final whitening pair.
-        uint pr0 = Unsafe.Add(ref pData, 1);
+        // pData itself is p[0] and p1 is p[1], the final whitening pair.
+        uint p1 = Unsafe.Add(ref pData, 1);
         // The carry is the previous output block, zero before the first block, so block 0 is a
         // plain decryption. It carries over from the grouped loop into the single-block loop.
         uint carryRight = 0, carryLeft = 0;
         // The block count is rounded down to a multiple of four. Example: 84 bytes are 10 blocks,
         // 8 in groups and 2 singly, and the last 4 bytes stay untouched.
-        int blocks = data.Length / 8, blocking7 = (blocks / 4) * 4, at = 0;
+        int blocks = data.Length / 8, groupedBlocks = (blocks / 4) * 4, at = 0;
         ref byte cursor = ref MemoryMarshal.GetReference(data);
 
-        while (at < blocking7)
+        while (at < groupedBlocks)
         {
-            // These are four independent blocks, (o1,o0), (o22,o21), (o35,o50) and (o52,o55), left
+            // These are four independent blocks, (l0,r0), (l1,r1), (l2,r2) and (l3,r3), left
             // word first. Instead of swapping halves, the two words of each pair alternate roles
             // every round.
-            uint o1 = load(ref cursor, 0), o0 = load(ref cursor, 4), o22 = load(ref cursor, 8);
-            uint o21 = load(ref cursor, 12), o35 = load(ref cursor, 16), o50 = load(ref cursor, 20);
-            uint o52 = load(ref cursor, 24), o55 = load(ref cursor, 28);
-            o1 ^= Unsafe.Add(ref pData, 17); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 17); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 17); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 17); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 16); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 16); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 16); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 16); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 15); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 15); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 15); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 15); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 14); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 14); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 14); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 14); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 13); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 13); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 13); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 13); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 12); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 12); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 12); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 12); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 11); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 11); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 11); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 11); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 10); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 10); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 10); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 10); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 9); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 9); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 9); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 9); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 8); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 8); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 8); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 8); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 7); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 7); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 7); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 7); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 6); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 6); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 6); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 6); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 5); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 5); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 5); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 5); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 4); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 4); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 4); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 4); o52 ^= round(ref sData, o55);
-            o1 ^= Unsafe.Add(ref pData, 3); o0 ^= round(ref sData, o1);
-            o22 ^= Unsafe.Add(ref pData, 3); o21 ^= round(ref sData, o22);
-            o35 ^= Unsafe.Add(ref pData, 3); o50 ^= round(ref sData, o35);
-            o52 ^= Unsafe.Add(ref pData, 3); o55 ^= round(ref sData, o52);
-            o0 ^= Unsafe.Add(ref pData, 2); o1 ^= round(ref sData, o0);
-            o21 ^= Unsafe.Add(ref pData, 2); o22 ^= round(ref sData, o21);
-            o50 ^= Unsafe.Add(ref pData, 2); o35 ^= round(ref sData, o50);
-            o55 ^= Unsafe.Add(ref pData, 2); o52 ^= round(ref sData, o55);
+            uint l0 = load(ref cursor, 0), r0 = load(ref cursor, 4), l1 = load(ref cursor, 8);
+            uint r1 = load(ref cursor, 12), l2 = load(ref cursor, 16), r2 = load(ref cursor, 20);
+            uint l3 = load(ref cursor, 24), r3 = load(ref cursor, 28);
+            l0 ^= Unsafe.Add(ref pData, 17); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 17); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 17); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 17); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 16); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 16); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 16); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 16); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 15); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 15); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 15); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 15); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 14); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 14); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 14); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 14); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 13); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 13); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 13); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 13); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 12); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 12); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 12); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 12); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 11); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 11); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 11); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 11); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 10); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 10); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 10); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 10); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 9); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 9); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 9); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 9); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 8); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 8); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 8); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 8); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 7); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 7); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 7); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 7); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 6); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 6); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 6); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 6); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 5); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 5); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 5); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 5); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 4); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 4); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 4); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 4); l3 ^= round(ref sData, r3);
+            l0 ^= Unsafe.Add(ref pData, 3); r0 ^= round(ref sData, l0);
+            l1 ^= Unsafe.Add(ref pData, 3); r1 ^= round(ref sData, l1);
+            l2 ^= Unsafe.Add(ref pData, 3); r2 ^= round(ref sData, l2);
+            l3 ^= Unsafe.Add(ref pData, 3); r3 ^= round(ref sData, l3);
+            r0 ^= Unsafe.Add(ref pData, 2); l0 ^= round(ref sData, r0);
+            r1 ^= Unsafe.Add(ref pData, 2); l1 ^= round(ref sData, r1);
+            r2 ^= Unsafe.Add(ref pData, 2); l2 ^= round(ref sData, r2);
+            r3 ^= Unsafe.Add(ref pData, 2); l3 ^= round(ref sData, r3);
             // After 16 rounds, the word last XORed with p[2] takes p[0] and goes to offset 0, and
             // its partner takes p[1] and goes to offset 4. Chaining must run in block order.
-            carryRight ^= o0 ^ pData; carryLeft ^= o1 ^ pr0;
+            carryRight ^= r0 ^ pData; carryLeft ^= l0 ^ p1;
             store(ref cursor, 0, carryRight); store(ref cursor, 4, carryLeft);
-            carryRight ^= o21 ^ pData; carryLeft ^= o22 ^ pr0;
+            carryRight ^= r1 ^ pData; carryLeft ^= l1 ^ p1;
             store(ref cursor, 8, carryRight); store(ref cursor, 12, carryLeft);
-            carryRight ^= o50 ^ pData; carryLeft ^= o35 ^ pr0;
+            carryRight ^= r2 ^ pData; carryLeft ^= l2 ^ p1;
             store(ref cursor, 16, carryRight); store(ref cursor, 20, carryLeft);
-            carryRight ^= o55 ^ pData; carryLeft ^= o52 ^ pr0;
+            carryRight ^= r3 ^ pData; carryLeft ^= l3 ^ p1;
             store(ref cursor, 24, carryRight); store(ref cursor, 28, carryLeft);
             at += 4;
             cursor = ref Unsafe.Add(ref cursor, 32);
@@ -228,24 +228,24 @@ public sealed class Blowfish
         while (at < blocks)
         {
             // The same rounds handle the remaining one to three blocks.
-            uint o1 = load(ref cursor, 0), o0 = load(ref cursor, 4);
-            o1 ^= Unsafe.Add(ref pData, 17); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 16); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 15); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 14); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 13); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 12); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 11); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 10); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 9); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 8); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 7); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 6); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 5); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 4); o1 ^= round(ref sData, o0);
-            o1 ^= Unsafe.Add(ref pData, 3); o0 ^= round(ref sData, o1);
-            o0 ^= Unsafe.Add(ref pData, 2); o1 ^= round(ref sData, o0);
-            carryRight ^= o0 ^ pData; carryLeft ^= o1 ^ pr0;
+            uint l0 = load(ref cursor, 0), r0 = load(ref cursor, 4);
+            l0 ^= Unsafe.Add(ref pData, 17); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 16); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 15); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 14); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 13); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 12); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 11); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 10); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 9); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 8); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 7); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 6); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 5); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 4); l0 ^= round(ref sData, r0);
+            l0 ^= Unsafe.Add(ref pData, 3); r0 ^= round(ref sData, l0);
+            r0 ^= Unsafe.Add(ref pData, 2); l0 ^= round(ref sData, r0);
+            carryRight ^= r0 ^ pData; carryLeft ^= l0 ^ p1;
             store(ref cursor, 0, carryRight); store(ref cursor, 4, carryLeft);
             at++;
             cursor = ref Unsafe.Add(ref cursor, 8);
