@@ -42,21 +42,21 @@ public static class DualGunChargeReader {
                 if (data[i + KeyLength] != FieldLength || record[0] != 0x01 || record[1] > Charging
                     || record[2] != 0x01) continue;
 
-                float current = BinaryPrimitives.ReadSingleLittleEndian(record[3..]);
-                float total = BinaryPrimitives.ReadSingleLittleEndian(record[7..]);
+                float full = BinaryPrimitives.ReadSingleLittleEndian(record[3..]);
+                float left = BinaryPrimitives.ReadSingleLittleEndian(record[7..]);
                 float window = BinaryPrimitives.ReadSingleLittleEndian(record[11..]);
                 // Written as a negation so that a NaN fails a comparison and is rejected too. The
                 // second float may exceed the first by at most 0.5.
-                if (!(current >= 0 && current < MaxTime && total >= 0 && total <= current + 0.5f && window >= 0
+                if (!(full >= 0 && full < MaxTime && left >= 0 && left <= full + 0.5f && window >= 0
                     && float.IsFinite(window))) continue;
 
                 // A charging record needs a positive time and window.
                 bool charging = record[1] == Charging;
-                if (charging && (current <= 0 || window <= 0)) continue;
+                if (charging && (full <= 0 || window <= 0)) continue;
                 // The first float becomes Total and the second becomes Left. The three key bytes
                 // become six hex digits.
                 found.Add((Convert.ToHexString(data.Slice(i, KeyLength)),
-                    new DualGunChargeChange(p.Time, charging, charging ? total : 0, current)));
+                    new DualGunChargeChange(p.Time, charging, charging ? left : 0, full)));
                 // Continue after the record just read.
                 i += KeyLength + 1 + FieldLength - 1;
             }
