@@ -61,18 +61,18 @@ public sealed record HeatTexture(int Width, int Height, byte[] Pixels, float Min
 		if (scale <= 0) return null;
 		var grid = comparison.First;
 		var canvas = new float[grid.Columns * grid.Rows * 4];
-		paint(canvas, difference, scale, 0.6,
+		paint(canvas, difference, scale, HeatRamp.Gamma,
 			(value, scaled) => HeatRamp.Diverging(value < 0 ? -scaled : scaled));
 		return finish(grid, canvas, display);
 	}
 
 	private static void paint(float[] canvas, float[] values, float scale, double gamma,
-			Func<float, double, (double Scaled, HeatRgb Color)> colorOf) {
+			Func<float, double, (double Alpha, HeatRgb Color)> colorOf) {
 		for (var i = 0; i < values.Length; i++) {
 			var scaled = HeatRamp.Scaled(values[i], scale, gamma);
 			// Cells under 2% of the scale are left as they are, so faint values do not tint the
 			// whole map.
-			if (scaled < .02) continue;
+			if (scaled < HeatRamp.Threshold) continue;
 			var (shown, color) = colorOf(values[i], scaled);
 			// The ramp's shown value is this layer's opacity, and the colour beneath keeps the
 			// rest. At alpha 0.25, a channel becomes 0.25 * new + 0.75 * old.
