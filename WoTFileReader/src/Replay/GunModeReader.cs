@@ -95,13 +95,13 @@ public static class GunModeReader
             if (instants.Count < 2 || !instants.Any(r => r.Item2.Duration > 0f)) continue;
             // This looks like a rocket launcher: an idle state-1 record, or state 3 with a reload
             // over LongReload. Such a group is dropped entirely if it ever shows state 4.
-            bool fireMode = instants.Any(r => r.Item2.State == 1 && r.Item2.Duration < 0f
-                                              || r.Item2.State == 3 && r.Item2.Duration > LongReload);
-            if (fireMode && !instants.Any(r => r.Item2.State == 4))
+            bool isRocketLauncher = instants.Any(r => r.Item2.State == 1 && r.Item2.Duration < 0f
+                                                      || r.Item2.State == 3 && r.Item2.Duration > LongReload);
+            if (isRocketLauncher && !instants.Any(r => r.Item2.State == 4))
                 result.Add(new ShotChargeSource(ShotChargeKind.RocketLauncher, group.Key.ToString("X4"),
                     new SecondaryWeaponTimeline(instants.Select(r => (r.Time, r.Item2.State, r.Item2.Duration, r.Item2.End)).ToList(), true),
                     instants.Count, false));
-            else if (!fireMode)
+            else if (!isRocketLauncher)
                 result.Add(new ShotChargeSource(ShotChargeKind.ConcentrationMode, group.Key.ToString("X4"),
                     new ConcentrationTimeline(instants), instants.Count, false));
         }
@@ -119,10 +119,8 @@ public static class GunModeReader
         foreach (var group in found.GetValueOrDefault(SwitcherLength, new List<Raw>())
             .Where(r => switcherShot(r.Data) is not null).GroupBy(r => r.Id))
         {
-            // The packet time loses its inferred name because it clashes with the explicit Time.
-            // So r.Time below is the switcher value, not the packet time.
-            var shots = group.Select(r => (r.Time, True: r.Data[0] == 1, Time: switcherShot(r.Data)!.Value)).ToList();
-            if (shots.Any(r => r.True && r.Time > 0f))
+            var shots = group.Select(r => (r.Time, Alive: r.Data[0] == 1, Reload: switcherShot(r.Data)!.Value)).ToList();
+            if (shots.Any(r => r.Alive && r.Reload > 0f))
                 result.Add(new ShotChargeSource(ShotChargeKind.ShellParamsSwitcher, group.Key.ToString("X4"),
                     new SwitcherTimeline(shots), shots.Count, false));
         }
@@ -193,15 +191,15 @@ public static class GunModeReader
     {
         float end = f(d, 2), delay = f(d, 6);
         bool idle = end == -1 && delay == -1, charging = end > 0 && end <= 30 && delay > 1 && float.IsFinite(delay);
-        return d[0] == 1 && d[1] <= 3 && d[ConcentrationLength] <= 1 && (idle || charging) ? new BustleStatus(d[1], end, delay) : null;
+        return d[0] == 1 && d[1] <= 3 && d[10] <= 1 && (idle || charging) ? new BustleStatus(d[1], end, delay) : null;
     }
 
     private static bool isBustleReload(byte[] d)
     {
         float normal = f(d, 1), last = f(d, 5);
         // The normal time is either -1 or between 0 and half a second past the last time.
-        bool end = normal == -1 || normal >= 0 && normal <= last + 0.5f;
-        return d[0] == 1 && end && last > 0.5f && last <= 60 && f(d, 9) > 1 && float.IsFinite(f(d, 9));
+        bool normalValid = normal == -1 || normal >= 0 && normal <= last + 0.5f;
+        return d[0] == 1 && normalValid && last > 0.5f && last <= 60 && f(d, 9) > 1 && float.IsFinite(f(d, 9));
     }
 
     private static SurgeState? surge(byte[] d)
