@@ -32,9 +32,9 @@ public sealed class FuzeTimeline
         {
             // A reload arms, a shot disarms, and a result keeps the state. A result while armed is
             // skipped, and every shot and reload records None.
-            bool swap = kind == 2 && armed;
+            bool skip = kind == 2 && armed;
             armed = kind == 1 || (armed && kind != 0);
-            if (!swap) changes.Add((time, boost));
+            if (!skip) changes.Add((time, boost));
         }
     }
 
