@@ -156,10 +156,10 @@ public static class ChatCommandLayout
             return true;
         }
 
-        bool order = IsCommandName(a.StrArg1);
+        bool nameLike = IsCommandName(a.StrArg1);
         // A name-like first string argument fits only NameRef entries, and NameRef entries require
         // one. Commendation accepts either.
-        if (form != Form.Commendation && order != (form == Form.NameRef))
+        if (form != Form.Commendation && nameLike != (form == Form.NameRef))
         {
             return true;
         }
