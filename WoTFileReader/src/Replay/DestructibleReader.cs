@@ -145,11 +145,11 @@ public static class DestructibleReader
         int elementIndex = take(packet, ref offset, listBits);
         int total = take(packet, ref offset, listBits);
         // Pads to the next byte boundary, and the padding must be zero.
-        int positions = take(packet, ref offset, (8 - offset % 8) % 8);
+        int padding = take(packet, ref offset, (8 - offset % 8) % 8);
 
         // Only appends at the end of the list are read; the known count sets both bit widths.
         var rest = packet[Math.Min(packet.Length, offset / 8)..];
-        if (elementIndex != count || total != count || positions != 0 || rest.Length == 0
+        if (elementIndex != count || total != count || padding != 0 || rest.Length == 0
             || rest.Length % ItemSizes[list] != 0) return;
 
         for (int n = 0; n < rest.Length; n += ItemSizes[list])
