@@ -44,12 +44,11 @@ public sealed class DestructionTimeline
             var timeline = objects.Destructibles == null ? null : Build(objects.Destructibles, DestructibleReader.Read(replay));
             if (objects.Scenario.Count == 0)
             {
-                var attached = objects with
+                return objects with
                 {
                     Destruction = timeline,
                     Entities = hasZones ? PrefabEntityReader.Read(replay) : Array.Empty<PrefabEntity>(),
                 };
-                return attached;
             }
             // Lose Szenario-Teile an ihr erstes Vorkommen setzen; dann die Kollision neu aufbauen.
             var entities = PrefabEntityReader.Read(replay);
@@ -218,12 +217,12 @@ public sealed class DestructionTimeline
                 {
                     // Trees and columns fall and get no debris batch. Everything else is swapped
                     // for its DestroyedBatch instance.
-                    var kind = ev.Kind is DestructibleKind.Column or DestructibleKind.Tree;
+                    var falls = ev.Kind is DestructibleKind.Column or DestructibleKind.Tree;
                     // Example: a tree with pitch 0.5 and spring angle 0.2 gives 0.5 − 0.75·0.2 =
                     // 0.35.
                     var pitch = (ev.Kind == DestructibleKind.Tree ? ev.PitchAngle : ColumnPitch) - SpringShare * part.Fall.SpringAngle;
-                    changes.Add(new(ev.Time, part.Batch, part.Slot, kind ? -1 : part.DestroyedBatch,
-                        kind, ev.YawAngle, pitch, part.Fall.BuryDepth, ev.Initial, false));
+                    changes.Add(new(ev.Time, part.Batch, part.Slot, falls ? -1 : part.DestroyedBatch,
+                        falls, ev.YawAngle, pitch, part.Fall.BuryDepth, ev.Initial, false));
                 }
             }
         }
