@@ -48,18 +48,18 @@ public static class BattleEventReader
             // at overlapping offsets. The bound leaves room for a header and at least one row.
             for (var at = 4; at + 4 + EventLength <= payload.Length; at++)
             {
-                var with = payload[at + 3];
+                var rowCount = payload[at + 3];
                 var art = payload[at + 2];
                 // Byte three is the row count, kept within one to thirty, and byte two the art,
                 // within one to three. A count whose rows would run past the payload is not a
                 // block.
                 if (art == 0 || art > MaxArt
-                    || with == 0 || with > MaxEvents
-                    || at + 4 + (with * EventLength) > payload.Length)
+                    || rowCount == 0 || rowCount > MaxEvents
+                    || at + 4 + (rowCount * EventLength) > payload.Length)
                 {
                     continue;
                 }
-                var rows = payload.Slice(at + 4, with * EventLength);
+                var rows = payload.Slice(at + 4, rowCount * EventLength);
                 if (!valid(rows, ownEntity, vehicles))
                 {
                     continue;
@@ -72,7 +72,7 @@ public static class BattleEventReader
                     found[key] = read = [];
                 }
                 votes[key] = votes.GetValueOrDefault(key) + 1;
-                for (var i = 0; i < with; i++)
+                for (var i = 0; i < rowCount; i++)
                 {
                     var row = rows.Slice(i * EventLength, EventLength);
                     read.Add(new BattleEvent(
