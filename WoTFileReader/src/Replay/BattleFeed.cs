@@ -40,20 +40,20 @@ public static class BattleFeed
     {
         // This holds only the latest positive damage per target, which is what a destruction is
         // matched against.
-        var transit = new Dictionary<int, ReplayEvent>();
+        var lastDamage = new Dictionary<int, ReplayEvent>();
         var kills = new List<KillNotice>();
         foreach (var e in events.OrderBy(e => e.Time))
         {
             if (e.Kind == ReplayEventKind.Damage && e.Amount > 0)
             {
-                transit[e.Target] = e;
+                lastDamage[e.Target] = e;
             }
             else if (e.Kind == ReplayEventKind.Destroyed)
             {
                 // The reason comes from that damage when it landed within one second, even when
                 // the destruction names its own source. With no damage recorded, last is null and
                 // both values fall back to zero.
-                var reason = transit.TryGetValue(e.Target, out var last)
+                var reason = lastDamage.TryGetValue(e.Target, out var last)
                     && e.Time - last.Time <= 1f ? last.Reason : 0;
                 var killer = e.Source != 0 ? e.Source
                     : last is not null && e.Time - last.Time <= 1f
@@ -70,7 +70,7 @@ public static class BattleFeed
     /// The notices on screen at a moment, each with what is left of it on a ten
     /// second timer with a three second fade, the latest five at most.
     /// </summary>
-    public static IReadOnlyList<(KillNotice notice, float about)> KillsAt(
+    public static IReadOnlyList<(KillNotice notice, float alpha)> KillsAt(
         IReadOnlyList<KillNotice> kills,
         float time)
     {
@@ -90,10 +90,10 @@ public static class BattleFeed
             }
             // A notice is full up to ten seconds, then falls linearly to zero at thirteen; at 11.5
             // seconds it stands at 0.5.
-            var about = age <= KillSeconds
+            var alpha = age <= KillSeconds
                 ? 1f
                 : 1f - (age - KillSeconds) / KillFade;
-            on.Add((kill, about));
+            on.Add((kill, alpha));
         }
         // The newest five are kept, by list order.
         return on.Count <= MaxKills ? on : on.Slice(on.Count - MaxKills, MaxKills);
@@ -153,7 +153,7 @@ public static class BattleFeed
     /// The hits shown at a moment: those from a known attacker with no reason,
     /// fading out over three seconds.
     /// </summary>
-    public static IReadOnlyList<(DamageEntry hit, float about)> RecentHits(IReadOnlyList<DamageEntry> log, float time)
+    public static IReadOnlyList<(DamageEntry hit, float alpha)> RecentHits(IReadOnlyList<DamageEntry> log, float time)
     {
         var on = new List<(DamageEntry, float)>();
         foreach (var hit in log)
@@ -172,7 +172,7 @@ public static class BattleFeed
     /// The latest death of a vehicle up to a moment, while its marker still
     /// shows: full for five seconds, then fading over the last one.
     /// </summary>
-    public static (KillNotice kill, float about)? DeathAt(IReadOnlyList<KillNotice> kills, int victim, float time)
+    public static (KillNotice kill, float alpha)? DeathAt(IReadOnlyList<KillNotice> kills, int victim, float time)
     {
         KillNotice? kill = null;
         foreach (var k in kills)
