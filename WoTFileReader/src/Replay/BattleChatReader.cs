@@ -173,10 +173,10 @@ public static partial class BattleChatReader
 
 		// The last colored span is the speaker; the message's own may be coloured too.
 		var senderMatches = FontColor().Matches(head);
-		var verbMatches = FontColor().Matches(body);
+		var bodyMatches = FontColor().Matches(body);
 		var senderColor = senderMatches.Count > 0 ? senderMatches[^1].Groups[1].Value : null;
 		// Without a colour in the body, the message takes the sender's colour.
-		var messageColor = verbMatches.Count > 0 ? verbMatches[^1].Groups[1].Value : senderColor;
+		var messageColor = bodyMatches.Count > 0 ? bodyMatches[^1].Groups[1].Value : senderColor;
 
 		// The player name ends at the first clan tag, space or parenthesis.
 		var end = senderText.IndexOfAny(['[', ' ', '(']);
