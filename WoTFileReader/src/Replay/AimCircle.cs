@@ -15,7 +15,7 @@ public sealed class AimCircle
     private const double PlateauWidth = 1.03;
 
     /// <summary>The share of the gun's accuracy below which a plateau is not trusted.</summary>
-    public const double SpecialShare = 0.6;
+    public const double MinPlateauShare = 0.6;
 
     private readonly PlayerView view;
     private readonly Func<float, Vector3?> gunAt;
@@ -30,17 +30,17 @@ public sealed class AimCircle
     {
         this.view = view;
         this.gunAt = gunAt;
-        List<double> specs = [];
+        List<double> dispersions = [];
         foreach (AimSample aim in view.Aim)
             if (dispersion(aim, MinDistance) is { } value)
-                specs.Add(value);
-        specs.Sort();
+                dispersions.Add(value);
+        dispersions.Sort();
         // Without a positive accuracy the floor is 0, so both plateau searches give the same
         // answer.
-        double floor = accuracy is > 0 ? accuracy.Value * SpecialShare : 0;
+        double floor = accuracy is > 0 ? accuracy.Value * MinPlateauShare : 0;
         // A plateau below 60% of the gun's accuracy is passed over first; only when none lies
         // above that floor is the lowest plateau taken. Accuracy 0.4 gives a floor of 0.24.
-        Reference = plateau(specs, floor) ?? plateau(specs, 0);
+        Reference = plateau(dispersions, floor) ?? plateau(dispersions, 0);
         // A plateau wider than the gun's accuracy, or no plateau at all, yields to the accuracy
         // itself.
         if (accuracy is > 0 && (Reference is null || Reference > accuracy.Value))
