@@ -57,7 +57,7 @@ public static class AbilityReader
         }
 
         // Dash records are the 11-byte ones, and their byte at index 10 must be 0 or 1.
-        foreach (var g in of(DashLength).Where(r => phased(r.Data) is { State: <= 4 } && r.Data[SightLength] <= 1).GroupBy(r => r.Id))
+        foreach (var g in of(DashLength).Where(r => phased(r.Data) is { State: <= 4 } && r.Data[10] <= 1).GroupBy(r => r.Id))
         {
             var timeline = g.Select(r => (r.Time, State: phased(r.Data)!.Value)).ToList();
             if (timeline.Count < 2 || !timeline.Any(r => r.State.State == 4 && r.State.Duration is > 0f and <= 10f)) continue;
@@ -124,7 +124,7 @@ public static class AbilityReader
         float end = f(d, 2);
         float fuel = f(d, 6);
         // Bytes 10, 11 and 12 must each be 0 or 1, and the fuel time must lie within 0 to 60 s.
-        if (d[0] != 1 || d[1] > 8 || d[SightLength] > 1 || d[DashLength] > 1 || d[12] > 1
+        if (d[0] != 1 || d[1] > 8 || d[10] > 1 || d[11] > 1 || d[12] > 1
             || !(end > 1f) || !float.IsFinite(end) || !(fuel is >= 0f and <= 60f)) return null;
         return new(d[1], end, fuel);
     }
@@ -144,7 +144,7 @@ public static class AbilityReader
     {
         float fraction = f(d, 2);
         float end = f(d, 6);
-        float left = f(d, SightLength);
+        float left = f(d, 10);
         if (d[0] != 1 || d[1] > 4 || !(fraction is >= 0f and <= 1.001f) || !(end > 1f) || !float.IsFinite(end)
             || left != 0 && left != 1 && left != -1) return null;
         return new(d[1], fraction, end, left);
@@ -225,12 +225,12 @@ public sealed class NitroTimeline(List<(float Time, NitroState State)> records) 
         // left shows nothing.
         if (left <= 0 && s.State != NitroState.Full) return null;
 
-        string s_ = AbilityReader.Seconds(left);
+        string leftText = AbilityReader.Seconds(left);
         return s.State switch
         {
-            NitroState.BurningHigh or NitroState.BurningLow => new(Tr.L("Booster aktiv, noch {0} s", s_), true),
-            NitroState.RechargingLow => new(Tr.L("Booster lädt, nutzbar in {0} s", s_), false),
-            NitroState.RechargingHigh => new(Tr.L("Booster lädt, voll in {0} s", s_), true),
+            NitroState.BurningHigh or NitroState.BurningLow => new(Tr.L("Booster aktiv, noch {0} s", leftText), true),
+            NitroState.RechargingLow => new(Tr.L("Booster lädt, nutzbar in {0} s", leftText), false),
+            NitroState.RechargingHigh => new(Tr.L("Booster lädt, voll in {0} s", leftText), true),
             NitroState.Full => new(Tr.L("Booster bereit"), true),
             _ => null,
         };
