@@ -102,7 +102,7 @@ public static class GunTemperatureReader
                 var matches = jumps[s].Count(t => shots.Any(shot => Math.Abs(shot - t) <= ShotWindow));
                 // A source needs at least 2 matches and at least half its jumps matched: 5 jumps
                 // need 3 matches.
-                if (matches >= MinMatches && matches * MinMatches >= jumps[s].Count)
+                if (matches >= MinMatches && matches * 2 >= jumps[s].Count)
                     pairs.Add((s, entity, matches));
             }
         }
