@@ -28,7 +28,7 @@ public sealed class GunTemperatureTimeline
             var record = records[i];
             if (record.Temperature >= maxTemperature - LockMargin)
                 isLocked = true;
-            else if (record.State != 2 || record.Temperature <= 0)
+            else if (record.State != GunTemperatureRecord.Cooling || record.Temperature <= 0)
                 isLocked = false;
             locked[i] = overheats & isLocked;
         }
