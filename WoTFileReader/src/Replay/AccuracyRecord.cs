@@ -39,9 +39,8 @@ public readonly record struct AccuracyRecord(byte Level, byte MaxLevel, float El
         // The end may lie up to 0.5 s before the start, a tolerance for rounding.
         bool pair = record.NextStart > 1f && record.NextEnd >= record.NextStart - 0.5f && record.NextEnd - record.NextStart <= 60f;
 
-        byte maxLevel = record.MaxLevel;
         // The negated range tests also reject NaN, since every comparison with NaN is false.
-        if (maxLevel is < 2 or > 10 || record.Level > record.MaxLevel || !(record.Elapsed >= 0f && record.Elapsed <= 60f)
+        if (record.MaxLevel is < 2 or > 10 || record.Level > record.MaxLevel || !(record.Elapsed >= 0f && record.Elapsed <= 60f)
             || !(none || pair) || !(record.SpeedLimit > 0f && record.SpeedLimit <= 100f)
             || !(record.GainTime >= 0.5f && record.GainTime <= 60f) || !(record.Bonus > 0f && record.Bonus <= 0.5f))
         {
