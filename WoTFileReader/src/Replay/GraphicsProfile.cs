@@ -88,10 +88,10 @@ public sealed record GraphicsProfile {
         // M41 and M43 hold the horizontal translation. Scaling by 10 gives 10 cm cells, so x =
         // 12.34 becomes cell 123.
         int cellX = (int)MathF.Round(transform.M41 * 10);
-        uint cellZ = (uint)(int)MathF.Round(transform.M43 * 10);
+        int cellZ = (int)MathF.Round(transform.M43 * 10);
         // The constants exceed int's range and are written unchecked, because the products are
         // meant to wrap.
-        int h = cellX * unchecked((int)2654435761) ^ (int)cellZ * unchecked((int)2246822519);
+        int h = cellX * unchecked((int)2654435761) ^ cellZ * unchecked((int)2246822519);
         // Folds the high bits into the low ones before the final multiply.
         int m = (h ^ (int)((uint)h >> 15)) * unchecked((int)0xc2b2ae3d);
         // Maps the hash onto 0 to 1, so about the share of instances pass; a share of 0.25 keeps
