@@ -275,19 +275,19 @@ public static partial class MapObjectLoader
                 var start = group.StartIndex + 3 * i;
                 if (start + 2 >= indices.Length)
                     break;
-                var first3 = indices[start];
-                var second3 = indices[start + 1];
-                var third = indices[start + 2];
-                if (first3 >= positions.Length || second3 >= positions.Length || third >= positions.Length)
+                var i0 = indices[start];
+                var i1 = indices[start + 1];
+                var i2 = indices[start + 2];
+                if (i0 >= positions.Length || i1 >= positions.Length || i2 >= positions.Length)
                     continue;
                 // Positions are moved by the node transform before the flat normal is taken, so
                 // normals follow the transform.
-                var a = Vector3.Transform(positions[first3], transform);
-                var b = Vector3.Transform(positions[second3], transform);
-                var c = Vector3.Transform(positions[third], transform);
+                var a = Vector3.Transform(positions[i0], transform);
+                var b = Vector3.Transform(positions[i1], transform);
+                var c = Vector3.Transform(positions[i2], transform);
                 var normal = Vector3.Cross(b - a, c - a);
                 normal = normal.LengthSquared() > 0 ? Vector3.Normalize(normal) : Vector3.UnitY;
-                foreach (var (point, vertex) in new[] { (a, first3), (b, second3), (c, third) })
+                foreach (var (point, vertex) in new[] { (a, i0), (b, i1), (c, i2) })
                 {
                     source.Vertices.AddRange(new[] { point.X, point.Y, point.Z,
                         normal.X, normal.Y, normal.Z, uvs[vertex].X, uvs[vertex].Y });

@@ -460,19 +460,19 @@ public static partial class MapObjectLoader
                     // A truncated index buffer ends the group.
                     if (start + 2 >= indices.Length)
                         break;
-                    var first3 = indices[start];
-                    var second3 = indices[start + 1];
-                    var third = indices[start + 2];
+                    var i0 = indices[start];
+                    var i1 = indices[start + 1];
+                    var i2 = indices[start + 2];
                     // A triangle with an out-of-range index is dropped on its own.
-                    if (first3 >= positions.Length || second3 >= positions.Length || third >= positions.Length)
+                    if (i0 >= positions.Length || i1 >= positions.Length || i2 >= positions.Length)
                         continue;
                     // Vertices are not shared: each triangle gets its own three vertices with one
                     // flat normal. A degenerate triangle gets an upward normal.
-                    var normal = Vector3.Cross(positions[second3] - positions[first3],
-                        positions[third] - positions[first3]);
+                    var normal = Vector3.Cross(positions[i1] - positions[i0],
+                        positions[i2] - positions[i0]);
                     normal = normal.LengthSquared() > 0 ? Vector3.Normalize(normal) : Vector3.UnitY;
-                    foreach (var (point, vertex) in new[] { (positions[first3], first3),
-                        (positions[second3], second3), (positions[third], third) })
+                    foreach (var (point, vertex) in new[] { (positions[i0], i0),
+                        (positions[i1], i1), (positions[i2], i2) })
                     {
                         source.Vertices.AddRange(new[] { point.X, point.Y, point.Z,
                             normal.X, normal.Y, normal.Z, uvs[vertex].X, uvs[vertex].Y });
