@@ -268,7 +268,7 @@ public static partial class MapObjectLoader
                 }
                 groupSecond = second;
             }
-            var first = source.Vertices.Count / 8;
+            var first = source.Vertices.Count / MapObjectBatch.FloatsPerVertex;
             var vertexCount = 0;
             for (var i = 0; i < group.Primitives; i++)
             {

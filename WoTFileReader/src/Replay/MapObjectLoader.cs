@@ -248,7 +248,7 @@ public static partial class MapObjectLoader
         // 2400 floats are 100 triangles, and 50 instances want 5000. Proxy species are not
         // counted.
         var wanted = read.Where(r => r.Item2 != null)
-            .Sum(r => (long)(r.Item2!.Vertices.Count / 8 / 3) * r.Item1.Count());
+            .Sum(r => (long)(r.Item2!.Vertices.Count / MapObjectBatch.FloatsPerVertex / 3) * r.Item1.Count());
         var share = graphics.TreeShare(wanted);
         var kept = new List<MapTreeInstance>();
         foreach (var (group, source) in read)
@@ -300,7 +300,7 @@ public static partial class MapObjectLoader
         foreach (var draw in lod)
         {
             // FirstVertex counts vertices of 8 floats each.
-            source.Draws.Add((source.Vertices.Count / 8, draw.Vertices.Length / 8,
+            source.Draws.Add((source.Vertices.Count / MapObjectBatch.FloatsPerVertex, draw.Vertices.Length / MapObjectBatch.FloatsPerVertex,
                 folder + draw.Diffuse, TreeAlphaCut, true));
             // A null material keeps Materials parallel to Draws and means the draw never mixes.
             // That is why tree sources add no second UVs.
@@ -446,7 +446,7 @@ public static partial class MapObjectLoader
                     continue;
                 var group = groups[render.Group];
                 // Index of the first vertex, at 8 floats per vertex.
-                var first = source.Vertices.Count / 8;
+                var first = source.Vertices.Count / MapObjectBatch.FloatsPerVertex;
                 var vertexCount = 0;
                 var second = mixed && material.Mix != null ? primitives.ReadSecondUvs(render.VerticesSection) : null;
                 // Second UVs of a different length are dropped, so indexing them by vertex stays
