@@ -314,7 +314,7 @@ public static partial class MapObjectLoader
         // A missing fx gives an empty effect, which isEffect rejects, so such materials yield
         // null.
         var effect = material.ChildText("fx")?.Trim() ?? "";
-        string? tile0 = null, tile1 = null, atlas = null;
+        string? diffuse = null, tile = null, atlas = null;
         var textures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var vectors = new Dictionary<string, Vector4>(StringComparer.OrdinalIgnoreCase);
         var alphaTest = false;
@@ -331,11 +331,11 @@ public static partial class MapObjectLoader
             switch (name)
             {
                 case "diffuseMap":
-                    tile0 = property.ChildText("Texture")?.Trim();
+                    diffuse = property.ChildText("Texture")?.Trim();
                     break;
                 // The first of these two properties found wins.
-                case "albedoHeightTile0" or "dirtAlbedoMap" when tile1 == null:
-                    tile1 = property.ChildText("Texture")?.Trim();
+                case "albedoHeightTile0" or "dirtAlbedoMap" when tile == null:
+                    tile = property.ChildText("Texture")?.Trim();
                     break;
                 case "atlasAlbedoHeight":
                     atlas = property.ChildText("Texture")?.Trim();
@@ -347,15 +347,15 @@ public static partial class MapObjectLoader
                     break;
                 case "alphaReference":
                     // Int or Float; values above 1 are on a 0-255 scale.
-                    if ((property.Child("Int") ?? property.Child("Float")) is { } graded &&
-                        VehicleArmorLoader.ParseNumber(graded.Value) is { } value)
+                    if ((property.Child("Int") ?? property.Child("Float")) is { } numberNode &&
+                        VehicleArmorLoader.ParseNumber(numberNode.Value) is { } value)
                         reference = (float)(value > 1 ? value / 255 : value);
                     break;
             }
         }
 
         // Texture precedence is the diffuse, then that tile, then the atlas.
-        var texture = new[] { tile0, tile1, atlas }.FirstOrDefault(t => !string.IsNullOrEmpty(t));
+        var texture = new[] { diffuse, tile, atlas }.FirstOrDefault(t => !string.IsNullOrEmpty(t));
         return !isEffect(effect) && texture != null
             ? new MapObjectMaterial(effect, texture, alphaTest, reference,
                 MapMaterialMix.From(effect, textures, vectors)) : null;
