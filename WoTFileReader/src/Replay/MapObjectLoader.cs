@@ -376,20 +376,20 @@ public static partial class MapObjectLoader
                 // Models already at their last level are skipped.
                 if (!lods.TryGetValue(model, out var lod) || lod + 1 >= lodsOf(model))
                     continue;
-                var saved = trianglesOf(model, lod) * instances;
+                var cost = trianglesOf(model, lod) * instances;
                 // This picks the highest current cost, not the largest saving. Strict > keeps the
                 // first of equal candidates and never picks a zero-cost model.
-                if (saved > bestTriangles)
+                if (cost > bestTriangles)
                 {
-                    bestTriangles = saved;
+                    bestTriangles = cost;
                     best = model;
                 }
             }
             if (best == null)
                 break;
-            var instances1 = used.First(u => u.Model == best.Value).Instances;
+            var bestInstances = used.First(u => u.Model == best.Value).Instances;
             // The total is updated by the difference, so it stays the sum over all models.
-            triangles += (trianglesOf(best.Value, lods[best.Value] + 1) - trianglesOf(best.Value, lods[best.Value])) * instances1;
+            triangles += (trianglesOf(best.Value, lods[best.Value] + 1) - trianglesOf(best.Value, lods[best.Value])) * bestInstances;
             lods[best.Value]++;
         }
         return lods;
@@ -515,10 +515,10 @@ public static partial class MapObjectLoader
     {
         var key = species.ToLowerInvariant();
         // Only the file name is searched for a height, so digits in folder names do not count.
-        var heading = key[(key.LastIndexOf('/') + 1)..];
+        var fileName = key[(key.LastIndexOf('/') + 1)..];
         // Example: "oak_12m" gives 12 and "birch_1.5m" gives 1.5. No match gives 0, which selects
         // the species default.
-        var match = TreeHeight.Match(heading);
+        var match = TreeHeight.Match(fileName);
         var height = match.Success ? float.Parse(match.Groups[1].Value,
             System.Globalization.CultureInfo.InvariantCulture) : 0;
         // Order matters because the whole lowercased path is tested: "burned_conifer" becomes a
@@ -547,12 +547,11 @@ public static partial class MapObjectLoader
             // species height in instance space.
             group.Transforms.Add(Matrix4x4.CreateScale(look.Height) * tree.Transform);
             // A small brightness variation derived from the tree's position.
-            var drop = 0.85f + 0.3f * ((int)MathF.Abs(tree.Transform.M41 * 7 + tree.Transform.M43 * 13) % 17 / 16f);
-            var tint = look.Tint;
+            var shade = 0.85f + 0.3f * ((int)MathF.Abs(tree.Transform.M41 * 7 + tree.Transform.M43 * 13) % 17 / 16f);
             // The factor lies in [0.85, 1.15]. For x = 10, z = 2: 70 + 26 = 96, 96 mod 17 = 11,
             // and 0.85 + 0.3 × 11/16 ≈ 1.056. It depends only on position, so a tree keeps its
             // shade across loads.
-            group.Tints.Add(tint * drop);
+            group.Tints.Add(look.Tint * shade);
         }
         return groups.Select(g => new MapTreeBatch(g.Key, g.Value.Transforms.ToArray(), g.Value.Tints.ToArray()))
             .ToList();
@@ -622,11 +621,11 @@ public static partial class MapObjectLoader
             return null;
         // Intact batch and instance position per id. Trees get their own map because tree indices
         // and instance indices are separate numberings.
-        var containing = new Dictionary<int, (int Batch, int Instance)>();
+        var intact = new Dictionary<int, (int Batch, int Instance)>();
         var trees = new Dictionary<int, (int Batch, int Instance)>();
         // Destroyed batch per id. Its instance position equals the intact one, since the two
         // batches share Ids.
-        var tracked = new Dictionary<int, int>();
+        var destroyed = new Dictionary<int, int>();
         // b must be a position in the output batch list, which is why the snapshot is passed in.
         for (var b = 0; b < batches.Count; b++)
         {
@@ -636,43 +635,43 @@ public static partial class MapObjectLoader
                 continue;
             for (var i = 0; i < ids.Length; i++)
                 if (source.Destroyed)
-                    tracked[ids[i]] = b;
+                    destroyed[ids[i]] = b;
                 else
-                    (source.Trees ? trees : containing)[ids[i]] = (b, i);
+                    (source.Trees ? trees : intact)[ids[i]] = (b, i);
         }
         // ToDictionary throws on a repeated Index, so instance and tree indices must each be
         // unique.
         var instanceById = layout.Instances.ToDictionary(i => i.Index, i => i.Model);
         var treeFall = layout.Trees.ToDictionary(t => t.Index, t => t.Fall);
         var parts = new Dictionary<int, DestructiblePart[]>(destructibles.Count);
-        foreach (var (holder, part) in destructibles.Keys)
+        foreach (var (chunk, index) in destructibles.Keys)
         {
-            var references = destructibles.References(holder, part);
+            var references = destructibles.References(chunk, index);
             var set = new DestructiblePart[references.Length];
             for (var j = 0; j < references.Length; j++)
             {
                 // The low 31 bits are the index; the high bit marks a tree.
                 var reference = (int)references[j] & 0x7FFFFFFF;
-                if ((references[j] & 0x80000000u) != 0)
+                if ((references[j] & MapDestructibleLayout.TreeFlag) != 0)
                 {
                     // Tree references carry the high bit; a tree always falls.
-                    var ground = trees.TryGetValue(reference, out var at) ? at : (-1, -1);
-                    set[j] = new DestructiblePart(true, true, false, -1, ground.Item1, ground.Item2, -1,
+                    var treeSlot = trees.TryGetValue(reference, out var at) ? at : (-1, -1);
+                    set[j] = new DestructiblePart(true, true, false, -1, treeSlot.Item1, treeSlot.Item2, -1,
                         treeFall.GetValueOrDefault(reference) ?? default);
                     continue;
                 }
                 var destruction = instanceById.TryGetValue(reference, out var modelId) &&
                     modelId >= 0 && modelId < layout.Models.Count ? layout.Models[modelId].Destruction : null;
-                // (-1, -1) when the instance was not drawn. tracked gives -1 when there is no
+                // (-1, -1) when the instance was not drawn. destroyed gives -1 when there is no
                 // destroyed batch.
-                var cut = containing.TryGetValue(reference, out var hit) ? hit : (-1, -1);
+                var intactSlot = intact.TryGetValue(reference, out var hit) ? hit : (-1, -1);
                 // Without destruction data both flags are false and the module kind is -1.
                 set[j] = new DestructiblePart(false, destruction != null && destruction.Falls,
                     destruction != null && !destruction.Falls, destruction?.ModuleKind ?? -1,
-                    cut.Item1, cut.Item2, tracked.GetValueOrDefault(reference, -1),
+                    intactSlot.Item1, intactSlot.Item2, destroyed.GetValueOrDefault(reference, -1),
                     destruction?.Fall ?? default);
             }
-            parts[MapDestructibleSet.Key(holder, part)] = set;
+            parts[MapDestructibleSet.Key(chunk, index)] = set;
         }
         return new MapDestructibleSet(parts);
     }
@@ -778,9 +777,9 @@ public static partial class MapObjectLoader
         if (path == null || files.Exists(path))
             return path;
         // Fall back to a .dds file of the same stem.
-        var container = Path.ChangeExtension(path, ".dds").Replace('\\', '/');
+        var ddsPath = Path.ChangeExtension(path, ".dds").Replace('\\', '/');
         // The fallback comes back with forward slashes. The result is null when neither file
         // exists.
-        return files.Exists(container) ? container : null;
+        return files.Exists(ddsPath) ? ddsPath : null;
     }
 }
