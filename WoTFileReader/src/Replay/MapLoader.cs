@@ -65,10 +65,10 @@ public sealed class MapLoader : IDisposable
             addTeamPoints(positions, type.Child("teamSpawnPoints"), MapPointKind.Spawn);
             // Control points have no team (0) and are numbered 1, 2, ... in document order. Only
             // entries with a readable position take a number.
-            int placeholderIndex = 0;
+            int controlNumber = 0;
             foreach (var control in type.Children.Where(c => c.Name == "controlPoint"))
                 if (ParseVector2(control.Value) is { } position)
-                    positions.Add(new(MapPointKind.ControlPoint, 0, position, ++placeholderIndex));
+                    positions.Add(new(MapPointKind.ControlPoint, 0, position, ++controlNumber));
             var ownBounds = type.Child("boundingBox");
             // A later gameplay type whose name differs only in case replaces the earlier one.
             gameplays[type.Name] = new(type.Name, positions, type.ChildText("minimap"),
