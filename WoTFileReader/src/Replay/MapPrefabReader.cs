@@ -134,7 +134,7 @@ public static class MapPrefabReader
 				if (target is { } targetNode)
 				{
 					walk(targetNode,
-						node.TryGetProperty("components", out var slot) && slot.ValueKind == JsonValueKind.Object ? slot : default,
+						node.TryGetProperty("components", out var componentOverrides) && componentOverrides.ValueKind == JsonValueKind.Object ? componentOverrides : default,
 						parent, active, animated, part, Path.GetFileName(path), depth + 1, parts);
 				}
 				return;
@@ -260,11 +260,11 @@ public static class MapPrefabReader
 
 	public static Matrix4x4 Compose(Vector3 position, Vector3 rotationDegrees, Vector3 scale)
 	{
-		const float degrees = MathF.PI / 180f;
+		const float radiansPerDegree = MathF.PI / 180f;
 		// Applied in order: scale, then rotation, then translation.
 		return Matrix4x4.CreateScale(scale)
 			// Rotations are in degrees: Y is yaw, X pitch, Z roll.
-			* Matrix4x4.CreateFromYawPitchRoll(rotationDegrees.Y * degrees, rotationDegrees.X * degrees, rotationDegrees.Z * degrees)
+			* Matrix4x4.CreateFromYawPitchRoll(rotationDegrees.Y * radiansPerDegree, rotationDegrees.X * radiansPerDegree, rotationDegrees.Z * radiansPerDegree)
 			* Matrix4x4.CreateTranslation(position);
 	}
 
@@ -308,13 +308,13 @@ public static class MapPrefabReader
 		{
 			// A named part that is loose, or not a root and either inactive or without active
 			// models, draws its switched models as well and is not marked active.
-			var collided = Name is not null && (loose || !Root && (!Active || Models.Count == 0));
-			var drawn = collided ? Models.Concat(Switched).ToList() : Models;
+			var drawsSwitched = Name is not null && (loose || !Root && (!Active || Models.Count == 0));
+			var drawn = drawsSwitched ? Models.Concat(Switched).ToList() : Models;
 			// The animated count covers both lists, e.g. 2 active and 1 switched model, all
 			// animated, drops the named part.
 			if (drawn.Count == 0 || Name is not null && Animated == Models.Count + Switched.Count)
 				return null;
-			return new MapPrefabPart(Name, loose ? default : Position, Active && !collided, drawn, loose, Root);
+			return new MapPrefabPart(Name, loose ? default : Position, Active && !drawsSwitched, drawn, loose, Root);
 		}
 	}
 	#endregion Algorithm
