@@ -143,9 +143,9 @@ public static class GroundTextureLoader
 
         // RGBA bytes, with one layer per channel (layer % 4). For example, 3 by 2 chunks at cell
         // 128 give 384 * 256 * 4 = 393,216 bytes.
-        var aw = columns * cell; var height = rows * cell;
-        var textures = new byte[aw * height * 4];
-        var blend = new byte[aw * height * 4];                          // layers 4-7
+        var width = columns * cell; var height = rows * cell;
+        var textures = new byte[width * height * 4];
+        var blend = new byte[width * height * 4];                       // layers 4-7
         foreach (var (at, terrain) in given)
         {
             var (column, row) = at;
@@ -170,7 +170,7 @@ public static class GroundTextureLoader
                     var factor = (float)terrain.Size / cell;
                     for (var y = 0; y < cell; y++)
                         for (var x = 0; x < cell; x++)
-                            target[((y0 + y) * aw + x0 + x) * 4 + layer % 4] = sample(weights, terrain.Size, x, y, factor);
+                            target[((y0 + y) * width + x0 + x) * 4 + layer % 4] = sample(weights, terrain.Size, x, y, factor);
                 }
             }
         }
