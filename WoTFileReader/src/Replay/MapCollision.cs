@@ -209,7 +209,7 @@ public sealed class MapCollision
         private void hit(int first, Vector3 origin, Vector3 direction, ref float best)
         {
             // Each vertex is 8 floats: position at 0 to 2, normal at 3 to 5.
-            var normal = first * 8 + 3;
+            var normal = first * MapObjectBatch.FloatsPerVertex + 3;
             // A triangle whose first vertex normal points along the ray is seen from behind and
             // skipped.
             if (Vector3.Dot(direction, new Vector3(vertices[normal], vertices[normal + 1], vertices[normal + 2])) > 0f)
@@ -238,7 +238,7 @@ public sealed class MapCollision
 
         private static Vector3 positionOf(float[] vertices, int vertex)
         {
-            var start = vertex * 8;
+            var start = vertex * MapObjectBatch.FloatsPerVertex;
             return new Vector3(vertices[start], vertices[start + 1], vertices[start + 2]);
         }
     }
