@@ -268,26 +268,26 @@ public static partial class MapObjectLoader
                 }
                 groupSecond = second;
             }
-            var first = source.Vertices.Count / 8;
+            var first = source.Vertices.Count / MapObjectBatch.FloatsPerVertex;
             var vertexCount = 0;
             for (var i = 0; i < group.Primitives; i++)
             {
                 var start = group.StartIndex + 3 * i;
                 if (start + 2 >= indices.Length)
                     break;
-                var first3 = indices[start];
-                var second3 = indices[start + 1];
-                var third = indices[start + 2];
-                if (first3 >= positions.Length || second3 >= positions.Length || third >= positions.Length)
+                var i0 = indices[start];
+                var i1 = indices[start + 1];
+                var i2 = indices[start + 2];
+                if (i0 >= positions.Length || i1 >= positions.Length || i2 >= positions.Length)
                     continue;
                 // Positions are moved by the node transform before the flat normal is taken, so
                 // normals follow the transform.
-                var a = Vector3.Transform(positions[first3], transform);
-                var b = Vector3.Transform(positions[second3], transform);
-                var c = Vector3.Transform(positions[third], transform);
+                var a = Vector3.Transform(positions[i0], transform);
+                var b = Vector3.Transform(positions[i1], transform);
+                var c = Vector3.Transform(positions[i2], transform);
                 var normal = Vector3.Cross(b - a, c - a);
                 normal = normal.LengthSquared() > 0 ? Vector3.Normalize(normal) : Vector3.UnitY;
-                foreach (var (point, vertex) in new[] { (a, first3), (b, second3), (c, third) })
+                foreach (var (point, vertex) in new[] { (a, i0), (b, i1), (c, i2) })
                 {
                     source.Vertices.AddRange(new[] { point.X, point.Y, point.Z,
                         normal.X, normal.Y, normal.Z, uvs[vertex].X, uvs[vertex].Y });
@@ -314,7 +314,7 @@ public static partial class MapObjectLoader
         // A missing fx gives an empty effect, which isEffect rejects, so such materials yield
         // null.
         var effect = material.ChildText("fx")?.Trim() ?? "";
-        string? tile0 = null, tile1 = null, atlas = null;
+        string? diffuse = null, tile = null, atlas = null;
         var textures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var vectors = new Dictionary<string, Vector4>(StringComparer.OrdinalIgnoreCase);
         var alphaTest = false;
@@ -331,11 +331,11 @@ public static partial class MapObjectLoader
             switch (name)
             {
                 case "diffuseMap":
-                    tile0 = property.ChildText("Texture")?.Trim();
+                    diffuse = property.ChildText("Texture")?.Trim();
                     break;
                 // The first of these two properties found wins.
-                case "albedoHeightTile0" or "dirtAlbedoMap" when tile1 == null:
-                    tile1 = property.ChildText("Texture")?.Trim();
+                case "albedoHeightTile0" or "dirtAlbedoMap" when tile == null:
+                    tile = property.ChildText("Texture")?.Trim();
                     break;
                 case "atlasAlbedoHeight":
                     atlas = property.ChildText("Texture")?.Trim();
@@ -347,15 +347,15 @@ public static partial class MapObjectLoader
                     break;
                 case "alphaReference":
                     // Int or Float; values above 1 are on a 0-255 scale.
-                    if ((property.Child("Int") ?? property.Child("Float")) is { } graded &&
-                        VehicleArmorLoader.ParseNumber(graded.Value) is { } value)
+                    if ((property.Child("Int") ?? property.Child("Float")) is { } numberNode &&
+                        VehicleArmorLoader.ParseNumber(numberNode.Value) is { } value)
                         reference = (float)(value > 1 ? value / 255 : value);
                     break;
             }
         }
 
         // Texture precedence is the diffuse, then that tile, then the atlas.
-        var texture = new[] { tile0, tile1, atlas }.FirstOrDefault(t => !string.IsNullOrEmpty(t));
+        var texture = new[] { diffuse, tile, atlas }.FirstOrDefault(t => !string.IsNullOrEmpty(t));
         return !isEffect(effect) && texture != null
             ? new MapObjectMaterial(effect, texture, alphaTest, reference,
                 MapMaterialMix.From(effect, textures, vectors)) : null;
