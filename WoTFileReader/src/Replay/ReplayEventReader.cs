@@ -25,7 +25,7 @@ public static class ReplayEventReader
         IReadOnlyDictionary<int, int>? maxHealth = null, ICollection<int>? headerVehicles = null)
     {
         // Calls are grouped by method id and data length, so each group shares one layout.
-        var calls = new Dictionary<(uint ec, int number), List<Call>>();
+        var calls = new Dictionary<(uint method, int length), List<Call>>();
         foreach (var packet in stream.Packets())
         {
             if (packet.Type != MethodPacket || packet.Payload.Length < 12) continue;
@@ -54,7 +54,7 @@ public static class ReplayEventReader
         return result;
     }
 
-    private static bool readDamage(Dictionary<(uint ec, int number), List<Call>> calls, ICollection<int> vehicles,
+    private static bool readDamage(Dictionary<(uint method, int length), List<Call>> calls, ICollection<int> vehicles,
         ICollection<int> named, List<ReplayEvent> events)
     {
         bool damaged(Call c) => vehicles.Contains(c.Entity)
@@ -78,7 +78,7 @@ public static class ReplayEventReader
 
         // Only 9–12 byte groups qualify, and Count / 4 is integer division. With 7 calls, at least
         // 2 must name no attacker or a known vehicle.
-        var candidates = calls.Where(c => c.Key.number >= 9 && c.Key.number <= 12 && c.Value.Count > 0)
+        var candidates = calls.Where(c => c.Key.length >= 9 && c.Key.length <= 12 && c.Value.Count > 0)
             .Select(c => (calls: c.Value,
                 scale: (double)c.Value.Count(damaged) / c.Value.Count,
                 share: c.Value.Count(plausible) / (double)c.Value.Count,
@@ -95,22 +95,22 @@ public static class ReplayEventReader
 
         foreach (var call in data.Where(c => vehicles.Contains(c.Entity) && damaged(c)))
         {
-            var damage = BinaryPrimitives.ReadInt16LittleEndian(call.Data);
-            var health = BinaryPrimitives.ReadInt16LittleEndian(call.Data.AsSpan(2));
+            var healthAfter = BinaryPrimitives.ReadInt16LittleEndian(call.Data);
+            var healthBefore = BinaryPrimitives.ReadInt16LittleEndian(call.Data.AsSpan(2));
             var by = BinaryPrimitives.ReadInt32LittleEndian(call.Data.AsSpan(4));
             // Groups here are 9–12 bytes, so the byte at 8 is always present.
             var hitIndex = call.Data.Length > 8 ? call.Data[8] : 0;
             // For example, values 300 and 1000 give 700 and 300. A negative first value counts as
             // zero damage.
-            var healed = health - Math.Max(0, (int)damage);
-            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damage, by, call.Entity, healed, null, hitIndex, Math.Max(0, (int)damage)));
-            if (damage <= 0 && health > 0)
+            var dealt = healthBefore - Math.Max(0, (int)healthAfter);
+            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damage, by, call.Entity, dealt, null, hitIndex, Math.Max(0, (int)healthAfter)));
+            if (healthAfter <= 0 && healthBefore > 0)
                 events.Add(new ReplayEvent(call.Time, ReplayEventKind.Destroyed, by, call.Entity, 0, null, hitIndex));
         }
         return true;
     }
 
-    private static bool readOldDamage(Dictionary<(uint ec, int number), List<Call>> calls, ICollection<int> vehicles,
+    private static bool readOldDamage(Dictionary<(uint method, int length), List<Call>> calls, ICollection<int> vehicles,
         IReadOnlyDictionary<int, int> maxHealth, List<ReplayEvent> events)
     {
         bool plausible(Call c)
@@ -123,7 +123,7 @@ public static class ReplayEventReader
             return by == 0 || vehicles.Contains(by);
         }
 
-        var data = calls.Where(c => c.Key.number == 7 && c.Value.Count > 0)
+        var data = calls.Where(c => c.Key.length == 7 && c.Value.Count > 0)
             .Where(c => c.Value.Count(plausible) > c.Value.Count * MinHealthShare)
             .OrderByDescending(c => c.Value.Count)
             .Select(c => c.Value).FirstOrDefault();
@@ -131,22 +131,22 @@ public static class ReplayEventReader
         var health = new Dictionary<int, int>(maxHealth);
         foreach (var call in data.Where(plausible))
         {
-            var damage = BinaryPrimitives.ReadInt16LittleEndian(call.Data);
+            var healthAfter = BinaryPrimitives.ReadInt16LittleEndian(call.Data);
             var by = BinaryPrimitives.ReadInt32LittleEndian(call.Data.AsSpan(2));
             var hitIndex = call.Data[6];
-            var seen = health.TryGetValue(call.Entity, out var max);
+            var seen = health.TryGetValue(call.Entity, out var previous);
             // The new value replaces the remembered one, so the next call is compared against it.
             // Values not below it are skipped.
-            health[call.Entity] = damage;                       // remembered either way
-            if (seen && damage >= max) continue;
+            health[call.Entity] = healthAfter;                  // remembered either way
+            if (seen && healthAfter >= previous) continue;
             // For example, a remembered 1000 and a value 600 give 400 and 600. An unknown vehicle
             // gives 0.
-            var healed = seen ? max - Math.Max(0, (int)damage) : 0;
-            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damage, by, call.Entity, healed,
-                null, hitIndex, Math.Max(0, (int)damage)));
+            var dealt = seen ? previous - Math.Max(0, (int)healthAfter) : 0;
+            events.Add(new ReplayEvent(call.Time, ReplayEventKind.Damage, by, call.Entity, dealt,
+                null, hitIndex, Math.Max(0, (int)healthAfter)));
             // A value of 0 or less counts as destroyed only if the vehicle was unknown or last
             // remembered above zero.
-            if (damage <= 0 && (!seen || max > 0))
+            if (healthAfter <= 0 && (!seen || previous > 0))
                 events.Add(new ReplayEvent(call.Time, ReplayEventKind.Destroyed, by, call.Entity, 0, null, hitIndex));
         }
         return true;
@@ -156,10 +156,10 @@ public static class ReplayEventReader
     // shots; of the rest, one call per shooter and shot id is kept.
     private static List<Call> gunShots(List<Call> calls)
     {
-        var counts = new Dictionary<(int arrow, string velocityKey), int>();
+        var counts = new Dictionary<(int shooter, string velocityKey), int>();
         foreach (var c in calls) if (velocityKey(c) is { } a)
             counts[(BinaryPrimitives.ReadInt32LittleEndian(c.Data), a)] = counts.GetValueOrDefault((BinaryPrimitives.ReadInt32LittleEndian(c.Data), a)) + 1;
-        var seen = new HashSet<(int arrow, uint packet)>();
+        var seen = new HashSet<(int shooter, uint packet)>();
         // Calls too short to hold the velocity bytes always pass the echo filter.
         return calls.Where(c => velocityKey(c) is not { } a || counts[(BinaryPrimitives.ReadInt32LittleEndian(c.Data), a)] < 3)
             .Where(c => seen.Add((BinaryPrimitives.ReadInt32LittleEndian(c.Data), BinaryPrimitives.ReadUInt32LittleEndian(c.Data.AsSpan(4))))).ToList();
@@ -184,15 +184,15 @@ public static class ReplayEventReader
 
     // Of all shot call groups fired by our vehicles, the one with the most shots wins,
     // provided its shots are linked to impact calls or mostly look like flights.
-    private static void readShots(Dictionary<(uint ec, int number), List<Call>> calls, ICollection<int> vehicles, List<ReplayEvent> events)
+    private static void readShots(Dictionary<(uint method, int length), List<Call>> calls, ICollection<int> vehicles, List<ReplayEvent> events)
     {
         // Each 16-byte group is indexed by its leading shot id, and only the first call per id is
         // kept.
-        var targeted = calls.Where(c => c.Key.number == 16).ToDictionary(c => c.Key,
+        var targeted = calls.Where(c => c.Key.length == 16).ToDictionary(c => c.Key,
             c => c.Value.GroupBy(v => BinaryPrimitives.ReadUInt32LittleEndian(v.Data)).ToDictionary(g => g.Key, g => g.First()));
         List<Call>? bestShots = null;
         Dictionary<uint, Call>? targets = null;
-        foreach (var ((packet, number), shots) in calls.Where(c => c.Key.number >= 20))
+        foreach (var ((method, length), shots) in calls.Where(c => c.Key.length >= 20))
         {
             var mine = shots.Where(c => vehicles.Contains(BinaryPrimitives.ReadInt32LittleEndian(c.Data))).ToList();
             var loaded = shots.Count(c => BinaryPrimitives.ReadInt32LittleEndian(c.Data) != 0);
@@ -216,7 +216,7 @@ public static class ReplayEventReader
         if (bestShots is null) return;
         foreach (var shot in bestShots)
         {
-            var arrow = BinaryPrimitives.ReadInt32LittleEndian(shot.Data);
+            var shooter = BinaryPrimitives.ReadInt32LittleEndian(shot.Data);
             var id = BinaryPrimitives.ReadUInt32LittleEndian(shot.Data.AsSpan(4));
             Vector3? target = null;
             // The linked 16-byte call carries the impact point in its last twelve bytes.
@@ -230,7 +230,7 @@ public static class ReplayEventReader
                     target = impact;
             }
             Vector3? origin = null, velocity = null;
-            float cut = 0, y = 0;
+            float gravity = 0, range = 0;
             if (looksLikeFlight(shot))
             {
                 var start = startAt(shot);
@@ -240,13 +240,13 @@ public static class ReplayEventReader
                 // The two extra floats are read only when present and finite; otherwise both stay
                 // 0.
                 if (shot.Data.Length >= start + 32 && float.IsFinite(at(start + 24)) && float.IsFinite(at(start + 28)))
-                    (cut, y) = (at(start + 24), at(start + 28));
+                    (gravity, range) = (at(start + 24), at(start + 28));
             }
             var relative = shot.Data.Length >= FormatWithCaliber ? BinaryPrimitives.ReadSingleLittleEndian(shot.Data.AsSpan(CaliberAt)) : 0;
             // The bounds are exclusive and NaN fails them, so anything outside (5, 500) becomes 0.
             if (!(relative > MinCaliber && relative < MaxCaliber)) relative = 0;
-            events.Add(new ReplayEvent(shot.Time, ReplayEventKind.Shot, arrow, 0, 0, target, 0, null,
-                origin, velocity, cut, y, relative));
+            events.Add(new ReplayEvent(shot.Time, ReplayEventKind.Shot, shooter, 0, 0, target, 0, null,
+                origin, velocity, gravity, range, relative));
         }
     }
 
