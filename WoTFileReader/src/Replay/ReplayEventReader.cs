@@ -167,15 +167,15 @@ public static class ReplayEventReader
 
     // Calls in the caliber format start their flight six bytes later.
     private static int startAt(Call call) => call.Data.Length >= FormatWithCaliber ? 10 + 6 : 10;
-    private static int velocityAt(Call call) => startAt(call) + CaliberAt;
+    private static int velocityAt(Call call) => startAt(call) + 12;
     private static bool looksLikeFlight(Call call)
     {
         float at(int offset) => BinaryPrimitives.ReadSingleLittleEndian(call.Data.AsSpan(offset));
         // The data must reach start + 24 so the velocity's three floats can be read.
-        if (call.Data.Length < velocityAt(call) + CaliberAt) return false;
+        if (call.Data.Length < velocityAt(call) + 12) return false;
         var start = startAt(call);
         var origin = new Vector3(at(start), at(start + 4), at(start + 8));
-        var speed = new Vector3(at(start + CaliberAt), at(start + 16), at(start + 20)).Length();
+        var speed = new Vector3(at(start + 12), at(start + 16), at(start + 20)).Length();
         // A NaN speed fails both bounds, so such a call is not a flight.
         return float.IsFinite(origin.X) && float.IsFinite(origin.Y) && float.IsFinite(origin.Z)
             && Math.Abs(origin.X) < 5000 && Math.Abs(origin.Y) < 5000 && Math.Abs(origin.Z) < 5000
@@ -225,7 +225,7 @@ public static class ReplayEventReader
                 // The impact floats sit at offsets 4, 8 and 12; only X and Z are range-checked.
                 var impact = new Vector3(BinaryPrimitives.ReadSingleLittleEndian(hit.Data.AsSpan(4)),
                     BinaryPrimitives.ReadSingleLittleEndian(hit.Data.AsSpan(8)),
-                    BinaryPrimitives.ReadSingleLittleEndian(hit.Data.AsSpan(CaliberAt)));
+                    BinaryPrimitives.ReadSingleLittleEndian(hit.Data.AsSpan(12)));
                 if (float.IsFinite(impact.X) && float.IsFinite(impact.Z) && Math.Abs(impact.X) < 5000 && Math.Abs(impact.Z) < 5000)
                     target = impact;
             }
@@ -236,7 +236,7 @@ public static class ReplayEventReader
                 var start = startAt(shot);
                 float at(int offset) => BinaryPrimitives.ReadSingleLittleEndian(shot.Data.AsSpan(offset));
                 origin = new Vector3(at(start), at(start + 4), at(start + 8));
-                velocity = new Vector3(at(start + CaliberAt), at(start + 16), at(start + 20));
+                velocity = new Vector3(at(start + 12), at(start + 16), at(start + 20));
                 // The two extra floats are read only when present and finite; otherwise both stay
                 // 0.
                 if (shot.Data.Length >= start + 32 && float.IsFinite(at(start + 24)) && float.IsFinite(at(start + 28)))
@@ -289,5 +289,5 @@ public static class ReplayEventReader
     }
 
     // Hex of the velocity bytes, or null when the call is too short to hold them.
-    private static string? velocityKey(Call c) => c.Data.Length < velocityAt(c) + CaliberAt ? null : Convert.ToHexString(c.Data, velocityAt(c), CaliberAt);
+    private static string? velocityKey(Call c) => c.Data.Length < velocityAt(c) + 12 ? null : Convert.ToHexString(c.Data, velocityAt(c), 12);
 }
