@@ -283,7 +283,7 @@ public static class ReplayEventReader
             }
             // Coarse samples widen the allowed gap to at least 3.5. Callers reach i + 1 only when
             // a next sample exists.
-            float step(int i) => !samples[i].Coarse && !samples[i + 1].Coarse ? gap : Math.Max(gap, 3.5f);
+            float step(int i) => !samples[i].Coarse && !samples[i + 1].Coarse ? gap : Math.Max(gap, PositionSample.CoarseGap);
         }
         return events;
     }

@@ -71,7 +71,7 @@ public static class VehicleTimeline
 
         // Allies are always visible; a coarse last report may stay silent for 3.5 s instead of
         // VisibleGap.
-        var visible = track.Vehicle?.Team == ownTeam || time - before.Time <= (before.Coarse ? 3.5f : VisibleGap) || smoothed;
+        var visible = track.Vehicle?.Team == ownTeam || time - before.Time <= (before.Coarse ? PositionSample.CoarseGap : VisibleGap) || smoothed;
         var (turretYaw, gunCode) = turretAndGun(track.TurretSamples, time);
 
         return new VehiclePose(position, yaw, pitch, roll, turretYaw, visible,
