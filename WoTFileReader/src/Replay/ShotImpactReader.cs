@@ -21,7 +21,7 @@ public static class ShotImpactReader {
     public static IReadOnlyList<ShotImpact> Read(
         IEnumerable<ReplayPacket> packets, ICollection<int> vehicles) {
         var groups = new Dictionary<(uint Sequence, int Size, int Tail), List<ShotImpact>>();
-        var records = new Dictionary<(uint Sequence, int Attacker), int>();
+        var records = new Dictionary<(uint Sequence, int Target), int>();
         foreach (var packet in packets) {
             var data = packet.Payload.Span;
             // The first twelve bytes hold the leading id, the sequence and the effect block's
@@ -29,9 +29,9 @@ public static class ShotImpactReader {
             if (packet.Type != 8 || data.Length < 12)
                 continue;
 
-            var attacker = BinaryPrimitives.ReadInt32LittleEndian(data);
+            var target = BinaryPrimitives.ReadInt32LittleEndian(data);
             var effectLength = BinaryPrimitives.ReadInt32LittleEndian(data[8..]);
-            if (!vehicles.Contains(attacker) || effectLength < 0
+            if (!vehicles.Contains(target) || effectLength < 0
                 || 12 + effectLength > data.Length) {
                 continue;
             }
@@ -39,10 +39,9 @@ public static class ShotImpactReader {
             var sequence = BinaryPrimitives.ReadUInt32LittleEndian(data[4..]);
             // This counts every packet that passes the checks above, whether its block parses or
             // not, and is the denominator of the share check.
-            records[(sequence, attacker)] = records.GetValueOrDefault((sequence, attacker)) + 1;
-            // The packet's leading id is passed as the impact's target; the hitter is read from
-            // the block.
-            if (parse(data.Slice(12, effectLength), packet.Time, attacker, vehicles) is not (
+            records[(sequence, target)] = records.GetValueOrDefault((sequence, target)) + 1;
+            // The hitter is read from the block.
+            if (parse(data.Slice(12, effectLength), packet.Time, target, vehicles) is not (
                 var impact, var size, var tail)) {
                 continue;
             }
@@ -59,11 +58,11 @@ public static class ShotImpactReader {
 
         var best = groups.MaxBy(group => group.Value.Count);
         var targets = best.Value.Select(impact => impact.Target).ToHashSet();
-        var records2 = records.Where(c =>
-            c.Key.Sequence == best.Key.Sequence && targets.Contains(c.Key.Attacker)).Sum(c => c.Value);
+        var counted = records.Where(c =>
+            c.Key.Sequence == best.Key.Sequence && targets.Contains(c.Key.Target)).Sum(c => c.Value);
         // For example, 19 impacts against 20 counted packets gives 19 ≥ 18, so the group is kept;
         // with 17 nothing is returned.
-        return best.Value.Count >= records2 * MinValidShare ? best.Value : [];
+        return best.Value.Count >= counted * MinValidShare ? best.Value : [];
     }
 
     static (ShotImpact, int Size, int Tail)? parse(
@@ -89,7 +88,7 @@ public static class ShotImpactReader {
 
             var impacts = new ImpactPoint[count];
             ShellKind? shell = null;
-            var velocity = 0f;
+            var caliber = 0f;
             var cleanTails = true;
             for (var i = 0; i < count && cleanTails; i++) {
                 var record = data.Slice(5 + i * size, size);
@@ -116,7 +115,7 @@ public static class ShotImpactReader {
                 // Codes 5 to 15 have no entry and leave the shell null.
                 shell = shellCode < ShellKinds.Length ? ShellKinds[shellCode] : null;
                 // Bits 8 to 23 are in tenths, so 12345 gives 1234.5.
-                velocity = (head >> 8 & 0xffff) / 10f;
+                caliber = (head >> 8 & 0xffff) / 10f;
             }
             if (!cleanTails)
                 continue;
@@ -133,7 +132,7 @@ public static class ShotImpactReader {
             }
 
             return (new ShotImpact(
-                time, target, hitter, impacts, hitPoints, shell, velocity), size, tail);
+                time, target, hitter, impacts, hitPoints, shell, caliber), size, tail);
         }
         return null;
     }
