@@ -81,9 +81,9 @@ public static class ShotImpactReader {
 
         // The 16-byte layout is tried first and needs exactly 13 trailing bytes; the 8-byte layout
         // accepts any tail up to 16.
-        foreach (var size in new[] { MaxPoints, 8 }) {
+        foreach (var size in new[] { 16, 8 }) {
             var tail = data.Length - 5 - size * count;
-            if (tail < 0 || tail > MaxTail || size == MaxPoints && tail != NewTail)
+            if (tail < 0 || tail > MaxTail || size == 16 && tail != NewTail)
                 continue;
 
             var impacts = new ImpactPoint[count];
@@ -92,7 +92,7 @@ public static class ShotImpactReader {
             var cleanTails = true;
             for (var i = 0; i < count && cleanTails; i++) {
                 var record = data.Slice(5 + i * size, size);
-                var raw = BinaryPrimitives.ReadUInt64LittleEndian(size == MaxPoints
+                var raw = BinaryPrimitives.ReadUInt64LittleEndian(size == 16
                     ? record[4..]
                     : record);
                 var effectCode = (int) (raw & 0xff);
@@ -106,7 +106,7 @@ public static class ShotImpactReader {
                     new Vector3(
                         (int) (raw >> 40 & 0xff), (int) (raw >> 48 & 0xff),
                         (int) (raw >> 56 & 0xff)) / 255);
-                if (size != MaxPoints || i != 0)
+                if (size != 16 || i != 0)
                     continue;
 
                 // The 16-byte form keeps the projectile with the first call.
@@ -121,13 +121,13 @@ public static class ShotImpactReader {
                 continue;
 
             int? hitPoints = null;
-            if (size == MaxPoints) {
+            if (size == 16) {
                 var rest = data[(5 + size * count)..];
                 // The 13-byte tail ensures both reads fit, at bytes 2 to 5 and 8 to 11.
                 hitPoints = BinaryPrimitives.ReadInt32LittleEndian(rest[2..]);
                 var armorDamage = BinaryPrimitives.ReadSingleLittleEndian(rest[8..]);
                 // NaN fails the range pattern, so it rejects this layout too.
-                if (hitPoints is < 0 or > MaxDamage || armorDamage is not (>= 0 and < MaxSpeed))
+                if (hitPoints is < 0 or > MaxDamage || armorDamage is not (>= 0 and < 5_000f))
                     continue;
             }
 
