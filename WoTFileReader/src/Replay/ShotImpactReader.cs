@@ -99,7 +99,7 @@ public static class ShotImpactReader {
                 var componentKind = (int) (raw >> 8 & 0xff);
                 cleanTails = effectCode <= MaxEffect && componentKind <= MaxComponent;
                 impacts[i] = new ImpactPoint(
-                    (byte) componentKind, (HitEffect) (byte) effectCode,
+                    (byte) componentKind, (HitEffect) effectCode,
                     new Vector3(
                         (int) (raw >> 16 & 0xff), (int) (raw >> 24 & 0xff),
                         (int) (raw >> 32 & 0xff)) / 255,
