@@ -48,7 +48,7 @@ public static class OwnVehicleReader
         foreach (var packet in packets)
         {
             var data = packet.Payload.Span;
-            if (packet.Type == 8) readOldMethod(packet.Time, data, ownEntity, ammo);
+            if (packet.Type == ReplayEventReader.MethodPacket) readOldMethod(packet.Time, data, ownEntity, ammo);
             else if (packet.Type == VersionPacket) gameVersion = majorVersion(data);
             else if (packet.Type == PropertyPacket) readProperties(packet.Time, data, ownEntity, listedAmmo, devices, settingsAt);
         }

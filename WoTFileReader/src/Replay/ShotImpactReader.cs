@@ -26,7 +26,7 @@ public static class ShotImpactReader {
             var data = packet.Payload.Span;
             // The first twelve bytes hold the leading id, the sequence and the effect block's
             // length.
-            if (packet.Type != 8 || data.Length < 12)
+            if (packet.Type != ReplayEventReader.MethodPacket || data.Length < 12)
                 continue;
 
             var target = BinaryPrimitives.ReadInt32LittleEndian(data);

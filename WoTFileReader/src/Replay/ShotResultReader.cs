@@ -57,7 +57,7 @@ public static class ShotResultReader {
         var groups = new Dictionary<(int Attacker, uint Sequence, int Size), List<ShotResult>>();
         foreach (var packet in packets) {
             var data = packet.Payload.Span;
-            if (packet.Type != 8 || data.Length < 13)
+            if (packet.Type != ReplayEventReader.MethodPacket || data.Length < 13)
                 continue;
 
             var attacker = BinaryPrimitives.ReadInt32LittleEndian(data);

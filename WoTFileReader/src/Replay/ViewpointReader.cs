@@ -42,7 +42,7 @@ public static class ViewpointReader
             var payload = packet.Payload.Span;
             // Payload layout: sender, report id, argument length, target, then three floats of
             // position.
-            if (packet.Type != 8 || payload.Length != 7 * 4)
+            if (packet.Type != ReplayEventReader.MethodPacket || payload.Length != 7 * 4)
                 continue;
 
             var entityId = BinaryPrimitives.ReadInt32LittleEndian(payload);
