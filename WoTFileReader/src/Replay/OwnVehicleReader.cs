@@ -55,11 +55,11 @@ public static class OwnVehicleReader
 
         // The slot with the most listed ammo wins, and ties keep the first slot seen. With none,
         // only the old-method counts are returned.
-        var game = listedAmmo.Where(a => a.Change.Listed).GroupBy(a => a.Slot).OrderByDescending(g => g.Count()).FirstOrDefault();
-        if (game == null) return new OwnVehicleLog(ammo, Array.Empty<OwnDeviceChange>(), Array.Empty<OwnShellSetting>(), false, false);
+        var winner = listedAmmo.Where(a => a.Change.Listed).GroupBy(a => a.Slot).OrderByDescending(g => g.Count()).FirstOrDefault();
+        if (winner == null) return new OwnVehicleLog(ammo, Array.Empty<OwnDeviceChange>(), Array.Empty<OwnShellSetting>(), false, false);
         var devicesPresent = gameVersion >= FirstVersionWithDevices;
-        var slot = game.Key;
-        var items = game.Select(a => a.Change.Item).ToHashSet();
+        var slot = winner.Key;
+        var items = winner.Select(a => a.Change.Item).ToHashSet();
         return new OwnVehicleLog(
             [
                 .. listedAmmo.Where(a => a.Slot == slot && items.Contains(a.Change.Item)).Select(a => a.Change),
@@ -98,8 +98,8 @@ public static class OwnVehicleReader
         // candidate entries can overlap.
         for (var offset = 4; offset + 4 <= data.Length; offset++)
         {
-            byte packetType = data[offset + 2];
-            if (packetType != 1 && packetType != 2) continue;
+            byte flag = data[offset + 2];
+            if (flag != 1 && flag != 2) continue;
             var length = data[offset + 3];
             if (length == 0 || offset + 4 + length > data.Length) continue;
             var slot = new Slot(data[offset], data[offset + 1]);
@@ -117,10 +117,10 @@ public static class OwnVehicleReader
     {
         // The body is a 1 to 3 byte path, a marker byte 1, then exactly 15 or 17 field bytes. A
         // 19-byte body with a 1-byte path yields the 17-byte layout.
-        for (var max = 1; max <= MaxPath && max + 1 + OldAmmoFields <= body.Length; max++)
+        for (var pathLength = 1; pathLength <= MaxPath && pathLength + 1 + OldAmmoFields <= body.Length; pathLength++)
         {
-            if (body[max] != 1) continue;
-            var fields = body[(max + 1)..];
+            if (body[pathLength] != 1) continue;
+            var fields = body[(pathLength + 1)..];
             if (fields.Length is not (OldAmmoFields or AmmoFields)) continue;
             var item = BinaryPrimitives.ReadInt32LittleEndian(fields);
             var kind = kindOf(item);
@@ -128,14 +128,14 @@ public static class OwnVehicleReader
                 || (kind == ConsumableKind && (item & ConsumableNation) != ConsumableNation)) continue;
             var isPacked = fields.Length == AmmoFields;
             var quantity = BinaryPrimitives.ReadInt16LittleEndian(fields[4..]);
-            // The 17-byte layout holds a 2-byte clipped count with the stage at offset 14. The
-            // 15-byte layout holds one byte with the stage at 12.
-            var clipped = isPacked ? BinaryPrimitives.ReadUInt16LittleEndian(fields[6..]) : (ushort)fields[6];
-            var maxStage = BinaryPrimitives.ReadInt16LittleEndian(fields[(isPacked ? 14 : 12)..]);
-            if (clipped > MaxStage || quantity > MaxQuantity) continue;
+            // The 17-byte layout holds a 2-byte stage with the total at offset 14. The
+            // 15-byte layout holds one byte with the total at 12.
+            var stage = isPacked ? BinaryPrimitives.ReadUInt16LittleEndian(fields[6..]) : (ushort)fields[6];
+            var total = BinaryPrimitives.ReadInt16LittleEndian(fields[(isPacked ? 14 : 12)..]);
+            if (stage > MaxStage || quantity > MaxQuantity) continue;
             // Only consumables may carry a negative quantity.
             if (kind != ConsumableKind && quantity < 0) continue;
-            return new OwnAmmoChange(time, item, quantity, clipped, maxStage, listed);
+            return new OwnAmmoChange(time, item, quantity, stage, total, listed);
         }
         return null;
     }
