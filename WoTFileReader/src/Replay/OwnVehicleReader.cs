@@ -78,16 +78,16 @@ public static class OwnVehicleReader
     {
         var version = 0;
         for (var i = 4; i < data.Length && data[i] is >= (byte)'0' and <= (byte)'9'; i++)
-            version = version * ShellKind + data[i] - '0';
+            version = version * 10 + data[i] - '0';
         return version;
     }
 
     private static void readOldMethod(float time, ReadOnlySpan<byte> data, int ownEntity, List<OwnAmmoChange> ammo)
     {
         if (data.Length != 28 || BinaryPrimitives.ReadInt32LittleEndian(data[8..]) != OldMethodLength
-            || BinaryPrimitives.ReadInt32LittleEndian(data[MaxStage..]) != ownEntity) return;
-        var item = BinaryPrimitives.ReadInt32LittleEndian(data[OldMethodLength..]);
-        var quantity = BinaryPrimitives.ReadUInt16LittleEndian(data[FirstExtra..]);
+            || BinaryPrimitives.ReadInt32LittleEndian(data[12..]) != ownEntity) return;
+        var item = BinaryPrimitives.ReadInt32LittleEndian(data[16..]);
+        var quantity = BinaryPrimitives.ReadUInt16LittleEndian(data[20..]);
         if (kindOf(item) == ShellKind && quantity < MaxQuantity) ammo.Add(new OwnAmmoChange(time, item, quantity, 0, 0f, false));
     }
 
@@ -166,7 +166,7 @@ public static class OwnVehicleReader
     /// 15). For example, 0x1A gives kind 10, a shell. Zero, negative or larger values give kind 0,
     /// which matches neither shell nor consumable.
     /// </summary>
-    private static int kindOf(int item) => item is > 0 and < 0x1000000 ? item & OldAmmoFields : 0;
+    private static int kindOf(int item) => item is > 0 and < 0x1000000 ? item & 15 : 0;
     private readonly record struct Slot(byte Component, byte Property);
 }
 
