@@ -130,7 +130,7 @@ public static class OwnVehicleReader
             var quantity = BinaryPrimitives.ReadInt16LittleEndian(fields[4..]);
             // The 17-byte layout holds a 2-byte stage with the total at offset 14. The
             // 15-byte layout holds one byte with the total at 12.
-            var stage = isPacked ? BinaryPrimitives.ReadUInt16LittleEndian(fields[6..]) : (ushort)fields[6];
+            var stage = isPacked ? BinaryPrimitives.ReadUInt16LittleEndian(fields[6..]) : fields[6];
             var total = BinaryPrimitives.ReadInt16LittleEndian(fields[(isPacked ? 14 : 12)..]);
             if (stage > MaxStage || quantity > MaxQuantity) continue;
             // Only consumables may carry a negative quantity.
