@@ -145,7 +145,7 @@ public static class SrtReader
         // Uses long arithmetic so the bound check cannot overflow.
         if (lodCount == 0 || lodCount > MaxLods || at + 4 + lodCount * 24L > d.Length) return null;
 
-        var draws = new List<(int Lod, int State, int Count, int IndexCount)>();
+        var draws = new List<(int Lod, int State, int VertexCount, int IndexCount)>();
         int head = at + 4 + (int)lodCount * LodHeaderSize;
         for (int lod = 0; lod < lodCount; lod++)
         {
@@ -157,28 +157,28 @@ public static class SrtReader
             for (int i = 0; i < n; i++)
             {
                 if (head + DrawSize > d.Length) return null;
-                uint state = u32(d, head + 8), indexCount = u32(d, head + 12), unit = u32(d, head + 16);
-                    uint handle = u32(d, head + 20), vertexCount = u32(d, head + 24);
+                uint state = u32(d, head + 8), vertexCount = u32(d, head + 12), unit = u32(d, head + 16);
+                    uint handle = u32(d, head + 20), indexCount = u32(d, head + 24);
                 // Counts above the file length are rejected, which keeps the later size sums
                 // within range.
-                if (state >= states.Count || unit != 0 || handle != 0 || indexCount > d.Length || vertexCount > d.Length) return null;
-                draws.Add((lod, (int)state, (int)indexCount, (int)vertexCount));
+                if (state >= states.Count || unit != 0 || handle != 0 || vertexCount > d.Length || indexCount > d.Length) return null;
+                draws.Add((lod, (int)state, (int)vertexCount, (int)indexCount));
                 head += DrawSize;
             }
         }
 
         long pos = head;
-        var groups = new List<(int Lod, int State, int IndexCount, int VertexCount, long VertexStart, long IndexStart)>(draws.Count);
-        foreach (var (lod, state, indexCount, vertexCount) in draws)
+        var groups = new List<(int Lod, int State, int VertexCount, int IndexCount, long VertexStart, long IndexStart)>(draws.Count);
+        foreach (var (lod, state, vertexCount, indexCount) in draws)
         {
             long vertexStart = pos;
-            pos += (long)indexCount * states[state].Decl.Stride;
+            pos += (long)vertexCount * states[state].Decl.Stride;
             long indexStart = pos;
-            pos += (long)vertexCount * 2;
+            pos += (long)indexCount * 2;
             // Pads each draw's data to a 4-byte boundary, so 1002 becomes 1004.
             pos = (pos + 3) / 4 * 4;
             if (pos > d.Length) return null;
-            groups.Add((lod, state, indexCount, vertexCount, vertexStart, indexStart));
+            groups.Add((lod, state, vertexCount, indexCount, vertexStart, indexStart));
         }
         // The draws must end exactly at the end of the file. Any other length rejects this
         // candidate offset, and the caller keeps scanning.
@@ -186,12 +186,12 @@ public static class SrtReader
 
         // Creates one list per level of detail, even if it ends up empty.
         var lods = Enumerable.Range(0, (int)lodCount).Select(_ => new List<SrtDraw>()).ToList();
-        foreach (var (lod, state, indexCount, vertexCount, vertexStart, indexStart) in groups)
+        foreach (var (lod, state, vertexCount, indexCount, vertexStart, indexStart) in groups)
         {
             var (decl, diffuse) = states[state];
             // Skips draws whose state has no texture name and draws with a count below three.
-            if (diffuse is null || vertexCount < 3) continue;
-            lods[lod].Add(new SrtDraw(diffuse, expand(d, decl, (int)vertexStart, indexCount, (int)indexStart, vertexCount)));
+            if (diffuse is null || indexCount < 3) continue;
+            lods[lod].Add(new SrtDraw(diffuse, expand(d, decl, (int)vertexStart, vertexCount, (int)indexStart, indexCount)));
         }
         return new SrtModel(lods);
     }
