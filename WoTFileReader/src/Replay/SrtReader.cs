@@ -88,20 +88,19 @@ public static class SrtReader
         for (int f = 0; f < DeclEntries; f++)
         {
             int entry = at + f * DeclEntrySize;
-            byte attribute = d[entry + 1];
-            // The byte at entry + 1 is the format. Half uses 2 bytes, byte uses 1, and anything
-            // else uses 4.
-            int components = attribute == FormatHalf ? 2 : attribute == FormatByte ? 1 : 4;
+            byte format = d[entry + 1];
+            // Half uses 2 bytes, byte uses 1, and anything else uses 4.
+            int formatSize = format == FormatHalf ? 2 : format == FormatByte ? 1 : 4;
             for (int i = 0; i < 4; i++)
             {
                 byte attr = d[entry + 2 + i];
                 if (attr == Unused) continue;
-                byte component = d[entry + 10 + i];
+                byte offset = d[entry + 10 + i];
                 // A later entry with the same key overwrites an earlier one.
-                fields[(attr, d[entry + 6 + i])] = (attribute, component);
+                fields[(attr, d[entry + 6 + i])] = (format, offset);
                 // The stride is the end of the furthest field. A float at offset 12 gives at least
                 // 16.
-                stride = Math.Max(stride, component + components);
+                stride = Math.Max(stride, offset + formatSize);
             }
         }
         return new Declaration(stride, fields);
@@ -149,11 +148,11 @@ public static class SrtReader
         int head = at + 4 + (int)lodCount * LodHeaderSize;
         for (int lod = 0; lod < lodCount; lod++)
         {
-            int at2 = at + 4 + lod * LodHeaderSize;
-            uint n = u32(d, at2);
+            int lodHeader = at + 4 + lod * LodHeaderSize;
+            uint n = u32(d, lodHeader);
             // The second word of each level-of-detail header must be zero, or the candidate is
             // rejected.
-            if (n > MaxDrawsPerLod || u32(d, at2 + 4) != 0) return null;
+            if (n > MaxDrawsPerLod || u32(d, lodHeader + 4) != 0) return null;
             for (int i = 0; i < n; i++)
             {
                 if (head + DrawSize > d.Length) return null;
