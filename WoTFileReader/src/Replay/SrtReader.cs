@@ -142,7 +142,7 @@ public static class SrtReader
     {
         uint lodCount = u32(d, at);
         // Uses long arithmetic so the bound check cannot overflow.
-        if (lodCount == 0 || lodCount > MaxLods || at + 4 + lodCount * 24L > d.Length) return null;
+        if (lodCount == 0 || lodCount > MaxLods || at + 4 + lodCount * (long)LodHeaderSize > d.Length) return null;
 
         var draws = new List<(int Lod, int State, int VertexCount, int IndexCount)>();
         int head = at + 4 + (int)lodCount * LodHeaderSize;
