@@ -68,14 +68,14 @@ public static class TerrainLayerReader
 
             var card = data.AsSpan(offset, length);
             // U is at byte 16 and V at byte 32, each as three little-endian floats.
-            var name = BinaryPrimitives.ReadInt32LittleEndian(card[112..]);
-            if (name < 0 || LayerHeader + name > length)
+            var nameLength = BinaryPrimitives.ReadInt32LittleEndian(card[112..]);
+            if (nameLength < 0 || LayerHeader + nameLength > length)
             {
                 throw new InvalidDataException(Tr.L("Geländekachel: Schichten sind beschädigt"));
             }
 
             layers.Add(new TerrainLayer(
-                Encoding.ASCII.GetString(card.Slice(LayerHeader, name)),
+                Encoding.ASCII.GetString(card.Slice(LayerHeader, nameLength)),
                 vector(card[16..]), vector(card[32..])));
             offset += length;
         }
@@ -244,17 +244,17 @@ public static class TerrainLayerReader
                 }
 
                 // Bytes 8 to 11 hold two 565 colours. Only their middle six bits are used.
-                var blue0 = BinaryPrimitives.ReadUInt16LittleEndian(block[8..]) >> 5 & 63;
-                var blue1 = BinaryPrimitives.ReadUInt16LittleEndian(block[10..]) >> 5 & 63;
+                var green0 = BinaryPrimitives.ReadUInt16LittleEndian(block[8..]) >> 5 & 63;
+                var green1 = BinaryPrimitives.ReadUInt16LittleEndian(block[10..]) >> 5 & 63;
                 // Widens 6 bits to 8 by repeating the top bits. For example, 63 gives 255 and 32
                 // gives 130.
-                blue0 = blue0 << 2 | blue0 >> 4;
-                blue1 = blue1 << 2 | blue1 >> 4;
-                colour[0] = (byte)blue0;
-                colour[1] = (byte)blue1;
+                green0 = green0 << 2 | green0 >> 4;
+                green1 = green1 << 2 | green1 >> 4;
+                colour[0] = (byte)green0;
+                colour[1] = (byte)green1;
                 // Both thirds are used whatever the order of the endpoints.
-                colour[2] = (byte)((2 * blue0 + blue1) / 3);
-                colour[3] = (byte)((blue0 + 2 * blue1) / 3);
+                colour[2] = (byte)((2 * green0 + green1) / 3);
+                colour[3] = (byte)((green0 + 2 * green1) / 3);
 
                 // Sixteen 2-bit indices in row order. texel % 4 is the column within the block.
                 var map = BinaryPrimitives.ReadUInt32LittleEndian(block[12..]);
