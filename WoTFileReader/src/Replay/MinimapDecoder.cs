@@ -42,14 +42,14 @@ public static class MinimapPositionReader
 
         if (keys.Count > 0)
         {
-            (uint matrix, byte oldKind) = keys.MaxBy(k => k.Value).Key;
+            (uint matrix, byte counterKind) = keys.MaxBy(k => k.Value).Key;
             // The position records use the kind KindStep below the winning counter kind.
-            int slot = oldKind - KindStep;
+            int positionKind = counterKind - KindStep;
             foreach ((float time, uint entry, byte rawSlot, byte kind, short x, short z) in entries)
             {
                 // Slots are even and start at FirstSlot, so slot 196 maps to order index 2.
                 int index = (rawSlot - FirstSlot) / 2;
-                if (entry == matrix && kind == slot && x != Unknown && index < order.Count)
+                if (entry == matrix && kind == positionKind && x != Unknown && index < order.Count)
                     add(result, order[index], time, x, z);
             }
         }
