@@ -128,10 +128,10 @@ public sealed class OwnVehicleTimeline
             switch (change.Stage)
             {
                 case StageCooling:
-                    var armoured = armed[id];
+                    var cooldownStart = armed[id];
                     // A cooldown started at 40 with Total 60 has 30 left at time 70. Once this
                     // reaches 0 or less, the item counts as ready.
-                    float left = armoured.Time + armoured.Total - time;
+                    float left = cooldownStart.Time + cooldownStart.Total - time;
                     consumables.Add(left > 0
                         ? new ConsumableState(id, ConsumableCondition.Cooling, left)
                         : new ConsumableState(id, ConsumableCondition.Ready, 0));
