@@ -49,10 +49,10 @@ public static class ShotChargeReader
 
         foreach (var group in propellant.GroupBy(r => r.Key).Where(g => g.Count() >= MinRecords))
         {
-            var at = PropellantTimeline.From(group.Select(r => (r.Time, r.Value)).ToList());
+            var timeline = PropellantTimeline.From(group.Select(r => (r.Time, r.Value)).ToList());
             // From can return null, and such groups add no source.
-            if (at != null)
-                sources.Add(new ShotChargeSource(ShotChargeKind.Propellant, group.Key, at));
+            if (timeline != null)
+                sources.Add(new ShotChargeSource(ShotChargeKind.Propellant, group.Key, timeline));
         }
 
         sources.AddRange(PreheatReader.Read(captured));
@@ -188,11 +188,11 @@ public static class ShotChargeReader
             {
                 var remaining = ranked.ToList();
                 var given = entities.ToList();
-                if (recorder is { } clip && given.Remove(clip))
+                if (recorder is { } own && given.Remove(own))
                     if (remaining.MaxBy(s => s.Records) is { } best)
                     {
                         // int.MaxValue sorts this claim ahead of every matched claim.
-                        claims.Add((best, clip, int.MaxValue));
+                        claims.Add((best, own, int.MaxValue));
                         remaining.Remove(best);
                     }
             }
