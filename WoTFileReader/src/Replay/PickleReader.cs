@@ -122,7 +122,7 @@ public static class PickleReader
                     // Nothing is imported. The global becomes a placeholder string in the form
                     // <module.name>.
                     string module = line(p, ref at), name = line(p, ref at);
-                    stack.Add((($"<{module}.{name}>"))); break;
+                    stack.Add($"<{module}.{name}>"); break;
                 }
                 // Pops the arguments, then discards the callable. A one-element argument tuple is
                 // unwrapped to its element.
