@@ -188,8 +188,8 @@ public sealed class SpaceBin
                         }
                         else if (kind == 3)
                         {
-                            float reserve = single(properties, row, 2);
-                            reference = reserve > 1f ? reserve / 255f : reserve;
+                            float floatValue = single(properties, row, 2);
+                            reference = floatValue > 1f ? floatValue / 255f : floatValue;
                         }
 
                         break;
@@ -206,8 +206,8 @@ public sealed class SpaceBin
     {
         // Throws if BSMO holds fewer than ten tables. Only table 0 (models), 8 (LOD groups) and 9
         // (renderers) are used here.
-        var counts = tables("BSMO", 10);
-        Table models = counts[0], lodGroups = counts[8], renders = counts[9];
+        var modelTables = tables("BSMO", 10);
+        Table models = modelTables[0], lodGroups = modelTables[8], renders = modelTables[9];
         var result = new System.Collections.Generic.List<MapObjectModel>(models.Count);
         for (int r = 0; r < models.Count; r++)
         {
@@ -322,19 +322,19 @@ public sealed class SpaceBin
     private System.Collections.Generic.List<MapObjectModel> withDestruction(
         System.Collections.Generic.List<MapObjectModel> models)
     {
-        System.Collections.Generic.List<Table> counts;
+        System.Collections.Generic.List<Table> modelTables;
         try
         {
             // Files with fewer than 16 BSMO tables keep their models without destruction data, and
             // no exception is thrown.
-            counts = tables("BSMO", DestructionTables);
+            modelTables = tables("BSMO", DestructionTables);
         }
         catch (System.IO.InvalidDataException)
         {
             return models;
         }
 
-        var (sections, components, targets, names) = (counts[5], counts[13], counts[14], counts[15]);
+        var (sections, components, targets, names) = (modelTables[5], modelTables[13], modelTables[14], modelTables[15]);
 
         // These sizes keep every column read in range: 48-byte rows give 12 columns (8 and 10 are
         // read), 40-byte rows give 10 columns (7 is read) and 8-byte rows give 2 columns.
