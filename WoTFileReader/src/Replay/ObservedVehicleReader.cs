@@ -98,7 +98,7 @@ public static class ObservedVehicleReader
                 {
                     // An entry not marked 01 is a single byte.
                     if (d[i] != 1) { i++; continue; }
-                    if (OwnVehicleReader.readAmmo(time, d.Slice(i - 1, FieldsAt), true) is { } at)
+                    if (OwnVehicleReader.readAmmo(time, d.Slice(i - 1, 19), true) is { } at)
                         ammo.Add(at);
                     i += AmmoEntry;
                 }
@@ -114,7 +114,7 @@ public static class ObservedVehicleReader
                 for (int n = d[i++]; n-- > 0;)
                 {
                     if (d[i] != 1) { i++; continue; }
-                    if (OwnVehicleReader.readDevice(time, d.Slice(i - 1, HealthLength)) is { } dv)
+                    if (OwnVehicleReader.readDevice(time, d.Slice(i - 1, 11)) is { } dv)
                         devices.Add(dv);
                     i += 10;
                 }
