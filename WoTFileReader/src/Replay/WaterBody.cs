@@ -23,7 +23,7 @@ public static class WaterReader
 	/// <summary>Beginn des Inhaltsverzeichnisses.</summary>
 	private const int TableOfContents = 24;
 	/// <summary>Länge einer Zeile des Inhaltsverzeichnisses.</summary>
-	private const int ContentsEntry = TableOfContents;
+	private const int ContentsEntry = 24;
 
 	/// <summary>Mindestgröße eines Flächeneintrags.</summary>
 	private const int BodySize = 340;
