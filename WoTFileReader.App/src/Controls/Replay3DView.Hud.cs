@@ -55,7 +55,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         // Observed frames are used only when the shown entity is the one watched instead.
         var observed = watchedInstead(movement, time) == id && movement.Observed is { } seen
             ? ObservedVehicleReader.At(seen, id, time) : null;
-        (OwnVehicleTimeline Own, ReloadTimeline Reload)? mine = null;
+        (OwnVehicleTimeline Own, ReloadTimeline Reload)? watchedTimelines = null;
         if (observed is not null)
         {
             // Timelines are built once per observed record and reused on later frames.
@@ -67,7 +67,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                     observed.Reloads.Count > 0 ? ReloadTimeline.Measured(observed.Reloads,
                         combat.ShotsOf(id).Where(s => s >= observed.From), reload) : null);
             }
-            mine = kept;
+            watchedTimelines = kept;
         }
         if (vehicle.IsRecorder && movement.OwnVehicle is { } log)
         {
@@ -79,7 +79,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                 tagAt(movement, vehicle, time)), destroyed);
             OwnState = withPanel(own, movement, vehicle, time, ownTeam, destroyed);
         }
-        else if (mine is { } m)
+        else if (watchedTimelines is { } m)
         {
             // Чужой танк — панель собирается из кадров его записи, а не у рекордера.
             var own = OwnPanel.Build(m.Own.At(time), OwnNames, Tanks?.GetValueOrDefault(
@@ -95,42 +95,42 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             reloads[id] = current = reloadOf(movement, vehicle);
         // A measured reload from the observed recording replaces the cached timeline for this
         // frame only. The cache entry is not overwritten.
-        if (mine?.Reload is { } committed) current = committed;
+        if (watchedTimelines?.Reload is { } committed) current = committed;
         // Heat is cached per entity on first sight, even when it is null. It uses the tag at time
         // 0, while the gun notes below use the tag at the current time.
-        var watched = heats.TryGetValue(id, out var heat) ? heat
+        var heatCurve = heats.TryGetValue(id, out var heat) ? heat
             : heats[id] = heatOf(movement,
                 vehicle, Tanks?.GetValueOrDefault(tagAt(movement, vehicle, 0))?.Reload);
         var side = vehicle.IsRecorder ? Own : vehicle.Team == ownTeam ? Ally : Enemy;
         if (health is null) health = new HealthTimeline(movement);
         var (points, _) = health.At(id, time);
         var events = vehicle.IsRecorder ? movement.BattleEvents : null;
-        var events1 = events is null ? (AssistTotals?)null : BattleEventReader.TotalsAt(events, time);
-        var reload1 = current.At(time);
-        var pushka = Tanks?.GetValueOrDefault(tagAt(movement, vehicle, time))?.Reload;
-        int? chargeLand = null;
-        if (vehicle.IsRecorder && pushka is { BurstCharges: > 0 } burst
+        var assist = events is null ? (AssistTotals?)null : BattleEventReader.TotalsAt(events, time);
+        var reloadState = current.At(time);
+        var gunSpec = Tanks?.GetValueOrDefault(tagAt(movement, vehicle, time))?.Reload;
+        int? burstCharges = null;
+        if (vehicle.IsRecorder && gunSpec is { BurstCharges: > 0 } burst
             && movement.ShotResults is { } results)
         {
             // Built once, and only for the recorder's burst gun.
             burstTimeline ??= new ChargeableBurstTimeline(combat.ShotsOf(id), results,
                 burst.BurstCharges);
-            chargeLand = burstTimeline.At(time);
+            burstCharges = burstTimeline.At(time);
         }
         Hud = new Replay3DHud(
             vehicle.Name, tankName(movement,
-                vehicle, time), toColor(side), combat.TotalsOf(id, time), reload1, destroyed,
-            watched?.Item1(time), watched is { Item2: false } && !vehicle.IsRecorder,
-            points, vehicle.MaxHealth, events1, vehicle.IsRecorder ? Replay3DSide.Own :
+                vehicle, time), toColor(side), combat.TotalsOf(id, time), reloadState, destroyed,
+            heatCurve?.Item1(time), heatCurve is { Item2: false } && !vehicle.IsRecorder,
+            points, vehicle.MaxHealth, assist, vehicle.IsRecorder ? Replay3DSide.Own :
                 vehicle.Team == ownTeam ? Replay3DSide.Ally : Replay3DSide.Enemy,
-            GunNotes.For(pushka, reload1, chargeLand,
+            GunNotes.For(gunSpec, reloadState, burstCharges,
                 // Дуэльное орудие пишет оба заряда одной записью; на шкалу идёт левый.
                 vehicle.IsRecorder && movement.DualGunCharges is { Count: > 0 } charges
                     ? DualGunChargeReader.LeftAt(charges, time) : null,
                 vehicle.IsRecorder && movement.BattleFury is { Count: > 0 } fury
                     ? BattleFuryReader.At(fury, time) : null,
                 shotChargesOf(movement).GetValueOrDefault(id)?.NoteAt(time)
-                    ?? fuzeNote(movement, vehicle, pushka, time)));
+                    ?? fuzeNote(movement, vehicle, gunSpec, time)));
     }
 
     private GunNote? fuzeNote(ReplayMovement movement, ReplayVehicle vehicle, GunReloadSpec? gun,
@@ -232,14 +232,14 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             || log.States.Count == 0 && log.Captured.Count == 0) return [];
         captureTimeline ??= new BaseCaptureTimeline(log);
         var bars = new List<Replay3DCapture>();
-        foreach (var base2 in captureTimeline.CapturedUntil(time))
+        foreach (var capture in captureTimeline.CapturedUntil(time))
             bars.Add(new Replay3DCapture(1d, Tr.L("Basis eingenommen"),
-                byAllies(base2.Team)));
-        foreach (var base2 in captureTimeline.ActiveAt(time))
-            bars.Add(new Replay3DCapture(base2.Points / 100d,
-                base2.Stopped ? Tr.L("Einnahme {0} %, angehalten", base2.Points)
-                    : Tr.L("Einnahme {0} %, Einnehmende {1}, noch {2} s", base2.Points,
-                        base2.Invaders, base2.TimeLeft), byAllies(base2.Team)));
+                byAllies(capture.Team)));
+        foreach (var capture in captureTimeline.ActiveAt(time))
+            bars.Add(new Replay3DCapture(capture.Points / 100d,
+                capture.Stopped ? Tr.L("Einnahme {0} %, angehalten", capture.Points)
+                    : Tr.L("Einnahme {0} %, Einnehmende {1}, noch {2} s", capture.Points,
+                        capture.Invaders, capture.TimeLeft), byAllies(capture.Team)));
         return bars;
     }
 
