@@ -86,7 +86,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	// Zeitreihen je beobachtetem Fahrzeug
 	private readonly Dictionary<ObservedVehicle, (OwnVehicleTimeline? Health, ReloadTimeline? Reload)> observedTimelines = new();
 	// Geschützerhitzung je Fahrzeug
-	private readonly Dictionary<int, (Func<float, HeatState> At, bool Stepped)?> heats = new();
+	private readonly Dictionary<int, (Func<float, HeatState> At, bool Exact)?> heats = new();
 	// gemessene Geschütztemperaturen je Fahrzeug
 	private IReadOnlyDictionary<int, IReadOnlyList<GunTemperatureRecord>>? temperatures;
 	// Ladeschuss über den Film verfolgt
