@@ -289,8 +289,8 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         if (!ownView
             || watchedInstead(movement, time) is not null
             || movement.TrackOf(recorder.EntityId)
-                is not { } own2
-            || VehicleTimeline.At(movement, own2, time, ownTeam, groundAt) is not { } me)
+                is not { } recorderTrack
+            || VehicleTimeline.At(movement, recorderTrack, time, ownTeam, groundAt) is not { } me)
         {
             return;
         }
