@@ -391,10 +391,10 @@ public sealed partial class Replay3DView
     /// <summary>A dashed ring around every base of the loaded map, and a ring per running capture that grows with its points.</summary>
     private void addBaseRings(ReplayMovement movement, float time, int ownTeam)
     {
-        var direct = Map;
-        if (direct is null || uploadedTerrain is not { } terrain)
+        var map = Map;
+        if (map is null || uploadedTerrain is not { } terrain)
             return;
-        var bases = direct.Points.Where(p => p.Kind is MapPointKind.Base or MapPointKind.ControlPoint).ToList();
+        var bases = map.Points.Where(p => p.Kind is MapPointKind.Base or MapPointKind.ControlPoint).ToList();
         if (bases.Count == 0)
             return;
 
