@@ -607,7 +607,7 @@ public class StatChart : Control
                 {
                     if (parts[k].Value <= 0) continue;
                     // Fuge von 2 px zwischen den Stücken, nicht hinter dem letzten.
-                    double age = AxisX(baseline + sumUpTo(parts, k)), width = age - at - (k == last ? 0 : 2);
+                    double end = AxisX(baseline + sumUpTo(parts, k)), width = end - at - (k == last ? 0 : 2);
                     if (width > 0.5)
                     {
                         context.FillRectangle(seriesBrush(k),
@@ -616,7 +616,7 @@ public class StatChart : Control
                         // so thin pieces stay clickable.
                         addPartHit(new Rect(at, y, Math.Max(width, 2), rowHeight), i, k);
                     }
-                    at = age;
+                    at = end;
                 }
                 if (has(point.Value))
                 {
@@ -1188,7 +1188,7 @@ public class StatChart : Control
         int count = points.Count;
         drawAxisTitle(context);
         var grid = new Pen(GridBrush);
-        var tipes = ticks(min, max).Where(t => t > min).ToList();
+        var ringTicks = ticks(min, max).Where(t => t > min).ToList();
         double Axis(int i) => -Math.PI / 2 + i * 2 * Math.PI / count;
         Point Corner(int i, double v)
         {
@@ -1209,7 +1209,7 @@ public class StatChart : Control
         }
 
         // Ringe für die Achsenwerte, dann Speichen, dann Bezugslinien.
-        foreach (double tick in tipes)
+        foreach (double tick in ringTicks)
             context.DrawGeometry(null, grid, polygon(Enumerable.Range(0, count).Select(i => Corner(i, tick)), false));
         for (int i = 0; i < count; i++)
             context.DrawLine(grid, center, Corner(i, max));
@@ -1220,7 +1220,7 @@ public class StatChart : Control
             context.DrawGeometry(null, new Pen(brush, 1, ReferenceDash),
                 polygon(Enumerable.Range(0, count).Select(i => Corner(i, value)), false));
         }
-        foreach (double tick in tipes)
+        foreach (double tick in ringTicks)
         {
             FormattedText label = text(axisLabel(tick), MutedBrush, 10);
             // The tick labels run along the first spoke, which points up.
@@ -1281,9 +1281,8 @@ public class StatChart : Control
 
     private void renderScatter(DrawingContext context, IReadOnlyList<StatPoint> points)
     {
-        var plotted = points.Select((p, i) => (P: p, I: i)).Where(x => has(x.P.Value) && has(x.P.Y));
-        var slices = plotted.ToList();
-        if (slices.Count == 0)
+        var plotted = points.Select((p, i) => (P: p, I: i)).Where(x => has(x.P.Value) && has(x.P.Y)).ToList();
+        if (plotted.Count == 0)
         {
             FormattedText placeholder = text(Tr.L("Keine Gruppen mit beiden Kennzahlen"), MutedBrush, 14);
             context.DrawText(placeholder, new Point((Bounds.Width - placeholder.Width) / 2, 40));
@@ -1292,8 +1291,8 @@ public class StatChart : Control
         // Der Schnitt beider Achsen liegt immer im Bild.
         double baseX = Values == ValueMode.Absolute ? Overall : baseline;
         double baseY = Values == ValueMode.Absolute ? OverallY : baseline;
-        var (minX, maxX) = scatterRange(slices.Select(s => s.P.Value).Append(baseX), Metric);
-        var (minY, maxY) = scatterRange(slices.Select(s => s.P.Y).Append(baseY), MetricY);
+        var (minX, maxX) = scatterRange(plotted.Select(s => s.P.Value).Append(baseX), Metric);
+        var (minY, maxY) = scatterRange(plotted.Select(s => s.P.Y).Append(baseY), MetricY);
 
         // Die Achsenzahlen werden zuerst gemessen, danach richtet sich der linke Rand.
         var axisLabels = ticks(minY, maxY).Select(t => (Value: t,
@@ -1353,13 +1352,13 @@ public class StatChart : Control
         }
 
         // most is at least 1, so groups with zero battles never divide by zero.
-        int most = Math.Max(1, slices.Max(s => s.P.Battles));
+        int most = Math.Max(1, plotted.Max(s => s.P.Battles));
         // Die Fläche der Blase folgt der Zahl der Gefechte.
         double Radius(StatPoint p) => 3 + 11 * Math.Sqrt((double)p.Battles / most);
         IBrush fill = BarBrush is ISolidColorBrush solid ? new SolidColorBrush(solid.Color, 0.6) : BarBrush;
         var ring = new Pen(SurfaceBrush, 1.5);
         // Große zuerst, kleine liegen darüber.
-        var paint = slices.OrderByDescending(s => s.P.Battles);
+        var paint = plotted.OrderByDescending(s => s.P.Battles);
         foreach (var (p, i) in paint)
         {
             Point c = new(X(p.Value), Y(p.Y));
@@ -1396,8 +1395,8 @@ public class StatChart : Control
     /// <summary>Wertebereich mit etwas Luft, auf schöne Schritte gerundet.</summary>
     private (double Min, double Max) scatterRange(IEnumerable<double> values, StatMetric metric)
     {
-        var value = values.Where(has).ToList();
-        double min = value.Min(), max = value.Max();
+        var finite = values.Where(has).ToList();
+        double min = finite.Min(), max = finite.Max();
         // The padding is 8 % of the span, with a floor so that a single value still gives a range.
         // For example, 40..60 becomes 38.4..61.6, and with a step of 2.5 that rounds to
         // 37.5..62.5.
