@@ -941,7 +941,7 @@ public class StatChart : Control
             StatPoint point = points[i];
             double y = top + i * RowHeight;
             addHit(new Rect(0, y, Bounds.Width, RowHeight), i);
-            var label = text(point.Label, i == hovered ? TextBrush : TextBrush,
+            var label = text(point.Label, TextBrush,
                              weight: i == hovered ? FontWeight.SemiBold : FontWeight.Normal);
             using (context.PushClip(new Rect(Pad, y, labelWidth - Pad, RowHeight)))
                 context.DrawText(label, new Point(Pad, y + (RowHeight - label.Height) / 2));
@@ -1003,7 +1003,7 @@ public class StatChart : Control
         // The first line is bold at 12, the second is in normal text colour, and the rest are
         // muted.
         drawTipBox(context, lines.Select((r, i) => text(r,
-            i == 0 ? TextBrush : i == 1 ? TextBrush : MutedBrush,
+            i <= 1 ? TextBrush : MutedBrush,
             i == 0 ? 12 : 11, i == 0 ? FontWeight.SemiBold : FontWeight.Normal)).ToList());
         return true;
     }
