@@ -420,7 +420,7 @@ public class StatChart : Control
             : RowHeight;
 
     /// <summary>Dicke eines einzelnen Balkens im gruppierten Diagramm.</summary>
-    private double groupedBar => isMulti ? (seriesCount <= 2 ? 11 : 6) : TitleSpace;
+    private double groupedBar => isMulti ? (seriesCount <= 2 ? 11 : 6) : 16;
     private double groupedGap => seriesCount <= 2 ? 4 : 2;
 
     /// <summary>Raum für die Beschriftung der Wertachse, ohne Beschriftung entfällt er.</summary>
@@ -837,8 +837,8 @@ public class StatChart : Control
             }
         }
         // This leaves room for the colour square in front of each series row.
-        double markW = isMulti ? TitleSpace : 0;
-        double width = Math.Max(header.Width, rows.Max(r => r.Text.Width) + markW) + TitleSpace;
+        double markW = isMulti ? 16 : 0;
+        double width = Math.Max(header.Width, rows.Max(r => r.Text.Width) + markW) + 16;
         double height = header.Height + rows.Sum(r => r.Text.Height + 1) + FontSize;
         // The tip is placed 14 px right of and below the pointer, then pushed back inside the
         // control, but never closer than 2 px to the left or top edge.
@@ -975,7 +975,7 @@ public class StatChart : Control
             // Die Zeile unter dem Mauszeiger bekommt einen Rahmen.
             if (i == hovered)
                 context.DrawRectangle(null, new Pen(TextBrush),
-                    new Rect(Pad / 2, y + 1, left - Pad + cell * columns.Count + 4, GridHeaderFlat),
+                    new Rect(Pad / 2, y + 1, left - Pad + cell * columns.Count + 4, 24),
                     3, 3);
         }
     }
@@ -1012,7 +1012,7 @@ public class StatChart : Control
     private void drawTipBox(DrawingContext context, IReadOnlyList<FormattedText> lines)
     {
         // The tip is placed like the row tip, 14 px from the pointer and kept inside the control.
-        double width = lines.Max(l => l.Width) + TitleSpace;
+        double width = lines.Max(l => l.Width) + 16;
         double height = lines.Sum(l => l.Height + 1) + 10;
         double x = Math.Min(pointer.X + 14, Bounds.Width - width - 2);
         double y = Math.Min(pointer.Y + 14, Bounds.Height - height - 2);
@@ -1070,14 +1070,14 @@ public class StatChart : Control
                shareW = labels.Max(l => l.Share.Width), pctW = labels.Max(l => l.Pct.Width);
         // Only metrics other than Share get the percentage column.
         bool isAbsolute = Metric != StatMetric.ShareOfBattles;
-        double textLeft = 22 + labelW + TitleSpace + shareW + (isAbsolute ? 14 + pctW : 0);
+        double textLeft = 22 + labelW + 16 + shareW + (isAbsolute ? 14 + pctW : 0);
         double stripH = slices.Count * RowHeight;
         // The legend goes to the right only if the pie area keeps at least 260 px of width;
         // otherwise it goes below the pie.
-        bool stripRight = Bounds.Width - textLeft - GridHeaderFlat >= 260;
+        bool stripRight = Bounds.Width - textLeft - 24 >= 260;
         Rect pieArea = stripRight
-            ? new Rect(Pad, Pad, Bounds.Width - textLeft - GridHeaderFlat, Bounds.Height - TitleSpace)
-            : new Rect(Pad, Pad, Bounds.Width - TitleSpace, Math.Max(160, Bounds.Height - stripH - GridHeaderFlat));
+            ? new Rect(Pad, Pad, Bounds.Width - textLeft - 24, Bounds.Height - 16)
+            : new Rect(Pad, Pad, Bounds.Width - 16, Math.Max(160, Bounds.Height - stripH - 24));
         double radius = Math.Min(pieArea.Width, pieArea.Height) / 2 - 6;
         // If the radius falls below 30 px, nothing is drawn and no hit areas exist.
         if (radius < 30) return;
@@ -1129,7 +1129,7 @@ public class StatChart : Control
             context.FillRectangle(folded && i == slices.Count - 1 ? ChartColors.Other : ChartColors.Split[i], new Rect(stripLeft, cy + Pad, FontSize, FontSize), 2);
             using (context.PushClip(new Rect(stripLeft + 22, cy, labelW, RowHeight)))
                 context.DrawText(labelText, new Point(stripLeft + 22, cy + (RowHeight - labelText.Height) / 2));
-            double shareRight = stripLeft + 22 + labelW + TitleSpace + shareW;
+            double shareRight = stripLeft + 22 + labelW + 16 + shareW;
             context.DrawText(shareText, new Point(shareRight - shareText.Width, cy + (RowHeight - shareText.Height) / 2));
             if (isAbsolute)
                 context.DrawText(pct, new Point(shareRight + 14 + pctW - pct.Width, cy + (RowHeight - pct.Height) / 2));
@@ -1182,7 +1182,7 @@ public class StatChart : Control
         var labels = points.Select(p => text(p.Label, TextBrush, 11)).ToList();
         double labelW = Math.Min(140, labels.Max(l => l.Width));
         Point center = new(Bounds.Width / 2, Bounds.Height / 2 + 4 + titleSpace / 2);
-        double radius = Math.Min(Bounds.Width / 2 - labelW - TitleSpace, Bounds.Height / 2 - 30 - titleSpace / 2);
+        double radius = Math.Min(Bounds.Width / 2 - labelW - 16, Bounds.Height / 2 - 30 - titleSpace / 2);
         if (radius < 40) return;
         var (min, max) = domain(points);
         int count = points.Count;
@@ -1474,7 +1474,7 @@ public class StatChart : Control
             else if (isStacked)
             {
                 // Die Stücke stehen aufeinander, mit einer Fuge von 2 px, nicht über dem letzten.
-                double width = Math.Max(1, Math.Min(GridHeaderFlat, slot * 0.7));
+                double width = Math.Max(1, Math.Min(24, slot * 0.7));
                 double at = baseY;
                 int last = Enumerable.Range(0, parts.Count).LastOrDefault(k => parts[k].Value > 0, -1);
                 for (int k = 0; k < parts.Count; k++)
