@@ -41,7 +41,7 @@ public static class ChartImage
         double sceneScaling = TopLevel.GetTopLevel(panel)?.RenderScaling ?? 1d;
         // Bitmap DPI follows the window scaling, e.g. scaling 1.5 gives 144 DPI, so one layout
         // unit stays one device pixel times the scaling.
-        var size = new Vector(96 * sceneScaling, 96 * sceneScaling);
+        var dpi = new Vector(96 * sceneScaling, 96 * sceneScaling);
 
         var chartIn = chart.TranslatePoint(default, panel) ?? new Point(PadX, PadY);
         double w = panel.Bounds.Width;
@@ -54,8 +54,8 @@ public static class ChartImage
 
         // Pixel sizes use the same scaling, e.g. 300×200 layout units at 1.5 become 450×300
         // pixels.
-        var bmp = new RenderTargetBitmap(pixels(new Size(bmpW, bmpH), sceneScaling), size);
-        var src = new RenderTargetBitmap(pixels(panel.Bounds.Size, sceneScaling), size);
+        var bmp = new RenderTargetBitmap(pixels(new Size(bmpW, bmpH), sceneScaling), dpi);
+        var src = new RenderTargetBitmap(pixels(panel.Bounds.Size, sceneScaling), dpi);
         try
         {
             // Die Export-Zeile des Panels soll nicht im Bild erscheinen
