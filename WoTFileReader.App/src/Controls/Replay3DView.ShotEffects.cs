@@ -38,25 +38,25 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             && muzzleAtShot(movement, shooter, shot, ownTeam) is { } mouth)
         {
             var (muzzle, direction) = mouth;
-            if (age < 0.12f)
+            if (age < FlashSeconds)
             {
-                float flare = age / 0.12f;
+                float flare = age / FlashSeconds;
                 float strength = (1 - flare) * (1 - flare);
                 addDisc(muzzle + (direction * 0.5f), 1.6f + flare, FlashColor, 1.6f * strength, 0);
-                addDisc(muzzle + (direction * 1.6f), 0.9f + (0.6f * flare), Vector3.One, TrailPixels * strength, 0);
+                addDisc(muzzle + (direction * 1.6f), 0.9f + (0.6f * flare), Vector3.One, 1.2f * strength, 0);
             }
             if (age < SmokeSeconds)
             {
                 float puff = age / SmokeSeconds;
-                float alpha = BaseRingLift * (1 - puff) * Math.Min(1, age * ResultOffsetPixels);
+                float alpha = 0.4f * (1 - puff) * Math.Min(1, age * 20f);
                 // Two smoke puffs drift forward and up from the muzzle, growing as they fade.
                 addDisc(
-                    muzzle + (direction * (0.6f + (TrailPixels * puff))) + new Vector3(0, 0.5f * puff, 0),
-                    TrailFadeSeconds + (DamageSeconds * puff),
+                    muzzle + (direction * (0.6f + (1.2f * puff))) + new Vector3(0, 0.5f * puff, 0),
+                    0.8f + (2.2f * puff),
                     SmokeColor, alpha, alpha);
                 addDisc(
-                    muzzle + (direction * (1.6f + (DamageSeconds * puff))) + new Vector3(0, TrailFadeSeconds * puff, 0),
-                    0.6f + (ZoomedMarkerHeight * puff),
+                    muzzle + (direction * (1.6f + (2.2f * puff))) + new Vector3(0, 0.8f * puff, 0),
+                    0.6f + (2.8f * puff),
                     SmokeColor, 0.7f * alpha, 0.7f * alpha);
             }
         }
@@ -82,8 +82,8 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         if (onGround)
         {
             float trailing = Math.Max(0, flown - (StreakLength / Math.Max(1, shot.Velocity.Length())));
-            addRibbon(shot.PositionAt(trailing), shot.PositionAt(flown), Vector3.Lerp(trace, Vector3.One, BaseRingLift),
-                      0, DamageSeconds, StreakPixels);
+            addRibbon(shot.PositionAt(trailing), shot.PositionAt(flown), Vector3.Lerp(trace, Vector3.One, 0.4f),
+                      0, 2.2f, StreakPixels);
             return;
         }
         float spent = age - shot.Duration;
@@ -93,13 +93,13 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             float strength = (1 - cool) * (1 - cool);
             addDisc(shot.End, 0.7f + (2.3f * cool), FlashColor, 1.8f * strength, 0);
         }
-        if (spent < 1f)
+        if (spent < DustSeconds)
         {
-            float dissipating = spent / 1f;
+            float dissipating = spent / DustSeconds;
             float alpha = 0.45f * (1 - dissipating);
             addDisc(
-                shot.End + new Vector3(0, TrailFadeSeconds * dissipating, 0),
-                TrailFadeSeconds + (3f * dissipating), DustColor, alpha, alpha);
+                shot.End + new Vector3(0, 0.8f * dissipating, 0),
+                0.8f + (3f * dissipating), DustColor, alpha, alpha);
         }
     }
 
@@ -139,16 +139,16 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         Vector3 toEye = viewEye - point;
         if (toEye.LengthSquared() > 1e-06f)
         {
-            point += Vector3.Normalize(toEye) * 0.12f;
+            point += Vector3.Normalize(toEye) * ImpactPull;
         }
         float age = time - impact.Time;
-        float vanish = Math.Clamp((8f - age) / 2f, 0, 1);
+        float vanish = Math.Clamp((ImpactSeconds - age) / ImpactFadeSeconds, 0, 1);
         ImpactPoint final = impact.Final;
         Vector3 sparks = final.IsPierced ? ImpactPierced
             : final.IsRicochet ? ImpactRicochet
             : final.Effect == HitEffect.NotPierced ? ImpactBlocked : ImpactNoDamage;
-        float radius = Math.Max(ImpactRadius, metersPerPixel(point) * 4);
-        addRibbon(point - (normal * 1.6f), point, sparks, 0, 0.9f * vanish, 1.6f, SparkSeconds * vanish);
+        float radius = Math.Max(ImpactRadius, metersPerPixel(point) * ImpactPixels);
+        addRibbon(point - (normal * ImpactTailMeters), point, sparks, 0, 0.9f * vanish, ImpactTailPixels, 0.35f * vanish);
         addDisc(point, radius * 1.7f, Vector3.Zero, 0, 0.55f * vanish);
         addDisc(point, radius, sparks, 1.1f * vanish, 0.9f * vanish);
     }
@@ -247,7 +247,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     {
         // A disc may grow on screen but never shrinks below a five-pixel radius, so a
         // marker on a distant tank stays legible.
-        radius = Math.Max(radius, metersPerPixel(center) * 5f);
+        radius = Math.Max(radius, metersPerPixel(center) * MinDiscPixels);
         Vector3 right = viewRight * radius;
         Vector3 up = Vector3.Normalize(Vector3.Cross(viewForward, viewRight)) * radius;
         Vector3 a = center - right - up, b = center + right - up, c = center + right + up, d = center - right + up;
@@ -284,7 +284,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     }
 
     private float metersPerPixel(Vector3 at) =>
-        2 * viewTanHalfFov * Math.Max(MinHazeShare, Vector3.Distance(at, viewEye))
+        2 * viewTanHalfFov * Math.Max(0.1f, Vector3.Distance(at, viewEye))
             / Math.Max(1, (float)Bounds.Height);
 
     private void updateDamageNumbers(ReplayMovement movement, Matrix4x4 viewProjection, float time, int ownTeam)
@@ -331,8 +331,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 
         var myColor = toColor(Own);
         var me = movement.Vehicles.FirstOrDefault(vehicle => vehicle.IsRecorder);
-        const float resultWindow = 3f;
-        foreach (var (stamp, hit) in combat.RecentShotResults(time, resultWindow))
+        foreach (var (stamp, hit) in combat.RecentShotResults(time, ResultSeconds))
         {
             string? plate = me == null ? null
                 : plateText(movement, stamp, me.EntityId, hit.Target);
@@ -360,9 +359,9 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                 continue;
             }
             float age = time - stamp;
-            float alpha = Math.Clamp((resultWindow - age) / TrailPixels, 0, 1);
+            float alpha = Math.Clamp((ResultSeconds - age) / 1.2f, 0, 1);
             numbers.Add(new Replay3DDamage(
-                new Point(screen.X * width, (screen.Y * height) - (age * DamageRisePixels) + 20),
+                new Point(screen.X * width, (screen.Y * height) - (age * DamageRisePixels) + ResultOffsetPixels),
                 verdict, myColor, alpha, true));
         }
 
@@ -388,7 +387,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
                 var color = creator is null || creator.IsRecorder ? myColor
                     : toColor(creator.Team == ownTeam ? Ally : Enemy);
                 numbers.Add(new Replay3DDamage(
-                    new Point(screen.X * width, (screen.Y * height) - 46), remaining, color, 1, true));
+                    new Point(screen.X * width, (screen.Y * height) - MarkLabelPixels), remaining, color, 1, true));
             }
         }
         DamageNumbers = numbers;
