@@ -183,7 +183,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             bytes[4 * i] = (byte)(pixel >> 16);
             bytes[4 * i + 1] = (byte)(pixel >> 8);
             bytes[4 * i + 2] = (byte)pixel;
-            bytes[4 * i + 3] = (byte)(pixel >> TexturesPerFrame);
+            bytes[4 * i + 3] = (byte)(pixel >> 24);
         }
         return bytes;
     }
@@ -258,10 +258,10 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     private static readonly Vector3 Own = new(0.9490196f, 0.7882353f, 0.29803923f);
     private static readonly Vector3 Ally = new(0.49803922f, 0.8117647f, 0.30980393f);
     private static readonly Vector3 Enemy = new(0.8784314f, 0.3254902f, 0.24705882f);
-    private static readonly Vector3 Sky = new(0.62f, 0.7f, WaterOpacity);
+    private static readonly Vector3 Sky = new(0.62f, 0.7f, 0.78f);
     private static readonly Vector3 Empty = new(0.12156863f, 0.11764706f, 0.105882354f);
     private static readonly Vector3 OutlineEnemy = new(1.00f, 0.16f, 0.12f);
-    private static readonly Vector3 OutlineAlly = new(SparkSeconds, 1.00f, 0.30f);
+    private static readonly Vector3 OutlineAlly = new(0.35f, 1.00f, 0.30f);
     // Sampling directions around each tank for the outline.
     private static readonly (float X, float Z)[] OutlineDirections = new[]
     {
@@ -269,22 +269,22 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     };
     // Shot impact colors, one per effect class.
     private static readonly Vector3 ImpactPierced = new(1.00f, 0.42f, 0.12f);
-    private static readonly Vector3 ImpactBlocked = new(1.00f, 0.86f, RecoilMeters);
+    private static readonly Vector3 ImpactBlocked = new(1.00f, 0.86f, 0.25f);
     private static readonly Vector3 ImpactRicochet = new(0.72f, 0.86f, 1.00f);
-    private static readonly Vector3 ImpactNoDamage = new(TrailFadeSeconds, TrailFadeSeconds, TrailFadeSeconds);
+    private static readonly Vector3 ImpactNoDamage = new(0.8f, 0.8f, 0.8f);
     // Effect colors: tracers, muzzle flash, smoke and dust.
     private static readonly Vector3 TracerColor = new(1.00f, 0.82f, 0.48f);
     private static readonly Vector3 FlashColor = new(1.00f, 0.72f, 0.32f);
     private static readonly Vector3 SmokeColor = new(0.62f, 0.60f, 0.56f);
-    private static readonly Vector3 DustColor = new(0.45f, BaseRingLift, 0.33f);
+    private static readonly Vector3 DustColor = new(0.45f, 0.4f, 0.33f);
     private static readonly Color NeutralDamage = Color.FromRgb(0xD9, 0xD4, 0xC7);
     // Scope zoom steps.
-    private static readonly float[] ScopeZooms = { 2f, 4f, 8f, ScopeTargetReach, 25f };
+    private static readonly float[] ScopeZooms = { 2f, 4f, 8f, 16f, 25f };
     /// <summary>
     /// The box mesh is built once and shared by every instance.
     /// </summary>
     private static readonly float[] BoxMesh = box();
     private static readonly Vector3 NeutralBase = new(0.92f, 0.92f, 0.92f);
-    private static readonly Vector3 BorderColor = new(OverviewPitch, 0.18f, 0.12f);
+    private static readonly Vector3 BorderColor = new(0.95f, 0.18f, 0.12f);
 
 }
