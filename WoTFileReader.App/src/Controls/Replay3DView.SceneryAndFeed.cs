@@ -61,7 +61,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 
     /// <summary>The sun's colour, brightened as it sinks toward the horizon.</summary>
     private Vector3 sunLight =>
-        environment.SunColor * MathF.Min(0.45f / MathF.Max(MinHazeShare, Light.Y), TrailFadeSeconds);
+        environment.SunColor * MathF.Min(0.45f / MathF.Max(0.1f, Light.Y), 0.8f);
 
     /// <summary>Haze and tint of the map's environment, shared by every program.
     /// The haze thins the higher the eye stands over the ground.</summary>
@@ -131,7 +131,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         api.UseProgram(groundProgram);
         setMatrix(api, groundProgram, "uViewProjection", viewProjection);
         var sun = sunLight;
-        var ambient = environment.AmbientColor * 0.6f;
+        var ambient = environment.AmbientColor * AmbientStrength;
         api.Uniform3(uniform(api, groundProgram, "uLight"), Light.X, Light.Y, Light.Z);
         api.Uniform3(uniform(api, groundProgram, "uSun"), sun.X, sun.Y, sun.Z);
         api.Uniform3(uniform(api, groundProgram, "uAmbient"), ambient.X, ambient.Y, ambient.Z);
@@ -180,7 +180,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         api.UseProgram(waterProgram);
         setMatrix(api, waterProgram, "uViewProjection", viewProjection);
         var sun = sunLight;
-        var ambient = environment.AmbientColor * 0.6f;
+        var ambient = environment.AmbientColor * AmbientStrength;
         api.Uniform3(uniform(api, waterProgram, "uLight"), Light.X, Light.Y, Light.Z);
         api.Uniform3(uniform(api, waterProgram, "uSun"), sun.X, sun.Y, sun.Z);
         api.Uniform3(uniform(api, waterProgram, "uAmbient"), ambient.X, ambient.Y, ambient.Z);
@@ -416,13 +416,12 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             (world.Max.Y - position.Y, new(position.X, world.Max.Y), Vector2.UnitX,
                 world.Min.X, world.Max.X),
         ];
-        const float ramp = 60;
         foreach (var (gap, foot, along, from, to) in sides)
         {
-            if (gap > ramp) continue;
+            if (gap > BorderShow) continue;
             // Outside the map the gap is negative and counts as zero, giving full strength. A 15 m
             // gap gives 0.75.
-            var full = 1 - Math.Max(0, gap) / ramp;
+            var full = 1 - Math.Max(0, gap) / BorderShow;
             var centre = Vector2.Dot(foot, along);
             Vector3 at(float d)
             {
@@ -435,13 +434,13 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             // toward both ends.
             var lo = MathF.Max(from, centre - BorderReach);
             var hi = MathF.Min(to, centre + BorderReach);
-            for (var cut = lo; cut < hi; cut += 3)
+            for (var cut = lo; cut < hi; cut += BorderStep)
             {
-                var end = MathF.Min(hi, cut + 3);
+                var end = MathF.Min(hi, cut + BorderStep);
                 // Strength falls linearly with a segment's distance from the vehicle. With full at
                 // 0.75, a midpoint half of BorderReach away gives 0.375.
                 var level = full * (1 - Math.Abs((cut + end) / 2 - centre) / BorderReach);
-                addRibbon(at(cut), at(end), BorderColor, level, level, 3, level);
+                addRibbon(at(cut), at(end), BorderColor, level, level, BorderPixels, level);
             }
         }
     }
