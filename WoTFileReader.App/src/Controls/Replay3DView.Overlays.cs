@@ -38,8 +38,6 @@ public sealed partial class Replay3DView
 
         var width = Bounds.Width;
         var height = Bounds.Height;
-        var viewHeight = height;
-        var viewWidth = width;
 
         // World position -> control pixel for the 2D labels.
         Point? screen(Vector3 world)
@@ -47,7 +45,7 @@ public sealed partial class Replay3DView
             var p = camera.Project(world, viewProjection);
             // The result is scaled by the control size, so Project gives a 0..1 fraction of the
             // view. A null from it means that point gets no anchor and no label.
-            return p is { } s ? new Point(s.X * viewWidth, s.Y * viewHeight) : null;
+            return p is { } s ? new Point(s.X * width, s.Y * height) : null;
         }
 
         foreach (var track in movement.Tracks)
@@ -59,7 +57,7 @@ public sealed partial class Replay3DView
 
             var color = vehicle.IsRecorder ? Own : vehicle.Team == ownTeam ? Ally : Enemy;
             var depth = Vector3.Distance(eye, pose.Position);
-            var marker = ZoomedMarkerHeight + 0.79999995f * markerShrink;
+            var marker = ZoomedMarkerHeight + (MarkerHeight - ZoomedMarkerHeight) * markerShrink;
             var isFollowed = track.EntityId == FollowedEntity;
 
             // The vehicle whose view is shown gets neither pick anchors nor a label.
@@ -68,7 +66,7 @@ public sealed partial class Replay3DView
                 var over = pose.Position + new Vector3(0, marker, 0);
 
                 // A destroyed vehicle keeps only the anchor at its hull, no marker anchor above it.
-                if (screen(pose.Position + new Vector3(0, TrailPixels, 0)) is { } head)
+                if (screen(pose.Position + new Vector3(0, 1.2f, 0)) is { } head)
                     anchors.Add((track.EntityId, head));
                 if (!pose.Destroyed && screen(over) is { } mark)
                     anchors.Add((track.EntityId, mark));
@@ -83,7 +81,7 @@ public sealed partial class Replay3DView
                         anchor,
                         vehicle.Clan?.Length > 0 ? vehicle.Name + " [" + vehicle.Clan + "]" : vehicle.Name,
                         shortTankName(movement, vehicle, time),
-                        toColor(pose.Destroyed ? Vector3.Lerp(color, new Vector3(0.6f), TrailFadeSeconds) : color),
+                        toColor(pose.Destroyed ? Vector3.Lerp(color, new Vector3(0.6f), 0.8f) : color),
                         pose.Destroyed ? null : marks.Own,
                         vehicle.MaxHealth,
                         !pose.Visible || pose.Destroyed,
@@ -130,7 +128,7 @@ public sealed partial class Replay3DView
         // tinted box in the hull pose.
         if (tank is null || !tankMeshes.TryGetValue(tag, out var mesh))
         {
-            var box = Matrix4x4.CreateScale(3.4f, StreakPixels, 7f) * VehicleTimeline.HullToWorld(in pose, Vector3.Zero);
+            var box = Matrix4x4.CreateScale(3.4f, 2.4f, 7f) * VehicleTimeline.HullToWorld(in pose, Vector3.Zero);
             // BoxMesh holds three floats per vertex, hence the division.
             drawPlain(api, boxVao, BoxMesh.Length / 3, box, viewProjection, color * brightness);
             return;
@@ -273,7 +271,7 @@ public sealed partial class Replay3DView
     /// </remarks>
     private void drawHiddenFill(GL api, in AimedTarget target, Matrix4x4 viewProjection)
     {
-        useAimedTarget(api, in target, viewProjection, 0.6f);
+        useAimedTarget(api, in target, viewProjection, HiddenFillMargin);
 
         // Only where something already drawn is nearer.
         api.DepthFunc(DepthFunction.Greater);
@@ -313,7 +311,7 @@ public sealed partial class Replay3DView
 
         var offset = uniform(api, outlineProgram, "uOffset");
         // Two control pixels, in framebuffer pixels.
-        var pixels = 2f * (float)(height / Math.Max(1d, Bounds.Height));
+        var pixels = OutlinePixels * (float)(height / Math.Max(1d, Bounds.Height));
         foreach (var (dx, dy) in OutlineDirections)
         {
             // Pixels are converted to the -1..1 range, where one pixel spans 2/width. For example,
@@ -330,7 +328,7 @@ public sealed partial class Replay3DView
     /// <summary>How far the barrel is back along its own axis this long after the last logged shot, 0 when it is at rest.</summary>
     private static float recoil(float age)
     {
-        if (age is < 0 or >= 0.5f)
+        if (age is < 0 or >= RecoilReturnSeconds)
             return 0;
         // The barrel moves back linearly to RecoilMeters over RecoilBackSeconds, then returns,
         // losing its full stroke per 0.46 seconds. An age of 0.5 seconds or more, or a negative
@@ -347,7 +345,7 @@ public sealed partial class Replay3DView
         combat ??= new CombatTimeline(movement, uploadedTerrain is { } t ? t.HeightAt : null);
         effects.Clear();
 
-        foreach (var shot in combat.ActiveShots(time, 1.5f))
+        foreach (var shot in combat.ActiveShots(time, ShotAfterglow))
         {
             if (HiddenEntities?.Contains(shot.Shooter) == true)
                 continue;
@@ -358,7 +356,7 @@ public sealed partial class Replay3DView
 
         addMapBorder(movement, time, ownTeam);
 
-        foreach (var impact in combat.RecentImpacts(time, 8f))
+        foreach (var impact in combat.RecentImpacts(time, ImpactSeconds))
             addImpact(movement, impact, time, ownTeam);
 
         if (effects.Count == 0)
@@ -404,11 +402,11 @@ public sealed partial class Replay3DView
             : [];
 
         foreach (var point in bases)
-            addRing(terrain, point.Position, BaseRadius, 1, NeutralBase, BaseRingPixels, 0.85f, dashed: true);
+            addRing(terrain, point.Position, BaseRadius, 1, NeutralBase, BaseRingPixels, BaseRingStrength, dashed: true);
 
         foreach (var state in captures)
             if (baseOf(bases, state) is { } point)
-                addRing(terrain, point.Position, 47, state.Points / 100f, state.Team == ownTeam ? Enemy : Ally, 4, 1);
+                addRing(terrain, point.Position, 47, state.Points / 100f, state.Team == ownTeam ? Enemy : Ally, BaseProgressPixels, 1);
     }
 
     /// <summary>The base a capture count is for, its own colour first, then any base, then any normal.</summary>
@@ -423,7 +421,7 @@ public sealed partial class Replay3DView
     {
         // A share of 0.5 gives 64 pieces. There is always at least one piece, and shares outside
         // 0..1 are clamped for the count.
-        var pieces = Math.Max(1, (int)MathF.Ceiling(128 * Math.Clamp(share, 0, 1)));
+        var pieces = Math.Max(1, (int)MathF.Ceiling(BaseRingPieces * Math.Clamp(share, 0, 1)));
         Vector3 at(int i)
         {
             // Angles start at +Z and turn towards +X. Each piece spans 2π·share/pieces, which is
