@@ -155,6 +155,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private int? viewedEntity = null;
 	private bool scopeCenter;
 	private const double ClickTolerance = 4;
+	// How far from a vehicle's point on the screen a click still picks it.
 	private const double PickRadius = 26;
 
 	/// <summary>
