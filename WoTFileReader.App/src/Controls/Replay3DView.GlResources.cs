@@ -187,7 +187,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         var step = Graphics.TerrainStep(terrain.SamplesX, terrain.SamplesZ);
         var columns = (terrain.SamplesX - 1) / step + 1;
         var rows = (terrain.SamplesZ - 1) / step + 1;
-        var data = new float[columns * rows * 6];
+        var data = new float[columns * rows * FloatsPerTerrainVertex];
         var cursor = 0;
         for (var r = 0; r < rows; r++)
         {
@@ -229,7 +229,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         api.BindBuffer(BufferTargetARB.ElementArrayBuffer, terrainEbo);
         fixed (uint* triangles = indices)
             api.BufferData(BufferTargetARB.ElementArrayBuffer, (nuint)(indices.Length * sizeof(uint)), triangles, BufferUsageARB.StaticDraw);
-        const uint stride = 6 * sizeof(float);
+        const uint stride = FloatsPerTerrainVertex * sizeof(float);
         attribute(api, 0, 3, stride, 0);
         attribute(api, 1, 3, stride, 3);
         terrainIndexCount = (uint)indices.Length;
@@ -263,9 +263,8 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
     {
         // Position 3, flat normal 3, UV 2 and part id 1. Vertices are not shared, because each
         // triangle gets its own normal.
-        const int floatsPerVertex = 9;
         var regions = visual.Meshes.Sum(m => m.Triangles.Length / 3);
-        var data = new float[regions * 3 * floatsPerVertex];
+        var data = new float[regions * 3 * FloatsPerTankVertex];
         var ranges = new List<(int First, int Count, int Texture)>();
         var cursor = 0;
         var offsetVertices = 0;
@@ -315,7 +314,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         api.BindBuffer(BufferTargetARB.ArrayBuffer, vbo);
         fixed (float* vertices = data)
             api.BufferData(BufferTargetARB.ArrayBuffer, (nuint)(data.Length * sizeof(float)), vertices, BufferUsageARB.StaticDraw);
-        const uint stride = floatsPerVertex * sizeof(float);
+        const uint stride = FloatsPerTankVertex * sizeof(float);
         attribute(api, 0, 3, stride, 0);
         attribute(api, 1, 3, stride, 3);
         attribute(api, 2, 2, stride, 6);
@@ -335,7 +334,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         api.BindBuffer(BufferTargetARB.ArrayBuffer, vbo);
         fixed (float* vertices = model)
             api.BufferData(BufferTargetARB.ArrayBuffer, (nuint)(model.Length * sizeof(float)), vertices, BufferUsageARB.StaticDraw);
-        const uint vertexStride = 6 * sizeof(float);
+        const uint vertexStride = FloatsPerTreeVertex * sizeof(float);
         attribute(api, 0, 3, vertexStride, 0);
         attribute(api, 1, 3, vertexStride, 3);
         // Each instance holds 16 matrix floats followed by an RGB colour at float 16. Colors must
@@ -366,7 +365,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         api.VertexAttribPointer(7, 3, VertexAttribPointerType.Float, false, stride, (void*)(16 * sizeof(float)));
         api.VertexAttribDivisor(7, 1);
         return new TreeMesh(vao, vbo, own,
-            (uint)(model.Length / 6), (uint)batch.Transforms.Length);
+            (uint)(model.Length / FloatsPerTreeVertex), (uint)batch.Transforms.Length);
     }
 
     private static unsafe void instanceMatrix(GL api, uint stride)
