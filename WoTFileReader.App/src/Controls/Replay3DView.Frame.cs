@@ -206,7 +206,7 @@ namespace WoTFileReader.App.Controls
 				}
 				// Two missing tanks are built per frame; reaching a third asks for another frame
 				// and stops. Five missing tanks take three frames: 2, 2 and 1.
-				if (built++ == 2)
+				if (built++ == UploadsPerFrame)
 				{
 					RequestNextFrameRendering();
 					break;
