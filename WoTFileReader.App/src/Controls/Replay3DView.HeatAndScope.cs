@@ -88,7 +88,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             heat.MinX, heat.MinZ, 1f / heat.SizeX, 1f / heat.SizeZ);
         api.Uniform2(uniform(api, heatProgram, "uSize"), (float)heat.Width, (float)heat.Height);
         api.Uniform1(uniform(api, heatProgram, "uSmooth"), heat.Smooth ? 1f : 0f);
-        api.Uniform1(uniform(api, heatProgram, "uOpacity"), 0.85f);
+        api.Uniform1(uniform(api, heatProgram, "uOpacity"), HeatOpacity);
         api.Uniform1(uniform(api, heatProgram, "uDim"), HeatDim);
         api.Uniform3(uniform(api, heatProgram, "uLight"), Light.X, Light.Y, Light.Z);
         api.ActiveTexture(TextureUnit.Texture0);
@@ -196,7 +196,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             // Without a known own team (0), every base is drawn as neutral.
             Vector3 color = point.Kind == MapPointKind.ControlPoint || OwnTeam == 0 ? NeutralBase
                 : point.Team == OwnTeam ? Ally : Enemy;
-            addRing(terrain, point.Position, BaseRadius, 1f, color, BaseRingPixels, 0.85f, false);
+            addRing(terrain, point.Position, BaseRadius, 1f, color, BaseRingPixels, BaseRingStrength, false);
         }
         // An empty list must stop here, because &effectArray[0] would throw on an empty span.
         if (effects.Count == 0)
@@ -300,18 +300,18 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             api.BufferData(BufferTargetARB.ArrayBuffer,
                 (nuint)(secondUvs.Length * sizeof(float)), data, BufferUsageARB.StaticDraw);
         }
-        attribute(api, 7, 2, 8, 0);
+        attribute(api, SecondUvAttribute, 2, 8, 0);
     }
 
     private void prepareMix(GL api)
     {
         // Fixed sampler units 1 to 5 for the mix textures, leaving unit 0 to the base texture.
         // uMix 0 starts with mixing off.
-        api.Uniform1(uniform(api, objectProgram, "uTile1"), 1);
-        api.Uniform1(uniform(api, objectProgram, "uTile2"), 2);
-        api.Uniform1(uniform(api, objectProgram, "uMask"), 3);
-        api.Uniform1(uniform(api, objectProgram, "uDirt"), 4);
-        api.Uniform1(uniform(api, objectProgram, "uGlobal"), 5);
+        api.Uniform1(uniform(api, objectProgram, "uTile1"), Tile1Unit);
+        api.Uniform1(uniform(api, objectProgram, "uTile2"), Tile2Unit);
+        api.Uniform1(uniform(api, objectProgram, "uMask"), MaskUnit);
+        api.Uniform1(uniform(api, objectProgram, "uDirt"), DirtUnit);
+        api.Uniform1(uniform(api, objectProgram, "uGlobal"), GlobalUnit);
         api.Uniform1(uniform(api, objectProgram, "uMix"), 0f);
         api.Uniform1(uniform(api, objectProgram, "uHasGlobal"), 0f);
     }
@@ -348,13 +348,13 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             disable();
             return;
         }
-        bind(1, texture(mix.Tile1));
+        bind(Tile1Unit, texture(mix.Tile1));
         if (blend)
         {
-            bind(2, texture(mix.Tile2));
-            bind(3, texture(mix.Mask));
+            bind(Tile2Unit, texture(mix.Tile2));
+            bind(MaskUnit, texture(mix.Mask));
             uint dirt = texture(mix.Dirt);
-            bind(4, dirt);
+            bind(DirtUnit, dirt);
             api.Uniform4(uniform(api, objectProgram, "uTint0"), mix.Tint0.X, mix.Tint0.Y, mix.Tint0.Z, mix.Tint0.W);
             api.Uniform4(uniform(api, objectProgram, "uTint1"), mix.Tint1.X, mix.Tint1.Y, mix.Tint1.Z, mix.Tint1.W);
             api.Uniform4(uniform(api, objectProgram, "uTint2"), mix.Tint2.X, mix.Tint2.Y, mix.Tint2.Z, mix.Tint2.W);
@@ -368,7 +368,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
         uint global = blend ? texture(mix.Global) : 0;
         if (global != 0)
         {
-            bind(5, global);
+            bind(GlobalUnit, global);
         }
         api.Uniform1(uniform(api, objectProgram, "uHasGlobal"), global != 0 ? 1f : 0f);
         // 1 selects the blend path and 2 the single-tile path.
@@ -479,7 +479,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
             // Enemy poses are sampled 0.2 s before the current time.
             if (VehicleTimeline.At(movement, track, time - 0.2f, ownTeam, groundAt) is not { } pose ||
                 !pose.Visible || pose.Destroyed ||
-                Vector3.DistanceSquared(pose.Position, aim.GunPoint) > 256f)
+                Vector3.DistanceSquared(pose.Position, aim.GunPoint) > ScopeTargetReach * ScopeTargetReach)
             {
                 continue;
             }
