@@ -86,7 +86,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	// Zeitreihen je beobachtetem Fahrzeug
 	private readonly Dictionary<ObservedVehicle, (OwnVehicleTimeline? Health, ReloadTimeline? Reload)> observedTimelines = new();
 	// Geschützerhitzung je Fahrzeug
-	private readonly Dictionary<int, (Func<float, HeatState> At, bool Stepped)?> heats = new();
+	private readonly Dictionary<int, (Func<float, HeatState> At, bool Exact)?> heats = new();
 	// gemessene Geschütztemperaturen je Fahrzeug
 	private IReadOnlyDictionary<int, IReadOnlyList<GunTemperatureRecord>>? temperatures;
 	// Ladeschuss über den Film verfolgt
@@ -155,6 +155,7 @@ public sealed partial class Replay3DView : OpenGlControlBase, ICustomHitTest
 	private int? viewedEntity = null;
 	private bool scopeCenter;
 	private const double ClickTolerance = 4;
+	// How far from a vehicle's point on the screen a click still picks it.
 	private const double PickRadius = 26;
 
 	/// <summary>

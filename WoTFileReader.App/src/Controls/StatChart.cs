@@ -420,7 +420,7 @@ public class StatChart : Control
             : RowHeight;
 
     /// <summary>Dicke eines einzelnen Balkens im gruppierten Diagramm.</summary>
-    private double groupedBar => isMulti ? (seriesCount <= 2 ? 11 : 6) : TitleSpace;
+    private double groupedBar => isMulti ? (seriesCount <= 2 ? 11 : 6) : 16;
     private double groupedGap => seriesCount <= 2 ? 4 : 2;
 
     /// <summary>Raum für die Beschriftung der Wertachse, ohne Beschriftung entfällt er.</summary>
@@ -607,7 +607,7 @@ public class StatChart : Control
                 {
                     if (parts[k].Value <= 0) continue;
                     // Fuge von 2 px zwischen den Stücken, nicht hinter dem letzten.
-                    double age = AxisX(baseline + sumUpTo(parts, k)), width = age - at - (k == last ? 0 : 2);
+                    double end = AxisX(baseline + sumUpTo(parts, k)), width = end - at - (k == last ? 0 : 2);
                     if (width > 0.5)
                     {
                         context.FillRectangle(seriesBrush(k),
@@ -616,7 +616,7 @@ public class StatChart : Control
                         // so thin pieces stay clickable.
                         addPartHit(new Rect(at, y, Math.Max(width, 2), rowHeight), i, k);
                     }
-                    at = age;
+                    at = end;
                 }
                 if (has(point.Value))
                 {
@@ -837,8 +837,8 @@ public class StatChart : Control
             }
         }
         // This leaves room for the colour square in front of each series row.
-        double markW = isMulti ? TitleSpace : 0;
-        double width = Math.Max(header.Width, rows.Max(r => r.Text.Width) + markW) + TitleSpace;
+        double markW = isMulti ? 16 : 0;
+        double width = Math.Max(header.Width, rows.Max(r => r.Text.Width) + markW) + 16;
         double height = header.Height + rows.Sum(r => r.Text.Height + 1) + FontSize;
         // The tip is placed 14 px right of and below the pointer, then pushed back inside the
         // control, but never closer than 2 px to the left or top edge.
@@ -941,7 +941,7 @@ public class StatChart : Control
             StatPoint point = points[i];
             double y = top + i * RowHeight;
             addHit(new Rect(0, y, Bounds.Width, RowHeight), i);
-            var label = text(point.Label, i == hovered ? TextBrush : TextBrush,
+            var label = text(point.Label, TextBrush,
                              weight: i == hovered ? FontWeight.SemiBold : FontWeight.Normal);
             using (context.PushClip(new Rect(Pad, y, labelWidth - Pad, RowHeight)))
                 context.DrawText(label, new Point(Pad, y + (RowHeight - label.Height) / 2));
@@ -975,7 +975,7 @@ public class StatChart : Control
             // Die Zeile unter dem Mauszeiger bekommt einen Rahmen.
             if (i == hovered)
                 context.DrawRectangle(null, new Pen(TextBrush),
-                    new Rect(Pad / 2, y + 1, left - Pad + cell * columns.Count + 4, GridHeaderFlat),
+                    new Rect(Pad / 2, y + 1, left - Pad + cell * columns.Count + 4, 24),
                     3, 3);
         }
     }
@@ -1003,7 +1003,7 @@ public class StatChart : Control
         // The first line is bold at 12, the second is in normal text colour, and the rest are
         // muted.
         drawTipBox(context, lines.Select((r, i) => text(r,
-            i == 0 ? TextBrush : i == 1 ? TextBrush : MutedBrush,
+            i <= 1 ? TextBrush : MutedBrush,
             i == 0 ? 12 : 11, i == 0 ? FontWeight.SemiBold : FontWeight.Normal)).ToList());
         return true;
     }
@@ -1012,7 +1012,7 @@ public class StatChart : Control
     private void drawTipBox(DrawingContext context, IReadOnlyList<FormattedText> lines)
     {
         // The tip is placed like the row tip, 14 px from the pointer and kept inside the control.
-        double width = lines.Max(l => l.Width) + TitleSpace;
+        double width = lines.Max(l => l.Width) + 16;
         double height = lines.Sum(l => l.Height + 1) + 10;
         double x = Math.Min(pointer.X + 14, Bounds.Width - width - 2);
         double y = Math.Min(pointer.Y + 14, Bounds.Height - height - 2);
@@ -1070,14 +1070,14 @@ public class StatChart : Control
                shareW = labels.Max(l => l.Share.Width), pctW = labels.Max(l => l.Pct.Width);
         // Only metrics other than Share get the percentage column.
         bool isAbsolute = Metric != StatMetric.ShareOfBattles;
-        double textLeft = 22 + labelW + TitleSpace + shareW + (isAbsolute ? 14 + pctW : 0);
+        double textLeft = 22 + labelW + 16 + shareW + (isAbsolute ? 14 + pctW : 0);
         double stripH = slices.Count * RowHeight;
         // The legend goes to the right only if the pie area keeps at least 260 px of width;
         // otherwise it goes below the pie.
-        bool stripRight = Bounds.Width - textLeft - GridHeaderFlat >= 260;
+        bool stripRight = Bounds.Width - textLeft - 24 >= 260;
         Rect pieArea = stripRight
-            ? new Rect(Pad, Pad, Bounds.Width - textLeft - GridHeaderFlat, Bounds.Height - TitleSpace)
-            : new Rect(Pad, Pad, Bounds.Width - TitleSpace, Math.Max(160, Bounds.Height - stripH - GridHeaderFlat));
+            ? new Rect(Pad, Pad, Bounds.Width - textLeft - 24, Bounds.Height - 16)
+            : new Rect(Pad, Pad, Bounds.Width - 16, Math.Max(160, Bounds.Height - stripH - 24));
         double radius = Math.Min(pieArea.Width, pieArea.Height) / 2 - 6;
         // If the radius falls below 30 px, nothing is drawn and no hit areas exist.
         if (radius < 30) return;
@@ -1129,7 +1129,7 @@ public class StatChart : Control
             context.FillRectangle(folded && i == slices.Count - 1 ? ChartColors.Other : ChartColors.Split[i], new Rect(stripLeft, cy + Pad, FontSize, FontSize), 2);
             using (context.PushClip(new Rect(stripLeft + 22, cy, labelW, RowHeight)))
                 context.DrawText(labelText, new Point(stripLeft + 22, cy + (RowHeight - labelText.Height) / 2));
-            double shareRight = stripLeft + 22 + labelW + TitleSpace + shareW;
+            double shareRight = stripLeft + 22 + labelW + 16 + shareW;
             context.DrawText(shareText, new Point(shareRight - shareText.Width, cy + (RowHeight - shareText.Height) / 2));
             if (isAbsolute)
                 context.DrawText(pct, new Point(shareRight + 14 + pctW - pct.Width, cy + (RowHeight - pct.Height) / 2));
@@ -1182,13 +1182,13 @@ public class StatChart : Control
         var labels = points.Select(p => text(p.Label, TextBrush, 11)).ToList();
         double labelW = Math.Min(140, labels.Max(l => l.Width));
         Point center = new(Bounds.Width / 2, Bounds.Height / 2 + 4 + titleSpace / 2);
-        double radius = Math.Min(Bounds.Width / 2 - labelW - TitleSpace, Bounds.Height / 2 - 30 - titleSpace / 2);
+        double radius = Math.Min(Bounds.Width / 2 - labelW - 16, Bounds.Height / 2 - 30 - titleSpace / 2);
         if (radius < 40) return;
         var (min, max) = domain(points);
         int count = points.Count;
         drawAxisTitle(context);
         var grid = new Pen(GridBrush);
-        var tipes = ticks(min, max).Where(t => t > min).ToList();
+        var ringTicks = ticks(min, max).Where(t => t > min).ToList();
         double Axis(int i) => -Math.PI / 2 + i * 2 * Math.PI / count;
         Point Corner(int i, double v)
         {
@@ -1209,7 +1209,7 @@ public class StatChart : Control
         }
 
         // Ringe für die Achsenwerte, dann Speichen, dann Bezugslinien.
-        foreach (double tick in tipes)
+        foreach (double tick in ringTicks)
             context.DrawGeometry(null, grid, polygon(Enumerable.Range(0, count).Select(i => Corner(i, tick)), false));
         for (int i = 0; i < count; i++)
             context.DrawLine(grid, center, Corner(i, max));
@@ -1220,7 +1220,7 @@ public class StatChart : Control
             context.DrawGeometry(null, new Pen(brush, 1, ReferenceDash),
                 polygon(Enumerable.Range(0, count).Select(i => Corner(i, value)), false));
         }
-        foreach (double tick in tipes)
+        foreach (double tick in ringTicks)
         {
             FormattedText label = text(axisLabel(tick), MutedBrush, 10);
             // The tick labels run along the first spoke, which points up.
@@ -1281,9 +1281,8 @@ public class StatChart : Control
 
     private void renderScatter(DrawingContext context, IReadOnlyList<StatPoint> points)
     {
-        var plotted = points.Select((p, i) => (P: p, I: i)).Where(x => has(x.P.Value) && has(x.P.Y));
-        var slices = plotted.ToList();
-        if (slices.Count == 0)
+        var plotted = points.Select((p, i) => (P: p, I: i)).Where(x => has(x.P.Value) && has(x.P.Y)).ToList();
+        if (plotted.Count == 0)
         {
             FormattedText placeholder = text(Tr.L("Keine Gruppen mit beiden Kennzahlen"), MutedBrush, 14);
             context.DrawText(placeholder, new Point((Bounds.Width - placeholder.Width) / 2, 40));
@@ -1292,8 +1291,8 @@ public class StatChart : Control
         // Der Schnitt beider Achsen liegt immer im Bild.
         double baseX = Values == ValueMode.Absolute ? Overall : baseline;
         double baseY = Values == ValueMode.Absolute ? OverallY : baseline;
-        var (minX, maxX) = scatterRange(slices.Select(s => s.P.Value).Append(baseX), Metric);
-        var (minY, maxY) = scatterRange(slices.Select(s => s.P.Y).Append(baseY), MetricY);
+        var (minX, maxX) = scatterRange(plotted.Select(s => s.P.Value).Append(baseX), Metric);
+        var (minY, maxY) = scatterRange(plotted.Select(s => s.P.Y).Append(baseY), MetricY);
 
         // Die Achsenzahlen werden zuerst gemessen, danach richtet sich der linke Rand.
         var axisLabels = ticks(minY, maxY).Select(t => (Value: t,
@@ -1353,13 +1352,13 @@ public class StatChart : Control
         }
 
         // most is at least 1, so groups with zero battles never divide by zero.
-        int most = Math.Max(1, slices.Max(s => s.P.Battles));
+        int most = Math.Max(1, plotted.Max(s => s.P.Battles));
         // Die Fläche der Blase folgt der Zahl der Gefechte.
         double Radius(StatPoint p) => 3 + 11 * Math.Sqrt((double)p.Battles / most);
         IBrush fill = BarBrush is ISolidColorBrush solid ? new SolidColorBrush(solid.Color, 0.6) : BarBrush;
         var ring = new Pen(SurfaceBrush, 1.5);
         // Große zuerst, kleine liegen darüber.
-        var paint = slices.OrderByDescending(s => s.P.Battles);
+        var paint = plotted.OrderByDescending(s => s.P.Battles);
         foreach (var (p, i) in paint)
         {
             Point c = new(X(p.Value), Y(p.Y));
@@ -1396,8 +1395,8 @@ public class StatChart : Control
     /// <summary>Wertebereich mit etwas Luft, auf schöne Schritte gerundet.</summary>
     private (double Min, double Max) scatterRange(IEnumerable<double> values, StatMetric metric)
     {
-        var value = values.Where(has).ToList();
-        double min = value.Min(), max = value.Max();
+        var finite = values.Where(has).ToList();
+        double min = finite.Min(), max = finite.Max();
         // The padding is 8 % of the span, with a floor so that a single value still gives a range.
         // For example, 40..60 becomes 38.4..61.6, and with a step of 2.5 that rounds to
         // 37.5..62.5.
@@ -1475,7 +1474,7 @@ public class StatChart : Control
             else if (isStacked)
             {
                 // Die Stücke stehen aufeinander, mit einer Fuge von 2 px, nicht über dem letzten.
-                double width = Math.Max(1, Math.Min(GridHeaderFlat, slot * 0.7));
+                double width = Math.Max(1, Math.Min(24, slot * 0.7));
                 double at = baseY;
                 int last = Enumerable.Range(0, parts.Count).LastOrDefault(k => parts[k].Value > 0, -1);
                 for (int k = 0; k < parts.Count; k++)
