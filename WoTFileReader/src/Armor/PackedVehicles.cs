@@ -25,11 +25,11 @@ public static class VehicleKinds
         bool hidden = tags.Any(HiddenTags.Contains);
 
         // A collector tag wins; otherwise a gold price marks a premium vehicle.
-        bool boons = entry.Child("price")?.Child("gold") is not null;
+        bool hasGoldPrice = entry.Child("price")?.Child("gold") is not null;
         // Order sets precedence: a collector tag beats a gold price, which beats secret or
         // special, so a special vehicle with a gold price is Premium.
         VehicleKind kind = tags.Contains("collectorVehicle") ? VehicleKind.Collector
-            : boons ? VehicleKind.Premium
+            : hasGoldPrice ? VehicleKind.Premium
             : tags.Contains("secret") || tags.Contains("special") ? VehicleKind.Special
             : VehicleKind.TechTree;
 
