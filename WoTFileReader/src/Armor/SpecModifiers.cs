@@ -48,7 +48,7 @@ public sealed record SpecModifiers
 
     // Set when a crew skill affects soft terrain: the soft factor is then at least the medium one.
     public bool SoftAtLeastMedium { get; init; }
-    public double CamoFactor { get; init; } = 1; // R5 camouflageFactor
+    public double CamoFactor { get; init; } = 1; // camouflageFactor
 
     public double MagazineReload { get; init; } = 1;
     public double ShellVelocity { get; init; } = 1;
@@ -93,13 +93,13 @@ public sealed record SpecModifiers
     {
         var m = new SpecModifiers();
         // The third element of each fitted item is not used here.
-        foreach (var (item, improved, _) in equipment)
+        foreach (var (item, categorySlot, _) in equipment)
         {
             // Weight is summed for every item, even one whose effects are all filtered out. With
             // has no case for it, so only this line sets Weight.
             m = m with { Weight = m.Weight + item.Weight };
             foreach (var e in item.Effects.Where(e => situational || !e.Situational))
-                m = m.With(e.Stat, e.Add, e.ValueIn(improved));
+                m = m.With(e.Stat, e.Add, e.ValueIn(categorySlot));
         }
         return m;
     }
