@@ -18,7 +18,7 @@ public sealed class VehicleHitModel
     /// Distance along the line, in model units, from the end that is off the box's faces, at which
     /// a hit is expected.
     /// </summary>
-    private const float HalfLength = 0.5f;
+    private const float EndOffset = 0.5f;
     // Hits a little past either end of the shot's line still count.
     private const float Overshoot = 0.05f;
 
@@ -71,11 +71,11 @@ public sealed class VehicleHitModel
         bool onFront = startOn && !endOn;
         // With length 3 and only the start on a face, expected is 2.5; only the end on a face
         // gives 0.5; neither or both gives 1.5.
-        float expected = onFront ? length - HalfLength
-            : endOn && !startOn ? HalfLength : length / 2;
+        float expected = onFront ? length - EndOffset
+            : endOn && !startOn ? EndOffset : length / 2;
 
         ArmorPlate? result = null;
-        float nearest = float.MaxValue, angle = 0;
+        float nearest = float.MaxValue, hitDistance = 0;
         Vector3 normal = default;
         foreach (ArmorPlate plate in box.Plates)
         {
@@ -90,9 +90,7 @@ public sealed class VehicleHitModel
                     && MathF.Abs(t - expected) < nearest))
                     continue;
                 nearest = MathF.Abs(t - expected);
-                // Here angle keeps the hit's distance along the line; the point is built from it
-                // below.
-                angle = t;
+                hitDistance = t;
                 result = plate;
                 // The cross product's length is twice the triangle's area and
                 // carries its orientation; the dot with the shot is the cosine
@@ -107,7 +105,7 @@ public sealed class VehicleHitModel
         return result is null
             ? new LocatedImpact(point.Part, from + direction * expected, direction)
             // Rounding can push the dot a hair outside the range acos accepts.
-            : new LocatedImpact(point.Part, from + direction * angle, direction,
+            : new LocatedImpact(point.Part, from + direction * hitDistance, direction,
                 result, Math.Acos(Math.Clamp((double)cosine, 0, 1)) * 180 / Math.PI);
     }
 
@@ -131,11 +129,11 @@ public sealed class VehicleHitModel
         if (u < 0 || u > 1)
             return null;
 
-        Vector3 quarter = Vector3.Cross(fromCorner, edge1);
-        float v = Vector3.Dot(direction, quarter) * inverse;
+        Vector3 q = Vector3.Cross(fromCorner, edge1);
+        float v = Vector3.Dot(direction, q) * inverse;
         // Direction is unit length, so t is in model units and may be negative; the caller bounds
         // it by length and Overshoot.
-        return v < 0 || u + v > 1 ? null : Vector3.Dot(edge2, quarter) * inverse;
+        return v < 0 || u + v > 1 ? null : Vector3.Dot(edge2, q) * inverse;
     }
 
     private sealed record PartBox(Vector3 Min, Vector3 Size, ArmorPlate[] Plates);
