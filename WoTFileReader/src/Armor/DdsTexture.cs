@@ -76,10 +76,10 @@ public static class DdsTexture
                 // A truncated file gives null rather than an out-of-range slice.
                 if (start + size > data.Length)
                     return null;
-                var level0 = decodeBlocks(data.AsSpan(start, size), width, height, format, alpha);
-                while (level0.Width > maxSize || level0.Height > maxSize)
-                    level0 = Halve(level0);
-                return level0;
+                var image = decodeBlocks(data.AsSpan(start, size), width, height, format, alpha);
+                while (image.Width > maxSize || image.Height > maxSize)
+                    image = Halve(image);
+                return image;
             }
             start += size;
             // Halving floors and never goes below 1, so each level's size matches the offset walk.
