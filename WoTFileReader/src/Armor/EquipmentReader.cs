@@ -84,14 +84,14 @@ public static partial class EquipmentReader
             .Select(g => g.First())
             .ToList();
 
-        var empty = new VehicleEquipmentOptions(
+        var baseOptions = new VehicleEquipmentOptions(
             readSlots(vehicle, slotTypes),
             items,
             Array.Empty<PopularLoadout>(),
             null,
             null);
         if (usage is null)
-            return empty;
+            return baseOptions;
 
         string usageTag = vehicleTag;
         string? fallbackFrom = null;
@@ -103,13 +103,13 @@ public static partial class EquipmentReader
             usageTag = fallback;
             fallbackFrom = fallback;
         }
-        return empty with
+        return baseOptions with
         {
             // Loadouts naming an item the tank cannot take are left out.
             Popular = usage.Usage is null ? [] : ReadPopular(usage.Usage, usageTag)
-                .Where(p => p.Installed.All(name => empty.ItemFor(name) != null)).ToList(),
+                .Where(p => p.Installed.All(name => baseOptions.ItemFor(name) != null)).ToList(),
             Legendary = usage.Legendary is null ? [] : ReadPopular(usage.Legendary, usageTag)
-                .Where(p => p.Installed.All(name => empty.ItemFor(name) != null)).ToList(),
+                .Where(p => p.Installed.All(name => baseOptions.ItemFor(name) != null)).ToList(),
             FallbackFrom = fallbackFrom,
         };
     }
