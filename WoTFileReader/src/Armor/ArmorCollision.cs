@@ -79,20 +79,20 @@ public sealed class ArmorCollision
             if (!hitsBox(origin0, direction0, piece.Min, piece.Max)) continue;
 
             var v = piece.Plate.Triangles;
-            var main0 = piece.Plate.Kind == PlateKind.Armor;
+            var isMainArmor = piece.Plate.Kind == PlateKind.Armor;
             // Trailing vertices that do not make a whole triangle are ignored.
             for (var i = 0; i + 2 < v.Length; i += 3)
             {
                 var hit = intersect(origin0, direction0, v[i], v[i + 1], v[i + 2]);
                 if (hit is null) continue;
 
-                var (t, cos_) = hit.Value;
+                var (t, cos) = hit.Value;
                 // Abs makes the angle the same whichever face is hit, and Min(1) stops rounding
                 // from pushing Acos past its domain into NaN. A cos of 0.5 gives 60 degrees, with
                 // 0 degrees being head-on.
-                var angle = Math.Acos(Math.Min(1f, Math.Abs(cos_))) * 180.0 / Math.PI;
+                var angle = Math.Acos(Math.Min(1f, Math.Abs(cos))) * 180.0 / Math.PI;
 
-                if (main0)
+                if (isMainArmor)
                 {
                     // Main armour counts whichever face is struck, and only its nearest hit is
                     // kept.
@@ -102,7 +102,7 @@ public sealed class ArmorCollision
                         onMain = new ArmorLayer(t, piece.Plate, angle);
                     }
                 }
-                else if (cos_ < 0)   // other plate, struck on its outer face
+                else if (cos < 0)   // other plate, struck on its outer face
                     layers.Add(new ArmorLayer(t, piece.Plate, angle));
             }
         }
