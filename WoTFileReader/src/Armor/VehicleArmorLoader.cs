@@ -122,19 +122,19 @@ public sealed class VehicleArmorLoader : IDisposable
         // back hullPosition itself. For example, hullPosition (0, 0.5, 0) is stored as (0, -0.5,
         // 0) and reported as (0, 0.5, 0). A vehicle without a chassis reports zero.
         var chassis = parts.Parts.Where(p => p.Part == ArmorPart.Chassis).Select(p => (Vector3?)p.Position).FirstOrDefault();
-        var swingBelow = 0.0;
-        var swingAbove = 0.0;
+        var depression = 0.0;
+        var elevation = 0.0;
         // Recoverable errors leave both gun angles at 0; any other exception propagates.
         try
         {
             var specs = GetSpecs(vehicleTag, loadout);
-            swingAbove = specs.Elevation.Max;
-            swingBelow = specs.Depression.Max;
+            elevation = specs.Elevation.Max;
+            depression = specs.Depression.Max;
         }
         catch (Exception ex) when (ErrorLog.IsRecoverable(ex))
         {
         }
-        return new VehicleMounting(parts.TurretPivot, parts.GunPivot, -(chassis ?? Vector3.Zero), swingAbove, swingBelow);
+        return new VehicleMounting(parts.TurretPivot, parts.GunPivot, -(chassis ?? Vector3.Zero), elevation, depression);
     }
 
     /// <summary>Technische Werte, auf Wunsch mit <paramref name="modifiers"/>.</summary>
@@ -365,15 +365,13 @@ public sealed class VehicleArmorLoader : IDisposable
     /// des eigenen Fahrzeugs, je Nationskürzel im Eintrag.</summary>
     public OwnVehicleNames GetOwnVehicleNames(IEnumerable<int> items)
     {
-        var toplivoType = readEntry(scripts, "scripts/item_defs/vehicles/common/vehicle.xml") is { } bytes
+        var commonVehicle = readEntry(scripts, "scripts/item_defs/vehicles/common/vehicle.xml") is { } bytes
             ? PackedXml.Parse(bytes) : null;
-        // The list starts with an empty name, so the extras begin at position 1. shells is the
-        // same list instance.
-        List<string> toplivo = [""];
-        toplivo.AddRange(toplivoType?.Child("extras")?.Children.Select(c => c.Name) ?? []);
-        var shells = toplivo;
+        // The list starts with an empty name, so the extras begin at position 1.
+        List<string> extras = [""];
+        extras.AddRange(commonVehicle?.Child("extras")?.Children.Select(c => c.Name) ?? []);
         Dictionary<int, OwnShellName> shellInfo = new();
-        Dictionary<int, string> shellNames = new();
+        Dictionary<int, string> consumableNames = new();
         var distinct = items.Distinct().ToList();
         // Items whose low four bits equal 10 are looked up as shells. Bits 4 to 7 index Nations
         // and bits 8 and up are matched to the shell's id text. For example, 1322 gives Nations[2]
@@ -393,9 +391,9 @@ public sealed class VehicleArmorLoader : IDisposable
             }
         }
         // Items whose low four bits equal 11 are keyed by bits 8 and up as invariant text.
-        var legendaryItems = distinct.Where(i => (i & 15) == 11)
+        var consumableItems = distinct.Where(i => (i & 15) == 11)
             .ToDictionary(i => (i >> 8).ToString(CultureInfo.InvariantCulture));
-        if (legendaryItems.Count > 0)
+        if (consumableItems.Count > 0)
         {
             foreach (var entryFile in scripts.Entries.Where(e =>
                 e.FullName.StartsWith("scripts/item_defs/vehicles/common/equipments", StringComparison.Ordinal)
@@ -409,15 +407,15 @@ public sealed class VehicleArmorLoader : IDisposable
                 {
                     // The first equipment file that names an id supplies its name. Later files
                     // never override it.
-                    if (legendaryItems.TryGetValue(option.ChildText("id")?.Trim() ?? "", out var id)
-                        && !shellNames.ContainsKey(id))
+                    if (consumableItems.TryGetValue(option.ChildText("id")?.Trim() ?? "", out var id)
+                        && !consumableNames.ContainsKey(id))
                     {
-                        shellNames[id] = text(option.ChildText("userString")?.Trim()) ?? option.Name;
+                        consumableNames[id] = text(option.ChildText("userString")?.Trim()) ?? option.Name;
                     }
                 }
             }
         }
-        return new OwnVehicleNames(shells, shellInfo, shellNames);
+        return new OwnVehicleNames(extras, shellInfo, consumableNames);
     }
 
     private PackedXmlNode vehicleRoot(string vehicleTag)
@@ -493,32 +491,32 @@ public sealed class VehicleArmorLoader : IDisposable
 
         var turretPivot = Vector3.Zero;
         var gunPivot = Vector3.Zero;
-        var turrets = modelModule(root.Child("turrets0"), loadout.Turret);
-        if (turrets != null)
+        var turret = modelModule(root.Child("turrets0"), loadout.Turret);
+        if (turret != null)
         {
             // Den Drehpunkt trägt die Wanne (turretPositions), sonst die Halterung HP_turretJoint.
             var pivot = ParseVector(hull.Child("turretPositions")?.Child("turret")?.Value)
                         ?? hardpoint(hull, "HP_turretJoint") ?? Vector3.Zero;
             turretPivot = pivot;
-            parts.Add((ArmorPart.Turret, turrets, pivot));
+            parts.Add((ArmorPart.Turret, turret, pivot));
 
             // Without a usable gun module or gun offset, the gun pivot stays on the turret pivot
             // and no gun plates are added.
             gunPivot = pivot;
-            var guns = modelModule(turrets.Child("guns"), loadout.Gun);
+            var gunModule = modelModule(turret.Child("guns"), loadout.Gun);
             // A gunJoint hardpoint in the turret model wins over gunPosition. Either one is an
-            // offset from the turret pivot: pivot (0, 2, 1) plus gun (0, 0.3, 1.5) gives a gun
+            // offset from the turret pivot: pivot (0, 2, 1) plus offset (0, 0.3, 1.5) gives a gun
             // pivot of (0, 2.3, 2.5).
-            var gun = hardpoint(turrets, "HP_gunJoint") ?? ParseVector(turrets.Child("gunPosition")?.Value);
-            if (guns != null && gun.HasValue)
+            var gunOffset = hardpoint(turret, "HP_gunJoint") ?? ParseVector(turret.Child("gunPosition")?.Value);
+            if (gunModule != null && gunOffset.HasValue)
             {
-                gunPivot = pivot + gun.Value;
-                parts.Add((ArmorPart.Gun, guns, gunPivot));
+                gunPivot = pivot + gunOffset.Value;
+                parts.Add((ArmorPart.Gun, gunModule, gunPivot));
             }
         }
 
         // Parts are cached per tag and loadout, including vehicles without a turret.
-        return vehicles[key] = new VehicleParts(hull, turrets, parts, turretPivot, gunPivot);
+        return vehicles[key] = new VehicleParts(hull, turret, parts, turretPivot, gunPivot);
     }
 
     /// <summary>
@@ -813,15 +811,15 @@ public sealed class VehicleArmorLoader : IDisposable
         var armor = module.Child("armor");
         foreach (var piece in HavokArmorReader.Read(havokBytes))
         {
-            var model = armor?.Child(piece.Name);
-            var thickness = ParseNumber(model?.Value) ?? 0;
+            var armorEntry = armor?.Child(piece.Name);
+            var thickness = ParseNumber(armorEntry?.Value) ?? 0;
             // Ketten, Platten ohne Schadenswirkung (vehicleDamageFactor 0) und
             // Teile ohne Panzerungswert werden eigens gekennzeichnet.
             var kind = piece.Name.EndsWith("Track", StringComparison.Ordinal)
                 ? PlateKind.Track
-                : model == null || thickness <= 0
+                : armorEntry == null || thickness <= 0
                     ? PlateKind.Module
-                    : ParseNumber(model.Child("vehicleDamageFactor")?.Value) == 0 ? PlateKind.Spaced : PlateKind.Armor;
+                    : ParseNumber(armorEntry.Child("vehicleDamageFactor")?.Value) == 0 ? PlateKind.Spaced : PlateKind.Armor;
             // Parts at the origin reuse the triangle array instead of copying it.
             var triangles = position == Vector3.Zero
                 ? piece.Triangles : piece.Triangles.Select(v => v + position).ToArray();
@@ -999,10 +997,10 @@ public sealed class VehicleArmorLoader : IDisposable
             catch (InvalidDataException) { continue; }
             using (archive)
             {
-                var distribution = hasPackagePrefix(package, "vehicles") || hasPackagePrefix(package, "shared_content");
+                var isBasePackage = hasPackagePrefix(package, "vehicles") || hasPackagePrefix(package, "shared_content");
                 foreach (var entry in archive.Entries)
                 {
-                    if ((distribution || entry.FullName.StartsWith("vehicles/", StringComparison.OrdinalIgnoreCase))
+                    if ((isBasePackage || entry.FullName.StartsWith("vehicles/", StringComparison.OrdinalIgnoreCase))
                         && (entry.FullName.EndsWith(".havok", StringComparison.OrdinalIgnoreCase)
                             || entry.FullName.EndsWith(".visual_processed", StringComparison.OrdinalIgnoreCase)
                             || entry.FullName.EndsWith(".primitives_processed", StringComparison.OrdinalIgnoreCase)
