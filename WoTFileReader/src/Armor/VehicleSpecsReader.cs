@@ -86,10 +86,9 @@ public static class VehicleSpecsReader {
       double magazineFit = number(gun?.Child("clip"), "count") > 1 &&
                            gun?.Child("autoreload") == null
                          ? m.MagazineReload : 1;
-      double allegroFactor = magazineFit;
       // The loader factor of every reload duration below.
       double loader = CrewFactor(roleLevel(crew, "loader", m.CrewLevel))
-                    / m.Reload / allegroFactor;
+                    / m.Reload / magazineFit;
       double gunner = CrewFactor(roleLevel(crew, "gunner", m.CrewLevel));
       double driver = CrewFactor(roleLevel(crew, "driver", m.CrewLevel));
       double crewCommander = CrewFactor(roleLevel(crew, "commander", m.CrewLevel));
@@ -98,7 +97,7 @@ public static class VehicleSpecsReader {
       // exactly 1 in the effective speed.
       double driverGain = driver / CrewFactor(CommanderLevel * (1 + CommanderBonus));
 
-      var (clip, intraClip, costs, rof) = readReload(gun, loader);
+      var (clip, intraClip, reloadTimes, rof) = readReload(gun, loader);
       // The burst is read again here because readReload returns only its clip values.
       var (burstCount, intraBurst) = gun.HasValue ? readBurst(gun.Value) : (1, 0.0);
       // A missing twin gun gives 0.
@@ -107,7 +106,7 @@ public static class VehicleSpecsReader {
       double rateTime = 0;
       // A dual gun overrides the reload read above: two shots spaced by its rate time, and the
       // rate of fire taken from its fastest barrel reload.
-      if (dualGun != null) { rateTime = dualGun.RateTime; costs = [.. dualGun.ReloadTimes]; rof = dualGun.ReloadTimes.Min() > 0 ? 60 / dualGun.ReloadTimes.Min() : 0; intraClip = rateTime; clip = 2; }
+      if (dualGun != null) { rateTime = dualGun.RateTime; reloadTimes = [.. dualGun.ReloadTimes]; rof = dualGun.ReloadTimes.Min() > 0 ? 60 / dualGun.ReloadTimes.Min() : 0; intraClip = rateTime; clip = 2; }
       var gunDispersion = gun?.Child("shotDispersionFactors");
       var chassisDispersion = chassis?.Child("shotDispersionFactors");
       var pitchLimits = gun?.Child("pitchLimits");
@@ -143,7 +142,7 @@ public static class VehicleSpecsReader {
       // minPitch negated. The hull aims in yaw only when its yaw range spans under 359 degrees.
       var specs = new VehicleSpecs {
          Shells = readShells(gun, components, text).Select(s => s with { Speed = s.Speed * m.ShellVelocity }).ToList(),
-         ReloadTimes = costs, ClipSize = clip, IntraClip = intraClip,
+         ReloadTimes = reloadTimes, ClipSize = clip, IntraClip = intraClip,
          BurstSize = burstCount, IntraBurst = intraBurst, DualGun = dualGun,
          BurstCharges = (int)number(gun?.Child("mechanics")?.Child("chargeableBurst"), "penetrationCount"),
          FuryLevels = (int)number(vehicle.Child("mechanics")?.Child("battleFury"), "maxLevel"),
@@ -226,12 +225,12 @@ public static class VehicleSpecsReader {
       }
       // Only chassis, turrets and guns with a hit tester count as selectable; every engine and
       // radio child is offered.
-      static IEnumerable<PackedXmlNode> wired(PackedXmlNode? parent) => parent?.Children.Where(c => c.Child("hitTester") != null) ?? [];
+      static IEnumerable<PackedXmlNode> selectable(PackedXmlNode? parent) => parent?.Children.Where(c => c.Child("hitTester") != null) ?? [];
       TurretOption turret(PackedXmlNode t) => new(option(t, "turrets"),
-         wired(t.Child("guns")).Select(g => option(g, "guns")).ToList());
+         selectable(t.Child("guns")).Select(g => option(g, "guns")).ToList());
       return new VehicleModules(
-         wired(vehicle.Child("chassis")).Select(c => option(c, "chassis")).ToList(),
-         wired(vehicle.Child("turrets0")).Select(turret).ToList(),
+         selectable(vehicle.Child("chassis")).Select(c => option(c, "chassis")).ToList(),
+         selectable(vehicle.Child("turrets0")).Select(turret).ToList(),
          (vehicle.Child("engines")?.Children ?? []).Select(e => option(e, "engines")).ToList(),
          (vehicle.Child("radios")?.Children ?? []).Select(r => option(r, "radios")).ToList());
    }
@@ -267,9 +266,9 @@ public static class VehicleSpecsReader {
          : role == "commander" ? commander : others;
    }
 
-   /// The weapon's shot costs in seconds: one entry per shot of an autoreload gun, a single
+   /// The weapon's reload times in seconds: one entry per shot of an autoreload gun, a single
    /// entry for a full reload.
-   private static (int Clip, double IntraClip, List<double> Costs, double RoundsPerMinute) readReload(Part? gun, double loader) {
+   private static (int Clip, double IntraClip, List<double> ReloadTimes, double RoundsPerMinute) readReload(Part? gun, double loader) {
       // No gun: a clip of 1, no reload entries and a rate of 0.
       if (gun is not { } g) return (1, 0, [], 0);
       double full = g.Number("reloadTime") / loader;
@@ -348,10 +347,10 @@ public static class VehicleSpecsReader {
       // The mechanics rows are replaced, not merged. Without a text lookup, every label falls back
       // to its key.
       specs = specs with { Mechanics = ReadMechanicInfo(mechanics, text ?? (_ => null)) };
-      var timePer = mechanics?.Child("extraShotClip")?.Child("params");
-      if (timePer != null) {
+      var extraShotParams = mechanics?.Child("extraShotClip")?.Child("params");
+      if (extraShotParams != null) {
          // Only the first parameter with this name is used. Without one, the penalty is 0.
-         double penalty = timePer.Children.Where(p => p.Name == "param" && p.ChildText("name")?.Trim() == "extraShotClipReloadTime")
+         double penalty = extraShotParams.Children.Where(p => p.Name == "param" && p.ChildText("name")?.Trim() == "extraShotClipReloadTime")
                                  .Select(p => percentOrNumber(p.Value)).FirstOrDefault();
          specs = specs with { ExtraShotPenalty = penalty };
       }
@@ -465,7 +464,7 @@ public static class VehicleSpecsReader {
       // A percentage comes back as a fraction, so "15%" gives 0.15; text that does not parse gives
       // 0.
       return !double.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out double n)
-         ? 0 : percent ? n / CommanderLevel : n;
+         ? 0 : percent ? n / 100.0 : n;
    }
 
    /// The gun's shells: name, kind, damage, caliber and price from the shell library, penetration,
@@ -505,12 +504,12 @@ public static class VehicleSpecsReader {
 
    /// Pitch limits as pairs of (position, angle), or a single angle for all positions.
    private static PitchCurve curve(object? value, double sign) {
-      var numbers_ = numbers(value);
+      var values = numbers(value);
       var steps = new List<(double, double)>();
       // Values are read as (position, angle) pairs and a trailing odd value is dropped. A lone
       // value applies from position 0.
-      for (int i = 0; i + 1 < numbers_.Count; i += 2) steps.Add((numbers_[i], numbers_[i + 1] * sign));
-      if (steps.Count == 0 && numbers_.Count == 1) steps.Add((0, numbers_[0] * sign));
+      for (int i = 0; i + 1 < values.Count; i += 2) steps.Add((values[i], values[i + 1] * sign));
+      if (steps.Count == 0 && values.Count == 1) steps.Add((0, values[0] * sign));
       return new PitchCurve(steps);
    }
 
