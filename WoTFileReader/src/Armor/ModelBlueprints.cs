@@ -21,7 +21,7 @@ public sealed record ShellSpec(
     double Price);              // maxFreeOfNationPenalty — the free cost nations are base-priced from
 
 /// <summary>
-/// A gun's pitch trajectory (<c>pitchHullAimingLimits</c> — see <c>docs/wot-3d-model.md</c> §6.5). SPG reads it as two ranges:
+/// A gun's pitch trajectory (<c>pitchHullAimingLimits</c>). SPG reads it as two ranges:
 /// <c>Max</c> is the widest-aperture point ("+15° hull pitch / +6.9° turret pitch" for the Type 59's 105 mm), <c>Front</c> the
 /// turret-forward pitch — the VTR calculator's up/down payoff.
 /// </summary>
@@ -60,12 +60,12 @@ public sealed record PitchCurve(IReadOnlyList<(double TurretYaw, double Pitch)> 
 }
 
 /// <summary>
-/// Grand-/Dual-Gun data — SPG's <c>Parameters_of_the_guns_Detailed.md</c> "Rate of fire bonus" block (MorphSpec Stage 1.2). Dual gun:
+/// Grand-/Dual-Gun data — SPG's <c>Parameters_of_the_guns_Detailed.md</c> "Rate of fire bonus" block. Dual gun:
 /// <c>ReloadTime[0] = ReloadTimeSecs</c> (per-salvo reload), <c>[1] = RateTime</c> (salvo-to-salvo recharge); RoF and per-salvo DPM are
 /// arithmetic off them — calculators compute, the tool shows the data. Grand: RateTime for the joint recharge, ChargeTime for the charge
 /// blocks' inter-shot gap.
 /// </summary>
 public sealed record DualGunSpec(IReadOnlyList<double> ReloadTimes, double RateTime, double ReloadLock, double ChargeTime);
 
-/// <summary>A mechanics calculator's output row: a labeled value, optionally carrying the calc's raw number (<c>docs/mechanics-playbook.md</c> "What to show").</summary>
+/// <summary>A mechanics calculator's output row: a labeled value, optionally carrying the calc's raw number.</summary>
 public sealed record MechanicValue(string Key, string Label, string Value, string Raw = "");
