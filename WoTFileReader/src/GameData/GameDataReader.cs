@@ -123,11 +123,11 @@ public partial class GameDataReader
             }
         }
 
-        var bonusTypeIds = BonusTypeNames.Build(bonusTypeNames, readBonusTypeConstants(gameDirectory));
+        var bonusTypes = BonusTypeNames.Build(bonusTypeNames, readBonusTypeConstants(gameDirectory));
         var (vehicles, missions) = readItemDefinitions(gameDirectory);
 
         return new GameDataSnapshot(
-            GetVersionKey(gameDirectory), achievements, battleTypes, bonusTypeIds, vehicles, missions);
+            GetVersionKey(gameDirectory), achievements, battleTypes, bonusTypes, vehicles, missions);
     }
 
     /// <summary>
