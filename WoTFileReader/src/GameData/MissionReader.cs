@@ -112,16 +112,16 @@ public static partial class MissionReader
     {
         // A single goal serves every type. Otherwise the goal is chosen by node name from the
         // type; a type that fits none of the three rules matches nothing.
-        PackedXmlNode? alternative = goals.Count == 1 ? goals[0]
+        PackedXmlNode? goal = goals.Count == 1 ? goals[0]
             : goals.FirstOrDefault(
                 g => g.Name == (type.Contains("Assist", StringComparison.OrdinalIgnoreCase) ? "results"
                     : type.StartsWith("kills", StringComparison.OrdinalIgnoreCase) ? "vehicleKills"
                     : type.StartsWith("damage", StringComparison.OrdinalIgnoreCase) ? "vehicleDamage" : null));
 
-        if (alternative != null)
+        if (goal != null)
         {
-            text = text.Replace("%(goal)s", number(alternative.Child("greaterOrEqual")?.Value));
-            if (alternative.Child("classesDiversity")?.Value is { } unique)
+            text = text.Replace("%(goal)s", number(goal.Child("greaterOrEqual")?.Value));
+            if (goal.Child("classesDiversity")?.Value is { } unique)
                 text = text.Replace("%(uniqueGoal)s", number(unique));
         }
         // Any placeholder still left, including %(goal)s when no goal was found, becomes X.
