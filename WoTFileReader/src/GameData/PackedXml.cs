@@ -74,10 +74,10 @@ public static class PackedXml
         // Child lengths are end offsets from dataStart, not sizes. With own data of 3 bytes and
         // child ends 7 and 12, the children cover bytes 3–7 and 7–12.
         int offset = dataLength;
-        foreach ((int nameId, uint child) in children)
+        foreach ((int nameId, uint typeAndEnd) in children)
         {
-            int length = (int)(child & 0x0FFFFFFF);
-            int type = (int)(child >> 28);
+            int end = (int)(typeAndEnd & 0x0FFFFFFF);
+            int type = (int)(typeAndEnd >> 28);
             // A name id outside the table becomes "#id" so the tree can still be read.
             string childName = nameId < names.Count ? names[nameId] : $"#{nameId}";
 
@@ -89,9 +89,9 @@ public static class PackedXml
             }
             else
             {
-                node.Children.Add(new PackedXmlNode { Name = childName, Value = readValue(data.AsSpan(dataStart + offset, length - offset), type) });
+                node.Children.Add(new PackedXmlNode { Name = childName, Value = readValue(data.AsSpan(dataStart + offset, end - offset), type) });
             }
-            offset = length;
+            offset = end;
         }
         // Leaves the caller's position after the end of the last child.
         position = dataStart + offset;
