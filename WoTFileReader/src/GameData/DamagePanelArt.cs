@@ -90,11 +90,11 @@ public sealed class DamagePanelArt
                 panel ??= file.ImageOf(place.Character, place.Matrix);
             else if (file.Sprites.GetValueOrDefault(place.Character) is { } module)
             {
-                var (off, on) = stateImages(file, module, place.Matrix);
+                var (critical, destroyed) = stateImages(file, module, place.Matrix);
                 // The hullBase module's destroyed image becomes the hull's destroyed face rather
                 // than a part, and GunConstraint placements are never parts.
-                if (place.Name == "hullBase") hullDestroyed = on;
-                else if (!place.Name.Contains("GunConstraint")) parts.Add(new PanelPart(partName(place.Name), onTurret, off, on));
+                if (place.Name == "hullBase") hullDestroyed = destroyed;
+                else if (!place.Name.Contains("GunConstraint")) parts.Add(new PanelPart(partName(place.Name), onTurret, critical, destroyed));
             }
         return panel;
     }
@@ -110,7 +110,7 @@ public sealed class DamagePanelArt
     ];
 
     /// <summary>A module's two states, critical and destroyed: each the first image found in its labelled frame span, searched from the span's last frame back.</summary>
-    private static (PanelImage? Off, PanelImage? On) stateImages(SwfFile file, SwfSprite module, SwfMatrix at)
+    private static (PanelImage? Critical, PanelImage? Destroyed) stateImages(SwfFile file, SwfSprite module, SwfMatrix at)
     {
         PanelImage? cell(string label)
         {
@@ -132,7 +132,6 @@ public sealed class DamagePanelArt
                 }
             return null;
         }
-        // Off is the critical image and On is the destroyed image.
         return (cell("critical"), cell("destroyed"));
     }
 }
