@@ -235,10 +235,10 @@ public static class Py27Bytecode
                     stack.Add(tuple);
                     break;
                 case StoreMap:
-                    var index = stack[^1];
+                    var key = stack[^1];
                     var value = stack[^2];
                     stack.RemoveRange(stack.Count - 2, 2);
-                    pairs.Add((index, value));
+                    pairs.Add((key, value));
                     break;
                 default:
                     throw new InvalidDataException(Localization.Tr.L("Unerwarteter Opcode {0} in {1}", opcode, name));
