@@ -138,16 +138,16 @@ internal sealed class SwfFile {
         byte[] pixel = inflate(tag.AsSpan(7));
         if (pixel.Length < breite * hoehe * 4) throw new InvalidDataException("SWF-Bild zu kurz");
 
-        var argb = new byte[breite * hoehe * 4];
+        var rgba = new byte[breite * hoehe * 4];
         for (int i = 0; i < breite * hoehe; i++) {
             // Format 5 stores ARGB per pixel, and the output is RGBA. Without alpha the first byte
             // is ignored and alpha is 255.
             int a = alpha ? pixel[i * 4] : 255, r = pixel[i * 4 + 1], g = pixel[i * 4 + 2], b = pixel[i * 4 + 3];
             if (alpha && a > 0 && a < 255) // vormultipliziert → grade Farben
             { r = Math.Min(255, r * 255 / a); g = Math.Min(255, g * 255 / a); b = Math.Min(255, b * 255 / a); }
-            argb[i * 4] = (byte)r; argb[i * 4 + 1] = (byte)g; argb[i * 4 + 2] = (byte)b; argb[i * 4 + 3] = (byte)a;
+            rgba[i * 4] = (byte)r; rgba[i * 4 + 1] = (byte)g; rgba[i * 4 + 2] = (byte)b; rgba[i * 4 + 3] = (byte)a;
         }
-        Bitmaps[kennung] = new PanelImage(breite, hoehe, argb, 0, 0, false);
+        Bitmaps[kennung] = new PanelImage(breite, hoehe, rgba, 0, 0, false);
     }
 
     private void readShape(int type, byte[] tag) {
@@ -177,7 +177,7 @@ internal sealed class SwfFile {
             var normal = m.Matrix();
             // The first fill with a real bitmap id wins, because 0xFFFF means no bitmap.
             if (bitmap != 0xFFFF) {
-                Shapes[kennung] = ((int)bitmap, normal.X, normal.Y);
+                Shapes[kennung] = (bitmap, normal.X, normal.Y);
                 return;
             }
             p = new Bits(tag, p + 2).MatrixEnd(); // leere Bitmap: Lage überspringen
@@ -187,19 +187,19 @@ internal sealed class SwfFile {
     private void readSprite(byte[] tag) {
         ushort kennung = BinaryPrimitives.ReadUInt16LittleEndian(tag);
         var bilder = new List<IReadOnlyList<SwfChange>>();
-        var an = new List<SwfChange>();
+        var frameChanges = new List<SwfChange>();
         var namen = new Dictionary<string, int>(StringComparer.Ordinal);
 
         // A sprite starts with its 2-byte id and 2-byte frame count, followed by nested tags.
         foreach (var (type, t) in tags(tag, 4)) {
             switch (type) {
-                case 26 or 70: an.Add(place(type, t)); break;
+                case 26 or 70: frameChanges.Add(place(type, t)); break;
                 case 5 or 28:
                     // RemoveObject (5) stores a character id before the depth, while RemoveObject2
                     // (28) stores only the depth.
-                    an.Add(new SwfChange(BinaryPrimitives.ReadUInt16LittleEndian(t.AsSpan(type == 5 ? 2 : 0)), null, null, null, true));
+                    frameChanges.Add(new SwfChange(BinaryPrimitives.ReadUInt16LittleEndian(t.AsSpan(type == 5 ? 2 : 0)), null, null, null, true));
                     break;
-                case 1: bilder.Add(an); an = []; break;
+                case 1: bilder.Add(frameChanges); frameChanges = []; break;
                 case 43: // FrameLabel
                     int ende = Array.IndexOf(t, (byte)0);
                     // A label names the frame being built, which is the count of completed frames.
@@ -209,7 +209,7 @@ internal sealed class SwfFile {
             }
         }
         // Changes that no ShowFrame closes still form a final frame.
-        if (an.Count > 0) bilder.Add(an);
+        if (frameChanges.Count > 0) bilder.Add(frameChanges);
         Sprites[kennung] = new SwfSprite(bilder, namen);
     }
 
