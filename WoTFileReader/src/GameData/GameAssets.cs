@@ -49,11 +49,10 @@ public sealed class GameAssets(string gameDirectory, AssetPaths paths, IEnumerab
     public int EnsureVehicleAs(string sourceTag, string targetTag) {
         // The source tag picks the archive entries and the target tag picks the file names. The
         // result is 0 to 2.
-        string id = sourceTag;
-        int colon = id.IndexOf(':');
+        int colon = sourceTag.IndexOf(':');
         // A tag needs a nation before the colon. Otherwise nothing is extracted.
         if (colon <= 0) return 0;
-        string nation = id[..colon], name = id[(colon + 1)..];
+        string nation = sourceTag[..colon], name = sourceTag[(colon + 1)..];
         return extract(paths.VehicleLarge(targetTag), $"gui/maps/icons/vehicle/x380x304/{name.ToLowerInvariant()}.png", $"gui/maps/icons/vehicle/420x307/{name.ToLowerInvariant()}.png", $"gui/maps/icons/vehicle/{nation}-{name}.png")
              + extract(paths.VehicleSmall(targetTag), $"gui/maps/icons/vehicle/small/{nation}-{name}.png", $"gui/maps/icons/vehicle/contour/{nation}-{name}.png");
     }
