@@ -157,7 +157,7 @@ public static partial class GameInstallLocator
         // The lazy enumeration is consumed inside newest, still within this try, so errors during
         // the listing also end in null.
         try { return newest(Directory.EnumerateDirectories(directory)); }
-        catch (Exception omit) when (omit is IOException or UnauthorizedAccessException) { return null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 
     /// <summary>
