@@ -211,7 +211,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         var added = false;
         // Checking against Folders as it grows also drops duplicates within one pick.
         foreach (var folder in await PickFolders())
-            if (!Folders.Contains(folder, FileStuff.PathComparer))
+            if (!Folders.Contains(folder, ReplayFiles.PathComparer))
             {
                 Folders.Add(folder);
                 added = true;
@@ -355,7 +355,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // GameDirectory must be non-null here; both callers set or check it first.
         var replays = Path.Combine(GameDirectory, "replays");
         if (!Directory.Exists(replays)
-            || Folders.Contains(replays, FileStuff.PathComparer))
+            || Folders.Contains(replays, ReplayFiles.PathComparer))
             return false;
 
         Folders.Add(replays);

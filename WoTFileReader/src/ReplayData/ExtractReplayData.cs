@@ -13,7 +13,7 @@ namespace WoTFileReader.ReplayData
     public class ExtractReplayData
     {
         private readonly ReadChunks readChunks = new ReadChunks();
-        private readonly FileStuff fileStuff = new FileStuff();
+        private readonly ReplayFiles replayFiles = new ReplayFiles();
 
         //große Batches schreiben
         private const int BatchSize = 500;
@@ -50,16 +50,16 @@ namespace WoTFileReader.ReplayData
             // Ordner dazu fuehren, dass alle dort bekannten Dateien als entfernt gelten.
             var present = folders.Where(Directory.Exists)
                 .Select(Path.GetFullPath)
-                .Distinct(FileStuff.PathComparer)
+                .Distinct(ReplayFiles.PathComparer)
                 .ToList();
 
-            var listed = new HashSet<string>(FileStuff.PathComparer);
+            var listed = new HashSet<string>(ReplayFiles.PathComparer);
 
             // Der Bestand vor dem Import: was der Import danach noch aendert - Zugaenge,
             // behobene Lesefehler - geraet sonst faelschlich in die Auslaufliste.
             IReadOnlyCollection<string> knownBefore = Array.Empty<string>();
             var summary = await importFilesAsync(
-                present.SelectMany(folder => fileStuff.GetReplayFiles(folder, recursive)
+                present.SelectMany(folder => replayFiles.GetReplayFiles(folder, recursive)
                     .Select(file =>
                     {
                         // The candidates are consumed lazily inside importFilesAsync's loop, so
@@ -151,9 +151,9 @@ namespace WoTFileReader.ReplayData
             // every known failed file. Only folder mode updates the marker, so file-mode imports
             // keep retrying until a folder import has run.
             retryFailed |= db.GetMeta(FailedFilesVersionKey) != ErrorLog.AppVersion;
-            var candidatesNames = new HashSet<string>(FileStuff.PathComparer);
+            var candidatesNames = new HashSet<string>(ReplayFiles.PathComparer);
             var files = new List<FileInfo>();
-            var failedBefore = new HashSet<string>(FileStuff.PathComparer);
+            var failedBefore = new HashSet<string>(ReplayFiles.PathComparer);
 
             // Unveraenderte Dateien werden uebersprungen, fehlgeschlagene nur bei retryFailed
             // erneut gelesen.

@@ -17,7 +17,7 @@ public sealed class ReplayFolderWatcher : IDisposable
 	private readonly List<FileSystemWatcher> watchers = [];
 	private readonly TimeSpan quietPeriod;
 	private readonly TimeSpan retryDelay;
-	private readonly HashSet<string> pending = new(FileStuff.PathComparer);
+	private readonly HashSet<string> pending = new(ReplayFiles.PathComparer);
 	private readonly object sync = new();
 	private readonly Timer timer;
 	private int generation;
@@ -138,7 +138,7 @@ public sealed class ReplayFolderWatcher : IDisposable
 
 	private void enqueue(string path)
 	{
-		if (!FileStuff.IsReplayFile(path))
+		if (!ReplayFiles.IsReplayFile(path))
 			return;
 		lock (sync)
 		{

@@ -1,6 +1,6 @@
 namespace WoTFileReader.Repos;
 
-public class FileStuff {
+public class ReplayFiles {
     public static StringComparer PathComparer => StringComparer.OrdinalIgnoreCase;
 
     public IEnumerable<FileInfo> GetReplayFiles(string folderPath, bool recursive)
