@@ -139,14 +139,14 @@ namespace WoTFileReader.ReplayData
             IProgress<ImportProgress>? progress,
             CancellationToken ct,
             bool retryFailed,
-            Action<IReadOnlyCollection<string>>? knownFiles)
+            Action<IReadOnlyCollection<string>>? onKnownFiles)
         {
             var summary = new ImportSummary();
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
             var known = db.LoadKnownFiles();
             // Der Bestand vor dem Import - erst danach kommen Zugaenge und behobene Lesefehler hinzu.
-            knownFiles?.Invoke(known.Keys);
+            onKnownFiles?.Invoke(known.Keys);
             // A stored version marker that differs from the running program forces a retry of
             // every known failed file. Only folder mode updates the marker, so file-mode imports
             // keep retrying until a folder import has run.
