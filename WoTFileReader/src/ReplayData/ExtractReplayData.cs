@@ -348,10 +348,10 @@ namespace WoTFileReader.ReplayData
                 var battle = parseBattleResult(content.SecondChunk);
 
                 // Die aktiven Missionen stehen im ersten Block beim eigenen Fahrzeug.
-                var activemission = overview.Vehicles?.Values.FirstOrDefault(v => v.name == overview.PlayerName);
+                var ownVehicle = overview.Vehicles?.Values.FirstOrDefault(v => v.name == overview.PlayerName);
 
                 // Assigned only when both battle and Recorder are non-null.
-                battle?.Recorder?.ActiveMissions = activemission?.personalMissionIDs ?? [];
+                battle?.Recorder?.ActiveMissions = ownVehicle?.personalMissionIDs ?? [];
 
                 // An unreadable result block gives status Error with a null Error text. Overview
                 // and heatmap are still kept.
