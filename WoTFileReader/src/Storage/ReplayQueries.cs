@@ -231,7 +231,7 @@ public class ReplayQueries
     {
         using var connection = open();
         long arenaId;
-        string? recorderName, statsJson, map, mapName, finish, mode, server, version;
+        string? recorderName, statsJson, map, mapName, dateTime, mode, server, version;
         int masteryLevel, duration, winner, finishReason;
 
         using (var command = connection.CreateCommand())
@@ -253,7 +253,7 @@ public class ReplayQueries
             if (!reader.Read()) return null;
             arenaId = reader.GetInt64(0); recorderName = stringOrNull(reader, 1); masteryLevel = intOrNull(reader, 2) ?? 0;
             statsJson = stringOrNull(reader, 3); map = stringOrNull(reader, 4); mapName = stringOrNull(reader, 5);
-            finish = stringOrNull(reader, 6); duration = intOrNull(reader, 7) ?? 0; winner = intOrNull(reader, 8) ?? 0;
+            dateTime = stringOrNull(reader, 6); duration = intOrNull(reader, 7) ?? 0; winner = intOrNull(reader, 8) ?? 0;
             finishReason = intOrNull(reader, 9) ?? 0; mode = stringOrNull(reader, 10); server = stringOrNull(reader, 11);
             version = stringOrNull(reader, 12);
         }
@@ -360,7 +360,7 @@ public class ReplayQueries
             ? null
             : JsonSerializer.Deserialize(statsJson, ReplayJsonContext.Default.RecorderStats);
 
-        return new BattleDetails(replayId, arenaId, map, mapName, finish, duration, winner, finishReason,
+        return new BattleDetails(replayId, arenaId, map, mapName, dateTime, duration, winner, finishReason,
             players.FirstOrDefault(p => p.IsRecorder)?.Team ?? 1,
             mode, recorderName, mastery(connection, masteryLevel), stats, server, version, players,
             missions(connection, stats));
