@@ -240,7 +240,9 @@ public class RecorderStats
 
         // TypeCompDescr, TankIndex and the mission lists are not carried over and stay at their
         // defaults on the combined entry.
-        var s = new RecorderStats
+        // The Interactions grouping keeps the order in which each (VehicleId, EnemyTankIndex)
+        // pair first appears across the tanks.
+        return new RecorderStats
         {
             PerTank = tanks.ToList(),
             DeathCount = Sum(t => t.DeathCount),
@@ -297,9 +299,6 @@ public class RecorderStats
                                 .Select(g => EnemyInteraction.Merge(g.ToList()))
                                 .ToList(),
         };
-        // The grouping keeps the order in which each (VehicleId, EnemyTankIndex) pair first
-        // appears across the tanks.
-        return s;
     }
 
     /// <summary>Integer value at a key, or at an index of an array value; missing or
