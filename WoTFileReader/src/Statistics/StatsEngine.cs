@@ -723,7 +723,7 @@ public static class StatsEngine
         }
 
         // The section behind each battle — classified once, never again per window.
-        var keys = ordered.Select(f => group(f, splitBy) is var g && g is not null ? g.Value.Label : null).ToList();
+        var keys = ordered.Select(f => group(f, splitBy)?.Label).ToList();
         var distinct = keys
             .Where(k => k is not null)
             .GroupBy(k => k!)
