@@ -249,9 +249,8 @@ public static class InstallationWriter
         for (int cx = -2; cx < 2; cx++)
             for (int cz = -2; cz < 2; cz++)
             {
-                int chunkX = cx, chunkZ = cz;
                 var heights = Png(37, 37, (px, py) => System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(
-                    (uint)(int)MathF.Round(ReplayWriter.Height(chunkX * 100 + (px - 2) * 3.125f, chunkZ * 100 + (py - 2) * 3.125f) * 1000)));
+                    (uint)(int)MathF.Round(ReplayWriter.Height(cx * 100 + (px - 2) * 3.125f, cz * 100 + (py - 2) * 3.125f) * 1000)));
                 files[$"spaces/{Map}/{(ushort)cx:x4}{(ushort)cz:x4}o.cdata_processed"] =
                     Zip(new Dictionary<string, byte[]> { ["terrain2/heights"] = [.. "hmp"u8, .. new byte[33], .. heights] });
             }
