@@ -209,7 +209,7 @@ public static class InstallationWriter
         return files;
     }
 
-    /// <summary>The icons of §4.10: two vehicles, the map, efficiency, achievements, devices and skills.</summary>
+    /// <summary>The icons: two vehicles, the map, efficiency, achievements, devices and skills.</summary>
     static Dictionary<string, byte[]> pictures()
     {
         const string icons = "gui/maps/icons/";
