@@ -4,8 +4,8 @@ using WoTFileReader.Localization;
 namespace WoTFileReader.Storage;
 
 /// <summary>
-/// Self-healing for the SQLite store. The change log is purely additive (change-log.md
-/// §4) and the mirrored data is a read cache that can be rebuilt from the replays, so a
+/// Self-healing for the SQLite store. The change log is purely additive and the mirrored
+/// data is a read cache that can be rebuilt from the replays, so a
 /// corrupt file is never a reason to fail startup. The damaged files are moved aside
 /// into backup-&lt;timestamp&gt; and the store restarts from its freshly created schema;
 /// when a usable backup exists, the data is carried back into the new file.
