@@ -71,16 +71,14 @@ public sealed class GameDataTests : IDisposable
         Assert.True(service.EnsureAssets(db, game) > 0);
         Assert.True(File.Exists(paths.VehicleLarge("germany:G99_StandIn_Heavy")));
         Assert.True(File.Exists(paths.VehicleSmall("germany:G99_StandIn_Heavy")));
-        Assert.True(File.Exists(paths.MapSmall(InstallationWriterMap)));
-        Assert.True(File.Exists(paths.MapLarge(InstallationWriterMap)));
+        Assert.True(File.Exists(paths.MapSmall(GameStandIn.InstallationWriter.Map)));
+        Assert.True(File.Exists(paths.MapLarge(GameStandIn.InstallationWriter.Map)));
         Assert.True(File.Exists(paths.Efficiency("damage")));
         var missing = db.GetMeta(GameDataService.MissingAssetsKey)!.Split('\n');
         Assert.Equal(GameDataReader.GetVersionKey(game), missing[0]);
         Assert.Contains(paths.VehicleLarge("usa:A99_Unknown") + "|gui/maps/icons/vehicle/x380x304/a99_unknown.png", missing);
         Assert.DoesNotContain(missing, m => m.Contains("G99_StandIn_Heavy", StringComparison.OrdinalIgnoreCase));
     }
-
-    const string InstallationWriterMap = GameStandIn.InstallationWriter.Map;
 
     [Fact]
     public void MissionReaderFillsTheDescriptionWithTheMainGoal()
@@ -115,7 +113,7 @@ public sealed class GameDataTests : IDisposable
         Overview = new ReplayOverview
         {
             PlayerName = "Stand_In",
-            MapName = InstallationWriterMap,
+            MapName = GameStandIn.InstallationWriter.Map,
             Vehicles = new() { ["1001"] = new VehicleData { name = "Stand_In", vehicleType = vehicle, team = 1 } },
         },
     };
