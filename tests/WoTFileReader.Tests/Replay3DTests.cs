@@ -93,7 +93,7 @@ public sealed class Replay3DTests : IDisposable
         Assert.Contains("Medium", kill.Victim);
         // Enemy_One (1003) is destroyed and unnamed.
         Assert.Equal(["Ally_One", "Enemy_Two", "Stand_In"], view.Labels.Select(l => l.Name.Split(' ')[0]).Order());
-        Assert.Equal(1400, view.Labels.Single(l => l.Name.StartsWith("Enemy_Two")).Health);
+        Assert.Equal(ReplayWriter.Heavy.MaxHealth, view.Labels.Single(l => l.Name.StartsWith("Enemy_Two")).Health);
         Assert.All(view.Labels, l => Assert.InRange(l.At.X, 0, 1000));
         // The overlay lays all of it out without a fault.
         window.GetLogicalDescendants().OfType<Replay3DHost>().Single().InvalidateVisual();
