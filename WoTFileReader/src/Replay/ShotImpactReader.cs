@@ -12,7 +12,6 @@ public static class ShotImpactReader {
     const int MaxComponent = 40;
     const double MinValidShare = 0.9;
     const int MaxDamage = 30_000;
-    const float MaxSpeed = 5_000f;
 
     static readonly ShellKind?[] ShellKinds = [
         ShellKind.HEAT, ShellKind.HE, ShellKind.AP, ShellKind.HE, ShellKind.APCR,
