@@ -61,4 +61,15 @@ public sealed class ReplayMovementTests : IDisposable
 
         Assert.Empty(MinimapPositionReader.Read([new(0x37, 1, component), new(8, 1, method)], [1001]));
     }
+
+    [Fact]
+    public void AConsumableWhoseFirstReportIsAClearedStageZeroIsListedOnceItIsUsed()
+    {
+        // Item 11 is a consumable; its first report has a negative quantity and stage 0, so that report is passed over.
+        var log = new OwnVehicleLog([new(5f, 11, -1, 0, 0f, true), new(8f, 11, 1, 3, 0f, true)], [], [], true, false);
+        var timeline = new OwnVehicleTimeline(log);
+
+        Assert.Empty(timeline.At(6f).Consumables);
+        Assert.Equal(ConsumableCondition.Used, Assert.Single(timeline.At(10f).Consumables).Condition);
+    }
 }

@@ -93,9 +93,8 @@ public sealed class OwnVehicleTimeline
         {
             if (change.Time > time) break;
             if (change.Time < floor) continue;
-            // Order follows the first accepted report per item, and that order is kept in the
-            // result.
-            if (!amount.ContainsKey(change.Item))
+            // Order follows the first report per item, and that order is kept in the result.
+            if (!registered.ContainsKey(change.Item))
             {
                 order.Add(change.Item);
                 registered[change.Item] = change.Quantity;
@@ -118,7 +117,8 @@ public sealed class OwnVehicleTimeline
         var consumables = new List<ConsumableState>();
         foreach (int id in order)
         {
-            var change = amount[id];
+            // An item whose every report was passed over is not shown.
+            if (!amount.TryGetValue(id, out var change)) continue;
             if ((id & 15) != ConsumableKind)
             {
                 shells.Add(new ShellState(id, change.Quantity));
